@@ -1,0 +1,10 @@
+namespace RennoZa
+{
+  public class RTFVar
+  {
+    public static string Initialize(string RTF)
+    {
+      return "";
+    }
+  }
+}

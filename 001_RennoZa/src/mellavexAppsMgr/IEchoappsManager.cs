@@ -1,0 +1,7 @@
+namespace RennoZa
+{
+    public interface IEchoappsManager
+    {
+        string getTemplateDetails(int link, string key);
+    }
+}
