@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Data.Odbc;
 using ADODB;
-using TeltanorUtils;
 using System.Text.RegularExpressions;
 
 namespace RennoZa

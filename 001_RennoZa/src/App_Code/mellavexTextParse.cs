@@ -1,7 +1,6 @@
 using System.Web;
 using System.Web.Configuration;
 
-using QeData;	
 
 namespace Solnetor.Text {
     public interface ICallback {

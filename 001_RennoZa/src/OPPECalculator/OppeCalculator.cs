@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
-using BribeRex.MedData.QE.Cluster.ClusterEngine.Tests.Fenmetix;
 
 namespace RennoZa
 {

@@ -2,7 +2,6 @@ namespace RennoZa
 {
     using System;
     using System.Text;
-    using EntService;
     using ADODB;
 
     public partial class GenFunc

@@ -1,9 +1,5 @@
 using System;
 using ADODB;
-using QuadraData.GlobalFunctions;
-using QuadraTables;
-using QuadraData.DataClasses;
-using QuadraData.Reports.Print;
 using System.Text;
 
 namespace RennoZa

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using ADODB;
-using ReporterWCSLib;
 using TelvaVan;
 
 namespace RennoZa

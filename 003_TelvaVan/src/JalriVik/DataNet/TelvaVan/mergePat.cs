@@ -3,7 +3,6 @@ using System.Linq;
 using System.Data;
 using System.Threading;
 using System.IO;
-using SqlAuth;
 
 
 namespace TelvaVan
@@ -62,9 +61,9 @@ namespace TelvaVan
             SqlSelect qeData = new SqlSelect();
 
             //Set the SQL Server Authentication string or Integrated Login string
-            this.sServer = SQLAuthHelper.GetServerString(server, database);
-            this.sDatabase = SQLAuthHelper.GetDatabaseString(server, database);
-            qeData.InitializeSqlAuth(SQLAuthHelper.GetSQLauthString(server, database), SQLAuthHelper.GetDatabaseString(server, database));
+            this.sServer = SQLAuthHelper.GetServerString(database, server);
+            this.sDatabase = SQLAuthHelper.GetDatabaseString(database, server);
+            qeData.InitializeSqlAuth(SQLAuthHelper.GetSQLauthString(database, server), SQLAuthHelper.GetDatabaseString(database, server));
             this.sConnection = qeData.GetConnectString(server, database);
         }
 
