@@ -1,0 +1,76 @@
+-- The database of the program: the tables, procedures and functions its jobs use, in T-SQL.
+-- Rows here are the ones the program needs to start; sample data does not belong here.
+
+CREATE TABLE TimeZoneList (
+    TimeZoneID int NOT NULL PRIMARY KEY,
+    TimeZoneName varchar(60) NULL,
+    offsetFromServer int NOT NULL DEFAULT 0
+)
+
+CREATE TABLE sysmsl (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    rptoutfolder varchar(255) NULL,
+    npdbfolder varchar(255) NULL
+)
+
+CREATE TABLE sysmsl2 (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    ITPPass varchar(100) NULL,
+    ITPPassChanged bit NOT NULL DEFAULT 0
+)
+
+CREATE TABLE sysmsl3 (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    serverTimeZone int NULL,
+    encryptSSN bit NOT NULL DEFAULT 0,
+    ccowtoken varchar(100) NULL
+)
+
+CREATE TABLE Mellavex_Version (
+    version varchar(20) NULL,
+    license varchar(8000) NULL
+)
+
+CREATE TABLE audit (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    dbf_name varchar(30) NULL,
+    dte datetime NULL,
+    l_fromtablelink int NULL,
+    field_name varchar(60) NULL,
+    type char(1) NULL,
+    change varchar(max) NULL,
+    l_patient varchar(20) NULL,
+    dr_id varchar(20) NULL,
+    initials varchar(10) NULL
+)
+
+CREATE TABLE patient (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    first_name varchar(40) NULL,
+    last_name varchar(40) NULL,
+    ss_no varchar(32) NULL
+)
+
+INSERT INTO TimeZoneList (TimeZoneID, TimeZoneName, offsetFromServer) VALUES (1, 'Server time', 0)
+INSERT INTO sysmsl (rptoutfolder) VALUES ('')
+INSERT INTO sysmsl2 (ITPPassChanged) VALUES (0)
+INSERT INTO sysmsl3 (serverTimeZone, encryptSSN) VALUES (1, 0)
+GO
+
+-- Runs an INSERT statement and returns the key of the new row.
+CREATE PROCEDURE Insert_record @inSQLString varchar(8000)
+AS
+BEGIN
+    SET NOCOUNT ON
+    EXEC (@inSQLString)
+    RETURN @@IDENTITY
+END
+GO
+
+-- The server's time moved to the time zone of the installation.
+CREATE FUNCTION dbo.GetTimeZoneDate() RETURNS datetime
+AS
+BEGIN
+    RETURN (SELECT dateadd(hh, isnull(max(offsetFromServer), 0), getdate()) FROM TimeZoneList JOIN sysmsl3 ON TimeZoneID = serverTimeZone)
+END
+GO

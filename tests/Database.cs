@@ -1,0 +1,47 @@
+using System;
+using System.IO;
+using TelvaVan;
+
+namespace Tests
+{
+    // The SQL Server stand-in, started once in this process on a free port with db/schema.sql;
+    // each test class takes a database of its own, made fresh from the schema.
+    public static class Database
+    {
+        private static SqlServer.Server server;
+        public static readonly string Root = FindRoot();
+
+        private static string FindRoot()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "db", "schema.sql"))) dir = Path.GetDirectoryName(dir);
+            return dir;
+        }
+
+        public static string Server
+        {
+            get
+            {
+                lock (Root)
+                {
+                    if (server == null)
+                    {
+                        string data = Path.Combine(Path.GetTempPath(), "sqlserver-tests-" + Guid.NewGuid().ToString("N"));
+                        server = new SqlServer.Server(0, data, Path.Combine(Root, "db", "schema.sql"));
+                        server.Start();
+                    }
+                }
+                return "^SERVER=127.0.0.1," + server.Port + "^LOGIN=sa^PASSWORD=test";
+            }
+        }
+
+        public static string NewName() { return "t" + Guid.NewGuid().ToString("N").Substring(0, 12); }
+
+        public static SqlSelect Open(string database)
+        {
+            SqlSelect ss = new SqlSelect();
+            ss.Initialize(Server, database);
+            return ss;
+        }
+    }
+}
