@@ -689,5 +689,706 @@ namespace RennoZa
         }
 
 
-    }
+            ///<summary>
+        ///resolveTableNames - qualifies the tables a query names with the schema the report runs in
+        ///  (PublicVars.SchemaName); without a schema the query is returned as it is.
+        ///</summary>
+        public static string resolveTableNames(string lcSQL, ref PublicVars loPubVar)
+        {
+            if (loPubVar.SchemaName == null || loPubVar.SchemaName.Trim().Length == 0)
+            {
+                return lcSQL;
+            }
+            string lcSchema = loPubVar.SchemaName.Trim();
+            PublicVars loVars = loPubVar;
+            return Regex.Replace(lcSQL, @"(?i)\b(from|join|into|update)(\s+)([A-Za-z_][A-Za-z0-9_]*)\b(?!\s*\.|\s*\()", m =>
+            {
+                string lcTable = m.Groups[3].Value;
+                if (Regex.IsMatch(lcTable, "^(select|set|where|on|as)$", RegexOptions.IgnoreCase))
+                {
+                    return m.Value;
+                }
+                if (!loVars.schemaTableList.ContainsValue(lcTable.ToLower()))
+                {
+                    loVars.schemaTableList.Add(loVars.schemaTableList.Count, lcTable.ToLower());
+                }
+                return m.Groups[1].Value + m.Groups[2].Value + lcSchema + "." + lcTable;
+            });
+        }
+
+        ///<summary>
+        ///CleanUpText - makes data text safe to merge into the report: RTF escapes and \par for
+        ///  line breaks, or HTML entities and <br /> when the report is HTML.
+        ///</summary>
+        public static string CleanUpText(string cText, PublicVars loPubVar)
+        {
+            if (cText == null)
+            {
+                return "";
+            }
+            cText = cText.Replace("\r\n", "\r").Replace("\n", "\r");
+            if (!loPubVar.html_format.Equals("") || loPubVar.cType.Trim().ToUpper().Equals("OFORMS"))
+            {
+                cText = System.Web.HttpUtility.HtmlEncode(cText);
+                return cText.Replace("\r", "<br />");
+            }
+            StringBuilder lcOut = new StringBuilder(cText.Length + 16);
+            foreach (char c in cText)
+            {
+                if (c == '\\' || c == '{' || c == '}')
+                {
+                    lcOut.Append('\\').Append(c);
+                }
+                else if (c == '\r')
+                {
+                    lcOut.Append("\\par ");
+                }
+                else if (c == '\t')
+                {
+                    lcOut.Append("\\tab ");
+                }
+                else if (c > 127 && c < 256)
+                {
+                    lcOut.Append("\\'" + ((int)c).ToString("x2"));
+                }
+                else if (c >= 256)
+                {
+                    lcOut.Append("\\u" + ((int)c).ToString() + "?");
+                }
+                else
+                {
+                    lcOut.Append(c);
+                }
+            }
+            return lcOut.ToString();
+        }
+
+        ///<summary>
+        ///CleanUpHTMLText - text of an online form (HTML): RTF escapes and line breaks made HTML.
+        ///</summary>
+        public static string CleanUpHTMLText(string cText, PublicVars loPubVar)
+        {
+            if (cText == null)
+            {
+                return "";
+            }
+            cText = Regex.Replace(cText, @"\\par\b ?", "<br />");
+            cText = Regex.Replace(cText, @"\\tab\b ?", "&nbsp;&nbsp;&nbsp;&nbsp;");
+            cText = Regex.Replace(cText, @"\\'([0-9a-fA-F]{2})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
+            cText = cText.Replace("\\{", "{").Replace("\\}", "}").Replace("\\\\", "\\");
+            return cText.Replace("\r\n", "<br />").Replace("\r", "<br />").Replace("\n", "<br />");
+        }
+
+        ///<summary>
+        ///ECHONETRESULTCleanUpText - verification result text: kept as its lines, each line cleaned up.
+        ///</summary>
+        public static string ECHONETRESULTCleanUpText(string cText, PublicVars loPubVar)
+        {
+            cText = Regex.Replace(cText ?? "", "<br */?>", "\r", RegexOptions.IgnoreCase);
+            cText = Regex.Replace(cText, "<[^>]+>", "");
+            return CleanUpText(System.Web.HttpUtility.HtmlDecode(cText), loPubVar);
+        }
+
+        ///<summary>
+        ///GetDateDiff - the number of boundaries of the interval crossed from dFrom to dTo
+        ///  ('y' years, 'm' months, 'd' days, 'h' hours, 'n' minutes, 's' seconds, 'w' weeks).
+        ///</summary>
+        public static long GetDateDiff(char cInterval, DateTime dFrom, DateTime dTo)
+        {
+            switch (char.ToLower(cInterval))
+            {
+                case 'y':
+                    return dTo.Year - dFrom.Year;
+                case 'm':
+                    return (dTo.Year - dFrom.Year) * 12 + dTo.Month - dFrom.Month;
+                case 'w':
+                    return (long)Math.Floor((dTo.Date - dFrom.Date).TotalDays / 7);
+                case 'h':
+                    return (long)(new DateTime(dTo.Year, dTo.Month, dTo.Day, dTo.Hour, 0, 0) - new DateTime(dFrom.Year, dFrom.Month, dFrom.Day, dFrom.Hour, 0, 0)).TotalHours;
+                case 'n':
+                    return (long)(new DateTime(dTo.Year, dTo.Month, dTo.Day, dTo.Hour, dTo.Minute, 0) - new DateTime(dFrom.Year, dFrom.Month, dFrom.Day, dFrom.Hour, dFrom.Minute, 0)).TotalMinutes;
+                case 's':
+                    return (long)(dTo - dFrom).TotalSeconds;
+                default:
+                    return (long)(dTo.Date - dFrom.Date).TotalDays;
+            }
+        }
+
+        public static long DateDiff(char cInterval, DateTime dFrom, DateTime dTo)
+        {
+            return GetDateDiff(cInterval, dFrom, dTo);
+        }
+
+        ///<summary>
+        ///GetUserRights - the rights string (syslogin.levelaccss) of the user in OtherData's l_syslogin;
+        ///  position n is 'Y' when the user may see the area of security n+1. No user, no rights.
+        ///</summary>
+        public static string GetUserRights(string OtherData, PublicVars loPubVar)
+        {
+            string lcRights = "";
+            string lcLogin = QueryOtherData(OtherData, "l_syslogin").Trim();
+            int lnLogin;
+            if (int.TryParse(lcLogin, out lnLogin))
+            {
+                Recordset loRS = new Recordset();
+                loRS.Open("select isnull(levelaccss,'') as levelaccss from syslogin where link = " + lnLogin, loPubVar.oConn, CursorTypeEnum.adOpenForwardOnly, LockTypeEnum.adLockReadOnly, 0);
+                if (!loRS.EOF)
+                {
+                    lcRights = loRS.Fields["levelaccss"].Value.ToString().Trim().ToUpper();
+                }
+                loRS.Close();
+            }
+            return lcRights.PadRight(40, 'N');
+        }
+
+        ///<summary>
+        ///GetFacilityRights - the facilities the report may read, as a quoted list for "fac_cd in (...)":
+        ///  the facility asked for, else every facility the user (or one of the user's groups) has access to.
+        ///</summary>
+        public static string GetFacilityRights(Command oCmd, string OtherData, string fac_cd, PublicVars loPubVar)
+        {
+            if (fac_cd != null && fac_cd.Trim().Length > 0)
+            {
+                return "'" + fac_cd.Trim().Replace("'", "''") + "'";
+            }
+            string lcLogin = QueryOtherData(OtherData, "l_syslogin").Trim();
+            int lnLogin;
+            if (!int.TryParse(lcLogin, out lnLogin))
+            {
+                return "";
+            }
+            StringBuilder lcFacs = new StringBuilder();
+            Recordset loRS = new Recordset();
+            loRS.Open("select distinct fac_cd from facaccess where l_syslogin = " + lnLogin + " or l_syslogin in (select l_groups from group_users where l_syslogin = " + lnLogin + ") order by fac_cd",
+                oCmd.ActiveConnection ?? loPubVar.oConn, CursorTypeEnum.adOpenForwardOnly, LockTypeEnum.adLockReadOnly, 0);
+            while (!loRS.EOF)
+            {
+                if (lcFacs.Length > 0)
+                {
+                    lcFacs.Append(",");
+                }
+                lcFacs.Append("'" + loRS.Fields["fac_cd"].Value.ToString().Trim().Replace("'", "''") + "'");
+                loRS.MoveNext();
+            }
+            loRS.Close();
+            return lcFacs.ToString();
+        }
+
+        ///<summary>
+        ///ExecStored - runs a stored procedure; each parameter row is name, ADO type, direction, size, (unused), value.
+        ///  Returns the first value of its result set, else its return value or last output parameter.
+        ///</summary>
+        public static string ExecStored(string cProcName, string[][] aParams, PublicVars loPubVar)
+        {
+            string lcResult = "";
+            using (System.Data.SqlClient.SqlConnection loCn = new System.Data.SqlClient.SqlConnection(loPubVar.oSQL.sConnection))
+            {
+                loCn.Open();
+                using (System.Data.SqlClient.SqlCommand loCmd = new System.Data.SqlClient.SqlCommand(cProcName.Trim(), loCn))
+                {
+                    loCmd.CommandType = System.Data.CommandType.StoredProcedure;
+                    System.Data.SqlClient.SqlParameter loOut = null;
+                    foreach (string[] laParam in aParams)
+                    {
+                        if (laParam == null || laParam[0] == null || laParam[0].Trim().Length == 0)
+                        {
+                            continue;
+                        }
+                        string lcDir = (laParam[2] ?? "").Trim().ToUpper();
+                        string lcType = (laParam[1] ?? "").Trim().ToUpper();
+                        System.Data.SqlClient.SqlParameter loParam = new System.Data.SqlClient.SqlParameter("@" + laParam[0].Trim().TrimStart('@'),
+                            lcType.Equals("ADINTEGER") ? System.Data.SqlDbType.Int : System.Data.SqlDbType.VarChar);
+                        int lnSize;
+                        if (!lcType.Equals("ADINTEGER") && int.TryParse(laParam[3], out lnSize) && lnSize > 0)
+                        {
+                            loParam.Size = lnSize;
+                        }
+                        if (lcDir.Equals("ADPARAMRETURNVALUE"))
+                        {
+                            loParam.Direction = System.Data.ParameterDirection.ReturnValue;
+                        }
+                        else if (lcDir.Equals("ADPARAMOUTPUT"))
+                        {
+                            loParam.Direction = System.Data.ParameterDirection.Output;
+                        }
+                        else if (lcDir.Equals("ADPARAMINPUTOUTPUT"))
+                        {
+                            loParam.Direction = System.Data.ParameterDirection.InputOutput;
+                        }
+                        if (loParam.Direction != System.Data.ParameterDirection.Input)
+                        {
+                            loOut = loParam;
+                        }
+                        if (loParam.Direction != System.Data.ParameterDirection.ReturnValue && loParam.Direction != System.Data.ParameterDirection.Output)
+                        {
+                            loParam.Value = laParam[5] ?? "";
+                        }
+                        loCmd.Parameters.Add(loParam);
+                    }
+                    bool lbRow = false;
+                    using (System.Data.SqlClient.SqlDataReader loRd = loCmd.ExecuteReader())
+                    {
+                        if (loRd.FieldCount > 0 && loRd.Read())
+                        {
+                            lcResult = loRd[0].ToString();
+                            lbRow = true;
+                        }
+                    }
+                    if (!lbRow && loOut != null)
+                    {
+                        lcResult = loOut.Value.ToString();
+                    }
+                }
+            }
+            return lcResult;
+        }
+
+        ///<summary>
+        ///GetNextTSN - the sequence part of a transaction number (tsn): three digits at least.
+        ///</summary>
+        public static string GetNextTSN(int lnNext)
+        {
+            return lnNext.ToString("000");
+        }
+
+        ///<summary>
+        ///GetOptionsFilter - the WHERE clause that a variable's options ask for (:FILcolumn op value).
+        ///</summary>
+        public static string GetOptionsFilter(string cVar, string cOptions, string cTable, string VerSetTable, string ReportType)
+        {
+            StringBuilder lcWhere = new StringBuilder();
+            bool lbOrg = cVar.ToUpper().StartsWith("ORG/");
+            foreach (string lcOption in (cOptions ?? "").Split(':'))
+            {
+                string lcFilter = getOtherFilter(lcOption.Trim(), cTable, lbOrg);
+                if (lcFilter.Length > 0)
+                {
+                    lcWhere.Append(lcWhere.Length == 0 ? " where " : " and ");
+                    lcWhere.Append("(" + lcFilter + ")");
+                }
+            }
+            return lcWhere.ToString();
+        }
+
+        ///<summary>
+        ///GetRTFfromDB - the template text (column code) of a row of the table.
+        ///</summary>
+        public static string GetRTFfromDB(Command oCmd, int nLink, string cTable)
+        {
+            return GetRTFandExtraFromDB(oCmd, nLink, cTable, null);
+        }
+
+        ///<summary>
+        ///GetRTFandExtraFromDB - the template text (column code) of a row of the table; cExtra names
+        ///  another column of the row on the way in and holds its value on the way out.
+        ///</summary>
+        public static string GetRTFandExtraFromDB(Command oCmd, int nLink, string cTable, StringBuilder cExtra)
+        {
+            string lcExtra = cExtra == null ? "" : cExtra.ToString().Trim();
+            Recordset loRS = new Recordset();
+            try
+            {
+                loRS.Open("select code" + (lcExtra.Length > 0 ? ", " + lcExtra : "") + " from " + cTable + " where link = " + nLink, oCmd.ActiveConnection, CursorTypeEnum.adOpenForwardOnly, LockTypeEnum.adLockReadOnly, 0);
+                if (loRS.EOF)
+                {
+                    return "Error: -- no " + cTable + " record " + nLink;
+                }
+                if (lcExtra.Length > 0)
+                {
+                    cExtra.Length = 0;
+                    cExtra.Append(loRS.Fields[lcExtra].Value.ToString().Trim());
+                }
+                return loRS.Fields["code"].Value.ToString();
+            }
+            catch (COMException e)
+            {
+                return "Error: -- " + e.Message;
+            }
+            finally
+            {
+                loRS.Close();
+            }
+        }
+
+        ///<summary>
+        ///addSubSelectColumn - the e-mail address column of a report: the variable named by EmailVar
+        ///  (an rs_field), read from the driving table along the route EmailRoute; "" when there is none.
+        ///</summary>
+        public static string addSubSelectColumn(PublicVars loPubVar, string cEmailVar, string cEmailRoute, string OtherData)
+        {
+            if (cEmailVar == null || cEmailVar.Trim().Length == 0)
+            {
+                return "";
+            }
+            Recordset loRS = new Recordset();
+            loRS.Open("select dbf_name, command from rs_field where full_name = '" + EscapeSqlLiteral(cEmailVar.Trim()) + "'", loPubVar.oConn, CursorTypeEnum.adOpenForwardOnly, LockTypeEnum.adLockReadOnly, 0);
+            if (loRS.EOF)
+            {
+                loRS.Close();
+                return "";
+            }
+            string lcTable = loRS.Fields["dbf_name"].Value.ToString().Trim();
+            string lcCommand = RemoveComments(loRS.Fields["command"].Value.ToString().Trim());
+            loRS.Close();
+            if (lcCommand.ToLower().StartsWith("lookup:"))
+            {
+                return LookupVariable(loPubVar, lcCommand, OtherData);
+            }
+            if (lcTable.ToUpper().Equals(loPubVar.cMaster.ToUpper()))
+            {
+                return lcCommand;
+            }
+            return "select top 1 " + lcCommand + " from " + loPubVar.cMaster + " " + loPubVar.cMaster + "_e"
+                + getOneJoin(loPubVar, loPubVar.cMaster + "_e", lcTable, (cEmailRoute ?? "").Trim(), "").Replace(" on " + loPubVar.cMaster + "_e.", " on " + loPubVar.cMaster + "_e.")
+                + " where " + loPubVar.cMaster + "_e.link = " + loPubVar.cMaster + ".link";
+        }
+
+        ///<summary>
+        ///relatedTables - whether a filter on one table applies to data of another (same table, or linked through rs_sprel).
+        ///</summary>
+        public static bool relatedTables(string cFilterTable, string cTable)
+        {
+            string lcA = (cFilterTable ?? "").Trim().ToUpper(), lcB = (cTable ?? "").Trim().ToUpper();
+            if (lcA.IndexOf('.') > -1)
+            {
+                lcA = lcA.Substring(0, lcA.IndexOf('.'));
+            }
+            return lcA.Length > 0 && (lcA.Equals(lcB) || lcA.TrimEnd('1', '2', '3').Equals(lcB));
+        }
+
+        ///<summary>
+        ///hasLink - whether the table of a "table.column" has a link column of its own; pkName is the key column to use.
+        ///</summary>
+        public static bool hasLink(ref PublicVars loPubVar, string dbfName, out string pkName)
+        {
+            string lcTable = dbfName.Substring(0, dbfName.IndexOf(".")).Trim();
+            pkName = "link";
+            Recordset loRS = new Recordset();
+            try
+            {
+                loRS.Open(resolveTableNames("select top 1 * from " + lcTable, ref loPubVar), loPubVar.oConn, CursorTypeEnum.adOpenForwardOnly, LockTypeEnum.adLockReadOnly, 0);
+                for (int i = 0; i < loRS.Fields.Count; i++)
+                {
+                    if (loRS.Fields[i].Name.Trim().ToLower().Equals("link"))
+                    {
+                        return true;
+                    }
+                }
+                pkName = loRS.Fields.Count > 0 ? loRS.Fields[0].Name : "link";
+                return false;
+            }
+            finally
+            {
+                loRS.Close();
+            }
+        }
+
+        ///<summary>
+        ///mergeImages - the pictures a merged value links to (INCLUDEPICTURE) embedded in the RTF; HTML output is left as it is.
+        ///</summary>
+        public static string mergeImages(string cText, string cOptions, ref PublicVars loPubVar)
+        {
+            if (cText == null || cText.ToUpper().IndexOf("INCLUDEPICTURE") < 0 || !loPubVar.html_format.Equals("") || loPubVar.cType.Trim().ToUpper().Equals("OFORMS"))
+            {
+                return cText;
+            }
+            RTFImage loImage = new RTFImage(loPubVar.oSQL, loPubVar.virtualPath);
+            Match loSize = Regex.Match(":" + (cOptions ?? ""), @":RSZ(\d+)", RegexOptions.IgnoreCase);
+            if (loSize.Success)
+            {
+                return loImage.EmbedImageInRTF(cText, int.Parse(loSize.Groups[1].Value), 96);
+            }
+            return loImage.EmbedImageInRTF(cText);
+        }
+
+        ///<summary>
+        ///includeTiff - a TIFF picture (which RTF readers do not show) linked by INCLUDEPICTURE is saved as PNG beside it and linked instead.
+        ///</summary>
+        public static string includeTiff(PublicVars loPubVar, string cVal)
+        {
+            return Regex.Replace(cVal, "(?i)(INCLUDEPICTURE\\s+\\\\?\"?)([^\"\\\\]*?\\.tiff?)", m =>
+            {
+                string lcTiff = m.Groups[2].Value;
+                string lcPng = System.IO.Path.ChangeExtension(lcTiff, ".png");
+                try
+                {
+                    using (System.Drawing.Image loImg = System.Drawing.Image.FromFile(lcTiff))
+                    {
+                        loImg.Save(lcPng, ImageFormat.Png);
+                    }
+                    return m.Groups[1].Value + lcPng;
+                }
+                catch (Exception)
+                {
+                    return m.Value;
+                }
+            });
+        }
+
+        // The variables whose value variables.getValue makes.
+        private static readonly string[] HardCodedVariables = { "AUDITOLD", "AUDITNEW", "AUDITTYTXT", "AUDITINST", "AUDITPIC", "ADMITHIST",
+            "MEETRPT", "MEETRPTTBL", "MEETRPTGRP", "MEETTBLGRP", "PRIVRTF", "BOOKSSTMT", "INSSTMT", "BOOKSPTACT", "MEETINGS", "CHKLISTDUE",
+            "PRIVILEGE", "PRIV1YTXT", "PRIV2YTXT", "PRIV1YMEM", "PRIV2YMEM", "PRIV_ITEMS", "PVITEMSMEM", "PRIV_ITENT",
+            "CGROUP-1", "CGROUP-2", "CGROUP-3", "CGROUP-4", "CGROUP-5", "CGROUP-6", "SS_NO", "PAT_SS_NO" };
+
+        public static bool IsHardCodedVariable(string cVar)
+        {
+            return Array.IndexOf(HardCodedVariables, (cVar ?? "").Trim().ToUpper()) > -1;
+        }
+
+        public static bool IsSSN(string cVar)
+        {
+            string lcVar = (cVar ?? "").Trim().ToUpper();
+            return lcVar.Equals("SS_NO") || lcVar.Equals("PAT_SS_NO");
+        }
+
+        ///<summary>
+        ///IsChecklistVariable - checklist item variables (CL_, PR_, DR_ ... prefixed and _XX suffixed), merged by ProcessCheckListVariable.
+        ///</summary>
+        public static bool IsChecklistVariable(string cVar)
+        {
+            string lcVar = (cVar ?? "").Trim().ToUpper();
+            return lcVar.EndsWith("_XX");
+        }
+
+        ///<summary>
+        ///IsChecklistLineVariable - checklist item variables that print one line an item (comment, date, note, number, text, picture).
+        ///</summary>
+        public static bool IsChecklistLineVariable(string cVar)
+        {
+            string lcVar = (cVar ?? "").Trim().ToLower();
+            return lcVar.EndsWith("_xx") && Regex.IsMatch(lcVar, "_(cmt|dt|trfa|nt|nm|tx|img)_xx$");
+        }
+
+        ///<summary>
+        ///checkFieldTableRights - false when the user may not see the variable's table or field (PublicVars.restrictedItems).
+        ///</summary>
+        public static bool checkFieldTableRights(PublicVars loPubVar, string[] aVar)
+        {
+            if (loPubVar.restrictedItems == null || loPubVar.restrictedItems.Count == 0 || aVar[1] == null)
+            {
+                return true;
+            }
+            string lcTable = aVar[1].Trim().ToLower();
+            string lcField = (aVar[13] ?? aVar[0] ?? "").Trim().ToLower();
+            if (lcField.IndexOf(":") > -1)
+            {
+                lcField = lcField.Substring(0, lcField.IndexOf(":"));
+            }
+            return !loPubVar.restrictedItems.Contains(lcTable) && !loPubVar.restrictedItems.Contains(lcTable + "," + lcField);
+        }
+
+        // An OPPE threshold holds up to three target groups separated by '|', each colorcode~low~high~description.
+        private static string[] ThresholdGroup(string cThreshold, int nGroup)
+        {
+            string[] laGroups = (cThreshold ?? "").Split('|');
+            if (nGroup < 1 || nGroup > laGroups.Length)
+            {
+                return new string[] { "", "", "", "" };
+            }
+            string[] laParts = (laGroups[nGroup - 1] + "~~~").Split('~');
+            return new string[] { laParts[0].Trim(), laParts[1].Trim(), laParts[2].Trim(), laParts[3].Trim() };
+        }
+
+        private static int ThresholdGroupOfVar(string cVar)
+        {
+            Match loMatch = Regex.Match(cVar ?? "", @"PR_TG(\d)");
+            return loMatch.Success ? int.Parse(loMatch.Groups[1].Value) : 0;
+        }
+
+        ///<summary>
+        ///applyThreshold - the color code of the target group whose range holds the number.
+        ///</summary>
+        public static string applyThreshold(string cNumber, string cThreshold)
+        {
+            double lnValue;
+            if (!double.TryParse(cNumber, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out lnValue))
+            {
+                return "";
+            }
+            for (int i = 1; i <= 3; i++)
+            {
+                string[] laGroup = ThresholdGroup(cThreshold, i);
+                double lnLow, lnHigh;
+                bool lbLow = double.TryParse(laGroup[1], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out lnLow);
+                bool lbHigh = double.TryParse(laGroup[2], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out lnHigh);
+                if (laGroup[0].Length > 0 && (lbLow || lbHigh) && (!lbLow || lnValue >= lnLow) && (!lbHigh || lnValue <= lnHigh))
+                {
+                    return laGroup[0];
+                }
+            }
+            return "";
+        }
+
+        public static string applyThresholdDescription(string cVar, string cThreshold)
+        {
+            return ThresholdGroup(cThreshold, ThresholdGroupOfVar(cVar))[3];
+        }
+
+        public static string applyThresholdRange(string cVar, string cThreshold)
+        {
+            string[] laGroup = ThresholdGroup(cThreshold, ThresholdGroupOfVar(cVar));
+            if (laGroup[1].Length == 0 && laGroup[2].Length == 0)
+            {
+                return "";
+            }
+            if (laGroup[2].Length == 0)
+            {
+                return ">= " + laGroup[1];
+            }
+            if (laGroup[1].Length == 0)
+            {
+                return "<= " + laGroup[2];
+            }
+            return laGroup[1] + " - " + laGroup[2];
+        }
+
+        ///<summary>
+        ///applyItemType - the name of an OPPE item's type ('U' an umbrella of other items, else an indicator).
+        ///</summary>
+        public static string applyItemType(string cVar, string cItemType)
+        {
+            return (cItemType ?? "").Trim().ToUpper().Equals("U") ? "Umbrella" : "Indicator";
+        }
+
+        ///<summary>
+        ///getRepVars - reads the variables (#name:options#, or #%~name:options~%# in online forms) of a
+        ///  template into PublicVars.varList: 0 name (or "Error: ..."), 1 table, 2 SQL expression, 3 mask length,
+        ///  4 data type, 5 subtotal expression, 8 the variable's own query, 9 its child in MergeData, 10 and 13 the
+        ///  token, 11 "Y" to print the facility, 12 and 14 text around the value. A variable of another table than
+        ///  the driving one is read through a MergeData child related to the driving table's link.
+        ///</summary>
+        public static string getRepVars(string cBuffer, PublicVars loPubVar, string FacilityRights, string VerSetTable, string OtherData, string ReportType)
+        {
+            System.Collections.Generic.List<string> laTokens = new System.Collections.Generic.List<string>();
+            string lcPattern = loPubVar.cType.Trim().ToUpper().Equals("OFORMS") ? "#%~(.*?)~%#" : "#([^#\\r\\n]*)#";
+            foreach (Match loMatch in Regex.Matches(cBuffer ?? "", lcPattern))
+            {
+                string lcToken = loMatch.Groups[1].Value;
+                if (lcToken.Trim().Length > 0 && !laTokens.Exists(t => t.Equals(lcToken, StringComparison.OrdinalIgnoreCase)))
+                {
+                    laTokens.Add(lcToken);
+                }
+            }
+            if (laTokens.Count == 0)
+            {
+                loPubVar.varList = new string[1][] { new string[15] };
+                return "";
+            }
+            loPubVar.varList = new string[laTokens.Count][];
+            string lcMaster = loPubVar.cMaster.Trim();
+            string lcFrom = loPubVar.cTableName.Trim().Length == 0 || loPubVar.cTableName.Trim().ToUpper().Equals(lcMaster.ToUpper())
+                ? lcMaster
+                : loPubVar.cTableName.Trim() + " join " + lcMaster + " on " + lcMaster + ".link = " + loPubVar.cTableName.Trim() + ".link";
+            Recordset loRS = new Recordset();
+            for (int i = 0; i < laTokens.Count; i++)
+            {
+                string lcToken = laTokens[i];
+                string lcName = lcToken.IndexOf(":") > -1 ? lcToken.Substring(0, lcToken.IndexOf(":")) : lcToken;
+                string lcOptions = lcToken.IndexOf(":") > -1 ? lcToken.Substring(lcToken.IndexOf(":") + 1) : "";
+                string[] laVar = new string[15] { lcName.Trim(), "", "", "0", "", "", "", "", "", "-1", lcToken, "N", "", lcToken, "" };
+                loPubVar.varList[i] = laVar;
+
+                loRS.Open("select dbf_name, command, rec_type from rs_field where full_name = '" + EscapeSqlLiteral(lcName.Trim()) + "'", loPubVar.oConn, CursorTypeEnum.adOpenForwardOnly, LockTypeEnum.adLockReadOnly, 0);
+                if (loRS.EOF)
+                {
+                    loRS.Close();
+                    laVar[0] = "Error: " + lcToken;
+                    continue;
+                }
+                laVar[1] = loRS.Fields["dbf_name"].Value.ToString().Trim();
+                laVar[2] = RemoveComments(loRS.Fields["command"].Value.ToString().Trim());
+                laVar[4] = loRS.Fields["rec_type"].Value.ToString().Trim().ToUpper();
+                loRS.Close();
+                if (laVar[2].IndexOf("convert(money") > -1)
+                {
+                    laVar[5] = laVar[2].Replace("convert(money", "convert(float");
+                }
+                if (laVar[2].ToLower().StartsWith("lookup:"))
+                {
+                    laVar[8] = LookupVariable(loPubVar, i, OtherData);
+                    laVar[1] = "LOOKUP";
+                }
+                else if (laVar[1].ToUpper().Equals(lcMaster.ToUpper()) || laVar[2].ToUpper().IndexOf("STORED_PROC:") > -1 || IsChecklistVariable(lcName))
+                {
+                    continue;
+                }
+                else
+                {
+                    string lcJoins = getOneJoin(loPubVar, lcMaster, laVar[1], getRoute(lcOptions), " left");
+                    string lcFilter = GetOptionsFilter(lcName, lcOptions, laVar[1], VerSetTable, ReportType);
+                    string lcSub = VerSetTable.Length > 0 && laVar[1].ToUpper().Equals(VerSetTable.ToUpper()) ? ", " + laVar[1] + ".link as Link_Sub" : "";
+                    laVar[8] = "Select " + lcMaster + ".link as Link_Child, " + laVar[2] + " as col1, " + laVar[1] + ".link as link" + lcSub
+                        + " from " + lcFrom + lcJoins + lcFilter + " Order by " + lcMaster + ".link, " + laVar[1] + ".link";
+                }
+                if (loPubVar.oMergeData.AddChildTable("V" + i, resolveTableNames(laVar[8], ref loPubVar), "link TO Link_Child") != 0)
+                {
+                    return "Error: " + loPubVar.oMergeData.GetErrorMessage();
+                }
+                laVar[9] = (loPubVar.oMergeData.GetChildCount() - 1).ToString();
+            }
+            return "";
+        }
+
+        ///<summary>
+        ///Emailit - e-mails a letter to one address, with the letter (RTF, or PDF when the report asks for it) attached
+        ///  as cFileName, or as the message itself when the format is HTML. Mail goes out as the configuration's mailSettings say.
+        ///</summary>
+        public static void Emailit(string cTo, string cSubject, string cMessage, string cFileName, string cRTF, PublicVars loPubVar, RSList oList, string cFormat)
+        {
+            if (cTo == null || cTo.Trim().Length == 0)
+            {
+                return;
+            }
+            using (System.Net.Mail.MailMessage loMail = new System.Net.Mail.MailMessage())
+            {
+                if (loPubVar.FromAddress.Trim().Length > 0)
+                {
+                    loMail.From = new System.Net.Mail.MailAddress(loPubVar.FromAddress.Trim());
+                }
+                foreach (string lcTo in cTo.Replace(";", ",").Split(','))
+                {
+                    if (lcTo.Trim().Length > 0)
+                    {
+                        loMail.To.Add(lcTo.Trim());
+                    }
+                }
+                loMail.Subject = cSubject ?? "";
+                if ((cFormat ?? "").Trim().ToUpper().StartsWith("HTML"))
+                {
+                    loMail.IsBodyHtml = true;
+                    loMail.Body = cRTF.TrimStart().StartsWith("{\\rtf") ? new RTFDoc().RTFtoHTML(cRTF) : cRTF;
+                }
+                else
+                {
+                    loMail.Body = cMessage ?? "";
+                    byte[] laFile = System.Text.Encoding.Default.GetBytes(cRTF);
+                    if (loPubVar.PDF_Format || (cFileName ?? "").ToLower().EndsWith(".pdf"))
+                    {
+                        laFile = new SautinSoft.PdfMetamorphosis().RtfToPdfConvertByte(cRTF);
+                        cFileName = System.IO.Path.ChangeExtension(cFileName ?? "Letter", ".pdf");
+                    }
+                    loMail.Attachments.Add(new System.Net.Mail.Attachment(new System.IO.MemoryStream(laFile), (cFileName ?? "").Trim().Length > 0 ? cFileName.Trim() : "Letter.rtf"));
+                }
+                new System.Net.Mail.SmtpClient().Send(loMail);
+            }
+        }
+
+        ///<summary>
+        ///Emailit - e-mails the report kept in TemporaryRTF (nLink) to the address of the e-mail column.
+        ///</summary>
+        public static void Emailit(string cTo, string cSubject, string cMessage, string cFileName, PublicVars loPubVar, RSList oList, string cFormat, int nLink)
+        {
+            string lcReport = "";
+            Recordset loRS = new Recordset();
+            loRS.Open("select code from TemporaryRTF where link = " + nLink, loPubVar.oConn, CursorTypeEnum.adOpenForwardOnly, LockTypeEnum.adLockReadOnly, 0);
+            if (!loRS.EOF)
+            {
+                lcReport = loRS.Fields["code"].Value.ToString();
+            }
+            loRS.Close();
+            Emailit(cTo, cSubject, cMessage, cFileName, lcReport, loPubVar, oList, cFormat);
+        }
+
+}
 }

@@ -107,5 +107,142 @@ namespace RennoZa
             return lcValue;
         }
 
-    }
+            public string ReportType = "";
+        // table markup of the online-form (HTML) variables
+        public int nColumnCnt = 0;
+        public int nLastCol = 0;
+        public string cColOn = "<td>";
+        public string cColOff = "</td>";
+        public string cRowOn = "<tr>";
+        public string cRowOff = "</tr>";
+        public string cNBSpace = "&nbsp;";
+        public string cEmptyCol = "<td>&nbsp;</td>";
+        public string cTemp01 = "";
+        public string[] cColFillAfter = new string[64];
+        public bool bOForms = false;
+        // the applied filters, worked out once a run
+        public bool gotfilter1, gotfilter2, gotfilter3, gotfilter4;
+        public string filter1 = "", filter2 = "", filter3 = "", filter4 = "";
+
+        /// <summary>
+        /// getValue - the value of a hard-coded variable (GenFunc.IsHardCodedVariable) for the record whose key is value.
+        /// </summary>
+        public string getValue(string var, PublicVars loPubVar, string value, string FacilityRights, string options)
+        {
+            string lcVar = var.Trim().ToUpper();
+            switch (lcVar)
+            {
+                case "AUDITOLD": return AuditOld(loPubVar, value, FacilityRights, options);
+                case "AUDITNEW": return AuditNew(loPubVar, value, FacilityRights, options);
+                case "AUDITTYTXT": return AuditTyTxt(loPubVar, value, FacilityRights, options);
+                case "AUDITINST": return AuditInst(loPubVar, value, FacilityRights, options);
+                case "AUDITPIC": return AuditPic(loPubVar, value, FacilityRights, options);
+                case "ADMITHIST": return AdmitHist(loPubVar, value, FacilityRights, options);
+                case "MEETRPT": return MeetRpt(loPubVar, value, FacilityRights, options, 0);
+                case "MEETRPTTBL": return MeetRpt(loPubVar, value, FacilityRights, options, 1);
+                case "MEETRPTGRP": return MeetRptGrp(loPubVar, value, FacilityRights, options, 0);
+                case "MEETTBLGRP": return MeetRptGrp(loPubVar, value, FacilityRights, options, 1);
+                case "PRIVRTF": return PRIVRTF(loPubVar, value, FacilityRights, options);
+                case "BOOKSSTMT":
+                case "INSSTMT": return BooksStatement(loPubVar, value, FacilityRights, options);
+                case "BOOKSPTACT": return BooksPatientAccount(loPubVar, value, FacilityRights, options);
+                case "MEETINGS": return Meetings(loPubVar, value, FacilityRights, options);
+                case "CHKLISTDUE": return CheckListDue(loPubVar, value, FacilityRights, options, var);
+                case "SS_NO":
+                case "PAT_SS_NO":
+                    if (ifEncrypt(loPubVar) && value.Trim().Length == 32)
+                    {
+                        return loPubVar.oSQL.decryptHex(value.Trim());
+                    }
+                    return value;
+            }
+            if (lcVar.StartsWith("CGROUP-"))
+            {
+                // a referral's provider group: the referral (rf_tick) and its provider
+                ADODB.Recordset loRefRS = new ADODB.Recordset();
+                loRefRS.Open(LinkCommand(loPubVar, "select * from rf_tick where link = ?", value), Type.Missing, ADODB.CursorTypeEnum.adOpenForwardOnly, ADODB.LockTypeEnum.adLockReadOnly);
+                string lcResult = "";
+                if (!loRefRS.EOF)
+                {
+                    lcResult = GroupVarPhysRef(loPubVar, loRefRS, lcVar.Substring(7), var, zeroIfNull(loRefRS.Fields["l_drname"].Value.ToString()));
+                }
+                loRefRS.Close();
+                return lcResult;
+            }
+            if (lcVar.StartsWith("PRIV"))
+            {
+                return Privilege(loPubVar, value, FacilityRights, options, lcVar);
+            }
+            return value;
+        }
+
+        /// <summary>
+        /// ifEncrypt - whether SSNs are stored encrypted (sysmsl3.encryptSSN).
+        /// </summary>
+        public bool ifEncrypt(PublicVars loPubVar)
+        {
+            return loPubVar.oSQL.ifEncrypt(loPubVar.oSQL.sServer, loPubVar.oSQL.sDatabase);
+        }
+
+        public string zeroIfNull(string cValue)
+        {
+            return cValue == null || cValue.Trim().Length == 0 ? "0" : cValue.Trim();
+        }
+
+        /// <summary>
+        /// PrivilegeNew - the privileges (PRIVILEGE variables) of a report that is not an online form, as an RTF table.
+        /// </summary>
+        private string PrivilegeNew(PublicVars loPubVar, string l_pvlege, string FacilityRights, string Options, string cWhich)
+        {
+            return PrivilegeRTF(loPubVar, l_pvlege, FacilityRights, Options, cWhich);
+        }
+
+        /// <summary>
+        /// PrivilegeRTF - the privilege table that Privilege makes for online forms, made an RTF table.
+        /// </summary>
+        private string PrivilegeRTF(PublicVars loPubVar, string l_pvlege, string FacilityRights, string Options, string cWhich)
+        {
+            string lcType = loPubVar.cType;
+            string lcHtml;
+            loPubVar.cType = "OFORMS";
+            try
+            {
+                lcHtml = Privilege(loPubVar, l_pvlege, FacilityRights, Options, cWhich);
+            }
+            finally
+            {
+                loPubVar.cType = lcType;
+                loPubVar.IgnoreCheckHTML = false;
+            }
+            System.Collections.Generic.List<string[]> laRows = new System.Collections.Generic.List<string[]>();
+            int lnCols = 1;
+            foreach (System.Text.RegularExpressions.Match loRow in System.Text.RegularExpressions.Regex.Matches(lcHtml, "<tr[^>]*>(.*?)</tr>", System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+            {
+                System.Collections.Generic.List<string> laCells = new System.Collections.Generic.List<string>();
+                foreach (System.Text.RegularExpressions.Match loCell in System.Text.RegularExpressions.Regex.Matches(loRow.Groups[1].Value, "<td[^>]*>(.*?)</td>", System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                {
+                    string lcCell = System.Text.RegularExpressions.Regex.Replace(loCell.Groups[1].Value, "<br */?>", "\r", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    lcCell = System.Text.RegularExpressions.Regex.Replace(lcCell, "<[^>]+>", "");
+                    laCells.Add(GenFunc.CleanUpText(System.Web.HttpUtility.HtmlDecode(lcCell).Trim(), loPubVar));
+                }
+                lnCols = Math.Max(lnCols, laCells.Count);
+                laRows.Add(laCells.ToArray());
+            }
+            if (laRows.Count == 0)
+            {
+                return "";
+            }
+            System.Text.StringBuilder lcRTF = new System.Text.StringBuilder(RTFTable.RTFHeader(lnCols));
+            for (int i = 0; i < laRows.Count; i++)
+            {
+                if (i > 0)
+                {
+                    lcRTF.Append(RTFTable.RTFBetweenRows(lnCols));
+                }
+                lcRTF.Append(RTFTable.RTFRow(lnCols, laRows[i]));
+            }
+            return lcRTF.Append(RTFTable.RTFFooter(lnCols) + "}").ToString();
+        }
+
+}
 }

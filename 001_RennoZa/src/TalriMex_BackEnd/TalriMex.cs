@@ -485,7 +485,7 @@ namespace RennoZa
             String query = "";
 
             String filter = "";
-            if (loPubVar.AppFilt == 1 && !gotfilter1)
+            if (loPubVar.AppFilt == 1 && !gotfilter4)
             {
                 filter = GetFilter(loPubVar, "PVFILE,PVLEGE");
                 filter4 = filter;
