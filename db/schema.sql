@@ -51,6 +51,90 @@ CREATE TABLE patient (
     ss_no varchar(32) NULL
 )
 
+-- The report engine: its variables, the routes between tables, rights and results
+CREATE TABLE rs_field (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    full_name varchar(60) NOT NULL,
+    dbf_name varchar(30) NULL,
+    command varchar(max) NULL,
+    f_name varchar(60) NULL,
+    rec_type char(1) NULL,
+    hard_filt bit NOT NULL DEFAULT 0,
+    help_table varchar(30) NULL,
+    sort_command varchar(max) NULL
+)
+
+CREATE TABLE rs_sprel (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    dbf_name varchar(30) NOT NULL,
+    to_dbf varchar(30) NOT NULL,
+    sub_dbf varchar(30) NOT NULL,
+    link_from varchar(60) NOT NULL,
+    link_to varchar(60) NOT NULL,
+    ord int NOT NULL DEFAULT 1,
+    fac_cd_exists bit NOT NULL DEFAULT 0,
+    route varchar(20) NOT NULL DEFAULT ''
+)
+
+CREATE TABLE rs_area (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    dbf_name varchar(30) NOT NULL,
+    security int NOT NULL DEFAULT 0
+)
+
+CREATE TABLE syslogin (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    initials varchar(10) NULL,
+    full_name varchar(60) NULL,
+    email varchar(100) NULL,
+    levelaccss varchar(100) NULL
+)
+
+CREATE TABLE syslogin_fields (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    l_syslogin int NOT NULL,
+    dbf_name varchar(30) NOT NULL,
+    field_name varchar(60) NOT NULL,
+    r bit NOT NULL DEFAULT 0,
+    fac_cd varchar(10) NOT NULL DEFAULT ''
+)
+
+CREATE TABLE facaccess (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    l_syslogin int NOT NULL,
+    fac_cd varchar(10) NOT NULL,
+    active123 char(1) NULL
+)
+
+CREATE TABLE group_users (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    l_syslogin int NOT NULL,
+    l_groups int NOT NULL
+)
+
+CREATE TABLE TemporaryRTF (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    code varchar(max) NULL
+)
+
+-- The medical staff
+CREATE TABLE drname (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    dr_id varchar(20) NOT NULL,
+    dr_fname varchar(40) NULL,
+    dr_lname varchar(40) NULL,
+    drtitle varchar(20) NULL,
+    email varchar(100) NULL,
+    ss_no varchar(32) NULL
+)
+
+CREATE TABLE dr_spec (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    dr_id varchar(20) NOT NULL,
+    spec varchar(60) NULL,
+    fac_cd varchar(10) NULL
+)
+
 INSERT INTO TimeZoneList (TimeZoneID, TimeZoneName, offsetFromServer) VALUES (1, 'Server time', 0)
 INSERT INTO sysmsl (rptoutfolder) VALUES ('')
 INSERT INTO sysmsl2 (ITPPassChanged) VALUES (0)

@@ -31,7 +31,7 @@ namespace Tests
                         server.Start();
                     }
                 }
-                return "^SERVER=127.0.0.1," + server.Port + "^LOGIN=sa^PASSWORD=test";
+                return "^SERVER~127.0.0.1," + server.Port + "^LOGIN~sa^PASSWORD~test";
             }
         }
 

@@ -1165,6 +1165,10 @@ namespace RennoZa
         ///</summary>
         public static bool checkFieldTableRights(PublicVars loPubVar, string[] aVar)
         {
+            if (!loPubVar.restrictedItemsLoaded)
+            {
+                loPubVar.loadRestrictedItems();
+            }
             if (loPubVar.restrictedItems == null || loPubVar.restrictedItems.Count == 0 || aVar[1] == null)
             {
                 return true;

@@ -26,6 +26,7 @@ namespace SqlServer
                     part = Regex.Replace(part, @"\(\s*max\s*\)", "", RegexOptions.IgnoreCase);
                     part = Regex.Replace(part, @"\b(NON)?CLUSTERED\b", "", RegexOptions.IgnoreCase);
                     part = Regex.Replace(part, @"\bON\s*\[PRIMARY\]", "", RegexOptions.IgnoreCase);
+                    part = Regex.Replace(part, @"(?<![\w.@#$])(\d+)(?=[A-DF-WYZa-df-wyz_])", "$1 ");
                 }
                 sb.Append(part);
             }

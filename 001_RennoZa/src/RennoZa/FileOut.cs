@@ -19,7 +19,7 @@ namespace RennoZa
             DestinationPath = HTMLFunc.unescape(Path);
             try
             {
-                FileW = new StreamWriter(Path, false, System.Text.Encoding.Default);
+                FileW = new StreamWriter(DestinationPath, false, System.Text.Encoding.Default);
             }
             catch (System.IO.IOException ex)
             {

@@ -10,6 +10,14 @@ namespace RennoZa
     public class RSFilt
     {
         private String ECHOVERSION = "4.51"; 
+
+        /// <summary>
+        /// The filter types a caller runs a filter for; Log keeps the filtered links in a table of the database (filtType > 3).
+        /// </summary>
+        public class UserRight
+        {
+            public const int Log = 4;
+        }
         #region ".NET Support"
 
 
