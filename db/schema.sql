@@ -76,6 +76,37 @@ CREATE TABLE rs_sprel (
     route varchar(20) NOT NULL DEFAULT ''
 )
 
+CREATE TABLE rs_real (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    descript varchar(100) NULL,
+    masterdbf varchar(30) NULL,
+    table_name varchar(128) NULL,
+    sampleSize int NOT NULL DEFAULT 0,
+    l_rs_area int NULL,
+    fac_cd varchar(10) NULL,
+    runamount int NULL,
+    last_run datetime NULL
+)
+
+CREATE TABLE rs_filt (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    l_rs_real int NOT NULL,
+    l_rs_field int NULL,
+    full_name varchar(60) NULL,
+    descript varchar(100) NULL,
+    ord int NOT NULL DEFAULT 0,
+    operator varchar(20) NOT NULL DEFAULT '',
+    dbf_name varchar(30) NULL,
+    dbf_name2 varchar(30) NULL,
+    p1 varchar(10) NOT NULL DEFAULT '',
+    c_action varchar(max) NOT NULL DEFAULT '',
+    p2 varchar(10) NOT NULL DEFAULT '',
+    operator2 varchar(20) NULL,
+    filt_value varchar(255) NOT NULL DEFAULT '',
+    filt_value2 varchar(255) NOT NULL DEFAULT '',
+    route varchar(20) NOT NULL DEFAULT ''
+)
+
 CREATE TABLE rs_area (
     link int IDENTITY(1,1) PRIMARY KEY,
     dbf_name varchar(30) NOT NULL,
@@ -126,6 +157,13 @@ CREATE TABLE drname (
     drtitle varchar(20) NULL,
     email varchar(100) NULL,
     ss_no varchar(32) NULL
+)
+
+CREATE TABLE stfstatu (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    dr_id varchar(20) NOT NULL,
+    fac_cd varchar(10) NOT NULL,
+    active123 char(1) NULL
 )
 
 CREATE TABLE dr_spec (
