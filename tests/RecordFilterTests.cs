@@ -108,10 +108,10 @@ namespace Tests
             Assert.Equal("DRNAME.dr_lname <> 'O''HARA'", RSFilt.MakeFilter("DR_LNAME", "drname.dr_lname", "C", "#", "o'hara", "", false, "DRNAME", "", pv));
             Assert.Equal("DRNAME.dr_lname between 'A' and 'L'", RSFilt.MakeFilter("DR_LNAME", "drname.dr_lname", "C", "BW", "a", "l", false, "DRNAME", "", pv));
             Assert.Equal("DRNAME.dr_lname in  ('LEE','RAY')", RSFilt.MakeFilter("DR_LNAME", "drname.dr_lname", "C", "=", "lee\u0001ray", "", false, "DRNAME", "", pv));
-            Assert.Equal("x.n between 0 and 5", RSFilt.MakeFilter("N", "x.n", "N", "BW", "", "5", false, "X", "", pv));
-            Assert.Equal("x.b = 1", RSFilt.MakeFilter("B", "x.b", "L", "=", "1", "", false, "X", "", pv));
-            Assert.Equal("x.f in ('%') and x.c = 'A'", RSFilt.MakeFilter("H", "x.f in (#fac_cd#) and x.c = #FILT_VALUE#", "C", "=", "a", "", true, "X", "", pv));
-            Assert.Equal("('A' in (x.m) or 'B' in (x.m))", RSFilt.MakeFilter("M-*", "x.m", "C", "=", "a\u0001b", "", false, "X", "", pv));
+            Assert.Equal("X.n between 0 and 5", RSFilt.MakeFilter("N", "x.n", "N", "BW", "", "5", false, "X", "", pv));
+            Assert.Equal("X.b = 1", RSFilt.MakeFilter("B", "x.b", "L", "=", "1", "", false, "X", "", pv));
+            Assert.Equal("X.f in ('%') and X.c = 'A'", RSFilt.MakeFilter("H", "x.f in (#fac_cd#) and x.c = #FILT_VALUE#", "C", "=", "a", "", true, "X", "", pv));
+            Assert.Equal("('A' in (X.m) or 'B' in (X.m))", RSFilt.MakeFilter("M-*", "x.m", "C", "=", "a\u0001b", "", false, "X", "", pv));
             pv.close();
         }
 
