@@ -10,11 +10,22 @@ CREATE TABLE TimeZoneList (
 CREATE TABLE sysmsl (
     link int IDENTITY(1,1) PRIMARY KEY,
     rptoutfolder varchar(255) NULL,
-    npdbfolder varchar(255) NULL
+    rptpath varchar(255) NULL,
+    npdbfolder varchar(255) NULL,
+    dfphone varchar(20) NULL,
+    dfcity varchar(40) NULL,
+    zip_def varchar(10) NULL,
+    dfstate varchar(2) NULL,
+    dfsal varchar(20) NULL,
+    dftitle varchar(20) NULL,
+    print_fac bit NOT NULL DEFAULT 0,
+    groupsp int NOT NULL DEFAULT 0
 )
 
 CREATE TABLE sysmsl2 (
     link int IDENTITY(1,1) PRIMARY KEY,
+    EmailSubj varchar(255) NULL,
+    EmailMess varchar(max) NULL,
     ITPPass varchar(100) NULL,
     ITPPassChanged bit NOT NULL DEFAULT 0
 )
@@ -107,9 +118,108 @@ CREATE TABLE rs_filt (
     route varchar(20) NOT NULL DEFAULT ''
 )
 
+CREATE TABLE rs_list (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    full_name varchar(60) NULL,
+    l_template int NULL,
+    recordme char(1) NULL,
+    sendEmail bit NOT NULL DEFAULT 0,
+    EmailSubj varchar(255) NULL,
+    EmailMess varchar(max) NULL,
+    EmailVar varchar(60) NULL,
+    EmailRoute varchar(20) NULL,
+    Email_format varchar(10) NULL,
+    pdf_format bit NOT NULL DEFAULT 0,
+    filt_var bit NOT NULL DEFAULT 0,
+    filters bit NOT NULL DEFAULT 0,
+    rtfname varchar(100) NULL,
+    C37 varchar(60) NULL,
+    C38 varchar(60) NULL,
+    C39 varchar(60) NULL,
+    C40 varchar(60) NULL,
+    C41 varchar(60) NULL,
+    C42 varchar(60) NULL,
+    gsort1 varchar(60) NULL,
+    gsort2 varchar(60) NULL,
+    gsort3 varchar(60) NULL,
+    page_1 bit NOT NULL DEFAULT 0,
+    page_2 bit NOT NULL DEFAULT 0,
+    page_3 bit NOT NULL DEFAULT 0,
+    maxlist bit NOT NULL DEFAULT 0,
+    updown char(1) NULL,
+    groupsp bit NOT NULL DEFAULT 0,
+    p_subtots bit NOT NULL DEFAULT 0
+)
+
+CREATE TABLE template_list (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    title varchar(100) NULL,
+    code varchar(max) NULL
+)
+
+CREATE TABLE reporter_audit (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    start_time datetime NULL,
+    end_time datetime NULL,
+    duration_secs int NULL,
+    filter_link int NULL,
+    report_type varchar(20) NULL,
+    report_link int NULL,
+    l_syslogin int NULL,
+    error varchar(max) NULL,
+    template_name varchar(100) NULL,
+    template_size int NULL,
+    output_size int NULL
+)
+
+CREATE TABLE vstatus (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    l_rs_real int NULL,
+    l_rs_let int NULL,
+    status varchar(20) NULL,
+    start_date datetime NULL,
+    initials varchar(10) NULL,
+    NumEmails int NULL
+)
+
+CREATE TABLE ticlet (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    dr_id varchar(20) NULL,
+    file_text varchar(255) NULL,
+    letter varchar(100) NULL,
+    send_date datetime NULL,
+    computer varchar(20) NULL,
+    area varchar(10) NULL,
+    fac_cd varchar(10) NULL
+)
+
+CREATE TABLE applet (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    dr_id varchar(20) NULL,
+    file_text varchar(255) NULL,
+    letter varchar(100) NULL,
+    send_date datetime NULL,
+    computer varchar(20) NULL,
+    area varchar(10) NULL,
+    fac_cd varchar(10) NULL
+)
+
+CREATE TABLE pattick (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    l_patient int NULL,
+    l_complaint int NULL,
+    file_text varchar(255) NULL,
+    letter varchar(100) NULL,
+    send_date datetime NULL,
+    computer varchar(20) NULL,
+    area varchar(10) NULL,
+    fac_cd varchar(10) NULL
+)
+
 CREATE TABLE rs_area (
     link int IDENTITY(1,1) PRIMARY KEY,
     dbf_name varchar(30) NOT NULL,
+    descript varchar(60) NULL,
     security int NOT NULL DEFAULT 0
 )
 

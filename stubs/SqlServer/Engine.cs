@@ -359,7 +359,7 @@ namespace SqlServer
                 {
                     string msg = e.Message.Replace("\r\n", " ").Replace("\n", " ");
                     int number = msg.Contains("no such table") ? 208 : msg.Contains("UNIQUE") ? 2627 : msg.Contains("no such column") ? 207 : 102;
-                    throw new SqlError(number, msg);
+                    throw new SqlError(number, msg + " (in: " + sql + ")");
                 }
             }
         }

@@ -352,6 +352,20 @@ namespace SqlServer
             }
         }
 
+        // column.write(text, offset, length): text put in at offset (at the end when offset is NULL) over length characters.
+        [SqliteFunction(Name = "tsql_write", Arguments = 4, FuncType = FunctionType.Scalar)]
+        public class TsqlWrite : SqliteFunction
+        {
+            public override object Invoke(object[] a)
+            {
+                string value = Null(a[0]) ? "" : Str(a[0]), text = Null(a[1]) ? "" : Str(a[1]);
+                if (Null(a[2])) return value + text;
+                int at = Math.Min(value.Length, Convert.ToInt32(a[2]));
+                int end = Null(a[3]) ? value.Length : Math.Min(value.Length, at + Convert.ToInt32(a[3]));
+                return value.Substring(0, at) + text + value.Substring(end);
+            }
+        }
+
         // a + b: numbers add, a date and a number add days, other text concatenates.
         [SqliteFunction(Name = "tsql_add", Arguments = 2, FuncType = FunctionType.Scalar)]
         public class TsqlAdd : SqliteFunction

@@ -80,6 +80,7 @@ namespace SqlServer
             public override void Visit(FunctionCall node)
             {
                 string name = node.FunctionName.Value.ToLowerInvariant();
+                if (name == "write" && node.CallTarget is MultiPartIdentifierCallTarget) return;
                 if (node.CallTarget != null)
                 {
                     string inline = Engine.InlineFunction(node.FunctionName.Value, node.Parameters.Select(Of).ToList());
@@ -91,6 +92,15 @@ namespace SqlServer
                 else if (name == "getutcdate") Replace(node, "getdate()");
                 else if ((name == "datediff" || name == "dateadd" || name == "datepart" || name == "datename") && node.Parameters.Count > 0 && (node.Parameters[0] is ColumnReferenceExpression || node.Parameters[0] is IdentifierLiteral))
                     Replace(node.Parameters[0], "'" + Of(node.Parameters[0]) + "'");
+            }
+
+            // column.write(text, offset, length) of a (max) column: a function of the column's value
+            public override void Visit(FunctionCallSetClause node)
+            {
+                FunctionCall f = node.MutatorFunction;
+                if (f.FunctionName.Value.ToLowerInvariant() != "write" || f.CallTarget == null) return;
+                string column = Of(f.CallTarget).TrimEnd('.');
+                Replace(node, column + " = tsql_write(" + column + ", " + string.Join(", ", f.Parameters.Select(p => Rewrite(p, Text, Engine, null))) + ")");
             }
 
             public override void Visit(ConvertCall node)
