@@ -729,7 +729,7 @@ namespace RennoZa
             cText = cText.Replace("\r\n", "\r").Replace("\n", "\r");
             if (!loPubVar.html_format.Equals("") || loPubVar.cType.Trim().ToUpper().Equals("OFORMS"))
             {
-                cText = System.Web.HttpUtility.HtmlEncode(cText);
+                cText = System.Net.WebUtility.HtmlEncode(cText);
                 return cText.Replace("\r", "<br />");
             }
             StringBuilder lcOut = new StringBuilder(cText.Length + 16);
@@ -786,7 +786,7 @@ namespace RennoZa
         {
             cText = Regex.Replace(cText ?? "", "<br */?>", "\r", RegexOptions.IgnoreCase);
             cText = Regex.Replace(cText, "<[^>]+>", "");
-            return CleanUpText(System.Web.HttpUtility.HtmlDecode(cText), loPubVar);
+            return CleanUpText(System.Net.WebUtility.HtmlDecode(cText), loPubVar);
         }
 
         ///<summary>

@@ -223,7 +223,7 @@ namespace RennoZa
                 {
                     string lcCell = System.Text.RegularExpressions.Regex.Replace(loCell.Groups[1].Value, "<br */?>", "\r", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                     lcCell = System.Text.RegularExpressions.Regex.Replace(lcCell, "<[^>]+>", "");
-                    laCells.Add(GenFunc.CleanUpText(System.Web.HttpUtility.HtmlDecode(lcCell).Trim(), loPubVar));
+                    laCells.Add(GenFunc.CleanUpText(System.Net.WebUtility.HtmlDecode(lcCell).Trim(), loPubVar));
                 }
                 lnCols = Math.Max(lnCols, laCells.Count);
                 laRows.Add(laCells.ToArray());
