@@ -24,6 +24,8 @@ CREATE TABLE sysmsl (
 
 CREATE TABLE sysmsl2 (
     link int IDENTITY(1,1) PRIMARY KEY,
+    brand varchar(32) NULL,
+    next_cbid int NOT NULL DEFAULT 1,
     EmailSubj varchar(255) NULL,
     EmailMess varchar(max) NULL,
     ITPPass varchar(100) NULL,
@@ -59,7 +61,17 @@ CREATE TABLE patient (
     link int IDENTITY(1,1) PRIMARY KEY,
     first_name varchar(40) NULL,
     last_name varchar(40) NULL,
-    ss_no varchar(32) NULL
+    ss_no varchar(32) NULL,
+    title varchar(10) NULL,
+    address varchar(60) NULL,
+    address2 varchar(60) NULL,
+    city varchar(40) NULL,
+    state varchar(2) NULL,
+    zip varchar(10) NULL,
+    phone varchar(15) NULL,
+    work_phone varchar(15) NULL,
+    work_ext varchar(6) NULL,
+    email varchar(100) NULL
 )
 
 -- The report engine: its variables, the routes between tables, rights and results
@@ -266,27 +278,230 @@ CREATE TABLE drname (
     dr_lname varchar(40) NULL,
     drtitle varchar(20) NULL,
     email varchar(100) NULL,
-    ss_no varchar(32) NULL
+    ss_no varchar(32) NULL,
+    birthdate datetime NULL,
+    gender char(1) NULL,
+    ethnic varchar(10) NULL,
+    f_lang1 varchar(10) NULL,
+    f_lang2 varchar(10) NULL,
+    f_lang3 varchar(10) NULL,
+    f_lang4 varchar(10) NULL
 )
 
 CREATE TABLE stfstatu (
     link int IDENTITY(1,1) PRIMARY KEY,
     dr_id varchar(20) NOT NULL,
     fac_cd varchar(10) NOT NULL,
-    active123 char(1) NULL
+    active123 char(1) NULL,
+    udf1 varchar(20) NULL
 )
 
 CREATE TABLE dr_spec (
     link int IDENTITY(1,1) PRIMARY KEY,
     dr_id varchar(20) NOT NULL,
     spec varchar(60) NULL,
+    specialty varchar(10) NULL,
+    refer bit NOT NULL DEFAULT 1,
     fac_cd varchar(10) NULL
 )
+
+-- The physician directory web site: its settings (html_ed, one row a directory code) and what it searches
+CREATE TABLE html_ed (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    cd varchar(20) NOT NULL,
+    access_opt varchar(60) NULL,
+    l_syslogin int NULL,
+    l_drfilter int NULL,
+    l_searchResultsDr int NULL,
+    l_drInfo int NULL,
+    PagedResults bit NOT NULL DEFAULT 0,
+    PagedResultsSize int NOT NULL DEFAULT 10,
+    PagedResultsControls varchar(100) NOT NULL DEFAULT '',
+    UsePrintOption bit NOT NULL DEFAULT 0,
+    UseEmailOption bit NOT NULL DEFAULT 0,
+    GlobalAddrTypes varchar(255) NOT NULL DEFAULT '',
+    FacilityAddrTypes varchar(255) NOT NULL DEFAULT '',
+    CallbackDisclaimer varchar(max) NOT NULL DEFAULT '',
+    CallbackBottom varchar(max) NOT NULL DEFAULT '',
+    CallbackCompDisclaimer varchar(max) NOT NULL DEFAULT '',
+    contactHeader varchar(255) NOT NULL DEFAULT '',
+    callback_opt varchar(60) NOT NULL DEFAULT '',
+    l_actionopdr int NULL,
+    l_actiongpdr int NULL,
+    actionntdr varchar(max) NOT NULL DEFAULT ''
+)
+
+CREATE TABLE html_CustomFields (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    txt varchar(60) NULL
+)
+
+CREATE TABLE html_CustomSearch (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    html_cd varchar(20) NOT NULL,
+    SearchField int NOT NULL,
+    LabelText varchar(100) NULL,
+    Visible bit NOT NULL DEFAULT 1,
+    PageOrder int NOT NULL DEFAULT 0
+)
+
+CREATE TABLE address1 (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    dr_id varchar(20) NOT NULL,
+    sch_type varchar(10) NULL,
+    loc_code varchar(10) NULL,
+    zip varchar(10) NULL,
+    referrable bit NOT NULL DEFAULT 1,
+    weekend bit NOT NULL DEFAULT 0,
+    evenings bit NOT NULL DEFAULT 0,
+    mon_hrs varchar(20) NULL,
+    tues_hrs varchar(20) NULL,
+    wednes_hrs varchar(20) NULL,
+    thurs_hrs varchar(20) NULL,
+    fri_hrs varchar(20) NULL
+)
+
+CREATE TABLE addrfactyp (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    l_address1 int NOT NULL,
+    cd varchar(10) NOT NULL
+)
+
+CREATE TABLE sf_doci (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    dr_id varchar(20) NOT NULL,
+    l_sf_ins int NULL,
+    l_sf_medg int NULL,
+    providerno varchar(20) NULL
+)
+
+CREATE TABLE train (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    dr_id varchar(20) NOT NULL,
+    cd varchar(10) NULL
+)
+
+CREATE TABLE educate (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    dr_id varchar(20) NOT NULL,
+    cd varchar(10) NULL
+)
+
+CREATE TABLE dr_expert (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    dr_id varchar(20) NOT NULL,
+    expertise varchar(10) NULL
+)
+
+CREATE TABLE dr_lan (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    dr_id varchar(20) NOT NULL,
+    lan_cd varchar(10) NULL
+)
+
+CREATE TABLE zipcodes (
+    zip varchar(10) NOT NULL PRIMARY KEY,
+    lati float NULL,
+    long float NULL
+)
+
+CREATE TABLE facility (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    fac_cd varchar(10) NOT NULL,
+    udf1 varchar(20) NULL,
+    EmailSubj varchar(255) NULL,
+    EmailMess varchar(max) NULL
+)
+
+CREATE TABLE msl_hits (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    dte varchar(10) NULL,
+    time varchar(8) NULL,
+    page varchar(30) NULL,
+    dr_id varchar(20) NULL,
+    fac_cd varchar(10) NULL,
+    specialty varchar(10) NULL,
+    facudf1 varchar(20) NULL,
+    location varchar(10) NULL,
+    medgroup varchar(10) NULL,
+    insurance varchar(10) NULL,
+    educate varchar(10) NULL,
+    language varchar(10) NULL,
+    ethnic varchar(10) NULL,
+    gender varchar(10) NULL,
+    age1 varchar(10) NULL,
+    age2 varchar(10) NULL,
+    zip varchar(10) NULL,
+    zipradius varchar(10) NULL,
+    wends varchar(10) NULL,
+    weves varchar(10) NULL,
+    wdays varchar(10) NULL,
+    interest varchar(10) NULL
+)
+
+CREATE TABLE rs_brchr (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    descript varchar(100) NULL,
+    inactive bit NOT NULL DEFAULT 0
+)
+
+CREATE TABLE rf_tick (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    l_sf_pop int NULL,
+    l_on_call int NULL,
+    l_drname int NULL,
+    oper_init varchar(10) NULL,
+    actionop varchar(10) NULL,
+    tic_dtet datetime NULL,
+    summary1 varchar(255) NULL,
+    summary2 varchar(max) NULL,
+    summary3 varchar(255) NULL,
+    note varchar(max) NULL,
+    l_usr_act int NULL,
+    l_usr_grp int NULL,
+    how_heard varchar(10) NULL,
+    specialty varchar(10) NULL,
+    l_sf_ins int NULL,
+    l_sf_docl int NULL,
+    app_dtet datetime NULL,
+    cr_ref char(1) NULL
+)
+
+CREATE TABLE rf_cbhst (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    l_pop_call int NULL,
+    l_pop_pat int NULL,
+    l_usr_act int NULL,
+    l_usr_init int NULL,
+    l_usr_grp int NULL,
+    dtet_in datetime NULL,
+    cb_type varchar(4) NULL,
+    phone varchar(15) NULL,
+    notes varchar(max) NULL,
+    cb_dtet datetime NULL,
+    cb_id int NULL
+)
+
+-- The lists of the search form
+CREATE TABLE spec_tab (cd varchar(10) NOT NULL PRIMARY KEY, txt varchar(60) NULL, inettxt varchar(60) NOT NULL DEFAULT '', descript_alt_lang varchar(60) NULL, inet_acces bit NOT NULL DEFAULT 1, inactive bit NOT NULL DEFAULT 0)
+CREATE TABLE exp_tab (cd varchar(10) NOT NULL PRIMARY KEY, txt varchar(60) NULL, descript_alt_lang varchar(60) NULL, inet_acces bit NOT NULL DEFAULT 1, inactive bit NOT NULL DEFAULT 0)
+CREATE TABLE lan_tab (cd varchar(10) NOT NULL PRIMARY KEY, txt varchar(60) NULL, descript_alt_lang varchar(60) NULL, inet_acces bit NOT NULL DEFAULT 1, inactive bit NOT NULL DEFAULT 0)
+CREATE TABLE eth_tab (cd varchar(10) NOT NULL PRIMARY KEY, txt varchar(60) NULL, inet_acces bit NOT NULL DEFAULT 1, inactive bit NOT NULL DEFAULT 0)
+CREATE TABLE loc_tab (cd varchar(10) NOT NULL PRIMARY KEY, txt varchar(60) NULL, inet_acces bit NOT NULL DEFAULT 1, inactive bit NOT NULL DEFAULT 0)
+CREATE TABLE school (cd varchar(10) NOT NULL PRIMARY KEY, txt varchar(60) NULL, inet_acces bit NOT NULL DEFAULT 1, inactive bit NOT NULL DEFAULT 0)
+CREATE TABLE hospital (cd varchar(10) NOT NULL PRIMARY KEY, txt varchar(60) NULL, inet_acces bit NOT NULL DEFAULT 1, inactive bit NOT NULL DEFAULT 0)
+CREATE TABLE staname (cd varchar(2) NOT NULL PRIMARY KEY, txt varchar(40) NULL)
+CREATE TABLE sf_medg (link int IDENTITY(1,1) PRIMARY KEY, name varchar(60) NULL, inet_acces bit NOT NULL DEFAULT 1, inactive bit NOT NULL DEFAULT 0)
+CREATE TABLE sf_ins (link int IDENTITY(1,1) PRIMARY KEY, name varchar(60) NULL, inet_acces bit NOT NULL DEFAULT 1, inactive bit NOT NULL DEFAULT 0)
+CREATE TABLE sf_tab (link int IDENTITY(1,1) PRIMARY KEY, id varchar(10) NOT NULL, code varchar(10) NOT NULL, descript varchar(60) NULL, inactive bit NOT NULL DEFAULT 0)
 
 INSERT INTO TimeZoneList (TimeZoneID, TimeZoneName, offsetFromServer) VALUES (1, 'Server time', 0)
 INSERT INTO sysmsl (rptoutfolder) VALUES ('')
 INSERT INTO sysmsl2 (ITPPassChanged) VALUES (0)
 INSERT INTO sysmsl3 (serverTimeZone, encryptSSN) VALUES (1, 0)
+INSERT INTO rs_real (descript, masterdbf) VALUES ('Physician directory', 'DRNAME')
+INSERT INTO html_ed (cd, access_opt, callback_opt, l_drfilter) VALUES ('WEB', 'YYYYYYYYYYYYYYYYNNNN', 'YYYYYY', 1)
+INSERT INTO html_ed (cd, access_opt, callback_opt, l_drfilter) VALUES ('MOBILE', 'YYYYYYYYYYYYYYYYNNNN', 'YYYYYY', 1)
 GO
 
 -- Runs an INSERT statement and returns the key of the new row.

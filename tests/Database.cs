@@ -2,9 +2,11 @@ using System;
 using System.IO;
 using TelvaVan;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
-    // The SQL Server stand-in, started once in this process on a free port with db/schema.sql;
+    // The SQL Server stand-in, started once in this process on the port of App.config's SQLauth with db/schema.sql;
     // each test class takes a database of its own, made fresh from the schema.
     public static class Database
     {
@@ -27,7 +29,9 @@ namespace Tests
                     if (server == null)
                     {
                         string data = Path.Combine(Path.GetTempPath(), "sqlserver-tests-" + Guid.NewGuid().ToString("N"));
-                        server = new SqlServer.Server(0, data, Path.Combine(Root, "db", "schema.sql"));
+                        string auth = System.Configuration.ConfigurationManager.AppSettings["SQLauth"];
+                        int port = int.Parse(auth.Substring(auth.IndexOf(',') + 1, auth.IndexOf("^LOGIN") - auth.IndexOf(',') - 1));
+                        server = new SqlServer.Server(port, data, Path.Combine(Root, "db", "schema.sql"));
                         server.Start();
                     }
                 }

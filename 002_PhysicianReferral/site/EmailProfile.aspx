@@ -1,0 +1,13 @@
+<%@ Page Language="C#" AutoEventWireup="true" Inherits="PhysicianReferral.EmailProfile" %>
+<!DOCTYPE html>
+<html>
+<head><title>Physician Directory</title><link rel="stylesheet" type="text/css" href="master.css" /></head>
+<body>
+<form id="form1" runat="server">
+<asp:Literal ID="ErrorMessage" runat="server" />
+<asp:HiddenField ID="EmailHTML" runat="server" />
+<asp:TextBox ID="EmailAddress" runat="server" />
+<asp:Button ID="SendEmail" runat="server" Text="Search" OnClick="SendEmail_Click" />
+</form>
+</body>
+</html>
