@@ -54,7 +54,12 @@ CREATE TABLE audit (
     change varchar(max) NULL,
     l_patient varchar(20) NULL,
     dr_id varchar(20) NULL,
-    initials varchar(10) NULL
+    initials varchar(10) NULL,
+    m_digest varbinary(64) NULL,
+    InstitutionLink int NULL,
+    l_syslogin int NULL,
+    act varchar(10) NULL,
+    trueid varchar(20) NULL
 )
 
 CREATE TABLE patient (
@@ -71,7 +76,11 @@ CREATE TABLE patient (
     phone varchar(15) NULL,
     work_phone varchar(15) NULL,
     work_ext varchar(6) NULL,
-    email varchar(100) NULL
+    email varchar(100) NULL,
+    birthdate datetime NULL,
+    gender char(1) NULL,
+    lst_md_dt datetime NULL,
+    l_drname int NULL
 )
 
 -- The report engine: its variables, the routes between tables, rights and results
@@ -219,6 +228,7 @@ CREATE TABLE applet (
 CREATE TABLE pattick (
     link int IDENTITY(1,1) PRIMARY KEY,
     l_patient int NULL,
+    l_admit int NULL,
     l_complaint int NULL,
     file_text varchar(255) NULL,
     letter varchar(100) NULL,
@@ -460,6 +470,7 @@ CREATE TABLE rf_tick (
     l_usr_act int NULL,
     l_usr_grp int NULL,
     how_heard varchar(10) NULL,
+    l_pop_pat int NULL,
     specialty varchar(10) NULL,
     l_sf_ins int NULL,
     l_sf_docl int NULL,
@@ -495,6 +506,59 @@ CREATE TABLE sf_medg (link int IDENTITY(1,1) PRIMARY KEY, name varchar(60) NULL,
 CREATE TABLE sf_ins (link int IDENTITY(1,1) PRIMARY KEY, name varchar(60) NULL, inet_acces bit NOT NULL DEFAULT 1, inactive bit NOT NULL DEFAULT 0)
 CREATE TABLE sf_tab (link int IDENTITY(1,1) PRIMARY KEY, id varchar(10) NOT NULL, code varchar(10) NOT NULL, descript varchar(60) NULL, inactive bit NOT NULL DEFAULT 0)
 
+-- The users' sessions, the service log and the patients' records that a merge of two patients moves
+CREATE TABLE active_user (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    loginId varchar(60) NOT NULL,
+    sessionVars varchar(max) NOT NULL DEFAULT '',
+    tempSessionVars varchar(max) NOT NULL DEFAULT ''
+)
+
+CREATE TABLE GARLADORServiceLog (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    logText varchar(max) NULL,
+    logID varchar(20) NULL,
+    logSource varchar(40) NULL
+)
+
+CREATE TABLE admit (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    l_patient int NULL,
+    fac_cd varchar(10) NULL,
+    adm_dtet datetime NULL,
+    pat_id2 varchar(20) NOT NULL DEFAULT ''
+)
+
+CREATE TABLE proc_pat (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, proc_dtet datetime NULL, proc_code varchar(10) NULL, dr_id varchar(20) NULL)
+CREATE TABLE utiladm (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL)
+CREATE TABLE caserev (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL)
+CREATE TABLE claims (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL)
+CREATE TABLE incident (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL)
+CREATE TABLE infesurv (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL)
+CREATE TABLE consult (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL)
+CREATE TABLE monitor (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL)
+CREATE TABLE utlzmgt (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL)
+CREATE TABLE druguse (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL)
+CREATE TABLE blooduse (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL)
+CREATE TABLE constay (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL)
+CREATE TABLE pat_tran (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL)
+CREATE TABLE patins (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL)
+CREATE TABLE dr_chk (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_patient int NULL, dr_id varchar(20) NULL, fac_cd varchar(10) NULL)
+CREATE TABLE complaint (link int IDENTITY(1,1) PRIMARY KEY, l_patient int NULL, l_complainant int NULL)
+CREATE TABLE mb_memaf (link int IDENTITY(1,1) PRIMARY KEY, l_sf_pop int NULL)
+CREATE TABLE mb_memct (link int IDENTITY(1,1) PRIMARY KEY, l_sf_pop int NULL)
+CREATE TABLE mb_memdr (link int IDENTITY(1,1) PRIMARY KEY, l_sf_pop int NULL)
+CREATE TABLE mb_memin (link int IDENTITY(1,1) PRIMARY KEY, l_sf_pop int NULL)
+CREATE TABLE mb_mempg (link int IDENTITY(1,1) PRIMARY KEY, l_patient int NULL)
+CREATE TABLE mb_serv (link int IDENTITY(1,1) PRIMARY KEY, l_sf_pop int NULL)
+CREATE TABLE patmedrec (link int IDENTITY(1,1) PRIMARY KEY, l_patient int NULL)
+CREATE TABLE rf_sess (link int IDENTITY(1,1) PRIMARY KEY, l_sf_pop int NULL)
+CREATE TABLE rf_sslot (link int IDENTITY(1,1) PRIMARY KEY, l_sf_pop int NULL)
+CREATE TABLE sf_hist (link int IDENTITY(1,1) PRIMARY KEY, l_patient int NULL)
+CREATE TABLE sf_rela (link int IDENTITY(1,1) PRIMARY KEY, l_patient int NULL, l_patient_2 int NULL)
+CREATE TABLE visitor (link int IDENTITY(1,1) PRIMARY KEY, l_patient int NULL)
+CREATE TABLE rf_ref (link int IDENTITY(1,1) PRIMARY KEY, l_pop_call int NULL, l_pop_pat int NULL)
+
 INSERT INTO TimeZoneList (TimeZoneID, TimeZoneName, offsetFromServer) VALUES (1, 'Server time', 0)
 INSERT INTO sysmsl (rptoutfolder) VALUES ('')
 INSERT INTO sysmsl2 (ITPPassChanged) VALUES (0)
@@ -519,5 +583,13 @@ CREATE FUNCTION dbo.GetTimeZoneDate() RETURNS datetime
 AS
 BEGIN
     RETURN (SELECT dateadd(hh, isnull(max(offsetFromServer), 0), getdate()) FROM TimeZoneList JOIN sysmsl3 ON TimeZoneID = serverTimeZone)
+END
+GO
+
+-- The SHA-1 of a text, the digest kept with each audit row.
+CREATE FUNCTION dbo.Sha1ExtendedHash(@input varchar(max)) RETURNS varbinary(20)
+AS
+BEGIN
+    RETURN HASHBYTES('SHA1', @input)
 END
 GO

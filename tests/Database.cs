@@ -39,6 +39,17 @@ namespace Tests
             }
         }
 
+        // Outside a web server, Mono's System.Web puts a configuration system of its own in place when it starts,
+        // which reads no App.config: the test's own one is put back.
+        public static T KeepingConfiguration<T>(Func<T> make)
+        {
+            System.Reflection.FieldInfo system = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            object saved = system.GetValue(null);
+            T made = make();
+            system.SetValue(null, saved);
+            return made;
+        }
+
         public static string NewName() { return "t" + Guid.NewGuid().ToString("N").Substring(0, 12); }
 
         public static SqlSelect Open(string database)

@@ -21,23 +21,12 @@ namespace Tests
             ss = Database.Open(db);
             foreach (string table in new[] { "drname", "spec_tab", "patient", "rs_field", "rs_list", "template_list", "Mellavex_Version" })
                 Sql("delete from " + table);
-            common = new IncFunctions(Request("enrFirst=Ann&enrLast=O'Neil&enrPhone=5551234567890123"));
+            common = new IncFunctions(Database.KeepingConfiguration(() => new HttpRequest("", "http://127.0.0.1/SearchListing.aspx", "enrFirst=Ann&enrLast=O'Neil&enrPhone=5551234567890123")));
         }
 
         private void Sql(string sql) { ss.ExecCommand2(Database.Server, db, sql); }
 
         private int Physician(string name) { return ss.Insert_Record("insert into drname (dr_id, dr_lname) values ('" + name + "', '" + name + "')"); }
-
-        // Outside a web server, Mono's System.Web puts a configuration system of its own in place when it starts,
-        // which reads no App.config: the test's own one is put back.
-        private static HttpRequest Request(string query)
-        {
-            System.Reflection.FieldInfo system = typeof(ConfigurationManager).GetField("configSystem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-            object saved = system.GetValue(null);
-            HttpRequest request = new HttpRequest("", "http://127.0.0.1/SearchListing.aspx", query);
-            system.SetValue(null, saved);
-            return request;
-        }
 
         [Fact]
         public void GetReport_ListsThePhysiciansOfTheLinksInTheContainerTable()

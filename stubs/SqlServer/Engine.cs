@@ -60,6 +60,13 @@ namespace SqlServer
         {
             conn = new SqliteConnection("Data Source=" + FileOf(Database) + ";Default Timeout=30");
             conn.Open();
+            // the catalog views that the project's SQL reads
+            NonQuery("CREATE TEMP VIEW sysobjects AS SELECT rowid AS id, name COLLATE TSQL AS name, CASE type WHEN 'table' THEN 'U' ELSE 'V' END AS xtype FROM sqlite_master WHERE type IN ('table', 'view')"
+                + " UNION ALL SELECT -rowid, name, 'U' FROM sqlite_temp_master WHERE type = 'table';"
+                + " CREATE TEMP VIEW syscolumns AS SELECT m.rowid AS id, p.name COLLATE TSQL AS name, lower(p.type) AS xtype FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type = 'table';"
+                + " CREATE TEMP VIEW systypes AS SELECT DISTINCT lower(CASE WHEN instr(p.type, '(') > 0 THEN substr(p.type, 1, instr(p.type, '(') - 1) ELSE p.type END) AS name, lower(p.type) AS xtype FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type = 'table';"
+                + " CREATE TEMP VIEW sysindexes AS SELECT t.rowid AS id, i.name COLLATE TSQL AS name FROM sqlite_master i JOIN sqlite_master t ON t.name = i.tbl_name WHERE i.type = 'index';"
+                + " CREATE TEMP VIEW information_schema_columns AS SELECT m.name COLLATE TSQL AS TABLE_NAME, p.name COLLATE TSQL AS COLUMN_NAME, lower(p.type) AS DATA_TYPE FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type = 'table'", null);
             attached.Clear();
         }
 

@@ -366,6 +366,18 @@ namespace SqlServer
             }
         }
 
+        [SqliteFunction(Name = "hashbytes", Arguments = 2, FuncType = FunctionType.Scalar)]
+        public class HashBytes : SqliteFunction
+        {
+            public override object Invoke(object[] a)
+            {
+                if (Null(a[1])) return DBNull.Value;
+                byte[] data = a[1] is byte[] ? (byte[])a[1] : Encoding.UTF8.GetBytes(Str(a[1]));
+                using (System.Security.Cryptography.HashAlgorithm h = System.Security.Cryptography.HashAlgorithm.Create(Str(a[0]).ToUpperInvariant().Replace("SHA2_", "SHA")))
+                    return h.ComputeHash(data);
+            }
+        }
+
         // a + b: numbers add, a date and a number add days, other text concatenates.
         [SqliteFunction(Name = "tsql_add", Arguments = 2, FuncType = FunctionType.Scalar)]
         public class TsqlAdd : SqliteFunction

@@ -90,6 +90,11 @@ namespace SqlServer
                 if (name == "isnull") Replace(node.FunctionName, "ifnull");
                 else if (name == "scope_identity" || name == "ident_current") Replace(node, "last_insert_rowid()");
                 else if (name == "getutcdate") Replace(node, "getdate()");
+                else if (name == "object_id" && node.Parameters.Count > 0 && node.Parameters[0] is StringLiteral)
+                {
+                    string obj = ((StringLiteral)node.Parameters[0]).Value.Replace("[", "").Replace("]", "");
+                    Replace(node, "(SELECT id FROM sysobjects WHERE name = '" + obj.Substring(obj.LastIndexOf('.') + 1).Replace("'", "''") + "')");
+                }
                 else if ((name == "datediff" || name == "dateadd" || name == "datepart" || name == "datename") && node.Parameters.Count > 0 && (node.Parameters[0] is ColumnReferenceExpression || node.Parameters[0] is IdentifierLiteral))
                     Replace(node.Parameters[0], "'" + Of(node.Parameters[0]) + "'");
             }
@@ -156,6 +161,11 @@ namespace SqlServer
                     }
                     Replace(node.StartOffset, node.BaseIdentifier.StartOffset - node.StartOffset, prefix);
                 }
+                else if (node.SchemaIdentifier != null && node.SchemaIdentifier.Value.ToUpperInvariant() == "INFORMATION_SCHEMA")
+                {
+                    Replace(node, "information_schema_" + name);
+                    return;
+                }
                 else if (node.SchemaIdentifier != null)
                     Replace(node.StartOffset, node.BaseIdentifier.StartOffset - node.StartOffset, "");
                 if (name.StartsWith("#")) Replace(node.BaseIdentifier, "\"" + name + "\"");
@@ -176,6 +186,33 @@ namespace SqlServer
                     int start = Text.LastIndexOf("FOR", node.ForClause.StartOffset, StringComparison.OrdinalIgnoreCase);
                     Replace(start, End(node.ForClause) - start, " ");
                 }
+            }
+
+            // ScriptDom's EXISTS predicate may start at its subquery
+            public override void Visit(ExistsPredicate node)
+            {
+                if (string.Compare(Text, node.StartOffset, "EXISTS", 0, 6, StringComparison.OrdinalIgnoreCase) != 0) Replace(node.StartOffset, 0, "EXISTS ");
+            }
+
+            public override void Visit(DropIndexStatement node)
+            {
+                List<string> names = new List<string>();
+                foreach (DropIndexClauseBase c in node.DropIndexClauses)
+                    if (c is BackwardsCompatibleDropIndexClause) names.Add("\"" + (((BackwardsCompatibleDropIndexClause)c).Index.ChildIdentifier ?? ((BackwardsCompatibleDropIndexClause)c).Index.BaseIdentifier).Value + "\"");
+                    else if (c is DropIndexClause) names.Add("\"" + ((DropIndexClause)c).Index.Value + "\"");
+                Replace(node, string.Join("; ", names.Select(n => "DROP INDEX " + (node.IsIfExists ? "IF EXISTS " : "") + n)));
+            }
+
+            // UPDATE t SET ... FROM t a WHERE ...: SQLite names the alias on the target
+            public override void Visit(UpdateSpecification node)
+            {
+                NamedTableReference target = node.Target as NamedTableReference;
+                if (node.FromClause == null || target == null || node.FromClause.TableReferences.Count != 1) return;
+                NamedTableReference from = node.FromClause.TableReferences[0] as NamedTableReference;
+                if (from == null || !string.Equals(from.SchemaObject.BaseIdentifier.Value, target.SchemaObject.BaseIdentifier.Value, StringComparison.OrdinalIgnoreCase)) return;
+                if (from.Alias != null) Replace(End(target), 0, " AS " + from.Alias.Value);
+                int start = Text.LastIndexOf("FROM", node.FromClause.StartOffset + 4, StringComparison.OrdinalIgnoreCase);
+                Replace(start, End(node.FromClause) - start, " ");
             }
 
             public override void Visit(CreateTableStatement node)

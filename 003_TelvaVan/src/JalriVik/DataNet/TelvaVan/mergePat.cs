@@ -58,7 +58,7 @@ namespace TelvaVan
 
         public void initialise(string server, string database)
         {
-            SqlSelect qeData = new SqlSelect();
+            qeData = new SqlSelect();
 
             //Set the SQL Server Authentication string or Integrated Login string
             this.sServer = SQLAuthHelper.GetServerString(database, server);
@@ -91,10 +91,10 @@ namespace TelvaVan
             {
                 dtSysmsReport = qeData.SimpleSelect(strSysmsReport);
                 strReportPath = dtSysmsReport.Rows[0]["rptoutfolder"].ToString().Trim();
-                if (strReportPath.Substring(strReportPath.Length - 1, 1) == @"\")
+                if (strReportPath.Substring(strReportPath.Length - 1, 1) == Path.DirectorySeparatorChar.ToString())
                     strLogfile = strReportPath + strLogfile;
                 else
-                    strLogfile = strReportPath + @"\" + strLogfile;
+                    strLogfile = strReportPath + Path.DirectorySeparatorChar + strLogfile;
                 strLogWrite = new StreamWriter(strLogfile);
             }
             catch (Exception eL)
