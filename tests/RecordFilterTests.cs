@@ -46,15 +46,18 @@ namespace Tests
         [Fact]
         public void Execute_MakesTheFilteredTableAndRecordsTheRun()
         {
-            int filter = Filter("A");
+            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_ID', 'DRNAME', 'drname.dr_id', 'drname.dr_id', 'C')");
+            int filter = ss.Insert_Record("insert into rs_real (descript, masterdbf) values ('Lees D1 to D2', 'DRNAME')");
+            Sql("insert into rs_filt (l_rs_real, l_rs_field, full_name, ord, operator, dbf_name, operator2, filt_value) values (" + filter + ", 1, 'DR_LNAME', 1, '', 'DRNAME', '=', 'lee')");
+            Sql("insert into rs_filt (l_rs_real, l_rs_field, full_name, ord, operator, dbf_name, operator2, filt_value, filt_value2) values (" + filter + ", 3, 'DR_ID', 2, 'A', 'DRNAME', 'BW', 'd1', 'd2')");
             string[] result = new RSFilt().Execute(Database.Server, db + ":FAC_CD=L_SYSLOGIN=", filter, RSFilt.UserRight.Log).Split(':');
 
-            Assert.Equal("1", result[0]);
-            Assert.Contains("DRNAME.dr_lname = 'LEE' AND DR_SPEC.spec = 'CARDIOLOGY'", result[1]);
-            Assert.Equal("1,", Links("select link from " + result[2]));
+            Assert.Equal("2", result[0]);
+            Assert.Contains("DRNAME.dr_lname = 'LEE' AND DRNAME.dr_id between 'D1' and 'D2'", result[1]);
+            Assert.Equal("1,2,", Links("select link from " + result[2] + " order by link"));
             DataRow run = ss.SimpleSelect("select table_name, runamount, last_run from rs_real where link = " + filter).Rows[0];
             Assert.Equal(result[2], run["table_name"]);
-            Assert.Equal(1, run["runamount"]);
+            Assert.Equal(2, run["runamount"]);
             Assert.IsType<DateTime>(run["last_run"]);
         }
 
