@@ -50,6 +50,14 @@ namespace Tests
             return made;
         }
 
+        // The first column of the rows of a query, each followed by a comma.
+        public static string Links(SqlSelect ss, string sql)
+        {
+            string links = "";
+            foreach (System.Data.DataRow row in ss.SimpleSelect(sql).Rows) links += row[0] + ",";
+            return links;
+        }
+
         public static string NewName() { return "t" + Guid.NewGuid().ToString("N").Substring(0, 12); }
 
         public static SqlSelect Open(string database)

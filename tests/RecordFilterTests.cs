@@ -36,12 +36,6 @@ namespace Tests
             return filter;
         }
 
-        private string Links(string sql)
-        {
-            string links = "";
-            foreach (DataRow row in ss.SimpleSelect(sql).Rows) links += row[0] + ",";
-            return links;
-        }
 
         [Fact]
         public void Execute_MakesTheFilteredTableAndRecordsTheRun()
@@ -54,7 +48,7 @@ namespace Tests
 
             Assert.Equal("2", result[0]);
             Assert.Contains("DRNAME.dr_lname = 'LEE' AND DRNAME.dr_id between 'D1' and 'D2'", result[1]);
-            Assert.Equal("1,2,", Links("select link from " + result[2] + " order by link"));
+            Assert.Equal("1,2,", Database.Links(ss, "select link from " + result[2] + " order by link"));
             DataRow run = ss.SimpleSelect("select table_name, runamount, last_run from rs_real where link = " + filter).Rows[0];
             Assert.Equal(result[2], run["table_name"]);
             Assert.Equal(2, run["runamount"]);
@@ -66,7 +60,7 @@ namespace Tests
         {
             string[] result = new RSFilt().Execute(Database.Server, db + ":FAC_CD=L_SYSLOGIN=", Filter("OR NONE"), 4).Split(':');
             Assert.Equal("4", result[0]);
-            Assert.Equal("1,2,3,4,", Links("select link from " + result[2] + " order by link"));
+            Assert.Equal("1,2,3,4,", Database.Links(ss, "select link from " + result[2] + " order by link"));
         }
 
         [Fact]
@@ -80,7 +74,7 @@ namespace Tests
             string[] result = new RSFilt().Execute(Database.Server, db + ":FAC_CD=SOUTHL_SYSLOGIN=" + user, filter, 4).Split(':');
 
             Assert.Equal("1", result[0]);
-            Assert.Equal("2,", Links("select link from " + result[2]));
+            Assert.Equal("2,", Database.Links(ss, "select link from " + result[2]));
             Assert.Equal("SOUTH", ss.SimpleSelect("select fac_cd from rs_real where link = " + filter).Rows[0][0]);
         }
 

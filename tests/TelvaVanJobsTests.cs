@@ -60,7 +60,7 @@ namespace Tests
             merge.initialise(Database.Server, db);
             merge.mergepatients(drop.ToString(), keep.ToString());
 
-            Assert.Equal(second + "," + other + ",", Links("select link from admit where l_patient = " + keep + " order by link"));
+            Assert.Equal(second + "," + other + ",", Database.Links(ss, "select link from admit where l_patient = " + keep + " order by link"));
             Assert.Equal(second.ToString(), ss.SimpleSelect("select l_admit from consult where link = " + consult).Rows[0][0].ToString());
         }
 
@@ -80,16 +80,10 @@ namespace Tests
             for (int i = 0; i < 150 && merge.mergeRunning && !merge.hasError; i++) System.Threading.Thread.Sleep(100);
 
             Assert.False(merge.hasError || merge.mergeRunning, merge.errorMessage + merge.errorlog);
-            Assert.Equal(newer + "," + other + ",", Links("select link from patient order by link"));
+            Assert.Equal(newer + "," + other + ",", Database.Links(ss, "select link from patient order by link"));
             Assert.True(File.Exists(folder + "Population_Merge_Log.txt"));
         }
 
-        private string Links(string sql)
-        {
-            string links = "";
-            foreach (DataRow row in ss.SimpleSelect(sql).Rows) links += row[0] + ",";
-            return links;
-        }
 
         [Fact]
         public void LogEvent_WritesTheServiceLog()
