@@ -16,6 +16,7 @@ namespace Tests
             Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_LNAME', 'DRNAME', 'drname.dr_lname', 'drname.dr_lname', 'C')");
             Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_TITLE', 'DRNAME', 'drname.drtitle', 'drname.drtitle', 'C')");
             Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_SPEC', 'DR_SPEC', 'dr_spec.spec', 'dr_spec.spec', 'C')");
+            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('NAME_LEN', 'DRNAME', 'len(drname.dr_lname)', 'len(drname.dr_lname)', 'N')");
             Sql("insert into rs_sprel (dbf_name, to_dbf, sub_dbf, link_from, link_to, ord) values ('DRNAME', 'DR_SPEC', 'DR_SPEC', 'dr_id', 'dr_id', 1)");
             Sql("insert into rs_area (dbf_name, descript) values ('DRNAME', 'Physicians')");
             foreach (string dr in new[] { "D1:Lee:MD", "D2:Abel:DO", "D3:Ray:MD", "D4:Kim:MD" })
@@ -30,19 +31,19 @@ namespace Tests
         private void Sql(string sql) { ss.ExecCommand2(Database.Server, db, sql); }
 
         [Fact]
-        public void GenList_PrintsTheFilteredRecordsGroupedAndSortedAndRecordsTheSending()
+        public void GenList_PrintsTheFilteredRecordsGroupedSortedAndSubtotalledAndRecordsTheSending()
         {
             int filter = ss.Insert_Record("insert into rs_real (descript, masterdbf) values ('Not Ray', 'DRNAME')");
             Sql("insert into rs_filt (l_rs_real, l_rs_field, full_name, ord, operator, dbf_name, operator2, filt_value) values (" + filter + ", 1, 'DR_LNAME', 1, '', 'DRNAME', '#', 'ray')");
-            int template = ss.Insert_Record("insert into template_list (title, code) values ('Staff', '{\\rtf1\\ansi{\\fonttbl{\\f0 Arial;}}\\sectd Physicians\\par \\trowd \\cellx3000\\cellx6000\\pard\\intbl #DR_LNAME#\\cell #DR_SPEC#\\cell \\row }\\pard End\\par }')");
-            int list = ss.Insert_Record("insert into rs_list (full_name, l_template, C37, C40, recordme) values ('Staff list', " + template + ", 'DR_TITLE', 'DR_LNAME', 'T')");
+            int template = ss.Insert_Record("insert into template_list (title, code) values ('Staff', '{\\rtf1\\ansi{\\fonttbl{\\f0 Arial;}}\\sectd Physicians\\par \\trowd \\cellx3000\\cellx6000\\cellx9000\\pard\\intbl #DR_LNAME#\\cell #DR_SPEC#\\cell #NAME_LEN:++#\\cell \\row }\\pard End\\par }')");
+            int list = ss.Insert_Record("insert into rs_list (full_name, l_template, C37, C40, recordme, p_subtots) values ('Staff list', " + template + ", 'DR_TITLE', 'DR_LNAME', 'T', 1)");
             new RSFilt().Execute(Database.Server, db + ":FAC_CD=L_SYSLOGIN=", filter, RSFilt.UserRight.Log);
 
             string[] result = new RSList().genList(Database.Server, db, list.ToString(), "AB", "", "", filter).Split(':');
 
             Assert.Equal("True", result[1]);
             string rtf = ss.SimpleSelect("select code from TemporaryRTF where link = " + result[0]).Rows[0][0].ToString();
-            Assert.Matches(@"^\{\\rtf1.*Physicians.*DO .*Abel\\cell Surgery\\cell .*MD .*Kim\\cell \\cell .*Lee\\cell Cardiology\\cell .*End\\par \}$", rtf);
+            Assert.Matches(@"^\{\\rtf1.*Physicians.*DO .*Abel\\cell Surgery\\cell 4\\cell .*\\b 4\\cell .*DO: 1 Records.*MD .*Kim\\cell \\cell 3\\cell .*Lee\\cell Cardiology\\cell 3\\cell .*\\b 6\\cell .*MD: 2 Records.*Grand Total:  3 Records.*End\\par \}$", rtf);
             Assert.DoesNotContain("Ray", rtf);
             DataTable sent = ss.SimpleSelect("select dr_id, letter, computer, area from ticlet order by dr_id");
             Assert.Equal(3, sent.Rows.Count);
