@@ -133,22 +133,6 @@ namespace SqlServer
                 else if (ifs.ElseStatement != null)
                     Exec(ifs.ElseStatement, sc);
             }
-            else if (st is WhileStatement)
-            {
-                WhileStatement ws = (WhileStatement)st;
-                while (!sc.Returned && Convert.ToInt64(Eval("CASE WHEN " + Sql(ws.Predicate, sc) + " THEN 1 ELSE 0 END", sc)) == 1)
-                    Exec(ws.Statement, sc);
-            }
-            else if (st is DeclareVariableStatement)
-            {
-                foreach (DeclareVariableElement d in ((DeclareVariableStatement)st).Declarations)
-                    sc.Vars[d.VariableName.Value] = d.Value == null ? null : Eval(Sql(d.Value, sc), sc);
-            }
-            else if (st is SetVariableStatement)
-            {
-                SetVariableStatement sv = (SetVariableStatement)st;
-                sc.Vars[sv.Variable.Name] = Eval(Sql(sv.Expression, sc), sc);
-            }
             else if (st is ReturnStatement)
             {
                 ReturnStatement rs = (ReturnStatement)st;
@@ -227,16 +211,6 @@ namespace SqlServer
                 bool temp = target.StartsWith("#") && !target.StartsWith("##");
                 Query("CREATE " + (temp ? "TEMP " : "") + "TABLE \"" + target + "\" AS " + select, sc, false);
                 sc.Outcome.Results.Add(new Result { Count = Changes() });
-            }
-            else if (st is SelectStatement && ((SelectStatement)st).QueryExpression is QuerySpecification
-                && ((QuerySpecification)((SelectStatement)st).QueryExpression).SelectElements.Any(e => e is SelectSetVariable))
-            {
-                QuerySpecification q = (QuerySpecification)((SelectStatement)st).QueryExpression;
-                Result r = Query(Rewriter.Rewrite(st, sc.Text, this, null), sc, true);
-                if (r.Rows.Count > 0)
-                    for (int i = 0; i < q.SelectElements.Count; i++)
-                        if (q.SelectElements[i] is SelectSetVariable)
-                            sc.Vars[((SelectSetVariable)q.SelectElements[i]).Variable.Name] = r.Rows[r.Rows.Count - 1][i];
             }
             else if (st is SelectStatement)
             {

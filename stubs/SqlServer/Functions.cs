@@ -82,12 +82,6 @@ namespace SqlServer
             public override object Invoke(object[] a) { return Null(a[0]) ? (object)DBNull.Value : (long)Str(a[0]).TrimEnd().Length; }
         }
 
-        [SqliteFunction(Name = "datalength", Arguments = 1, FuncType = FunctionType.Scalar)]
-        public class DataLength : SqliteFunction
-        {
-            public override object Invoke(object[] a) { return Null(a[0]) ? (object)DBNull.Value : (long)(a[0] is byte[] ? ((byte[])a[0]).Length : Str(a[0]).Length); }
-        }
-
         [SqliteFunction(Name = "charindex", Arguments = -1, FuncType = FunctionType.Scalar)]
         public class CharIndex : SqliteFunction
         {
@@ -137,48 +131,10 @@ namespace SqlServer
             }
         }
 
-        [SqliteFunction(Name = "replicate", Arguments = 2, FuncType = FunctionType.Scalar)]
-        public class Replicate : SqliteFunction
-        {
-            public override object Invoke(object[] a)
-            {
-                if (Null(a[0]) || Null(a[1])) return DBNull.Value;
-                return string.Concat(Enumerable.Repeat(Str(a[0]), Math.Max(0, Convert.ToInt32(a[1]))));
-            }
-        }
-
         [SqliteFunction(Name = "space", Arguments = 1, FuncType = FunctionType.Scalar)]
         public class Space : SqliteFunction
         {
             public override object Invoke(object[] a) { return new string(' ', Math.Max(0, Convert.ToInt32(a[0]))); }
-        }
-
-        [SqliteFunction(Name = "isnumeric", Arguments = 1, FuncType = FunctionType.Scalar)]
-        public class IsNumeric : SqliteFunction
-        {
-            public override object Invoke(object[] a)
-            {
-                double d;
-                return !Null(a[0]) && double.TryParse(Str(a[0]), NumberStyles.Any, CultureInfo.InvariantCulture, out d) ? 1L : 0L;
-            }
-        }
-
-        [SqliteFunction(Name = "isdate", Arguments = 1, FuncType = FunctionType.Scalar)]
-        public class IsDate : SqliteFunction
-        {
-            public override object Invoke(object[] a) { return !Null(a[0]) && !(a[0] is long) && ToDate(a[0]).HasValue ? 1L : 0L; }
-        }
-
-        [SqliteFunction(Name = "year", Arguments = 1, FuncType = FunctionType.Scalar)]
-        public class Year : SqliteFunction
-        {
-            public override object Invoke(object[] a) { DateTime? d = ToDate(a[0]); return d.HasValue ? (object)(long)d.Value.Year : DBNull.Value; }
-        }
-
-        [SqliteFunction(Name = "month", Arguments = 1, FuncType = FunctionType.Scalar)]
-        public class Month : SqliteFunction
-        {
-            public override object Invoke(object[] a) { DateTime? d = ToDate(a[0]); return d.HasValue ? (object)(long)d.Value.Month : DBNull.Value; }
         }
 
         [SqliteFunction(Name = "day", Arguments = 1, FuncType = FunctionType.Scalar)]

@@ -89,7 +89,6 @@ namespace SqlServer
                 }
                 if (name == "isnull") Replace(node.FunctionName, "ifnull");
                 else if (name == "scope_identity" || name == "ident_current") Replace(node, "last_insert_rowid()");
-                else if (name == "getutcdate") Replace(node, "getdate()");
                 else if (name == "object_id" && node.Parameters.Count > 0 && node.Parameters[0] is StringLiteral)
                 {
                     string obj = ((StringLiteral)node.Parameters[0]).Value.Replace("[", "").Replace("]", "");
@@ -137,13 +136,6 @@ namespace SqlServer
             {
                 string name = node.Name.ToUpperInvariant();
                 if (name == "@@IDENTITY") Replace(node, "last_insert_rowid()");
-                else if (name == "@@ROWCOUNT") Replace(node, "changes()");
-                else if (name == "@@ERROR") Replace(node, "0");
-            }
-
-            public override void Visit(ParameterlessCall node)
-            {
-                if (node.ParameterlessCallType == ParameterlessCallType.CurrentTimestamp) Replace(node, "getdate()");
             }
 
             public override void Visit(SchemaObjectName node)
