@@ -58,7 +58,6 @@ namespace SqlServer
         private readonly TcpClient client;
         private readonly NetworkStream net;
         private Engine engine;
-        private byte[] collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
         public Session(Server server, TcpClient client)
         {
@@ -84,7 +83,6 @@ namespace SqlServer
                         case 0x01: Batch(msg); break;
                         case 0x03: Rpc(msg); break;
                         case 0x06: Send(Done(DoneAttn, 0)); break;
-                        case 0x0E: Send(Done(0, 0)); break;
                     }
                 }
             }
@@ -192,7 +190,7 @@ namespace SqlServer
                 return;
             }
             w.EnvChange(1, database, "master");
-            w.EnvChangeBytes(7, collation);
+            w.EnvChangeBytes(7, Writer.Collation);
             w.EnvChange(2, "us_english", "");
             w.EnvChange(4, "4096", "4096");
             // LOGINACK: SQL interface, TDS 7.4, program name, version 12.0.2000
@@ -421,7 +419,8 @@ namespace SqlServer
     internal class Writer
     {
         private readonly MemoryStream ms = new MemoryStream();
-        private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+        // SQL_Latin1_General_CP1_CI_AS
+        public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
         public byte[] ToArray() { return ms.ToArray(); }
         public void Byte(int b) { ms.WriteByte((byte)b); }
