@@ -67,4 +67,21 @@ namespace Tests
             return ss;
         }
     }
+
+    // A test class with a database of its own (or the one named), made from the schema.
+    public abstract class DatabaseTests
+    {
+        protected readonly string db;
+        protected readonly SqlSelect ss;
+
+        protected DatabaseTests() : this(Database.NewName()) { }
+
+        protected DatabaseTests(string database)
+        {
+            db = database;
+            ss = Database.Open(db);
+        }
+
+        protected void Sql(string sql) { ss.ExecCommand2(Database.Server, db, sql); }
+    }
 }

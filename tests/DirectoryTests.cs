@@ -10,21 +10,16 @@ using Xunit;
 namespace Tests
 {
     // IncFunctions as the directory pages use it; App.config stands for web.config (the Directory database).
-    public class DirectoryTests
+    public class DirectoryTests : DatabaseTests
     {
-        private readonly string db = ConfigurationManager.AppSettings["SQLDatabase"];
-        private readonly SqlSelect ss;
         private readonly IncFunctions common;
 
-        public DirectoryTests()
+        public DirectoryTests() : base(ConfigurationManager.AppSettings["SQLDatabase"])
         {
-            ss = Database.Open(db);
             foreach (string table in new[] { "drname", "spec_tab", "patient", "rs_field", "rs_list", "template_list", "Mellavex_Version" })
                 Sql("delete from " + table);
             common = new IncFunctions(Database.KeepingConfiguration(() => new HttpRequest("", "http://127.0.0.1/SearchListing.aspx", "enrFirst=Ann&enrLast=O'Neil&enrPhone=5551234567890123")));
         }
-
-        private void Sql(string sql) { ss.ExecCommand2(Database.Server, db, sql); }
 
         private int Physician(string name) { return ss.Insert_Record("insert into drname (dr_id, dr_lname) values ('" + name + "', '" + name + "')"); }
 

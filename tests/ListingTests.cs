@@ -5,14 +5,11 @@ using Xunit;
 
 namespace Tests
 {
-    public class ListingTests
+    public class ListingTests : DatabaseTests
     {
-        private readonly string db = Database.NewName();
-        private readonly SqlSelect ss;
 
         public ListingTests()
         {
-            ss = Database.Open(db);
             Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_LNAME', 'DRNAME', 'drname.dr_lname', 'drname.dr_lname', 'C')");
             Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_TITLE', 'DRNAME', 'drname.drtitle', 'drname.drtitle', 'C')");
             Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_SPEC', 'DR_SPEC', 'dr_spec.spec', 'dr_spec.spec', 'C')");
@@ -27,8 +24,6 @@ namespace Tests
             Sql("insert into dr_spec (dr_id, spec) values ('D1', 'Cardiology')");
             Sql("insert into dr_spec (dr_id, spec) values ('D2', 'Surgery')");
         }
-
-        private void Sql(string sql) { ss.ExecCommand2(Database.Server, db, sql); }
 
         [Fact]
         public void GenList_PrintsTheFilteredRecordsGroupedSortedAndSubtotalledAndRecordsTheSending()

@@ -7,14 +7,11 @@ using Xunit;
 
 namespace Tests
 {
-    public class RecordFilterTests
+    public class RecordFilterTests : DatabaseTests
     {
-        private readonly string db = Database.NewName();
-        private readonly SqlSelect ss;
 
         public RecordFilterTests()
         {
-            ss = Database.Open(db);
             Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_LNAME', 'DRNAME', 'drname.dr_lname', 'drname.dr_lname', 'C')");
             Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_SPEC', 'DR_SPEC', 'dr_spec.spec', 'dr_spec.spec', 'C')");
             Sql("insert into rs_sprel (dbf_name, to_dbf, sub_dbf, link_from, link_to, ord) values ('DRNAME', 'DR_SPEC', 'DR_SPEC', 'dr_id', 'dr_id', 1)");
@@ -25,8 +22,6 @@ namespace Tests
             Sql("insert into stfstatu (dr_id, fac_cd, active123) values ('D1', 'NORTH', '1')");
             Sql("insert into stfstatu (dr_id, fac_cd, active123) values ('D2', 'SOUTH', '1')");
         }
-
-        private void Sql(string sql) { ss.ExecCommand2(Database.Server, db, sql); }
 
         private int Filter(string specOperator)
         {

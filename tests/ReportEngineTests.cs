@@ -6,14 +6,11 @@ using Xunit;
 
 namespace Tests
 {
-    public class ReportEngineTests
+    public class ReportEngineTests : DatabaseTests
     {
-        private readonly string db = Database.NewName();
-        private readonly SqlSelect ss;
 
         public ReportEngineTests()
         {
-            ss = Database.Open(db);
             ss.ExecCommand2(Database.Server, db, "insert into rs_field (full_name, dbf_name, command, rec_type) values ('DR_LNAME', 'DRNAME', 'drname.dr_lname', 'C')");
             ss.ExecCommand2(Database.Server, db, "insert into rs_field (full_name, dbf_name, command, rec_type) values ('DR_SPEC', 'DR_SPEC', 'dr_spec.spec', 'C')");
             ss.ExecCommand2(Database.Server, db, "insert into rs_sprel (dbf_name, to_dbf, sub_dbf, link_from, link_to, ord) values ('DRNAME', 'DR_SPEC', 'DR_SPEC', 'dr_id', 'dr_id', 1)");

@@ -8,9 +8,9 @@ using Xunit;
 namespace Tests
 {
     // ASPSessionVar as a page uses it: the user of the MellavexLoginID cookie, in the database of App.config (web.config).
-    public class SessionTests
+    public class SessionTests : DatabaseTests
     {
-        private readonly SqlSelect ss = Database.Open(ConfigurationManager.AppSettings["SQLDatabase"]);
+        public SessionTests() : base(ConfigurationManager.AppSettings["SQLDatabase"]) { }
 
         private class Request : SimpleWorkerRequest
         {

@@ -5,12 +5,9 @@ using Xunit;
 
 namespace Tests
 {
-    public class SqlSelectTests
+    public class SqlSelectTests : DatabaseTests
     {
-        private readonly string db = Database.NewName();
-        private readonly SqlSelect ss;
 
-        public SqlSelectTests() { ss = Database.Open(db); }
 
         [Fact]
         public void InsertRecord_ReturnsTheNewKeyAndSimpleSelectReadsTheRow()

@@ -10,14 +10,9 @@ using Xunit;
 
 namespace Tests
 {
-    public class TelvaVanJobsTests
+    public class TelvaVanJobsTests : DatabaseTests
     {
-        private readonly string db = Database.NewName();
-        private readonly SqlSelect ss;
 
-        public TelvaVanJobsTests() { ss = Database.Open(db); }
-
-        private void Sql(string sql) { ss.ExecCommand2(Database.Server, db, sql); }
 
         [Fact]
         public void MergePatients_MovesTheRecordsOfTheDuplicateAndDeletesIt()
