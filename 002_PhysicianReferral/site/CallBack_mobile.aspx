@@ -3,7 +3,7 @@
 <html>
 <head><title>Physician Directory</title><link rel="stylesheet" type="text/css" href="master_mobile.css" /></head>
 <body>
-<form id="Form1" runat="server">
+<form id="Form1" runat="server" action='<%# "CallBack_mobile.aspx?from=save&link=" + Server.UrlEncode(dirLink.Value) + "&type=" + Server.UrlEncode(dirTypeField.Value) + "&name=" + Server.UrlEncode(dirNameField.Value) %>'>
 <table><tr id="CallbackDisclaimerWrapper" runat="server"><td></td></tr></table>
 <asp:Literal ID="CallbackDisclaimer" runat="server" />
 <asp:Label ID="dirType" runat="server" />
@@ -39,6 +39,7 @@
 <input type="hidden" id="dirTypeField" name="dirTypeField" runat="server" />
 <input type="hidden" id="dirNameField" name="dirNameField" runat="server" />
 <input type="hidden" id="brochureField" name="brochureField" runat="server" />
+<input type="submit" value="Submit" />
 </form>
 </body>
 </html>
