@@ -26,6 +26,7 @@ CREATE TABLE sysmsl2 (
     link int IDENTITY(1,1) PRIMARY KEY,
     brand varchar(32) NULL,
     next_cbid int NOT NULL DEFAULT 1,
+    NextLetRefNo int NOT NULL DEFAULT 0,
     EmailSubj varchar(255) NULL,
     EmailMess varchar(max) NULL,
     ITPPass varchar(100) NULL,
@@ -178,6 +179,44 @@ CREATE TABLE template_list (
     code varchar(max) NULL
 )
 
+-- Letters and their templates
+CREATE TABLE rs_let (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    full_name varchar(60) NULL,
+    shortname varchar(20) NULL,
+    l_template int NULL,
+    l_template_lbl int NULL,
+    p_label bit NOT NULL DEFAULT 0,
+    labelvars varchar(max) NULL,
+    pdf_format bit NOT NULL DEFAULT 0,
+    filt_var bit NOT NULL DEFAULT 0,
+    saveRTFInDB bit NOT NULL DEFAULT 0,
+    sendemail bit NOT NULL DEFAULT 0,
+    emailvar varchar(60) NULL,
+    emailroute varchar(20) NULL,
+    email_format varchar(10) NULL,
+    EmailSubj varchar(255) NULL,
+    EmailMess varchar(max) NULL,
+    faxvar varchar(60) NULL,
+    fax_type varchar(20) NULL,
+    sortby varchar(60) NULL
+)
+
+CREATE TABLE letlabels (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    l_vstatus int NULL,
+    dte datetime NULL,
+    label varchar(max) NULL
+)
+
+CREATE TABLE templates (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    title varchar(100) NULL,
+    type varchar(10) NULL,
+    code varchar(max) NULL,
+    pdfCode varbinary(max) NULL
+)
+
 CREATE TABLE reporter_audit (
     link int IDENTITY(1,1) PRIMARY KEY,
     start_time datetime NULL,
@@ -200,7 +239,9 @@ CREATE TABLE vstatus (
     status varchar(20) NULL,
     start_date datetime NULL,
     initials varchar(10) NULL,
-    NumEmails int NULL
+    NumEmails int NULL,
+    NumFaxes int NULL,
+    NumLetters int NULL
 )
 
 CREATE TABLE ticlet (
@@ -211,7 +252,11 @@ CREATE TABLE ticlet (
     send_date datetime NULL,
     computer varchar(20) NULL,
     area varchar(10) NULL,
-    fac_cd varchar(10) NULL
+    fac_cd varchar(10) NULL,
+    letrefno int NULL,
+    type varchar(10) NULL,
+    letterContents varchar(max) NULL,
+    pdfCode varbinary(max) NULL
 )
 
 CREATE TABLE applet (
@@ -222,7 +267,11 @@ CREATE TABLE applet (
     send_date datetime NULL,
     computer varchar(20) NULL,
     area varchar(10) NULL,
-    fac_cd varchar(10) NULL
+    fac_cd varchar(10) NULL,
+    letrefno int NULL,
+    type varchar(10) NULL,
+    letterContents varchar(max) NULL,
+    pdfCode varbinary(max) NULL
 )
 
 CREATE TABLE pattick (
@@ -235,7 +284,11 @@ CREATE TABLE pattick (
     send_date datetime NULL,
     computer varchar(20) NULL,
     area varchar(10) NULL,
-    fac_cd varchar(10) NULL
+    fac_cd varchar(10) NULL,
+    letrefno int NULL,
+    type varchar(10) NULL,
+    letterContents varchar(max) NULL,
+    pdfCode varbinary(max) NULL
 )
 
 CREATE TABLE rs_area (
@@ -575,6 +628,16 @@ BEGIN
     SET NOCOUNT ON
     EXEC (@inSQLString)
     RETURN @@IDENTITY
+END
+GO
+
+-- Reserves inQuantity numbers of the counter inFieldName (a column of sysmsl2) and gives back the last of them.
+CREATE PROCEDURE NextIncrement @inFieldName varchar(30), @inQuantity varchar(10)
+AS
+BEGIN
+    SET NOCOUNT ON
+    EXEC ('UPDATE sysmsl2 SET ' + @inFieldName + ' = ' + @inFieldName + ' + ' + @inQuantity)
+    EXEC ('SELECT ' + @inFieldName + ' FROM sysmsl2')
 END
 GO
 

@@ -127,6 +127,12 @@ namespace SqlServer
                 Replace(End(node), 0, ")");
             }
 
+            // SELECT identity(type, seed, step) AS c INTO t: the row's number
+            public override void Visit(IdentityFunctionCall node)
+            {
+                Replace(node, "(" + (node.Seed == null ? "1" : Of(node.Seed)) + " + (row_number() OVER () - 1) * " + (node.Increment == null ? "1" : Of(node.Increment)) + ")");
+            }
+
             public override void Visit(StringLiteral node)
             {
                 if (node.IsNational && char.ToUpperInvariant(Text[node.StartOffset]) == 'N') Replace(node.StartOffset, 1, "");

@@ -1,0 +1,128 @@
+using System.Data;
+using RennoZa;
+using TelvaVan;
+using Xunit;
+
+namespace Tests
+{
+    // Letters and notes: RSList.genLet as the engine's callers make it, on letters, templates and physicians the tests bring.
+    public class LetterTests : DatabaseTests
+    {
+        private readonly int filter;
+
+        public LetterTests()
+        {
+            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_LNAME', 'DRNAME', 'drname.dr_lname', 'drname.dr_lname', 'C')");
+            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_TITLE', 'DRNAME', 'drname.drtitle', 'drname.drtitle', 'C')");
+            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_SPEC', 'DR_SPEC', 'dr_spec.spec', 'dr_spec.spec', 'C')");
+            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_EMAIL', 'DRNAME', 'drname.email', 'drname.email', 'C')");
+            Sql("insert into rs_sprel (dbf_name, to_dbf, sub_dbf, link_from, link_to, ord) values ('DRNAME', 'DR_SPEC', 'DR_SPEC', 'dr_id', 'dr_id', 1)");
+            Sql("insert into rs_area (dbf_name, descript) values ('DRNAME', 'Physicians')");
+            Sql("insert into drname (dr_id, dr_lname, drtitle, email) values ('D1', 'Lee', 'Cardiologist', 'lee@example.org')");
+            Sql("insert into drname (dr_id, dr_lname, drtitle, email) values ('D2', 'Abel', 'Surgeon', '')");
+            Sql("insert into drname (dr_id, dr_lname, drtitle, email) values ('D3', 'Ray', 'Surgeon', '')");
+            Sql("insert into dr_spec (dr_id, spec) values ('D1', 'Cardiology')");
+            filter = ss.Insert_Record("insert into rs_real (descript, masterdbf) values ('Not Ray', 'DRNAME')");
+            Sql("insert into rs_filt (l_rs_real, l_rs_field, full_name, ord, operator, dbf_name, operator2, filt_value) values (" + filter + ", 1, 'DR_LNAME', 1, '', 'DRNAME', '#', 'ray')");
+            new RSFilt().Execute(Database.Server, db + ":FAC_CD=L_SYSLOGIN=", filter, RSFilt.UserRight.Log);
+        }
+
+        private int Letter(string body, string columns = "", string values = "")
+        {
+            int template = ss.Insert_Record("insert into templates (title, type, code) values ('Welcome', 'RTF', '{\\rtf1\\ansi{\\fonttbl{\\f0 Arial;}}\\sectd " + body + "}')");
+            return ss.Insert_Record("insert into rs_let (full_name, shortname, l_template" + columns + ") values ('Welcome letter', 'WELCOME', " + template + values + ")");
+        }
+
+        [Fact]
+        public void GenLet_MergesEachFilteredRecordIntoTheTemplate()
+        {
+            int letter = Letter("Dear Dr. #DR_LNAME#, #DR_TITLE:L4:# (#DR_SPEC#)\\par ");
+
+            string result = new RSList().genLet(Database.Server, db, letter.ToString(), "AB", filter, "", false, false, "", 0, 0);
+
+            Assert.EndsWith(":0:True:LETTER Reports were created successfully. ", result);
+            string rtf = ss.SimpleSelect("select code from TemporaryRTF where link = " + result.Split(':')[0]).Rows[0][0].ToString();
+            Assert.Matches(@"^\{\\rtf1.*Dear Dr\. Abel, Surg \(\)\\par\\sect.*Dear Dr\. Lee, Card \(Cardiology\)\\par\}\s*$", rtf);
+            Assert.DoesNotContain("Ray", rtf);
+        }
+
+        [Fact]
+        public void GenLet_RecordsEachLetterWithItsNumberAndPdf()
+        {
+            int letter = Letter("Dear Dr. #DR_LNAME#\\par ", ", saveRTFInDB, pdf_format", ", 1, 1");
+
+            string result = new RSList().genLet(Database.Server, db, letter.ToString(), "AB", filter, "^recordme~T^initials~AB", false, false, "", 0, 0);
+
+            Assert.EndsWith(":0:True:LETTER Reports were created successfully. ", result);
+            DataTable sent = ss.SimpleSelect("select dr_id, letrefno, letter, computer, area, type, letterContents, pdfCode from ticlet order by letrefno");
+            Assert.Equal(2, sent.Rows.Count);
+            Assert.Equal(new[] { 1, 2 }, new[] { (int)sent.Rows[0]["letrefno"], (int)sent.Rows[1]["letrefno"] });
+            foreach (DataRow row in sent.Rows)
+            {
+                Assert.Equal("Welcome letter", row["letter"]);
+                Assert.Equal("AB", row["computer"]);
+                Assert.Equal("VLETR", row["area"]);
+                Assert.Equal("PDF", row["type"]);
+                Assert.Contains("Dear Dr. " + (row["dr_id"].Equals("D1") ? "Lee" : "Abel"), row["letterContents"].ToString());
+                Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString((byte[])row["pdfCode"]));
+            }
+            Assert.Equal(2, ss.SimpleSelect("select NextLetRefNo from sysmsl2").Rows[0][0]);
+        }
+
+        [Fact]
+        public void GenLet_PrintsTheLabelsOfTheLettersInTheLabelTemplate()
+        {
+            int labels = ss.Insert_Record("insert into templates (title, type, code) values ('Labels', 'RTF', '{\\rtf1\\ansi{\\fonttbl{\\f0 Arial;}}\\sectd #LABEL#}')");
+            int letter = Letter("Dear Dr. #DR_LNAME#\\par ", ", p_label, labelvars, l_template_lbl", ", 1, '#DR_LNAME#, #DR_TITLE#', " + labels);
+
+            string[] result = new RSList().genLet(Database.Server, db, letter.ToString(), "AB", filter, "", false, false, "", 0, 7).Split(':');
+
+            Assert.Equal("True", result[2]);
+            Assert.Equal("LETTER Reports were created successfully. LETTER Labels were created successfully. ", result[3]);
+            string printed = ss.SimpleSelect("select code from TemporaryRTF where link = " + result[1]).Rows[0][0].ToString();
+            Assert.Matches(@"^\{\\rtf1.*Abel, Surgeon\\par \\par Lee, Cardiologist\}$", printed);
+            Assert.Empty(ss.SimpleSelect("select link from letlabels").Rows);
+        }
+
+        [Fact]
+        public void GenLet_FromNotes_PutsTheMergedTextIntoTheNoteOfTheSubarea()
+        {
+            int letter = Letter("Called Dr. #DR_LNAME#\\par ");
+            int ticket = ss.Insert_Record("insert into rf_tick (note) values ('')");
+
+            string result = new RSList().genLet(Database.Server, db, letter.ToString(), "AB", filter, "", true, false, "rf_tick", ticket, 0);
+
+            Assert.EndsWith(":0:True:LETTER Reports were created successfully. ", result);
+            Assert.Matches(@"^\{\\rtf1.*Called Dr\. Lee\\par.*Called Dr\. Abel\\par.*\}", ss.SimpleSelect("select note from rf_tick where link = " + ticket).Rows[0][0].ToString());
+        }
+
+        [Fact]
+        public void GenLet_OfALetterThatDoesNotExist_GivesTheEngineError()
+        {
+            string result = new RSList().genLet(Database.Server, db, "999", "AB", filter, "", false, false, "", 0, 0);
+
+            Assert.StartsWith("0:0:False:A Letter ERROR has occurred. \r\nError: ", result);
+        }
+
+        [Fact]
+        public void GenLet_EmailsTheLetterToARecordWithAnAddressAndPrintsTheOthers()
+        {
+            int letter = Letter("Dear Dr. #DR_LNAME#\\par ", ", sendemail, emailvar, EmailSubj, EmailMess", ", 1, 'DR_EMAIL', 'Welcome, Dr. #DR_LNAME#', 'Your letter is attached.'");
+
+            using (Mailbox mail = new Mailbox())
+            {
+                string result = new RSList().genLet(Database.Server, db, letter.ToString(), "AB", filter, "", false, false, "", 0, 0);
+
+                Assert.EndsWith(":0:True:LETTER Reports were created successfully. ", result);
+                string rtf = ss.SimpleSelect("select code from TemporaryRTF where link = " + result.Split(':')[0]).Rows[0][0].ToString();
+                Assert.Contains("Dear Dr. Abel", rtf);
+                Assert.DoesNotContain("Lee", rtf);
+                string message = Assert.Single(mail.Messages());
+                Assert.Contains("To: lee@example.org", message);
+                Assert.Contains("Subject: Welcome, Dr. Lee", message);
+                Assert.Contains("Your letter is attached.", message);
+                Assert.Contains("filename=Letter" + ss.SimpleSelect("select link from drname where dr_id = 'D1'").Rows[0][0] + ".rtf", message);
+            }
+        }
+    }
+}
