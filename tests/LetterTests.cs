@@ -1,4 +1,7 @@
 using System.Data;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using RennoZa;
 using TelvaVan;
 using Xunit;
@@ -94,6 +97,40 @@ namespace Tests
 
             Assert.EndsWith(":0:True:LETTER Reports were created successfully. ", result);
             Assert.Matches(@"^\{\\rtf1.*Called Dr\. Lee\\par.*Called Dr\. Abel\\par.*\}", ss.SimpleSelect("select note from rf_tick where link = " + ticket).Rows[0][0].ToString());
+        }
+
+        [Fact]
+        public void GenLet_EmbedsThePictureOfAFieldThroughTheFileHandlingService()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "images-" + Database.NewName());
+            Directory.CreateDirectory(folder);
+            using (Bitmap picture = new Bitmap(2, 1)) picture.Save(Path.Combine(folder, "D1.png"), ImageFormat.Png);
+            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_PHOTO', 'DRNAME', '''{\\field{\\*\\fldinst INCLUDEPICTURE \"'' + rtrim(drname.dr_id) + ''.png\"}}''', '', 'C')");
+            int letter = Letter("#DR_LNAME# #DR_PHOTO:M#\\par ");
+            using (Service files = new Service("FileHandling.exe", "--port 14326 --folder " + folder, 14326))
+            {
+                string result = new RSList { virtualPath = "/" }.genLet(Database.Server, db, letter.ToString(), "AB", filter, "", false, false, "", 0, 0);
+
+                Assert.EndsWith(":0:True:LETTER Reports were created successfully. ", result);
+                string rtf = ss.SimpleSelect("select code from TemporaryRTF where link = " + result.Split(':')[0]).Rows[0][0].ToString();
+                Assert.Matches(@"Abel \{\}\\par.*Lee \{\\pict\\pngblip\\picw2\\pich1\\bin 89504E470D0A1A0A[0-9A-F]+\}\\par", rtf);
+            }
+        }
+
+        [Fact]
+        public void ExecuteEAPreview_PutsTheLetterIntoTheTicletRow()
+        {
+            int letter = Letter("Dear Dr. #DR_LNAME#\\par ", ", pdf_format", ", 1");
+            int ticlet = ss.Insert_Record("insert into ticlet (dr_id, letter) values ('D1', 'Welcome letter')");
+
+            string result = new RSList().Execute_EAPreview(Database.Server, db, filter, 4, "QRS_LET", letter, "", "", "", "", "^recordme~T^initials~AB", 0, ticlet);
+
+            Assert.StartsWith("Success:", result);
+            DataRow row = ss.SimpleSelect("select type, letterContents, pdfCode from ticlet where link = " + ticlet).Rows[0];
+            Assert.Equal("PDF", row["type"]);
+            Assert.Matches(@"^\{\\rtf1.*Dear Dr\. Lee\\par", row["letterContents"].ToString());
+            Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString((byte[])row["pdfCode"]));
+            Assert.Single(ss.SimpleSelect("select link from ticlet").Rows);
         }
 
         [Fact]

@@ -1,9 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Net.Configuration;
-using System.Net.Sockets;
-using System.Threading;
 
 namespace Tests
 {
@@ -12,17 +9,12 @@ namespace Tests
     public sealed class Mailbox : IDisposable
     {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "mail-tests-" + Guid.NewGuid().ToString("N"));
-        private readonly Process server;
+        private readonly Service server;
 
         public Mailbox()
         {
             int port = ((SmtpSection)System.Configuration.ConfigurationManager.GetSection("system.net/mailSettings/smtp")).Network.Port;
-            server = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-m aiosmtpd -n -l 127.0.0.1:" + port + " -c aiosmtpd.handlers.Mailbox " + Folder) { UseShellExecute = false });
-            for (int tries = 0; ; tries++)
-            {
-                try { using (new TcpClient("127.0.0.1", port)) return; }
-                catch (SocketException) { if (tries == 100) throw; Thread.Sleep(100); }
-            }
+            server = new Service("/usr/bin/python3", "-m aiosmtpd -n -l 127.0.0.1:" + port + " -c aiosmtpd.handlers.Mailbox " + Folder, port);
         }
 
         // The messages received, each as its text.
@@ -33,10 +25,6 @@ namespace Tests
             return Array.ConvertAll(files, File.ReadAllText);
         }
 
-        public void Dispose()
-        {
-            server.Kill();
-            server.WaitForExit();
-        }
+        public void Dispose() { server.Dispose(); }
     }
 }

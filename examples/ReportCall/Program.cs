@@ -27,6 +27,8 @@ namespace ReportCall
             string server = args[0], database = args[1];
             Func<int, string> arg = i => i + 3 < args.Length ? args[i + 3] : "";
             RSList list = new RSList();
+            // the caller's application path: it names the file-handling endpoint of App.config (WSFileHandling)
+            list.virtualPath = "/";
             switch (args[2].ToLower())
             {
                 case "filter":
