@@ -19,7 +19,9 @@ CREATE TABLE sysmsl (
     dfsal varchar(20) NULL,
     dftitle varchar(20) NULL,
     print_fac bit NOT NULL DEFAULT 0,
-    groupsp int NOT NULL DEFAULT 0
+    groupsp int NOT NULL DEFAULT 0,
+    dupresend int NOT NULL DEFAULT 0,
+    dupverify int NOT NULL DEFAULT 0
 )
 
 CREATE TABLE sysmsl2 (
@@ -37,7 +39,8 @@ CREATE TABLE sysmsl3 (
     link int IDENTITY(1,1) PRIMARY KEY,
     serverTimeZone int NULL,
     encryptSSN bit NOT NULL DEFAULT 0,
-    ccowtoken varchar(100) NULL
+    ccowtoken varchar(100) NULL,
+    skipFax bit NOT NULL DEFAULT 0
 )
 
 CREATE TABLE Mellavex_Version (
@@ -199,7 +202,84 @@ CREATE TABLE rs_let (
     EmailMess varchar(max) NULL,
     faxvar varchar(60) NULL,
     fax_type varchar(20) NULL,
-    sortby varchar(60) NULL
+    sortby varchar(60) NULL,
+    verletter int NOT NULL DEFAULT 0,
+    ident varchar(20) NULL,
+    recordme char(1) NULL,
+    overoption bit NOT NULL DEFAULT 0,
+    autofax bit NOT NULL DEFAULT 0,
+    autoelec bit NOT NULL DEFAULT 0,
+    coverfl varchar(10) NULL
+)
+
+-- The letters of a verification set (rs_let.ident) and the records they verify
+CREATE TABLE rs_let2 (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    ident varchar(20) NULL,
+    letter varchar(60) NULL,
+    dbf_name varchar(30) NULL,
+    type varchar(20) NULL
+)
+
+CREATE TABLE verheaders (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    l_rs_let int NULL,
+    header varchar(max) NULL
+)
+
+CREATE TABLE verletters (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    l_rs_let int NULL,
+    l_vstatus int NULL,
+    l_file_dbf int NULL,
+    file_dbf varchar(30) NULL,
+    file_cd varchar(10) NULL,
+    file_kind varchar(60) NULL,
+    file_text varchar(255) NULL,
+    fee int NOT NULL DEFAULT 0,
+    zip varchar(10) NULL,
+    state varchar(2) NULL,
+    city varchar(40) NULL,
+    addr varchar(60) NULL,
+    addr2 varchar(60) NULL,
+    letrefno int NULL,
+    recordme char(1) NULL,
+    dr_id varchar(20) NULL,
+    fax varchar(20) NULL,
+    seconds varchar(10) NULL,
+    faxdate varchar(20) NULL,
+    coverfl varchar(10) NULL,
+    email varchar(100) NULL,
+    send_date datetime NULL,
+    fac_cd varchar(10) NULL,
+    ver_elec bit NOT NULL DEFAULT 0,
+    letter varchar(max) NULL,
+    dr_lname varchar(40) NULL,
+    dr_fname varchar(40) NULL,
+    dr_iname varchar(10) NULL,
+    drsuffix varchar(10) NULL,
+    drtitle varchar(20) NULL,
+    label varchar(max) NULL
+)
+
+CREATE TABLE fax_pool (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    l_rs_let int NULL,
+    l_vstatus int NULL,
+    l_file_dbf int NULL,
+    file_dbf varchar(30) NULL,
+    compress char(1) NULL,
+    faxno varchar(20) NULL,
+    seconds varchar(10) NULL,
+    faxdate varchar(20) NULL,
+    coverfl varchar(255) NULL,
+    sendnm varchar(60) NULL,
+    faxsent bit NOT NULL DEFAULT 0,
+    letter varchar(max) NULL,
+    header varchar(max) NULL,
+    fromaddress varchar(100) NULL,
+    fileExtn varchar(10) NULL,
+    pdfCode varbinary(max) NULL
 )
 
 CREATE TABLE letlabels (
@@ -256,7 +336,18 @@ CREATE TABLE ticlet (
     letrefno int NULL,
     type varchar(10) NULL,
     letterContents varchar(max) NULL,
-    pdfCode varbinary(max) NULL
+    pdfCode varbinary(max) NULL,
+    file_dbf varchar(30) NULL,
+    file_cd varchar(10) NULL,
+    file_kind varchar(60) NULL,
+    l_file_dbf int NULL,
+    l_vstatus int NULL,
+    ver_elec bit NOT NULL DEFAULT 0,
+    v_date1 datetime NULL,
+    v_date2 datetime NULL,
+    position varchar(60) NULL,
+    udf5 varchar(60) NULL,
+    recv_date datetime NULL
 )
 
 CREATE TABLE applet (
@@ -271,7 +362,18 @@ CREATE TABLE applet (
     letrefno int NULL,
     type varchar(10) NULL,
     letterContents varchar(max) NULL,
-    pdfCode varbinary(max) NULL
+    pdfCode varbinary(max) NULL,
+    file_dbf varchar(30) NULL,
+    file_cd varchar(10) NULL,
+    file_kind varchar(60) NULL,
+    l_file_dbf int NULL,
+    l_vstatus int NULL,
+    ver_elec bit NOT NULL DEFAULT 0,
+    v_date1 datetime NULL,
+    v_date2 datetime NULL,
+    position varchar(60) NULL,
+    udf5 varchar(60) NULL,
+    recv_date datetime NULL
 )
 
 CREATE TABLE pattick (
@@ -340,6 +442,8 @@ CREATE TABLE drname (
     dr_fname varchar(40) NULL,
     dr_lname varchar(40) NULL,
     drtitle varchar(20) NULL,
+    dr_iname varchar(10) NULL,
+    drsuffix varchar(10) NULL,
     email varchar(100) NULL,
     ss_no varchar(32) NULL,
     birthdate datetime NULL,
@@ -441,13 +545,89 @@ CREATE TABLE sf_doci (
 CREATE TABLE train (
     link int IDENTITY(1,1) PRIMARY KEY,
     dr_id varchar(20) NOT NULL,
-    cd varchar(10) NULL
+    cd varchar(10) NULL,
+    sch_type varchar(10) NULL,
+    fac_cd varchar(10) NOT NULL DEFAULT '',
+    fdate datetime NULL,
+    tdate datetime NULL,
+    position varchar(60) NULL,
+    udf5 varchar(60) NULL
 )
 
 CREATE TABLE educate (
     link int IDENTITY(1,1) PRIMARY KEY,
     dr_id varchar(20) NOT NULL,
-    cd varchar(10) NULL
+    cd varchar(10) NULL,
+    sch_type varchar(10) NULL,
+    fac_cd varchar(10) NOT NULL DEFAULT '',
+    fdate datetime NULL,
+    tdate datetime NULL,
+    degree varchar(20) NULL
+)
+
+-- The other records a verification letter is sent about: licences, malpractice cover, references, work history
+CREATE TABLE credent (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    dr_id varchar(20) NOT NULL,
+    cd varchar(10) NULL,
+    sch_type varchar(10) NULL,
+    fac_cd varchar(10) NOT NULL DEFAULT '',
+    issue_dt datetime NULL,
+    lic_date datetime NULL,
+    lic_num varchar(30) NULL
+)
+
+CREATE TABLE carry (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    dr_id varchar(20) NOT NULL,
+    cd varchar(10) NULL,
+    sch_type varchar(10) NULL,
+    fac_cd varchar(10) NOT NULL DEFAULT '',
+    enroll_dt datetime NULL,
+    expdate datetime NULL,
+    policy_no varchar(30) NULL,
+    cover varchar(60) NULL
+)
+
+CREATE TABLE proref (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    dr_id varchar(20) NOT NULL,
+    cd varchar(10) NULL,
+    sch_type varchar(10) NULL,
+    fac_cd varchar(10) NOT NULL DEFAULT '',
+    sal varchar(10) NULL,
+    fname varchar(40) NULL,
+    lname varchar(40) NULL,
+    title varchar(20) NULL,
+    addr varchar(60) NULL,
+    addr2 varchar(60) NULL,
+    city varchar(40) NULL,
+    state varchar(2) NULL,
+    zip varchar(10) NULL,
+    email varchar(100) NULL,
+    fax varchar(20) NULL,
+    autofax bit NOT NULL DEFAULT 0,
+    autoemail bit NOT NULL DEFAULT 0
+)
+
+CREATE TABLE workhist (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    dr_id varchar(20) NOT NULL,
+    cd varchar(10) NULL,
+    sch_type varchar(10) NULL,
+    fac_cd varchar(10) NOT NULL DEFAULT '',
+    full_name varchar(60) NULL,
+    addr varchar(60) NULL,
+    addr2 varchar(60) NULL,
+    city varchar(40) NULL,
+    state varchar(2) NULL,
+    zip varchar(10) NULL,
+    email varchar(100) NULL,
+    fax varchar(20) NULL,
+    autofax bit NOT NULL DEFAULT 0,
+    autoemail bit NOT NULL DEFAULT 0,
+    from_date datetime NULL,
+    to_date datetime NULL
 )
 
 CREATE TABLE dr_expert (
@@ -552,8 +732,24 @@ CREATE TABLE exp_tab (cd varchar(10) NOT NULL PRIMARY KEY, txt varchar(60) NULL,
 CREATE TABLE lan_tab (cd varchar(10) NOT NULL PRIMARY KEY, txt varchar(60) NULL, descript_alt_lang varchar(60) NULL, inet_acces bit NOT NULL DEFAULT 1, inactive bit NOT NULL DEFAULT 0)
 CREATE TABLE eth_tab (cd varchar(10) NOT NULL PRIMARY KEY, txt varchar(60) NULL, inet_acces bit NOT NULL DEFAULT 1, inactive bit NOT NULL DEFAULT 0)
 CREATE TABLE loc_tab (cd varchar(10) NOT NULL PRIMARY KEY, txt varchar(60) NULL, inet_acces bit NOT NULL DEFAULT 1, inactive bit NOT NULL DEFAULT 0)
-CREATE TABLE school (cd varchar(10) NOT NULL PRIMARY KEY, txt varchar(60) NULL, inet_acces bit NOT NULL DEFAULT 1, inactive bit NOT NULL DEFAULT 0)
-CREATE TABLE hospital (cd varchar(10) NOT NULL PRIMARY KEY, txt varchar(60) NULL, inet_acces bit NOT NULL DEFAULT 1, inactive bit NOT NULL DEFAULT 0)
+CREATE TABLE school (cd varchar(10) NOT NULL PRIMARY KEY, txt varchar(60) NULL, inet_acces bit NOT NULL DEFAULT 1, inactive bit NOT NULL DEFAULT 0,
+    fac_cd varchar(10) NOT NULL DEFAULT '', addr varchar(60) NULL, addr2 varchar(60) NULL, city varchar(40) NULL, state varchar(2) NULL, zip varchar(10) NULL,
+    email varchar(100) NULL, fax varchar(20) NULL, autofax bit NOT NULL DEFAULT 0, autoemail bit NOT NULL DEFAULT 0, ver_elec bit NOT NULL DEFAULT 0, payfee money NULL)
+CREATE TABLE hospital (cd varchar(10) NOT NULL PRIMARY KEY, txt varchar(60) NULL, inet_acces bit NOT NULL DEFAULT 1, inactive bit NOT NULL DEFAULT 0,
+    fac_cd varchar(10) NOT NULL DEFAULT '', addr varchar(60) NULL, addr2 varchar(60) NULL, city varchar(40) NULL, state varchar(2) NULL, zip varchar(10) NULL,
+    email varchar(100) NULL, fax varchar(20) NULL, autofax bit NOT NULL DEFAULT 0, autoemail bit NOT NULL DEFAULT 0, ver_elec bit NOT NULL DEFAULT 0, payfee money NULL)
+CREATE TABLE statelic (link int IDENTITY(1,1) PRIMARY KEY, cd varchar(10) NOT NULL, txt varchar(60) NULL,
+    addr varchar(60) NULL, addr2 varchar(60) NULL, city varchar(40) NULL, state varchar(2) NULL, zip varchar(10) NULL,
+    email varchar(100) NULL, fax varchar(20) NULL, autofax bit NOT NULL DEFAULT 0, autoemail bit NOT NULL DEFAULT 0, ver_elec bit NOT NULL DEFAULT 0, payfee money NULL)
+CREATE TABLE insur (link int IDENTITY(1,1) PRIMARY KEY, cd varchar(10) NOT NULL, txt varchar(60) NULL, fac_cd varchar(10) NOT NULL DEFAULT '',
+    addr varchar(60) NULL, addr2 varchar(60) NULL, city varchar(40) NULL, state varchar(2) NULL, zip varchar(10) NULL,
+    email varchar(100) NULL, fax varchar(20) NULL, autofax bit NOT NULL DEFAULT 0, autoemail bit NOT NULL DEFAULT 0, ver_elec bit NOT NULL DEFAULT 0, payfee money NULL)
+CREATE TABLE educ_arr (cd varchar(10) NOT NULL PRIMARY KEY, txt varchar(60) NULL)
+CREATE TABLE affi_arr (cd varchar(10) NOT NULL PRIMARY KEY, txt varchar(60) NULL)
+CREATE TABLE lic_arr (cd varchar(10) NOT NULL PRIMARY KEY, txt varchar(60) NULL)
+CREATE TABLE mal_arr (cd varchar(10) NOT NULL PRIMARY KEY, txt varchar(60) NULL)
+CREATE TABLE pro_arr (cd varchar(10) NOT NULL PRIMARY KEY, txt varchar(60) NULL)
+CREATE TABLE whs_arr (cd varchar(10) NOT NULL PRIMARY KEY, txt varchar(60) NULL)
 CREATE TABLE staname (cd varchar(2) NOT NULL PRIMARY KEY, txt varchar(40) NULL)
 CREATE TABLE sf_medg (link int IDENTITY(1,1) PRIMARY KEY, name varchar(60) NULL, inet_acces bit NOT NULL DEFAULT 1, inactive bit NOT NULL DEFAULT 0)
 CREATE TABLE sf_ins (link int IDENTITY(1,1) PRIMARY KEY, name varchar(60) NULL, inet_acces bit NOT NULL DEFAULT 1, inactive bit NOT NULL DEFAULT 0)
