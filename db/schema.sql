@@ -32,7 +32,9 @@ CREATE TABLE sysmsl2 (
     EmailSubj varchar(255) NULL,
     EmailMess varchar(max) NULL,
     ITPPass varchar(100) NULL,
-    ITPPassChanged bit NOT NULL DEFAULT 0
+    ITPPassChanged bit NOT NULL DEFAULT 0,
+    exportPath varchar(255) NULL,
+    exportHTTPPath varchar(255) NULL
 )
 
 CREATE TABLE sysmsl3 (
@@ -97,7 +99,8 @@ CREATE TABLE rs_field (
     rec_type char(1) NULL,
     hard_filt bit NOT NULL DEFAULT 0,
     help_table varchar(30) NULL,
-    sort_command varchar(max) NULL
+    sort_command varchar(max) NULL,
+    imp_name varchar(60) NULL
 )
 
 CREATE TABLE rs_sprel (
@@ -121,7 +124,8 @@ CREATE TABLE rs_real (
     l_rs_area int NULL,
     fac_cd varchar(10) NULL,
     runamount int NULL,
-    last_run datetime NULL
+    last_run datetime NULL,
+    full_name varchar(100) NULL
 )
 
 CREATE TABLE rs_filt (
@@ -180,6 +184,49 @@ CREATE TABLE template_list (
     link int IDENTITY(1,1) PRIMARY KEY,
     title varchar(100) NULL,
     code varchar(max) NULL
+)
+
+-- Flat-file exports: the file (type 1 fixed width, 2 delimited) and its fields
+CREATE TABLE exports (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    full_name varchar(60) NULL,
+    type char(1) NULL,
+    delimiter varchar(10) NULL,
+    out_name varchar(255) NULL,
+    addnew bit NOT NULL DEFAULT 1,
+    begining varchar(max) NULL,
+    ending varchar(max) NULL,
+    mellavexConnect bit NOT NULL DEFAULT 0,
+    ftpencrypt bit NOT NULL DEFAULT 0,
+    filt_var bit NOT NULL DEFAULT 0,
+    expSummary varchar(max) NULL
+)
+
+CREATE TABLE exp_fiel (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    l_exports int NOT NULL,
+    ord int NOT NULL DEFAULT 0,
+    l_rs_field int NULL,
+    rsfield varchar(60) NULL,
+    full_name varchar(255) NULL,
+    len int NOT NULL DEFAULT 0,
+    rmod int NOT NULL DEFAULT 0,
+    amod varchar(20) NULL,
+    vfilter varchar(255) NULL,
+    occurs int NOT NULL DEFAULT 0,
+    l_maps int NULL,
+    convrt varchar(20) NULL,
+    f_mat varchar(20) NULL,
+    xon bit NOT NULL DEFAULT 0,
+    hon bit NOT NULL DEFAULT 0,
+    overrideon bit NOT NULL DEFAULT 0,
+    osch_type varchar(10) NULL
+)
+
+-- Code maps (a code of the program to the code of another system)
+CREATE TABLE maps (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    full_name varchar(60) NULL
 )
 
 -- Letters and their templates

@@ -164,7 +164,7 @@ namespace RennoZa
                             string str16 = str14.Substring(str14.Length - 1);
                             if ((str16 != @"\") && (str16 != "/"))
                             {
-                                str14 = str14 + @"\";
+                                str14 = str14 + Path.DirectorySeparatorChar;
                             }
                         }
                         if (str9.Length > 0)
