@@ -735,6 +735,53 @@ CREATE TABLE rs_brchr (
     inactive bit NOT NULL DEFAULT 0
 )
 
+-- Classes (community education) and their sections; the callers' slots, sessions and referrals are below
+CREATE TABLE rf_class (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    classtitle varchar(60) NULL,
+    l_rs_let int NULL
+)
+
+CREATE TABLE rf_sectn (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    l_rf_class int NULL,
+    sec_title varchar(60) NULL,
+    l_sf_let int NULL,
+    l_rs_email int NULL,
+    l_rs_conf int NULL
+)
+
+-- Meetings and their attendance, and the physicians' schedules (the calendars)
+CREATE TABLE mename (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    me_date datetime NULL
+)
+
+CREATE TABLE drmeet (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    l_mename int NULL,
+    dr_id varchar(20) NULL,
+    dr_name varchar(60) NULL,
+    dte datetime NULL
+)
+
+CREATE TABLE er_tab (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    cd varchar(10) NULL,
+    txt varchar(60) NULL
+)
+
+CREATE TABLE ersched (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    dr_id varchar(20) NULL,
+    er_cd varchar(10) NULL,
+    dte datetime NULL,
+    sttus varchar(10) NULL,
+    start_tm varchar(8) NULL,
+    end_tm varchar(8) NULL,
+    fac_cd varchar(10) NULL
+)
+
 CREATE TABLE rf_tick (
     link int IDENTITY(1,1) PRIMARY KEY,
     l_sf_pop int NULL,
@@ -848,12 +895,15 @@ CREATE TABLE mb_memin (link int IDENTITY(1,1) PRIMARY KEY, l_sf_pop int NULL)
 CREATE TABLE mb_mempg (link int IDENTITY(1,1) PRIMARY KEY, l_patient int NULL)
 CREATE TABLE mb_serv (link int IDENTITY(1,1) PRIMARY KEY, l_sf_pop int NULL)
 CREATE TABLE patmedrec (link int IDENTITY(1,1) PRIMARY KEY, l_patient int NULL)
-CREATE TABLE rf_sess (link int IDENTITY(1,1) PRIMARY KEY, l_sf_pop int NULL)
-CREATE TABLE rf_sslot (link int IDENTITY(1,1) PRIMARY KEY, l_sf_pop int NULL)
+CREATE TABLE rf_sess (link int IDENTITY(1,1) PRIMARY KEY, l_sf_pop int NULL,
+    refer_dt datetime NULL, l_let_call int NULL, l_let_pat int NULL, call_sent bit NOT NULL DEFAULT 0)
+CREATE TABLE rf_sslot (link int IDENTITY(1,1) PRIMARY KEY, l_sf_pop int NULL,
+    l_rf_sectn int NULL, enroll_dt datetime NULL, lettersent bit NOT NULL DEFAULT 0, emailSent bit NOT NULL DEFAULT 0, confSent bit NOT NULL DEFAULT 0, date_conf_sent datetime NULL)
 CREATE TABLE sf_hist (link int IDENTITY(1,1) PRIMARY KEY, l_patient int NULL)
 CREATE TABLE sf_rela (link int IDENTITY(1,1) PRIMARY KEY, l_patient int NULL, l_patient_2 int NULL)
 CREATE TABLE visitor (link int IDENTITY(1,1) PRIMARY KEY, l_patient int NULL)
-CREATE TABLE rf_ref (link int IDENTITY(1,1) PRIMARY KEY, l_pop_call int NULL, l_pop_pat int NULL)
+CREATE TABLE rf_ref (link int IDENTITY(1,1) PRIMARY KEY, l_pop_call int NULL, l_pop_pat int NULL,
+    l_rf_sess int NULL, l_rf_class int NULL, lettersent bit NOT NULL DEFAULT 0)
 
 INSERT INTO TimeZoneList (TimeZoneID, TimeZoneName, offsetFromServer) VALUES (1, 'Server time', 0)
 INSERT INTO sysmsl (rptoutfolder) VALUES ('')

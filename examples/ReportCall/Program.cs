@@ -20,7 +20,7 @@ namespace ReportCall
                     + "  letter      l_rs_let l_rs_real initials [otherData]\n"
                     + "  verify      l_rs_let l_rs_real initials l_syslogin fac_cd typeOfSourceRecord\n"
                     + "  export      l_exports l_rs_real initials [l_syslogin] [fac_cd]\n"
-                    + "  report      reportType l_report l_rs_real filtType [otherData]\n"
+                    + "  report      reportType l_report l_rs_real filtType [otherData] [header] [buffer]\n"
                     + "  oppe        link [l_syslogin] [fac_cd]");
                 return 2;
             }
@@ -50,7 +50,7 @@ namespace ReportCall
                     Console.WriteLine(list.genExport(server, database, arg(0), arg(2), arg(3), arg(4), int.Parse(arg(1))));
                     break;
                 case "report":
-                    Console.WriteLine(list.Execute(server, database, int.Parse(arg(2)), int.Parse(arg(3)), arg(0), int.Parse(arg(1)), "", "", "", "", arg(4), 0));
+                    Console.WriteLine(list.Execute(server, database, int.Parse(arg(2)), int.Parse(arg(3)), arg(0), int.Parse(arg(1)), arg(5), arg(6), "", "", arg(4), 0));
                     break;
                 case "oppe":
                     Console.WriteLine(new OppeCalculator(server, database, arg(1), arg(2)).Calculate(int.Parse(arg(0))));

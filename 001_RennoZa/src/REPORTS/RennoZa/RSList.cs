@@ -472,7 +472,7 @@ namespace RennoZa
                 lclsDate2 = lclsDate2.AddDays(1.0);
                 lclsTemp = lclsDate2.ToString();
                 nowMon = lclsDate2.Month;
-                if (nowMon > thisMonth)
+                if (nowMon != thisMonth)
                     break;
                 ++i1;
             }
