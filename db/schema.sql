@@ -489,6 +489,7 @@ CREATE TABLE drname (
     dr_fname varchar(40) NULL,
     dr_lname varchar(40) NULL,
     drtitle varchar(20) NULL,
+    dr_no_ext varchar(20) NULL,
     dr_iname varchar(10) NULL,
     drsuffix varchar(10) NULL,
     email varchar(100) NULL,
@@ -507,7 +508,9 @@ CREATE TABLE stfstatu (
     dr_id varchar(20) NOT NULL,
     fac_cd varchar(10) NOT NULL,
     active123 char(1) NULL,
-    udf1 varchar(20) NULL
+    udf1 varchar(20) NULL,
+    l_secfile int NULL,
+    secnum varchar(10) NULL
 )
 
 CREATE TABLE dr_spec (
@@ -516,7 +519,8 @@ CREATE TABLE dr_spec (
     spec varchar(60) NULL,
     specialty varchar(10) NULL,
     refer bit NOT NULL DEFAULT 1,
-    fac_cd varchar(10) NULL
+    fac_cd varchar(10) NULL,
+    primspec bit NOT NULL DEFAULT 0
 )
 
 -- The physician directory web site: its settings (html_ed, one row a directory code) and what it searches
@@ -735,7 +739,7 @@ CREATE TABLE rs_brchr (
     inactive bit NOT NULL DEFAULT 0
 )
 
--- Classes (community education) and their sections; the callers' slots, sessions and referrals are below
+-- Classes (community education) and their sections; the slots, sessions and referrals are below
 CREATE TABLE rf_class (
     link int IDENTITY(1,1) PRIMARY KEY,
     classtitle varchar(60) NULL,
@@ -751,7 +755,7 @@ CREATE TABLE rf_sectn (
     l_rs_conf int NULL
 )
 
--- Meetings and their attendance, and the physicians' schedules (the calendars)
+-- Meetings and their attendance, and the schedules of the physicians (the calendars)
 CREATE TABLE mename (
     link int IDENTITY(1,1) PRIMARY KEY,
     me_date datetime NULL
@@ -869,7 +873,8 @@ CREATE TABLE admit (
     l_patient int NULL,
     fac_cd varchar(10) NULL,
     adm_dtet datetime NULL,
-    pat_id2 varchar(20) NOT NULL DEFAULT ''
+    pat_id2 varchar(20) NOT NULL DEFAULT '',
+    att_phys varchar(20) NULL
 )
 
 CREATE TABLE proc_pat (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, proc_dtet datetime NULL, proc_code varchar(10) NULL, dr_id varchar(20) NULL)
@@ -886,7 +891,51 @@ CREATE TABLE blooduse (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_p
 CREATE TABLE constay (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL)
 CREATE TABLE pat_tran (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL)
 CREATE TABLE patins (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL)
-CREATE TABLE dr_chk (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_patient int NULL, dr_id varchar(20) NULL, fac_cd varchar(10) NULL)
+CREATE TABLE dr_chk (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_patient int NULL, dr_id varchar(20) NULL, fac_cd varchar(10) NULL,
+    l_chklist int NULL, l_secfile_dept int NULL, secnum varchar(10) NULL, specialty varchar(10) NULL, fdate datetime NULL, tdate datetime NULL,
+    last_calc datetime NULL, serviceCalculate datetime NULL)
+
+-- Checklists (an OPPE profile is one): their items, and the answers and figures of each physician
+CREATE TABLE chklist (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    cd varchar(10) NULL,
+    sch_type varchar(10) NULL
+)
+
+CREATE TABLE chklist_items (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    l_chklist int NOT NULL,
+    item_order int NOT NULL DEFAULT 0,
+    item_col_order int NOT NULL DEFAULT 0,
+    calculate bit NOT NULL DEFAULT 0,
+    output_type int NOT NULL DEFAULT 0,
+    measure_type varchar(10) NULL,
+    l_rs_real_num int NULL,
+    l_rs_real_denom int NULL,
+    num_date_field varchar(60) NULL,
+    denom_date_field varchar(60) NULL,
+    variable varchar(60) NULL,
+    variable_denom varchar(60) NULL,
+    variable_desc varchar(60) NULL,
+    topnum int NULL,
+    sum_num bit NOT NULL DEFAULT 0,
+    sum_denom bit NOT NULL DEFAULT 0
+)
+
+CREATE TABLE dr_chk_items (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    l_dr_chk int NOT NULL,
+    l_chklist_items int NOT NULL,
+    number_response float NULL,
+    date_response datetime NULL,
+    txt varchar(255) NULL,
+    grpCD varchar(60) NULL,
+    debug varchar(max) NULL,
+    added_list varchar(max) NULL,
+    added_list_denom varchar(max) NULL,
+    removed_list varchar(max) NULL,
+    removed_list_denom varchar(max) NULL
+)
 CREATE TABLE complaint (link int IDENTITY(1,1) PRIMARY KEY, l_patient int NULL, l_complainant int NULL)
 CREATE TABLE mb_memaf (link int IDENTITY(1,1) PRIMARY KEY, l_sf_pop int NULL)
 CREATE TABLE mb_memct (link int IDENTITY(1,1) PRIMARY KEY, l_sf_pop int NULL)
@@ -931,6 +980,15 @@ BEGIN
     SET NOCOUNT ON
     EXEC ('UPDATE sysmsl2 SET ' + @inFieldName + ' = ' + @inFieldName + ' + ' + @inQuantity)
     EXEC ('SELECT ' + @inFieldName + ' FROM sysmsl2')
+END
+GO
+
+-- The due date of an item (section and column) of a checklist, in the checklist of one physician.
+CREATE FUNCTION dbo.checkduedate(@l_dr_chk int, @cd varchar(10), @item_order int, @item_col_order int) RETURNS datetime
+AS
+BEGIN
+    RETURN (SELECT max(dci.date_response) FROM dr_chk_items dci JOIN chklist_items ci ON ci.link = dci.l_chklist_items JOIN chklist c ON c.link = ci.l_chklist
+            WHERE dci.l_dr_chk = @l_dr_chk AND c.cd = @cd AND ci.item_order = @item_order AND ci.item_col_order = @item_col_order)
 END
 GO
 

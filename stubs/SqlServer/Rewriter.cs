@@ -180,7 +180,8 @@ namespace SqlServer
                 {
                     ScalarExpression e = ((SelectScalarExpression)node.SelectElements[0]).Expression;
                     Replace(e.StartOffset, 0, "group_concat(");
-                    Replace(End(e), 0, ", '')");
+                    // closed after the closings of the expression's own rewrites
+                    Edits.Add(new Edit { At = End(e), Text = ", '')", Seq = int.MaxValue });
                     int start = Text.LastIndexOf("FOR", node.ForClause.StartOffset, StringComparison.OrdinalIgnoreCase);
                     Replace(start, End(node.ForClause) - start, " ");
                 }
