@@ -602,7 +602,8 @@ CREATE TABLE train (
     fdate datetime NULL,
     tdate datetime NULL,
     position varchar(60) NULL,
-    udf5 varchar(60) NULL
+    udf5 varchar(60) NULL,
+    pict1 varchar(255) NULL
 )
 
 CREATE TABLE educate (
@@ -613,7 +614,8 @@ CREATE TABLE educate (
     fac_cd varchar(10) NOT NULL DEFAULT '',
     fdate datetime NULL,
     tdate datetime NULL,
-    degree varchar(20) NULL
+    degree varchar(20) NULL,
+    pict1 varchar(255) NULL
 )
 
 -- The other records a verification letter is sent about: licences, malpractice cover, references, work history
@@ -625,7 +627,8 @@ CREATE TABLE credent (
     fac_cd varchar(10) NOT NULL DEFAULT '',
     issue_dt datetime NULL,
     lic_date datetime NULL,
-    lic_num varchar(30) NULL
+    lic_num varchar(30) NULL,
+    pict1 varchar(255) NULL
 )
 
 CREATE TABLE carry (
@@ -637,7 +640,8 @@ CREATE TABLE carry (
     enroll_dt datetime NULL,
     expdate datetime NULL,
     policy_no varchar(30) NULL,
-    cover varchar(60) NULL
+    cover varchar(60) NULL,
+    pict1 varchar(255) NULL
 )
 
 CREATE TABLE proref (
@@ -702,6 +706,7 @@ CREATE TABLE zipcodes (
 CREATE TABLE facility (
     link int IDENTITY(1,1) PRIMARY KEY,
     fac_cd varchar(10) NOT NULL,
+    full_name varchar(60) NULL,
     udf1 varchar(20) NULL,
     EmailSubj varchar(255) NULL,
     EmailMess varchar(max) NULL

@@ -1,0 +1,58 @@
+using RennoZa;
+using TelvaVan;
+using Xunit;
+
+namespace Tests
+{
+    // The hard-coded letter variables (variables.getValue), each family through a letter whose template holds it,
+    // merged for Dr. Lee (D1) by a user with access to the facility NORTH.
+    public class HardCodedVariableTests : DatabaseTests
+    {
+        private readonly int filter, user;
+
+        public HardCodedVariableTests()
+        {
+            Sql("insert into drname (dr_id, dr_lname) values ('D1', 'Lee')");
+            Sql("insert into facility (fac_cd, full_name) values ('NORTH', 'North Hospital')");
+            user = ss.Insert_Record("insert into syslogin (initials, levelaccss) values ('AB', '')");
+            Sql("insert into facaccess (l_syslogin, fac_cd) values (" + user + ", 'NORTH')");
+            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_LNAME', 'DRNAME', 'drname.dr_lname', 'drname.dr_lname', 'C')");
+            filter = ss.Insert_Record("insert into rs_real (descript, masterdbf) values ('Lee', 'DRNAME')");
+            Sql("insert into rs_filt (l_rs_real, l_rs_field, full_name, ord, operator, dbf_name, operator2, filt_value) values (" + filter + ", 1, 'DR_LNAME', 1, '', 'DRNAME', '=', 'lee')");
+            new RSFilt().Execute(Database.Server, db + ":FAC_CD=L_SYSLOGIN=", filter, RSFilt.UserRight.Log);
+        }
+
+        // A variable of a table, read by the hard-coded variable's own code.
+        private void Variable(string name, string table, string command)
+        {
+            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('" + name + "', '" + table + "', '" + command + "', '" + command + "', 'C')");
+        }
+
+        // The body of the letter made of the template for D1.
+        private string Letter(string body)
+        {
+            int template = ss.Insert_Record("insert into templates (title, type, code) values ('Letter', 'RTF', '{\\rtf1\\ansi{\\fonttbl{\\f0 Arial;}}\\sectd " + body.Replace("'", "''") + "}')");
+            int letter = ss.Insert_Record("insert into rs_let (full_name, shortname, l_template) values ('Letter', 'LET', " + template + ")");
+            string result = new RSList().genLet(Database.Server, db, letter.ToString(), "AB", filter, "^l_syslogin~" + user, false, false, "", 0, 0);
+            Assert.EndsWith(":0:True:LETTER Reports were created successfully. ", result);
+            string rtf = ss.SimpleSelect("select code from TemporaryRTF where link = " + result.Split(':')[0]).Rows[0][0].ToString();
+            return rtf.Substring(rtf.IndexOf("\\sectd ") + 7).TrimEnd(' ', '}');
+        }
+
+        [Fact]
+        public void Audit_GivesTheOldAndNewValueAndWhatTheChangedRecordIs()
+        {
+            Sql("insert into rs_sprel (dbf_name, to_dbf, sub_dbf, link_from, link_to, ord) values ('DRNAME', 'AUDIT', 'AUDIT', 'dr_id', 'dr_id', 1)");
+            foreach (string name in new[] { "AUDITOLD", "AUDITNEW", "AUDITTYTXT", "AUDITINST", "AUDITPIC" }) Variable(name, "AUDIT", "audit.link");
+            Sql("insert into educ_arr (cd, txt) values ('MED', 'Medical school')");
+            Sql("insert into school (cd, txt) values ('HARV', 'Harvard')");
+            int degree = ss.Insert_Record("insert into educate (dr_id, cd, sch_type, pict1) values ('D1', 'HARV', 'MED', 'diploma.png')");
+            Sql("insert into audit (dbf_name, dr_id, l_fromtablelink, change) values ('EDUCATE', 'D1', " + degree + ", 'degree' + char(13) + char(10) + 'MD' + char(13) + char(10) + 'MD, PhD')");
+
+            string letter = Letter("#AUDITOLD#|#AUDITNEW#|#AUDITTYTXT#|#AUDITINST#|#AUDITPIC#");
+
+            Assert.StartsWith("MD\\par |MD, PhD \\par |Medical school|Harvard|", letter);
+            Assert.Contains("fldinst INCLUDEPICTURE diploma.png", letter);
+        }
+    }
+}
