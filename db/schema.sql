@@ -21,7 +21,11 @@ CREATE TABLE sysmsl (
     print_fac bit NOT NULL DEFAULT 0,
     groupsp int NOT NULL DEFAULT 0,
     dupresend int NOT NULL DEFAULT 0,
-    dupverify int NOT NULL DEFAULT 0
+    dupverify int NOT NULL DEFAULT 0,
+    adm_1_1 varchar(20) NULL, adm_2_1 varchar(20) NULL, adm_3_1 varchar(20) NULL, adm_4_1 varchar(20) NULL,
+    adm_5_1 varchar(20) NULL, adm_6_1 varchar(20) NULL, adm_7_1 varchar(20) NULL, adm_8_1 varchar(20) NULL,
+    adm_1_2 varchar(20) NULL, adm_2_2 varchar(20) NULL, adm_3_2 varchar(20) NULL, adm_4_2 varchar(20) NULL,
+    adm_5_2 varchar(20) NULL, adm_6_2 varchar(20) NULL, adm_7_2 varchar(20) NULL, adm_8_2 varchar(20) NULL
 )
 
 CREATE TABLE sysmsl2 (
@@ -763,7 +767,8 @@ CREATE TABLE rf_sectn (
 -- Meetings and their attendance, and the schedules of the physicians (the calendars)
 CREATE TABLE mename (
     link int IDENTITY(1,1) PRIMARY KEY,
-    me_date datetime NULL
+    me_date datetime NULL,
+    l_meet_grp int NULL
 )
 
 CREATE TABLE drmeet (
@@ -771,7 +776,24 @@ CREATE TABLE drmeet (
     l_mename int NULL,
     dr_id varchar(20) NULL,
     dr_name varchar(60) NULL,
-    dte datetime NULL
+    dte datetime NULL,
+    mtitle varchar(60) NULL,
+    attn varchar(2) NULL,
+    fac_cd varchar(10) NOT NULL DEFAULT ''
+)
+
+CREATE TABLE meet_grp (link int IDENTITY(1,1) PRIMARY KEY, txt varchar(60) NULL)
+CREATE TABLE mestatus (cd varchar(2) NOT NULL PRIMARY KEY, txt varchar(40) NULL)
+
+-- The attendance of each physician by meeting and status, counted (MEETINGS)
+CREATE TABLE hlsmecat (
+    dr_id varchar(20) NOT NULL,
+    fac_cd varchar(10) NOT NULL DEFAULT '',
+    full_name varchar(60) NULL,
+    mtitle varchar(60) NULL,
+    txt varchar(40) NULL,
+    bc char(1) NULL,
+    cnt int NOT NULL DEFAULT 0
 )
 
 CREATE TABLE er_tab (
@@ -880,6 +902,21 @@ CREATE TABLE admit (
     adm_dtet datetime NULL,
     pat_id2 varchar(20) NOT NULL DEFAULT '',
     att_phys varchar(20) NULL
+)
+
+-- Admission statistics of a physician by period (ADMITHIST)
+CREATE TABLE aihis (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    dr_id varchar(20) NOT NULL,
+    fac_cd varchar(10) NOT NULL DEFAULT '',
+    dd datetime NULL,
+    ap int NOT NULL DEFAULT 0,
+    ao int NOT NULL DEFAULT 0,
+    adis int NOT NULL DEFAULT 0,
+    aser int NOT NULL DEFAULT 0,
+    acon int NOT NULL DEFAULT 0,
+    pt_days int NOT NULL DEFAULT 0,
+    alos float NOT NULL DEFAULT 0
 )
 
 CREATE TABLE proc_pat (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, proc_dtet datetime NULL, proc_code varchar(10) NULL, dr_id varchar(20) NULL)

@@ -54,5 +54,41 @@ namespace Tests
             Assert.StartsWith("MD\\par |MD, PhD \\par |Medical school|Harvard|", letter);
             Assert.Contains("fldinst INCLUDEPICTURE diploma.png", letter);
         }
+    
+        [Fact]
+        public void AdmitHist_ListsTheAdmissionsOfThePhysicianAtTheUsersFacilitiesWithTotals()
+        {
+            Variable("ADMITHIST", "DRNAME", "drname.link");
+            Sql("update sysmsl set adm_1_1 = 'Adm', adm_2_1 = 'Obs', adm_7_1 = 'LOS'");
+            Sql("insert into aihis (dr_id, fac_cd, dd, ap, ao, adis, aser, acon, pt_days, alos) values ('D1', 'NORTH', '01/31/2026', 3, 1, 2, 0, 1, 12, 4.5)");
+            Sql("insert into aihis (dr_id, fac_cd, dd, ap, ao, adis, aser, acon, pt_days, alos) values ('D1', 'NORTH', '02/28/2026', 2, 0, 1, 1, 0, 5, 2.5)");
+            Sql("insert into aihis (dr_id, fac_cd, dd, ap, ao, adis, aser, acon, pt_days, alos) values ('D1', 'SOUTH', '02/28/2026', 9, 9, 9, 9, 9, 9, 9)");
+
+            string letter = Letter("#ADMITHIST#");
+
+            Assert.StartsWith("Adm \\tab Obs \\tab ", letter);
+            Assert.Contains("\\par 01/31/2026 \\tab 3 \\tab 1 \\tab 2 \\tab 0 \\tab 1 \\tab 12 \\tab 4.5 \\par 02/28/2026 \\tab 2 ", letter);
+            Assert.EndsWith("\\par TOTAL \\tab 5 \\tab 1 \\tab 3 \\tab 1 \\tab 1 \\tab 17 \\tab 7 \\par", letter);
+        }
+    
+        [Fact]
+        public void Meetings_GiveTheAttendanceOfThePhysician()
+        {
+            Variable("MEETRPT", "DRNAME", "drname.link");
+            Variable("MEETRPTGRP", "DRNAME", "drname.link");
+            Variable("MEETINGS", "DRNAME", "drname.dr_id");
+            int staff = ss.Insert_Record("insert into meet_grp (txt) values ('Medical staff')");
+            int meeting = ss.Insert_Record("insert into mename (me_date, l_meet_grp) values ('03/01/2026', " + staff + ")");
+            Sql("insert into drmeet (l_mename, dr_id, dte, mtitle, attn, fac_cd) values (" + meeting + ", 'D1', '03/01/2026', 'Staff', 'P', 'NORTH')");
+            Sql("insert into drmeet (l_mename, dr_id, dte, mtitle, attn, fac_cd) values (" + meeting + ", 'D1', '04/01/2026', 'Staff', 'A', 'NORTH')");
+            Sql("insert into hlsmecat (dr_id, fac_cd, full_name, mtitle, txt, bc, cnt) values ('D1', 'NORTH', 'North Hospital', 'Staff', 'Present', 'Y', 3)");
+            Sql("insert into hlsmecat (dr_id, fac_cd, full_name, mtitle, txt, bc, cnt) values ('D1', 'NORTH', 'North Hospital', 'Staff', 'Absent', 'Y', 1)");
+
+            string[] letter = Letter("#MEETRPT#|#MEETRPTGRP#|#MEETINGS#").Split('|');
+
+            Assert.Equal("North Hospital:Staff \\tab 1/2 \\tab  \\tab 50%03/01/2026 P\\par \\tab \\tab 04/01/2026 A \\par ", letter[0]);
+            Assert.StartsWith("North Hospital:Medical staff \\tab 1/2 ", letter[1]);
+            Assert.Equal("North Hospital\\par Staff\\tab  TOTAL = 4\\par 25.00%\\tab Absent\\tab 1\\par 75.00%\\tab Present\\tab 3\\par", letter[2]);
+        }
     }
 }

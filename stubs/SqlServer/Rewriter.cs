@@ -190,7 +190,9 @@ namespace SqlServer
             // ScriptDom's EXISTS predicate may start at its subquery
             public override void Visit(ExistsPredicate node)
             {
-                if (string.Compare(Text, node.StartOffset, "EXISTS", 0, 6, StringComparison.OrdinalIgnoreCase) != 0) Replace(node.StartOffset, 0, "EXISTS ");
+                string before = Text.Substring(0, node.StartOffset).TrimEnd();
+                if (string.Compare(Text, node.StartOffset, "EXISTS", 0, 6, StringComparison.OrdinalIgnoreCase) != 0 && !before.EndsWith("EXISTS", StringComparison.OrdinalIgnoreCase))
+                    Replace(node.StartOffset, 0, "EXISTS ");
             }
 
             public override void Visit(DropIndexStatement node)
