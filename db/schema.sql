@@ -935,13 +935,16 @@ CREATE TABLE pat_tran (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL)
 CREATE TABLE patins (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL)
 CREATE TABLE dr_chk (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_patient int NULL, dr_id varchar(20) NULL, fac_cd varchar(10) NULL,
     l_chklist int NULL, l_secfile_dept int NULL, secnum varchar(10) NULL, specialty varchar(10) NULL, fdate datetime NULL, tdate datetime NULL,
-    last_calc datetime NULL, serviceCalculate datetime NULL)
+    last_calc datetime NULL, serviceCalculate datetime NULL, chk_cd varchar(10) NULL, cl1 datetime NULL, cl2 datetime NULL, cl3 datetime NULL)
 
 -- Checklists (an OPPE profile is one): their items, and the answers and figures of each physician
 CREATE TABLE chklist (
     link int IDENTITY(1,1) PRIMARY KEY,
     cd varchar(10) NULL,
-    sch_type varchar(10) NULL
+    sch_type varchar(10) NULL,
+    f_start1 int NOT NULL DEFAULT 0, due1 int NOT NULL DEFAULT 0,
+    f_start2 int NOT NULL DEFAULT 0, due2 int NOT NULL DEFAULT 0,
+    f_start3 int NOT NULL DEFAULT 0, due3 int NOT NULL DEFAULT 0
 )
 
 CREATE TABLE chklist_items (

@@ -90,5 +90,18 @@ namespace Tests
             Assert.StartsWith("North Hospital:Medical staff \\tab 1/2 ", letter[1]);
             Assert.Equal("North Hospital\\par Staff\\tab  TOTAL = 4\\par 25.00%\\tab Absent\\tab 1\\par 75.00%\\tab Present\\tab 3\\par", letter[2]);
         }
+    
+        [Fact]
+        public void CheckListDue_GivesTheDueDateOfAStepOfTheChecklist()
+        {
+            Variable("CHKLIST1", "DRNAME", "drname.dr_id");
+            Variable("CHKLIST2", "DRNAME", "drname.dr_id");
+            Sql("insert into chklist (cd, f_start1, due2) values ('REAPP', 10, 30)");
+            Sql("insert into dr_chk (dr_id, chk_cd, fac_cd, cl1) values ('D1', 'REAPP', 'NORTH', '01/01/2026')");
+
+            string letter = Letter("#CHKLIST1:'REAPP'#|#CHKLIST2:'REAPP'#|#CHKLIST2#");
+
+            Assert.Equal("01/11/2026|01/31/2026|missing checklist code", letter);
+        }
     }
 }

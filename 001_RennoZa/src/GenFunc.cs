@@ -1127,13 +1127,14 @@ namespace RennoZa
 
         // The variables whose value variables.getValue makes.
         private static readonly string[] HardCodedVariables = { "AUDITOLD", "AUDITNEW", "AUDITTYTXT", "AUDITINST", "AUDITPIC", "ADMITHIST",
-            "MEETRPT", "MEETRPTTBL", "MEETRPTGRP", "MEETTBLGRP", "PRIVRTF", "BOOKSSTMT", "INSSTMT", "BOOKSPTACT", "MEETINGS", "CHKLISTDUE",
+            "MEETRPT", "MEETRPTTBL", "MEETRPTGRP", "MEETTBLGRP", "PRIVRTF", "BOOKSSTMT", "INSSTMT", "BOOKSPTACT", "MEETINGS",
             "PRIVILEGE", "PRIV1YTXT", "PRIV2YTXT", "PRIV1YMEM", "PRIV2YMEM", "PRIV_ITEMS", "PVITEMSMEM", "PRIV_ITENT",
             "CGROUP-1", "CGROUP-2", "CGROUP-3", "CGROUP-4", "CGROUP-5", "CGROUP-6", "SS_NO", "PAT_SS_NO" };
 
         public static bool IsHardCodedVariable(string cVar)
         {
-            return Array.IndexOf(HardCodedVariables, (cVar ?? "").Trim().ToUpper()) > -1;
+            // CHKLISTn: the due date of step n of a checklist
+            return Array.IndexOf(HardCodedVariables, (cVar ?? "").Trim().ToUpper()) > -1 || Regex.IsMatch((cVar ?? "").Trim(), @"^CHKLIST\d+$", RegexOptions.IgnoreCase);
         }
 
         public static bool IsSSN(string cVar)

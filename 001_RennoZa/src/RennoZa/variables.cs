@@ -147,7 +147,6 @@ namespace RennoZa
                 case "INSSTMT": return BooksStatement(loPubVar, value, FacilityRights, options);
                 case "BOOKSPTACT": return BooksPatientAccount(loPubVar, value, FacilityRights, options);
                 case "MEETINGS": return Meetings(loPubVar, value, FacilityRights, options);
-                case "CHKLISTDUE": return CheckListDue(loPubVar, value, FacilityRights, options, var);
                 case "SS_NO":
                 case "PAT_SS_NO":
                     if (ifEncrypt(loPubVar) && value.Trim().Length == 32)
@@ -155,6 +154,10 @@ namespace RennoZa
                         return loPubVar.oSQL.decryptHex(value.Trim());
                     }
                     return value;
+            }
+            if (System.Text.RegularExpressions.Regex.IsMatch(lcVar, @"^CHKLIST\d+$"))
+            {
+                return CheckListDue(loPubVar, value, FacilityRights, options, lcVar);
             }
             if (lcVar.StartsWith("CGROUP-"))
             {
