@@ -38,7 +38,8 @@ CREATE TABLE sysmsl2 (
     ITPPass varchar(100) NULL,
     ITPPassChanged bit NOT NULL DEFAULT 0,
     exportPath varchar(255) NULL,
-    exportHTTPPath varchar(255) NULL
+    exportHTTPPath varchar(255) NULL,
+    min_amt money NULL, min_per money NULL, fc_amt money NULL, fc_grace int NULL, fc_per money NULL, limit money NULL, cycle int NULL
 )
 
 CREATE TABLE sysmsl3 (
@@ -46,7 +47,10 @@ CREATE TABLE sysmsl3 (
     serverTimeZone int NULL,
     encryptSSN bit NOT NULL DEFAULT 0,
     ccowtoken varchar(100) NULL,
-    skipFax bit NOT NULL DEFAULT 0
+    skipFax bit NOT NULL DEFAULT 0,
+    bb_acc varchar(20) NULL, bb_min varchar(20) NULL, bb_ins varchar(20) NULL, bb_amt money NULL, bb_days int NULL,
+    bb_dunn1 varchar(255) NULL, bb_dunn2 varchar(255) NULL, bb_dunn3 varchar(255) NULL, bb_dunn4 varchar(255) NULL,
+    bb_stub bit NOT NULL DEFAULT 0, bb_hcfa bit NOT NULL DEFAULT 0, bb_mfrname bit NOT NULL DEFAULT 0, bb_diag bit NOT NULL DEFAULT 0, bb_insamt bit NOT NULL DEFAULT 0
 )
 
 CREATE TABLE Mellavex_Version (
@@ -90,8 +94,55 @@ CREATE TABLE patient (
     birthdate datetime NULL,
     gender char(1) NULL,
     lst_md_dt datetime NULL,
-    l_drname int NULL
+    l_drname int NULL,
+    i_name varchar(10) NULL
 )
+
+-- The billing of a patient (the books): the account, its entries, insurance allocations, procedures, appointments
+CREATE TABLE patient2 (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    l_patient int NOT NULL,
+    guarantor int NULL,
+    credit_type bit NOT NULL DEFAULT 0,
+    min_amt money NULL,
+    min_per money NULL,
+    fc_amt money NULL,
+    fc_grace int NULL,
+    fc_per money NULL,
+    collection bit NOT NULL DEFAULT 0,
+    due datetime NULL,
+    statement datetime NULL,
+    doctor_eye varchar(20) NULL,
+    recall_nm1 int NOT NULL DEFAULT 0
+)
+
+CREATE TABLE books (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    l_patient int NOT NULL,
+    tsn varchar(20) NULL,
+    init_ varchar(5) NULL,
+    type varchar(12) NULL,
+    desc_ varchar(60) NULL,
+    amount money NULL,
+    due money NULL,
+    idue money NULL,
+    ddue money NULL,
+    payment money NULL,
+    billed datetime NULL,
+    serv_date datetime NULL,
+    dr_id varchar(20) NULL,
+    proc_code varchar(10) NULL,
+    hold varchar(1) NULL,
+    diag_lst varchar(4) NULL,
+    diag1_code varchar(10) NULL,
+    diag2_code varchar(10) NULL,
+    diag3_code varchar(10) NULL,
+    diag4_code varchar(10) NULL
+)
+
+CREATE TABLE alocpaym (link int IDENTITY(1,1) PRIMARY KEY, paymtsn varchar(20) NULL, aloc_amt money NULL, ins bit NOT NULL DEFAULT 0)
+CREATE TABLE tb_proc (link int IDENTITY(1,1) PRIMARY KEY, cd varchar(10) NOT NULL, proc_type varchar(10) NULL, mfr varchar(40) NULL, hcfa_code varchar(10) NULL)
+CREATE TABLE schedule_eye (link int IDENTITY(1,1) PRIMARY KEY, l_patient int NOT NULL, date datetime NULL)
 
 -- The report engine: its variables, the routes between tables, rights and results
 CREATE TABLE rs_field (

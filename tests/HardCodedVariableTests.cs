@@ -28,12 +28,12 @@ namespace Tests
             Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('" + name + "', '" + table + "', '" + command + "', '" + command + "', 'C')");
         }
 
-        // The body of the letter made of the template for D1.
-        private string Letter(string body)
+        // The body of the letter made of the template for D1 (or the records of another filter).
+        private string Letter(string body, int records = 0)
         {
             int template = ss.Insert_Record("insert into templates (title, type, code) values ('Letter', 'RTF', '{\\rtf1\\ansi{\\fonttbl{\\f0 Arial;}}\\sectd " + body.Replace("'", "''") + "}')");
             int letter = ss.Insert_Record("insert into rs_let (full_name, shortname, l_template) values ('Letter', 'LET', " + template + ")");
-            string result = new RSList().genLet(Database.Server, db, letter.ToString(), "AB", filter, "^l_syslogin~" + user, false, false, "", 0, 0);
+            string result = new RSList().genLet(Database.Server, db, letter.ToString(), "AB", records == 0 ? filter : records, "^l_syslogin~" + user, false, false, "", 0, 0);
             Assert.EndsWith(":0:True:LETTER Reports were created successfully. ", result);
             string rtf = ss.SimpleSelect("select code from TemporaryRTF where link = " + result.Split(':')[0]).Rows[0][0].ToString();
             return rtf.Substring(rtf.IndexOf("\\sectd ") + 7).TrimEnd(' ', '}');
@@ -102,6 +102,28 @@ namespace Tests
             string letter = Letter("#CHKLIST1:'REAPP'#|#CHKLIST2:'REAPP'#|#CHKLIST2#");
 
             Assert.Equal("01/11/2026|01/31/2026|missing checklist code", letter);
+        }
+    
+        [Fact]
+        public void Books_GiveTheStatementAndTheAccountOfThePatient()
+        {
+            Variable("BOOKSSTMT", "PATIENT", "patient.link");
+            Variable("BOOKSPTACT", "PATIENT", "patient.link");
+            int patient = ss.Insert_Record("insert into patient (first_name, last_name) values ('Ann', 'Kim')");
+            Sql("insert into patient2 (l_patient) values (" + patient + ")");
+            Sql("update sysmsl2 set cycle = 30");
+            Sql("insert into books (l_patient, tsn, init_, type, desc_, proc_code, amount, due, serv_date) values (" + patient + ", '20260105-00001', 'AK', 'P/M Chrg:', '92004 Eye exam', '92004', 120, 120, getdate() - 5)");
+            Sql("insert into books (l_patient, tsn, init_, type, desc_, amount, due, serv_date) values (" + patient + ", '20260105-00002', 'AK', 'Payment:', 'Check', -20, -20, getdate() - 2)");
+            int records = ss.Insert_Record("insert into rs_real (descript, masterdbf) values ('Kim', 'PATIENT')");
+            new RSFilt().Execute(Database.Server, db + ":FAC_CD=L_SYSLOGIN=", records, RSFilt.UserRight.Log);
+
+            string[] letter = Letter("#BOOKSPTACT#~~#BOOKSSTMT#", records).Split(new[] { "~~" }, System.StringSplitOptions.None);
+
+            Assert.Contains("Patient Balance|*</align-right>*|      100.00\\par|*<align-right>*|Minimum Payment|*</align-right>*|      100.00\\par", letter[0]);
+            Assert.Contains("\\cell AK\\cell P/M Chrg:\\cell Eye exam\\cell |*<align-right>*|120.00|*</align-right>*|\\cell \\cell |*<align-right>*|120.00|*</align-right>*|", letter[1]);
+            Assert.Contains("\\cell AK\\cell Payment:\\cell Check\\cell \\cell |*<align-right>*|-20.00|*</align-right>*|\\cell |*<align-right>*|100.00|*</align-right>*|", letter[1]);
+            Assert.Contains("|*<b>*|Patient Balance     |*</b>*|     100.00\\par", letter[1]);
+            Assert.Empty(ss.SimpleSelect("select link from books where billed is null").Rows);
         }
     }
 }

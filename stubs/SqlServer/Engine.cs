@@ -214,7 +214,7 @@ namespace SqlServer
             }
             else if (st is SelectStatement)
             {
-                Result r = Query(Rewriter.Rewrite(st, sc.Text, this, null), sc, true);
+                Result r = Query(Rewriter.Rewrite(st, sc.Text, this, null), sc, true, TypeHints((SelectStatement)st));
                 r.Count = r.Rows.Count;
                 sc.Outcome.Results.Add(r);
             }
@@ -319,7 +319,52 @@ namespace SqlServer
             return v;
         }
 
-        private Result Query(string sql, Scope sc, bool rows)
+        // The declared types of the select list's ISNULL(column, …) and (SELECT column …), which SQLite does not give:
+        // T-SQL types them as the column.
+        private List<string> TypeHints(SelectStatement st)
+        {
+            QuerySpecification qs = st.QueryExpression as QuerySpecification;
+            if (qs == null || qs.SelectElements.Any(e => !(e is SelectScalarExpression))) return null;
+            return qs.SelectElements.Select(e => TypeOf(((SelectScalarExpression)e).Expression, qs)).ToList();
+        }
+
+        private string TypeOf(ScalarExpression e, QuerySpecification qs)
+        {
+            FunctionCall f = e as FunctionCall;
+            if (f != null && (f.FunctionName.Value.ToLowerInvariant() == "isnull" || f.FunctionName.Value.ToLowerInvariant() == "coalesce") && f.Parameters.Count > 0)
+                return TypeOf(f.Parameters[0], qs);
+            if (e is ParenthesisExpression) return TypeOf(((ParenthesisExpression)e).Expression, qs);
+            ScalarSubquery sub = e as ScalarSubquery;
+            QuerySpecification inner = sub == null ? null : sub.QueryExpression as QuerySpecification;
+            if (inner != null && inner.SelectElements.Count == 1 && inner.SelectElements[0] is SelectScalarExpression)
+                return TypeOf(((SelectScalarExpression)inner.SelectElements[0]).Expression, inner);
+            ColumnReferenceExpression c = e as ColumnReferenceExpression;
+            if (c == null || c.MultiPartIdentifier == null || qs.FromClause == null) return null;
+            IList<Identifier> ids = c.MultiPartIdentifier.Identifiers;
+            string qualifier = ids.Count > 1 ? ids[ids.Count - 2].Value : null;
+            foreach (NamedTableReference t in qs.FromClause.TableReferences.SelectMany(Tables))
+            {
+                string name = t.SchemaObject.BaseIdentifier.Value;
+                if (qualifier != null && !string.Equals(qualifier, name, StringComparison.OrdinalIgnoreCase) && (t.Alias == null || !string.Equals(qualifier, t.Alias.Value, StringComparison.OrdinalIgnoreCase))) continue;
+                using (SqliteCommand cmd = new SqliteCommand("SELECT type FROM pragma_table_info(@t) WHERE name = @c COLLATE NOCASE", conn))
+                {
+                    cmd.Parameters.AddWithValue("@t", name);
+                    cmd.Parameters.AddWithValue("@c", ids[ids.Count - 1].Value);
+                    object type = cmd.ExecuteScalar();
+                    if (type != null) return type.ToString().ToLowerInvariant();
+                }
+            }
+            return null;
+        }
+
+        private static IEnumerable<NamedTableReference> Tables(TableReference t)
+        {
+            if (t is NamedTableReference) return new[] { (NamedTableReference)t };
+            if (t is JoinTableReference) return Tables(((JoinTableReference)t).FirstTableReference).Concat(Tables(((JoinTableReference)t).SecondTableReference));
+            return Enumerable.Empty<NamedTableReference>();
+        }
+
+        private Result Query(string sql, Scope sc, bool rows, List<string> hints = null)
         {
             using (SqliteCommand c = new SqliteCommand(sql, conn))
             {
@@ -334,7 +379,7 @@ namespace SqlServer
                 try
                 {
                     if (!rows) { c.ExecuteNonQuery(); return null; }
-                    using (SqliteDataReader r = c.ExecuteReader()) return Read(r);
+                    using (SqliteDataReader r = c.ExecuteReader()) return Read(r, hints);
                 }
                 catch (SqliteException e)
                 {
@@ -345,7 +390,7 @@ namespace SqlServer
             }
         }
 
-        private static Result Read(SqliteDataReader r)
+        private static Result Read(SqliteDataReader r, List<string> hints)
         {
             Result res = new Result { Columns = new List<Column>() };
             string[] decl = new string[r.FieldCount];
@@ -353,6 +398,7 @@ namespace SqlServer
             {
                 res.Columns.Add(new Column { Name = r.GetName(i) ?? "" });
                 decl[i] = (r.GetDataTypeName(i) ?? "").ToLowerInvariant();
+                if (decl[i].Length == 0 && hints != null && i < hints.Count && hints[i] != null) decl[i] = hints[i];
             }
             while (r.Read())
             {
@@ -367,12 +413,12 @@ namespace SqlServer
                 }
                 res.Rows.Add(row);
             }
-            for (int i = 0; i < res.Columns.Count; i++) Type(res, i, decl[i]);
+            for (int i = 0; i < res.Columns.Count; i++) Type(res, i, decl[i], hints != null && i < hints.Count && hints[i] != null);
             return res;
         }
 
         // The TDS type of a column: from its declared type, else from its values.
-        private static void Type(Result res, int i, string decl)
+        private static void Type(Result res, int i, string decl, bool hinted)
         {
             Column c = res.Columns[i];
             IEnumerable<object> values = res.Rows.Select(row => row[i]).Where(v => v != null && !(v is DBNull));
@@ -410,6 +456,9 @@ namespace SqlServer
                 object v = row[i];
                 if (v == null || v is DBNull) continue;
                 if (c.Tds == 0x6F && !(v is DateTime)) row[i] = Functions.ToDate(v) ?? (object)DBNull.Value;
+                // ISNULL(number, '') of a typed column: the text converted as T-SQL does, '' to 0
+                else if (hinted && v is string && (c.Tds == 0x26 || c.Tds == 0x68 || c.Tds == 0x6A || c.Tds == 0x6D || c.Tds == 0x6E))
+                    row[i] = ((string)v).Trim().Length == 0 ? 0m : Convert.ToDecimal(v, CultureInfo.InvariantCulture);
                 else if (c.Tds == 0xE7 && v is DateTime) row[i] = ((DateTime)v).ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
                 else if (c.Tds == 0xA5 && !(v is byte[])) row[i] = Encoding.UTF8.GetBytes(Convert.ToString(v, CultureInfo.InvariantCulture));
             }

@@ -360,5 +360,20 @@ namespace SqlServer
                 return Str(a[0]) + Str(a[1]);
             }
         }
+
+        // a - b: a datetime less a number of days, else numbers
+        [SqliteFunction(Name = "tsql_sub", Arguments = 2, FuncType = FunctionType.Scalar)]
+        public class TsqlSub : SqliteFunction
+        {
+            public override object Invoke(object[] a)
+            {
+                if (Null(a[0]) || Null(a[1])) return DBNull.Value;
+                string text = Str(a[0]);
+                if ((a[1] is long || a[1] is double) && !(a[0] is long || a[0] is double) && (IsIsoDate(text) || (LooksLikeDate(text) && ToDate(text).HasValue)))
+                    return Iso(ToDate(text).Value.AddDays(-Convert.ToDouble(a[1])));
+                if (a[0] is long && a[1] is long) return (long)a[0] - (long)a[1];
+                return Convert.ToDouble(a[0], CultureInfo.InvariantCulture) - Convert.ToDouble(a[1], CultureInfo.InvariantCulture);
+            }
+        }
     }
 }

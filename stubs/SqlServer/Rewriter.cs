@@ -46,7 +46,7 @@ namespace SqlServer
 
         public static string Rewrite(TSqlFragment f, string text, Engine engine, TSqlFragment drop)
         {
-            Visitor v = new Visitor { Text = text, Engine = engine };
+            Visitor v = new Visitor { Text = text, Engine = engine, Start = f.StartOffset };
             f.Accept(v);
             if (drop != null)
             {
@@ -70,6 +70,7 @@ namespace SqlServer
         {
             public string Text;
             public Engine Engine;
+            public int Start;
             public List<Edit> Edits = new List<Edit>();
 
             public void Replace(int at, int length, string text) { Edits.Add(new Edit { At = at, Length = length, Text = text, Seq = Edits.Count }); }
@@ -120,11 +121,19 @@ namespace SqlServer
 
             public override void Visit(BinaryExpression node)
             {
-                if (node.BinaryExpressionType != BinaryExpressionType.Add) return;
-                Replace(node.StartOffset, 0, "tsql_add(");
-                int plus = Text.IndexOf('+', End(node.FirstExpression));
+                if (node.BinaryExpressionType != BinaryExpressionType.Add && node.BinaryExpressionType != BinaryExpressionType.Subtract) return;
+                bool add = node.BinaryExpressionType == BinaryExpressionType.Add;
+                Replace(node.StartOffset, 0, add ? "tsql_add(" : "tsql_sub(");
+                int plus = Text.IndexOf(add ? '+' : '-', End(node.FirstExpression));
                 Replace(plus, 1, ",");
                 Replace(End(node), 0, ")");
+            }
+
+            // a name that T-SQL allows and SQLite keeps for itself
+            public override void Visit(Identifier node)
+            {
+                if (node.QuoteType == QuoteType.NotQuoted && (node.Value.ToUpperInvariant() == "LIMIT" || node.Value.ToUpperInvariant() == "OFFSET"))
+                    Replace(node, "\"" + node.Value + "\"");
             }
 
             // SELECT identity(type, seed, step) AS c INTO t: the row's number
@@ -191,7 +200,8 @@ namespace SqlServer
             public override void Visit(ExistsPredicate node)
             {
                 string before = Text.Substring(0, node.StartOffset).TrimEnd();
-                if (string.Compare(Text, node.StartOffset, "EXISTS", 0, 6, StringComparison.OrdinalIgnoreCase) != 0 && !before.EndsWith("EXISTS", StringComparison.OrdinalIgnoreCase))
+                if (string.Compare(Text, node.StartOffset, "EXISTS", 0, 6, StringComparison.OrdinalIgnoreCase) != 0
+                    && !(before.EndsWith("EXISTS", StringComparison.OrdinalIgnoreCase) && before.Length - 6 >= Start))
                     Replace(node.StartOffset, 0, "EXISTS ");
             }
 
