@@ -631,7 +631,12 @@ CREATE TABLE address1 (
     tues_hrs varchar(20) NULL,
     wednes_hrs varchar(20) NULL,
     thurs_hrs varchar(20) NULL,
-    fri_hrs varchar(20) NULL
+    fri_hrs varchar(20) NULL,
+    addr varchar(60) NULL,
+    addr2 varchar(60) NULL,
+    city varchar(40) NULL,
+    state varchar(2) NULL,
+    phone varchar(20) NULL
 )
 
 CREATE TABLE addrfactyp (

@@ -125,5 +125,23 @@ namespace Tests
             Assert.Contains("|*<b>*|Patient Balance     |*</b>*|     100.00\\par", letter[1]);
             Assert.Empty(ss.SimpleSelect("select link from books where billed is null").Rows);
         }
+    
+        [Fact]
+        public void ProviderGroup_GivesTheProviderOfAReferralWithItsOfficeAndAppointment()
+        {
+            Sql("insert into rs_sprel (dbf_name, to_dbf, sub_dbf, link_from, link_to, ord) values ('DRNAME', 'RF_TICK', 'RF_TICK', 'link', 'l_drname', 1)");
+            Variable("CGROUP-1", "RF_TICK", "rf_tick.link");
+            Variable("CGROUP-6", "RF_TICK", "rf_tick.link");
+            Sql("update drname set dr_fname = 'Ann', drtitle = 'MD'");
+            Sql("insert into spec_tab (cd, txt) values ('CAR', 'Cardiology')");
+            Sql("insert into sf_doci (dr_id, l_sf_ins, providerno) values ('D1', 3, 'P-77')");
+            int office = ss.Insert_Record("insert into address1 (dr_id, addr, city, state, zip, phone) values ('D1', '1 Main St', 'Boston', 'MA', '02138', '555-0100')");
+            Sql("insert into rf_tick (l_drname, specialty, l_sf_ins, l_sf_docl, app_dtet) values (1, 'CAR', 3, " + office + ", '03/02/2026 09:30')");
+
+            string letter = Letter("#CGROUP-1#~~#CGROUP-6#");
+
+            Assert.Equal("Ann Lee, MD, Cardiology, P-77\\par 555-0100\\par 1 Main St\\par Boston, MA 02138\\par Appointment on 03/02/2026 at 9:30 AM"
+                + "~~Ann Lee, MD, Cardiology\\par Appointment on 03/02/2026 at 9:30 AM", letter);
+        }
     }
 }
