@@ -993,6 +993,56 @@ CREATE TABLE dr_chk (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_pat
     l_chklist int NULL, l_secfile_dept int NULL, secnum varchar(10) NULL, specialty varchar(10) NULL, fdate datetime NULL, tdate datetime NULL,
     last_calc datetime NULL, serviceCalculate datetime NULL, chk_cd varchar(10) NULL, cl1 datetime NULL, cl2 datetime NULL, cl3 datetime NULL)
 
+-- Privileges: the privilege file of a facility (its items and levels of approval), the request of a physician (pvlege) and what was granted
+CREATE TABLE pvfile (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    fac_cd varchar(10) NOT NULL DEFAULT '',
+    l_template int NULL,
+    p1_text varchar(255) NULL,
+    p1_let1 varchar(max) NULL,
+    p1_let2 varchar(max) NULL,
+    title1 varchar(60) NULL,
+    title2 varchar(60) NULL,
+    title3 varchar(60) NULL,
+    r1 varchar(60) NULL, r2 varchar(60) NULL, r3 varchar(60) NULL, r4 varchar(60) NULL, r5 varchar(60) NULL, r6 varchar(60) NULL, r7 varchar(60) NULL, r8 varchar(60) NULL, r9 varchar(60) NULL,
+    s1 datetime NULL, s2 datetime NULL, s3 datetime NULL, s4 datetime NULL, s5 datetime NULL, s6 datetime NULL, s7 datetime NULL, s8 datetime NULL, s9 datetime NULL,
+    t1 bit NOT NULL DEFAULT 0, t2 bit NOT NULL DEFAULT 0, t3 bit NOT NULL DEFAULT 0, t4 bit NOT NULL DEFAULT 0, t5 bit NOT NULL DEFAULT 0, t6 bit NOT NULL DEFAULT 0, t7 bit NOT NULL DEFAULT 0, t8 bit NOT NULL DEFAULT 0, t9 bit NOT NULL DEFAULT 0
+)
+
+CREATE TABLE pvlege (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    l_pvfile int NOT NULL,
+    dr_id varchar(20) NOT NULL,
+    qq0 varchar(255) NULL, qq1 varchar(255) NULL, qq2 varchar(255) NULL, qq3 varchar(255) NULL, qq4 varchar(255) NULL, qq5 varchar(255) NULL, qq6 varchar(255) NULL, qq7 varchar(255) NULL, qq8 varchar(255) NULL, qq9 varchar(255) NULL
+)
+
+CREATE TABLE pvitem (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    l_pvfile int NOT NULL,
+    countv int NOT NULL DEFAULT 0,
+    cd varchar(10) NULL,
+    item_text varchar(max) NULL,
+    tier int NOT NULL DEFAULT 0,
+    prim bit NOT NULL DEFAULT 0,
+    haveans bit NOT NULL DEFAULT 1
+)
+
+CREATE TABLE pvgrant (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    l_pvitem int NOT NULL,
+    l_pvlege int NOT NULL,
+    req_lne varchar(2) NULL,
+    gra_lne varchar(2) NULL,
+    mon_lne varchar(10) NULL,
+    needed int NULL,
+    completed int NULL,
+    datemet datetime NULL,
+    lifetime int NULL,
+    note varchar(max) NULL
+)
+
+CREATE TABLE reason (cd varchar(10) NOT NULL PRIMARY KEY, txt varchar(60) NULL)
+
 -- Checklists (an OPPE profile is one): their items, and the answers and figures of each physician
 CREATE TABLE chklist (
     link int IDENTITY(1,1) PRIMARY KEY,

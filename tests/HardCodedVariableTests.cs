@@ -143,5 +143,29 @@ namespace Tests
             Assert.Equal("Ann Lee, MD, Cardiology, P-77\\par 555-0100\\par 1 Main St\\par Boston, MA 02138\\par Appointment on 03/02/2026 at 9:30 AM"
                 + "~~Ann Lee, MD, Cardiology\\par Appointment on 03/02/2026 at 9:30 AM", letter);
         }
+    
+        [Fact]
+        public void Privileges_GiveTheItemsOfThePhysiciansRequest()
+        {
+            Sql("insert into rs_sprel (dbf_name, to_dbf, sub_dbf, link_from, link_to, ord) values ('DRNAME', 'PVLEGE', 'PVLEGE', 'dr_id', 'dr_id', 1)");
+            Variable("PRIV1YTXT", "PVLEGE", "pvlege.link");
+            Variable("PRIVRTF", "PVLEGE", "pvlege.link");
+            Sql("insert into reason (cd, txt) values ('OK', 'Reviewed')");
+            int form = ss.Insert_Record("insert into templates (title, type, code) values ('Privileges', 'RTF', '{\\rtf1\\ansi{\\fonttbl{\\f0 Arial;}}\\sectd #R1#/#G1#/#M1# #N1#; #R2#/#G2#\\par }')");
+            int file = ss.Insert_Record("insert into pvfile (fac_cd, l_template, p1_text, title1, title2, title3) values ('NORTH', " + form + ", 'Cardiology privileges', 'Requested', 'Granted', 'Monitoring')");
+            int request = ss.Insert_Record("insert into pvlege (l_pvfile, dr_id, qq1) values (" + file + ", 'D1', 'Signed by the chair')");
+            int echo = ss.Insert_Record("insert into pvitem (l_pvfile, countv, item_text, prim) values (" + file + ", 1, 'Echocardiography', 1)");
+            int cath = ss.Insert_Record("insert into pvitem (l_pvfile, countv, item_text, prim) values (" + file + ", 2, 'Catheterization', 1)");
+            Sql("insert into pvgrant (l_pvitem, l_pvlege, req_lne, gra_lne, mon_lne, note) values (" + echo + ", " + request + ", 'Y', 'Y', 'OK', 'Proctored')");
+            Sql("insert into pvgrant (l_pvitem, l_pvlege, req_lne, gra_lne, mon_lne) values (" + cath + ", " + request + ", 'N', 'N', '')");
+
+            string[] letter = Letter("#PRIV1YTXT#~~#PRIVRTF#").Split(new[] { "~~" }, System.StringSplitOptions.None);
+
+            Assert.Contains("\\pard\\intbl Cardiology privileges\\cell ", letter[0]);
+            Assert.Contains("\\pard\\intbl Echocardiography\\cell Y\\cell Y\\cell Reviewed\\cell \\row ", letter[0]);
+            Assert.Contains("\\pard\\intbl Signed by the chair\\cell ", letter[0]);
+            Assert.DoesNotContain("Catheterization", letter[0]);
+            Assert.EndsWith("Y/Y/Reviewed Note:  Proctored; N/N\\par", letter[1]);
+        }
     }
 }

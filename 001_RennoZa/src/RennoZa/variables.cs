@@ -217,6 +217,8 @@ namespace RennoZa
                 loPubVar.cType = lcType;
                 loPubVar.IgnoreCheckHTML = false;
             }
+            // an item's indent and text stand in a table of their own inside the item's cell
+            lcHtml = System.Text.RegularExpressions.Regex.Replace(lcHtml, "<table border=0><tr><td>(.*?)</td><td>(.*?)</td></tr></table>", "$1$2", System.Text.RegularExpressions.RegexOptions.Singleline);
             System.Collections.Generic.List<string[]> laRows = new System.Collections.Generic.List<string[]>();
             int lnCols = 1;
             foreach (System.Text.RegularExpressions.Match loRow in System.Text.RegularExpressions.Regex.Matches(lcHtml, "<tr[^>]*>(.*?)</tr>", System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.IgnoreCase))
