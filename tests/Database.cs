@@ -83,5 +83,14 @@ namespace Tests
         }
 
         protected void Sql(string sql) { ss.ExecCommand2(Database.Server, db, sql); }
+
+        // A variable (rs_field) of a table, read by its command, which is also its field.
+        protected void Variable(string name, string table, string command)
+        {
+            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('" + name + "', '" + table + "', '" + command.Replace("'", "''") + "', '" + command.Replace("'", "''") + "', 'C')");
+        }
+
+        // The table of a filter's records, made as the engine's callers make it.
+        protected void RunFilter(int filter) { new RennoZa.RSFilt().Execute(Database.Server, db + ":FAC_CD=L_SYSLOGIN=", filter, RennoZa.RSFilt.UserRight.Log); }
     }
 }

@@ -26,7 +26,7 @@ namespace Tests
         [Fact]
         public void GetReport_ListsThePhysiciansOfTheLinksInTheContainerTable()
         {
-            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_LNAME', 'DRNAME', 'drname.dr_lname', 'drname.dr_lname', 'C')");
+            Variable("DR_LNAME", "DRNAME", "drname.dr_lname");
             int lee = Physician("Lee"), abel = Physician("Abel");
             Physician("Ray");
             int template = ss.Insert_Record("insert into template_list (title, code) values ('Results', '<html><body><!--Start Listing--><table><!--Start Header--><tr><th>Name</th></tr><!--End Header--><tr><td>#DR_LNAME#</td></tr><!--End Listing--></body></html>')");

@@ -15,16 +15,16 @@ namespace Tests
         {
             Directory.CreateDirectory(folder);
             Sql("update sysmsl2 set exportPath = '" + folder + "', exportHTTPPath = 'http://127.0.0.1/exports'");
-            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_ID', 'DRNAME', 'drname.dr_id', 'drname.dr_id', 'C')");
-            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_LNAME', 'DRNAME', 'drname.dr_lname', 'drname.dr_lname', 'C')");
-            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_TITLE', 'DRNAME', 'drname.drtitle', 'drname.drtitle', 'C')");
+            Variable("DR_ID", "DRNAME", "drname.dr_id");
+            Variable("DR_LNAME", "DRNAME", "drname.dr_lname");
+            Variable("DR_TITLE", "DRNAME", "drname.drtitle");
             foreach (string dr in new[] { "D1:Lee:MD", "D2:Abel:DO", "D3:Ray:MD" })
             {
                 string[] f = dr.Split(':');
                 Sql("insert into drname (dr_id, dr_lname, drtitle) values ('" + f[0] + "', '" + f[1] + "', '" + f[2] + "')");
             }
             filter = ss.Insert_Record("insert into rs_real (full_name, descript, masterdbf) values ('All', 'All', 'DRNAME')");
-            new RSFilt().Execute(Database.Server, db + ":FAC_CD=L_SYSLOGIN=", filter, RSFilt.UserRight.Log);
+            RunFilter(filter);
         }
 
         private int Export(string type, string delimiter, string outName, params string[] fields)

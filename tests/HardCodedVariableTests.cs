@@ -16,16 +16,10 @@ namespace Tests
             Sql("insert into facility (fac_cd, full_name) values ('NORTH', 'North Hospital')");
             user = ss.Insert_Record("insert into syslogin (initials, levelaccss) values ('AB', '')");
             Sql("insert into facaccess (l_syslogin, fac_cd) values (" + user + ", 'NORTH')");
-            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_LNAME', 'DRNAME', 'drname.dr_lname', 'drname.dr_lname', 'C')");
+            Variable("DR_LNAME", "DRNAME", "drname.dr_lname");
             filter = ss.Insert_Record("insert into rs_real (descript, masterdbf) values ('Lee', 'DRNAME')");
             Sql("insert into rs_filt (l_rs_real, l_rs_field, full_name, ord, operator, dbf_name, operator2, filt_value) values (" + filter + ", 1, 'DR_LNAME', 1, '', 'DRNAME', '=', 'lee')");
-            new RSFilt().Execute(Database.Server, db + ":FAC_CD=L_SYSLOGIN=", filter, RSFilt.UserRight.Log);
-        }
-
-        // A variable of a table, read by the hard-coded variable's own code.
-        private void Variable(string name, string table, string command)
-        {
-            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('" + name + "', '" + table + "', '" + command + "', '" + command + "', 'C')");
+            RunFilter(filter);
         }
 
         // The body of the letter made of the template for D1 (or the records of another filter).
@@ -115,7 +109,7 @@ namespace Tests
             Sql("insert into books (l_patient, tsn, init_, type, desc_, proc_code, amount, due, serv_date) values (" + patient + ", '20260105-00001', 'AK', 'P/M Chrg:', '92004 Eye exam', '92004', 120, 120, getdate() - 5)");
             Sql("insert into books (l_patient, tsn, init_, type, desc_, amount, due, serv_date) values (" + patient + ", '20260105-00002', 'AK', 'Payment:', 'Check', -20, -20, getdate() - 2)");
             int records = ss.Insert_Record("insert into rs_real (descript, masterdbf) values ('Kim', 'PATIENT')");
-            new RSFilt().Execute(Database.Server, db + ":FAC_CD=L_SYSLOGIN=", records, RSFilt.UserRight.Log);
+            RunFilter(records);
 
             string[] letter = Letter("#BOOKSPTACT#~~#BOOKSSTMT#", records).Split(new[] { "~~" }, System.StringSplitOptions.None);
 

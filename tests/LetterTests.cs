@@ -15,10 +15,10 @@ namespace Tests
 
         public LetterTests()
         {
-            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_LNAME', 'DRNAME', 'drname.dr_lname', 'drname.dr_lname', 'C')");
-            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_TITLE', 'DRNAME', 'drname.drtitle', 'drname.drtitle', 'C')");
-            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_SPEC', 'DR_SPEC', 'dr_spec.spec', 'dr_spec.spec', 'C')");
-            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_EMAIL', 'DRNAME', 'drname.email', 'drname.email', 'C')");
+            Variable("DR_LNAME", "DRNAME", "drname.dr_lname");
+            Variable("DR_TITLE", "DRNAME", "drname.drtitle");
+            Variable("DR_SPEC", "DR_SPEC", "dr_spec.spec");
+            Variable("DR_EMAIL", "DRNAME", "drname.email");
             Sql("insert into rs_sprel (dbf_name, to_dbf, sub_dbf, link_from, link_to, ord) values ('DRNAME', 'DR_SPEC', 'DR_SPEC', 'dr_id', 'dr_id', 1)");
             Sql("insert into rs_area (dbf_name, descript) values ('DRNAME', 'Physicians')");
             Sql("insert into drname (dr_id, dr_lname, drtitle, email) values ('D1', 'Lee', 'Cardiologist', 'lee@example.org')");
@@ -27,7 +27,7 @@ namespace Tests
             Sql("insert into dr_spec (dr_id, spec) values ('D1', 'Cardiology')");
             filter = ss.Insert_Record("insert into rs_real (descript, masterdbf) values ('Not Ray', 'DRNAME')");
             Sql("insert into rs_filt (l_rs_real, l_rs_field, full_name, ord, operator, dbf_name, operator2, filt_value) values (" + filter + ", 1, 'DR_LNAME', 1, '', 'DRNAME', '#', 'ray')");
-            new RSFilt().Execute(Database.Server, db + ":FAC_CD=L_SYSLOGIN=", filter, RSFilt.UserRight.Log);
+            RunFilter(filter);
         }
 
         private int Letter(string body, string columns = "", string values = "")

@@ -10,9 +10,9 @@ namespace Tests
 
         public ListingTests()
         {
-            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_LNAME', 'DRNAME', 'drname.dr_lname', 'drname.dr_lname', 'C')");
-            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_TITLE', 'DRNAME', 'drname.drtitle', 'drname.drtitle', 'C')");
-            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_SPEC', 'DR_SPEC', 'dr_spec.spec', 'dr_spec.spec', 'C')");
+            Variable("DR_LNAME", "DRNAME", "drname.dr_lname");
+            Variable("DR_TITLE", "DRNAME", "drname.drtitle");
+            Variable("DR_SPEC", "DR_SPEC", "dr_spec.spec");
             Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('NAME_LEN', 'DRNAME', 'len(drname.dr_lname)', 'len(drname.dr_lname)', 'N')");
             Sql("insert into rs_sprel (dbf_name, to_dbf, sub_dbf, link_from, link_to, ord) values ('DRNAME', 'DR_SPEC', 'DR_SPEC', 'dr_id', 'dr_id', 1)");
             Sql("insert into rs_area (dbf_name, descript) values ('DRNAME', 'Physicians')");
@@ -32,7 +32,7 @@ namespace Tests
             Sql("insert into rs_filt (l_rs_real, l_rs_field, full_name, ord, operator, dbf_name, operator2, filt_value) values (" + filter + ", 1, 'DR_LNAME', 1, '', 'DRNAME', '#', 'ray')");
             int template = ss.Insert_Record("insert into template_list (title, code) values ('Staff', '{\\rtf1\\ansi{\\fonttbl{\\f0 Arial;}}\\sectd Physicians\\par \\trowd \\cellx3000\\cellx6000\\cellx9000\\pard\\intbl #DR_LNAME#\\cell #DR_SPEC#\\cell #NAME_LEN:++#\\cell \\row }\\pard End\\par }')");
             int list = ss.Insert_Record("insert into rs_list (full_name, l_template, C37, C40, recordme, p_subtots) values ('Staff list', " + template + ", 'DR_TITLE', 'DR_LNAME', 'T', 1)");
-            new RSFilt().Execute(Database.Server, db + ":FAC_CD=L_SYSLOGIN=", filter, RSFilt.UserRight.Log);
+            RunFilter(filter);
 
             string[] result = new RSList().genList(Database.Server, db, list.ToString(), "AB", "", "", filter).Split(':');
 

@@ -67,7 +67,7 @@ namespace Tests
         {
             int lee = Profile("D1"), abel = Profile("D2");
             int physicians = ss.Insert_Record("insert into rs_real (descript, masterdbf) values ('Staff', 'DRNAME')");
-            new RSFilt().Execute(Database.Server, db + ":FAC_CD=L_SYSLOGIN=", physicians, RSFilt.UserRight.Log);
+            RunFilter(physicians);
 
             Assert.True(new OppeCalculator(Database.Server, db, "", "").FiltCalculate(physicians));
 

@@ -12,8 +12,8 @@ namespace Tests
 
         public RecordFilterTests()
         {
-            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_LNAME', 'DRNAME', 'drname.dr_lname', 'drname.dr_lname', 'C')");
-            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_SPEC', 'DR_SPEC', 'dr_spec.spec', 'dr_spec.spec', 'C')");
+            Variable("DR_LNAME", "DRNAME", "drname.dr_lname");
+            Variable("DR_SPEC", "DR_SPEC", "dr_spec.spec");
             Sql("insert into rs_sprel (dbf_name, to_dbf, sub_dbf, link_from, link_to, ord) values ('DRNAME', 'DR_SPEC', 'DR_SPEC', 'dr_id', 'dr_id', 1)");
             foreach (string dr in new[] { "D1:Lee", "D2:Lee", "D3:Ray", "D4:Lee" })
                 Sql("insert into drname (dr_id, dr_lname) values ('" + dr.Split(':')[0] + "', '" + dr.Split(':')[1] + "')");
@@ -35,7 +35,7 @@ namespace Tests
         [Fact]
         public void Execute_MakesTheFilteredTableAndRecordsTheRun()
         {
-            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_ID', 'DRNAME', 'drname.dr_id', 'drname.dr_id', 'C')");
+            Variable("DR_ID", "DRNAME", "drname.dr_id");
             int filter = ss.Insert_Record("insert into rs_real (descript, masterdbf) values ('Lees D1 to D2', 'DRNAME')");
             Sql("insert into rs_filt (l_rs_real, l_rs_field, full_name, ord, operator, dbf_name, operator2, filt_value) values (" + filter + ", 1, 'DR_LNAME', 1, '', 'DRNAME', '=', 'lee')");
             Sql("insert into rs_filt (l_rs_real, l_rs_field, full_name, ord, operator, dbf_name, operator2, filt_value, filt_value2) values (" + filter + ", 3, 'DR_ID', 2, 'A', 'DRNAME', 'BW', 'd1', 'd2')");

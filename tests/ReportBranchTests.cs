@@ -16,7 +16,7 @@ namespace Tests
         [Fact]
         public void LetterSet_WritesTheLetterOfEachSlotOfTheClassAndMarksItSent()
         {
-            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('PAT_LNAME', 'PATIENT', 'patient.last_name', 'patient.last_name', 'C')");
+            Variable("PAT_LNAME", "PATIENT", "patient.last_name");
             Sql("insert into rs_sprel (dbf_name, to_dbf, sub_dbf, link_from, link_to, ord) values ('RF_SSLOT', 'PATIENT', 'PATIENT', 'l_sf_pop', 'link', 1)");
             int template = ss.Insert_Record("insert into templates (title, type, code) values ('Reminder', 'RTF', '{\\rtf1\\ansi{\\fonttbl{\\f0 Arial;}}\\sectd Dear #PAT_LNAME#, your class starts soon.\\par }')");
             int letter = ss.Insert_Record("insert into rs_let (full_name, shortname, l_template) values ('Class reminder', 'REMIND', " + template + ")");
@@ -45,8 +45,8 @@ namespace Tests
         [Fact]
         public void OnlineForm_MergesTheVariablesOfOneRecord()
         {
-            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_LNAME', 'DRNAME', 'drname.dr_lname', 'drname.dr_lname', 'C')");
-            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_TITLE', 'DRNAME', 'drname.drtitle', 'drname.drtitle', 'C')");
+            Variable("DR_LNAME", "DRNAME", "drname.dr_lname");
+            Variable("DR_TITLE", "DRNAME", "drname.drtitle");
             Sql("insert into drname (dr_id, dr_lname, drtitle) values ('D1', 'Abel', 'md')");
             int lee = ss.Insert_Record("insert into drname (dr_id, dr_lname, drtitle) values ('D2', 'Lee', 'do')");
 
@@ -59,7 +59,7 @@ namespace Tests
         [Fact]
         public void Calendar_PutsTheMeetingsOfTheMonthIntoTheirDays()
         {
-            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('MTG_DR', 'DRMEET', 'drmeet.dr_name', 'drmeet.dr_name', 'C')");
+            Variable("MTG_DR", "DRMEET", "drmeet.dr_name");
             int meeting = ss.Insert_Record("insert into mename (me_date) values ('12/01/2026')");
             Sql("insert into drmeet (l_mename, dr_id, dr_name, dte) values (" + meeting + ", 'D2', 'Dr. Abel', '12/17/2026')");
             Sql("insert into drmeet (l_mename, dr_id, dr_name, dte) values (" + meeting + ", 'D1', 'Dr. Lee', '12/03/2026')");

@@ -12,8 +12,8 @@ namespace Tests
 
         public VerificationLetterTests()
         {
-            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_LNAME', 'DRNAME', 'drname.dr_lname', 'drname.dr_lname', 'C')");
-            Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('EDU_CD', 'EDUCATE', 'educate.cd', 'educate.cd', 'C')");
+            Variable("DR_LNAME", "DRNAME", "drname.dr_lname");
+            Variable("EDU_CD", "EDUCATE", "educate.cd");
             Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('POSTMASTER', 'DRNAME', '''''', '''''', 'C')");
             Sql("insert into rs_sprel (dbf_name, to_dbf, sub_dbf, link_from, link_to, ord) values ('DRNAME', 'EDUCATE', 'EDUCATE', 'dr_id', 'dr_id', 1)");
             Sql("insert into rs_area (dbf_name, descript) values ('DRNAME', 'Physicians')");
@@ -27,7 +27,7 @@ namespace Tests
             Sql("insert into educate (dr_id, cd, sch_type, fac_cd) values ('D2', 'YALE', 'MED', 'NORTH')");
             filter = ss.Insert_Record("insert into rs_real (descript, masterdbf) values ('Lee', 'DRNAME')");
             Sql("insert into rs_filt (l_rs_real, l_rs_field, full_name, ord, operator, dbf_name, operator2, filt_value) values (" + filter + ", 1, 'DR_LNAME', 1, '', 'DRNAME', '=', 'lee')");
-            new RSFilt().Execute(Database.Server, db + ":FAC_CD=L_SYSLOGIN=", filter, RSFilt.UserRight.Log);
+            RunFilter(filter);
         }
 
         [Fact]

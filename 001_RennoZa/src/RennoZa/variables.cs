@@ -155,7 +155,7 @@ namespace RennoZa
                     }
                     return value;
             }
-            if (System.Text.RegularExpressions.Regex.IsMatch(lcVar, @"^CHKLIST\d+$"))
+            if (lcVar.StartsWith("CHKLIST"))
             {
                 return CheckListDue(loPubVar, value, FacilityRights, options, lcVar);
             }
