@@ -50,7 +50,10 @@ CREATE TABLE sysmsl3 (
     skipFax bit NOT NULL DEFAULT 0,
     bb_acc varchar(20) NULL, bb_min varchar(20) NULL, bb_ins varchar(20) NULL, bb_amt money NULL, bb_days int NULL,
     bb_dunn1 varchar(255) NULL, bb_dunn2 varchar(255) NULL, bb_dunn3 varchar(255) NULL, bb_dunn4 varchar(255) NULL,
-    bb_stub bit NOT NULL DEFAULT 0, bb_hcfa bit NOT NULL DEFAULT 0, bb_mfrname bit NOT NULL DEFAULT 0, bb_diag bit NOT NULL DEFAULT 0, bb_insamt bit NOT NULL DEFAULT 0
+    bb_stub bit NOT NULL DEFAULT 0, bb_hcfa bit NOT NULL DEFAULT 0, bb_mfrname bit NOT NULL DEFAULT 0, bb_diag bit NOT NULL DEFAULT 0, bb_insamt bit NOT NULL DEFAULT 0,
+    -- the note template (templates.link) of the notes of each subarea
+    monitor int NULL, blooduse int NULL, caserev int NULL, claims int NULL, druguse int NULL, incident int NULL, infesurv int NULL, pattick int NULL,
+    utlzmgt int NULL, constay int NULL, proc_pat int NULL, admission int NULL, discharge int NULL, consult int NULL, utiladm int NULL, pat_tran int NULL
 )
 
 CREATE TABLE Mellavex_Version (
@@ -95,7 +98,8 @@ CREATE TABLE patient (
     gender char(1) NULL,
     lst_md_dt datetime NULL,
     l_drname int NULL,
-    i_name varchar(10) NULL
+    i_name varchar(10) NULL,
+    notes varchar(max) NULL
 )
 
 -- The billing of a patient (the books): the account, its entries, insurance allocations, procedures, appointments
@@ -492,7 +496,8 @@ CREATE TABLE pattick (
     letrefno int NULL,
     type varchar(10) NULL,
     letterContents varchar(max) NULL,
-    pdfCode varbinary(max) NULL
+    pdfCode varbinary(max) NULL,
+    note varchar(max) NULL
 )
 
 CREATE TABLE rs_area (
@@ -975,23 +980,23 @@ CREATE TABLE aihis (
     alos float NOT NULL DEFAULT 0
 )
 
-CREATE TABLE proc_pat (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, proc_dtet datetime NULL, proc_code varchar(10) NULL, dr_id varchar(20) NULL)
-CREATE TABLE utiladm (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL)
-CREATE TABLE caserev (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL)
-CREATE TABLE claims (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL)
-CREATE TABLE incident (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL)
-CREATE TABLE infesurv (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL)
-CREATE TABLE consult (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL)
-CREATE TABLE monitor (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL)
-CREATE TABLE utlzmgt (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL)
-CREATE TABLE druguse (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL)
-CREATE TABLE blooduse (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL)
-CREATE TABLE constay (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL)
-CREATE TABLE pat_tran (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL)
+CREATE TABLE proc_pat (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, proc_dtet datetime NULL, proc_code varchar(10) NULL, dr_id varchar(20) NULL, note varchar(max) NULL)
+CREATE TABLE utiladm (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, note varchar(max) NULL)
+CREATE TABLE caserev (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL, note varchar(max) NULL)
+CREATE TABLE claims (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL, note varchar(max) NULL)
+CREATE TABLE incident (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL, note varchar(max) NULL)
+CREATE TABLE infesurv (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL, note varchar(max) NULL)
+CREATE TABLE consult (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL, note varchar(max) NULL)
+CREATE TABLE monitor (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL, note varchar(max) NULL)
+CREATE TABLE utlzmgt (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL, note varchar(max) NULL)
+CREATE TABLE druguse (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL, note varchar(max) NULL)
+CREATE TABLE blooduse (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_proc_pat int NULL, note varchar(max) NULL)
+CREATE TABLE constay (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, note varchar(max) NULL)
+CREATE TABLE pat_tran (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, note varchar(max) NULL)
 CREATE TABLE patins (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL)
 CREATE TABLE dr_chk (link int IDENTITY(1,1) PRIMARY KEY, l_admit int NULL, l_patient int NULL, dr_id varchar(20) NULL, fac_cd varchar(10) NULL,
     l_chklist int NULL, l_secfile_dept int NULL, secnum varchar(10) NULL, specialty varchar(10) NULL, fdate datetime NULL, tdate datetime NULL,
-    last_calc datetime NULL, serviceCalculate datetime NULL, chk_cd varchar(10) NULL, cl1 datetime NULL, cl2 datetime NULL, cl3 datetime NULL)
+    last_calc datetime NULL, serviceCalculate datetime NULL, chk_cd varchar(10) NULL, cl1 datetime NULL, cl2 datetime NULL, cl3 datetime NULL, notes varchar(max) NULL)
 
 -- Privileges: the privilege file of a facility (its items and levels of approval), the request of a physician (pvlege) and what was granted
 CREATE TABLE pvfile (

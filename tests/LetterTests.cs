@@ -100,6 +100,23 @@ namespace Tests
         }
 
         [Fact]
+        public void GenLet_FromNotes_MergesTheNoteTemplateOfTheSubareaIntoItsNote()
+        {
+            int letter = Letter("Dear Dr. #DR_LNAME#\\par ");
+            int note = ss.Insert_Record("insert into templates (title, type, code) values ('Consult note', 'RTF', '{\\rtf1\\ansi{\\fonttbl{\\f0 Arial;}}\\sectd Consulted Dr. #DR_LNAME#\\par }')");
+            Sql("update sysmsl3 set consult = " + note);
+            int consult = ss.Insert_Record("insert into consult (l_admit) values (1)");
+
+            string result = new RSList().genLet(Database.Server, db, letter.ToString(), "AB", filter, "", true, true, "consult", consult, 0);
+
+            Assert.EndsWith(":0:True:LETTER Reports were created successfully. ", result);
+            string merged = ss.SimpleSelect("select note from consult where link = " + consult).Rows[0][0].ToString();
+            Assert.Matches(@"^\{\\rtf1.*Consulted Dr\. Lee\\par.*Consulted Dr\. Abel\\par.*\}", merged);
+            Assert.DoesNotContain("Dear", merged);
+            Assert.Equal(merged, ss.SimpleSelect("select code from TemporaryRTF where link = " + result.Split(':')[0]).Rows[0][0]);
+        }
+
+        [Fact]
         public void GenLet_EmbedsThePictureOfAFieldThroughTheFileHandlingService()
         {
             string folder = Path.Combine(Path.GetTempPath(), "images-" + Database.NewName());

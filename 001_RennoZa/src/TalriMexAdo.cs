@@ -190,7 +190,7 @@ namespace RennoZa
                 oVars.oRS2.CacheSize = 100;
                 oVars.oRS2.Open(cCmd, oVars.oConn, CursorTypeEnum.adOpenForwardOnly, LockTypeEnum.adLockReadOnly, 0);
                 int l_template = int.Parse(oVars.oRS2.Fields["l_template"].Value.ToString());
-                oVars.PDF_Format = bool.Parse(oVars.oRS2.Fields["PDF_Format"].Value.ToString());
+                if (cCmd.IndexOf("PDF_Format") > -1) oVars.PDF_Format = bool.Parse(oVars.oRS2.Fields["PDF_Format"].Value.ToString());
                 oVars.l_template = l_template;
                 oVars.oRS2.Close();
 
