@@ -27,7 +27,7 @@ namespace Tests
         {
             int template = ss.Insert_Record("insert into templates (title, type, code) values ('Letter', 'RTF', '{\\rtf1\\ansi{\\fonttbl{\\f0 Arial;}}\\sectd " + body.Replace("'", "''") + "}')");
             int letter = ss.Insert_Record("insert into rs_let (full_name, shortname, l_template) values ('Letter', 'LET', " + template + ")");
-            string result = new RSList().genLet(Database.Server, db, letter.ToString(), "AB", records == 0 ? filter : records, "^l_syslogin~" + user, false, false, "", 0, 0);
+            string result = new RSList { virtualPath = "/" }.genLet(Database.Server, db, letter.ToString(), "AB", records == 0 ? filter : records, "^l_syslogin~" + user, false, false, "", 0, 0);
             Assert.EndsWith(":0:True:LETTER Reports were created successfully. ", result);
             string rtf = ss.SimpleSelect("select code from TemporaryRTF where link = " + result.Split(':')[0]).Rows[0][0].ToString();
             return rtf.Substring(rtf.IndexOf("\\sectd ") + 7).TrimEnd(' ', '}');
@@ -42,11 +42,15 @@ namespace Tests
             Sql("insert into school (cd, txt) values ('HARV', 'Harvard')");
             int degree = ss.Insert_Record("insert into educate (dr_id, cd, sch_type, pict1) values ('D1', 'HARV', 'MED', 'diploma.png')");
             Sql("insert into audit (dbf_name, dr_id, l_fromtablelink, change) values ('EDUCATE', 'D1', " + degree + ", 'degree' + char(13) + char(10) + 'MD' + char(13) + char(10) + 'MD, PhD')");
+            string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "images-" + Database.NewName());
+            System.IO.Directory.CreateDirectory(folder);
+            using (System.Drawing.Bitmap picture = new System.Drawing.Bitmap(2, 1)) picture.Save(System.IO.Path.Combine(folder, "diploma.png"), System.Drawing.Imaging.ImageFormat.Png);
 
-            string letter = Letter("#AUDITOLD#|#AUDITNEW#|#AUDITTYTXT#|#AUDITINST#|#AUDITPIC#");
+            string letter;
+            using (new Service("FileHandling.exe", "--port 14326 --folder " + folder, 14326)) letter = Letter("#AUDITOLD#|#AUDITNEW#|#AUDITTYTXT#|#AUDITINST#|#AUDITPIC#");
 
             Assert.StartsWith("MD\\par |MD, PhD \\par |Medical school|Harvard|", letter);
-            Assert.Contains("fldinst INCLUDEPICTURE diploma.png", letter);
+            Assert.Matches(@"Harvard\|\{\\pict\\pngblip\\picw2\\pich1\\bin 89504E470D0A1A0A[0-9A-F]+\} \\par", letter);
         }
     
         [Fact]
@@ -144,6 +148,8 @@ namespace Tests
             Sql("insert into rs_sprel (dbf_name, to_dbf, sub_dbf, link_from, link_to, ord) values ('DRNAME', 'PVLEGE', 'PVLEGE', 'dr_id', 'dr_id', 1)");
             Variable("PRIV1YTXT", "PVLEGE", "pvlege.link");
             Variable("PRIVRTF", "PVLEGE", "pvlege.link");
+            Variable("PRIVILEGE", "PVLEGE", "pvlege.link");
+            Variable("PRIVALL", "PVLEGE", "pvlege.link");
             Sql("insert into reason (cd, txt) values ('OK', 'Reviewed')");
             int form = ss.Insert_Record("insert into templates (title, type, code) values ('Privileges', 'RTF', '{\\rtf1\\ansi{\\fonttbl{\\f0 Arial;}}\\sectd #R1#/#G1#/#M1# #N1#; #R2#/#G2#\\par }')");
             int file = ss.Insert_Record("insert into pvfile (fac_cd, l_template, p1_text, title1, title2, title3) values ('NORTH', " + form + ", 'Cardiology privileges', 'Requested', 'Granted', 'Monitoring')");
@@ -152,14 +158,26 @@ namespace Tests
             int cath = ss.Insert_Record("insert into pvitem (l_pvfile, countv, item_text, prim) values (" + file + ", 2, 'Catheterization', 1)");
             Sql("insert into pvgrant (l_pvitem, l_pvlege, req_lne, gra_lne, mon_lne, note) values (" + echo + ", " + request + ", 'Y', 'Y', 'OK', 'Proctored')");
             Sql("insert into pvgrant (l_pvitem, l_pvlege, req_lne, gra_lne, mon_lne) values (" + cath + ", " + request + ", 'N', 'N', '')");
+            int lake = ss.Insert_Record("insert into pvfile (fac_cd, l_template, p1_text) values ('LAKE', " + form + ", 'Lake privileges')");
+            int lakeRequest = ss.Insert_Record("insert into pvlege (l_pvfile, dr_id) values (" + lake + ", 'D1')");
+            int lakeItem = ss.Insert_Record("insert into pvitem (l_pvfile, countv, item_text, prim) values (" + lake + ", 1, 'Dialysis', 1)");
+            Sql("insert into pvgrant (l_pvitem, l_pvlege, req_lne, gra_lne, mon_lne) values (" + lakeItem + ", " + lakeRequest + ", 'L', 'L', '')");
 
-            string[] letter = Letter("#PRIV1YTXT#~~#PRIVRTF#").Split(new[] { "~~" }, System.StringSplitOptions.None);
+            string[] letter = Letter("#PRIV1YTXT#~~#PRIVRTF#~~#PRIVILEGE#~~#PRIVALL#").Split(new[] { "~~" }, System.StringSplitOptions.None);
 
             Assert.Contains("\\pard\\intbl Cardiology privileges\\cell ", letter[0]);
+            Assert.Contains("\\pard\\intbl \\cell Requested\\cell Granted\\cell Monitoring\\cell \\row ", letter[0]);
             Assert.Contains("\\pard\\intbl Echocardiography\\cell Y\\cell Y\\cell Reviewed\\cell \\row ", letter[0]);
             Assert.Contains("\\pard\\intbl Signed by the chair\\cell ", letter[0]);
             Assert.DoesNotContain("Catheterization", letter[0]);
-            Assert.EndsWith("Y/Y/Reviewed Note:  Proctored; N/N\\par", letter[1]);
+            Assert.Contains("Y/Y/Reviewed Note:  Proctored; N/N\\par", letter[1]);
+            Assert.DoesNotContain("L/L", letter[1]);
+            foreach (string items in new[] { letter[2], letter[3] })
+            {
+                Assert.Contains("\\pard\\intbl Echocardiography\\cell Y\\cell Y\\cell OK\\cell \\row ", items);
+                Assert.Contains("\\pard\\intbl Catheterization\\cell N\\cell N\\cell \\cell \\row ", items);
+                Assert.DoesNotContain("Lake", items);
+            }
         }
     }
 }

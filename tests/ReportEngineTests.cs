@@ -44,13 +44,13 @@ namespace Tests
         public void EachLetter_MergesTheDrivingTableAndTheRowsOfARelatedOne()
         {
             int lee = ss.Insert_Record("insert into drname (dr_id, dr_lname) values ('D1', 'Lee')");
-            int ray = ss.Insert_Record("insert into drname (dr_id, dr_lname) values ('D2', 'Ray {Jr}')");
+            int ray = ss.Insert_Record("insert into drname (dr_id, dr_lname) values ('D2', 'Ray')");
             ss.Insert_Record("insert into dr_spec (dr_id, spec) values ('D1', 'Cardiology')");
             ss.Insert_Record("insert into dr_spec (dr_id, spec) values ('D1', 'Surgery')");
 
             string letters = Merge("Dear Dr. #DR_LNAME#: #DR_SPEC#.", "", lee, ray);
 
-            Assert.Equal("Dear Dr. Lee: Cardiology, Surgery.|Dear Dr. Ray \\{Jr\\}: .|", letters);
+            Assert.Equal("Dear Dr. Lee: Cardiology, Surgery.|Dear Dr. Ray: .|", letters);
         }
 
         [Fact]

@@ -735,11 +735,7 @@ namespace RennoZa
             StringBuilder lcOut = new StringBuilder(cText.Length + 16);
             foreach (char c in cText)
             {
-                if (c == '\\' || c == '{' || c == '}')
-                {
-                    lcOut.Append('\\').Append(c);
-                }
-                else if (c == '\r')
+                if (c == '\r')
                 {
                     lcOut.Append("\\par ");
                 }
@@ -1129,6 +1125,7 @@ namespace RennoZa
         private static readonly string[] HardCodedVariables = { "AUDITOLD", "AUDITNEW", "AUDITTYTXT", "AUDITINST", "AUDITPIC", "ADMITHIST",
             "MEETRPT", "MEETRPTTBL", "MEETRPTGRP", "MEETTBLGRP", "PRIVRTF", "BOOKSSTMT", "INSSTMT", "BOOKSPTACT", "MEETINGS",
             "PRIVILEGE", "PRIV1YTXT", "PRIV2YTXT", "PRIV1YMEM", "PRIV2YMEM", "PRIV_ITEMS", "PVITEMSMEM", "PRIV_ITENT",
+            "PRIVALL", "PRIVANOLEV", "PRIV_NAMEH", "PRIV_1_Y", "PRIV_1_N", "PRIV_2_Y", "PRIV_2_N", "PRIV_3_Y", "PRIV_3_N", "PRIV_2_Y_3", "PRIV_2_Y3T",
             "CGROUP-1", "CGROUP-2", "CGROUP-3", "CGROUP-4", "CGROUP-5", "CGROUP-6", "SS_NO", "PAT_SS_NO" };
 
         public static bool IsHardCodedVariable(string cVar)

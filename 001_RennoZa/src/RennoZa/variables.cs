@@ -29,7 +29,7 @@ namespace RennoZa
             if (!rsFields.EOF)
             {
                 string fac_filter = "";
-                lcPrivCond = " and exists (select * from facaccess where l_syslogin = " + loPubVar.l_syslogin + " or facaccess.l_syslogin in (select l_groups from group_users where l_syslogin = " + loPubVar.l_syslogin + ") and fac_cd = pvfile.fac_cd) ";
+                lcPrivCond = " and exists (select * from facaccess where (l_syslogin = " + loPubVar.l_syslogin + " or facaccess.l_syslogin in (select l_groups from group_users where l_syslogin = " + loPubVar.l_syslogin + ")) and fac_cd = pvfile.fac_cd) ";
                 if (loPubVar.fac_cd.Trim().Length > 0)
                 {
                     fac_filter = " AND pvfile.fac_cd = '" + loPubVar.fac_cd.Replace("'", "''") + "' ";
@@ -116,7 +116,7 @@ namespace RennoZa
         public string cRowOn = "<tr>";
         public string cRowOff = "</tr>";
         public string cNBSpace = "&nbsp;";
-        public string cEmptyCol = "<td>&nbsp;</td>";
+        public string cEmptyCol = "&nbsp;</td><td>";
         public string cTemp01 = "";
         public string[] cColFillAfter = new string[64];
         public bool bOForms = false;
@@ -197,7 +197,7 @@ namespace RennoZa
         /// </summary>
         private string PrivilegeNew(PublicVars loPubVar, string l_pvlege, string FacilityRights, string Options, string cWhich)
         {
-            return PrivilegeRTF(loPubVar, l_pvlege, FacilityRights, Options, cWhich);
+            return PrivilegeRTF(loPubVar, l_pvlege, FacilityRights, Options, "PRIV_ITEMS");
         }
 
         /// <summary>

@@ -498,9 +498,9 @@ namespace RennoZa
             }
             String joinVar = "";
 
-            String queryFacAcess = " and exists (select * from facaccess where l_syslogin = " + loPubVar.l_syslogin
+            String queryFacAcess = " and exists (select * from facaccess where (l_syslogin = " + loPubVar.l_syslogin
                 + " or facaccess.l_syslogin in (select l_groups from group_users where l_syslogin = " + loPubVar.l_syslogin +
-                ") and fac_cd = pvfile.fac_cd) ";
+                ")) and fac_cd = pvfile.fac_cd) ";
 
             String whereVar = "";
             if (loPubVar.fac_cd.Trim().Length > 0)
