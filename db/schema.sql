@@ -51,9 +51,16 @@ CREATE TABLE sysmsl3 (
     bb_acc varchar(20) NULL, bb_min varchar(20) NULL, bb_ins varchar(20) NULL, bb_amt money NULL, bb_days int NULL,
     bb_dunn1 varchar(255) NULL, bb_dunn2 varchar(255) NULL, bb_dunn3 varchar(255) NULL, bb_dunn4 varchar(255) NULL,
     bb_stub bit NOT NULL DEFAULT 0, bb_hcfa bit NOT NULL DEFAULT 0, bb_mfrname bit NOT NULL DEFAULT 0, bb_diag bit NOT NULL DEFAULT 0, bb_insamt bit NOT NULL DEFAULT 0,
+    npdbsqlfolder varchar(255) NULL,
     -- the note template (templates.link) of the notes of each subarea
     monitor int NULL, blooduse int NULL, caserev int NULL, claims int NULL, druguse int NULL, incident int NULL, infesurv int NULL, pattick int NULL,
     utlzmgt int NULL, constay int NULL, proc_pat int NULL, admission int NULL, discharge int NULL, consult int NULL, utiladm int NULL, pat_tran int NULL
+)
+
+-- The errors of the NPDB ITP program Encode by its exit code
+CREATE TABLE npdb_itp_errors (
+    code int NOT NULL PRIMARY KEY,
+    descript varchar(255) NULL
 )
 
 CREATE TABLE Mellavex_Version (
@@ -570,7 +577,13 @@ CREATE TABLE stfstatu (
     active123 char(1) NULL,
     udf1 varchar(20) NULL,
     l_secfile int NULL,
-    secnum varchar(10) NULL
+    secnum varchar(10) NULL,
+    ss_no varchar(32) NULL
+)
+
+CREATE TABLE cme_speaker (
+    link int IDENTITY(1,1) PRIMARY KEY,
+    ss_no varchar(32) NULL
 )
 
 CREATE TABLE dr_spec (

@@ -43,6 +43,15 @@ namespace Tests
         }
 
         [Fact]
+        public void CheckMasterBrand_AnswersFalseForALicenceOfNoMasterDatabase()
+        {
+            ss.ExecCommand2("delete from Mellavex_Version");
+            ss.ExecCommand2("insert into Mellavex_Version (version, license) values ('8.1', 'callChgHospL=1;EyeComL=0')");
+
+            Assert.False(Session().CheckMasterBrand());
+        }
+
+        [Fact]
         public void TempSessionVars_AreSavedReadAndDeleted()
         {
             ss.ExecCommand2("delete from active_user");

@@ -1,5 +1,7 @@
 using System.Data;
 using System.Data.SqlClient;
+using System.Diagnostics;
+using System.IO;
 using TelvaVan;
 using Xunit;
 
@@ -66,6 +68,77 @@ namespace Tests
             DataTable plain = ss.SimpleSelect("select first_name, ss_no from patient where ss_no = '123456789'");
             Assert.Equal("123456789", plain.Rows[0]["ss_no"]);
             Assert.Equal("Gus", plain.Rows[0]["first_name"]);
+        }
+
+        [Fact]
+        public void EncrDecr_TurnsTheStoredSsnsIntoHexAndBack()
+        {
+            int patient = ss.Insert_Record("insert into patient (first_name, ss_no) values ('Jo', '111223333')");
+            int staff = ss.Insert_Record("insert into stfstatu (dr_id, fac_cd, ss_no) values ('D1', 'NORTH', '444556666')");
+            ss.Insert_Record("insert into cme_speaker (ss_no) values ('')");
+
+            Assert.Equal("All SSNs are now encrypted", ss.EncrDecr("1"));
+            string stored = ss.SimpleSelect("select ss_no from stfstatu where link = " + staff).Rows[0][0].ToString();
+            Assert.Equal("444556666", new AlneVia.AES().decryptHex(stored));
+            Assert.Equal(32, ss.SimpleSelect("select ss_no from patient where link = " + patient).Rows[0][0].ToString().Length);
+
+            Assert.Equal("All SSNs are now decrypted", ss.EncrDecr("0"));
+            Assert.Equal("111223333", ss.SimpleSelect("select ss_no from patient where link = " + patient).Rows[0][0]);
+            Assert.Equal("444556666", ss.SimpleSelect("select ss_no from stfstatu where link = " + staff).Rows[0][0]);
+            Assert.Equal("", ss.SimpleSelect("select ss_no from cme_speaker").Rows[0][0]);
+        }
+
+        [Fact]
+        public void SendEmail_DeliversAndTellsTheSenderOfTheRecipientsThatAreNotAddresses()
+        {
+            using (Mailbox mail = new Mailbox())
+            {
+                Assert.True(ss.sendEmail("127.0.0.1", "ann@example.org; bob@", "office@example.org", "Reappointment", "Your file is due.", null, false));
+                Assert.True(ss.sendEmail("127.0.0.1", "cy@example.org", "office@example.org", "Meeting", "Friday", null, false, "", "dee@example.org"));
+
+                string[] messages = mail.Messages();
+                Assert.Equal(3, messages.Length);
+                Assert.Contains("To: ann@example.org", messages[0]);
+                Assert.Contains("Your file is due.", messages[0]);
+                Assert.Contains("To: office@example.org", messages[1]);
+                Assert.Contains("Undeliverable: Reappointment", messages[1]);
+                Assert.Contains("bob@", messages[1]);
+                Assert.Contains("X-RcptTo: cy@example.org, dee@example.org", messages[2]);
+            }
+        }
+
+        [Fact]
+        public void CheckAccess_AcceptsAFolderThatIsThereAndRefusesAMissingOne()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Database.NewName());
+            Directory.CreateDirectory(folder);
+            string missing = Path.Combine(folder, "missing");
+
+            Assert.Equal("", ss.checkAccess(folder, "r"));
+            Assert.Equal("", ss.checkAccess(folder, "w"));
+            Assert.Empty(Directory.GetFileSystemEntries(folder));
+            Assert.NotEqual("", ss.checkAccess(missing, "r"));
+            Assert.NotEqual("", ss.checkAccess(missing, "w"));
+            Assert.Equal("Could not create temporary file at " + missing + Path.DirectorySeparatorChar + " for testing web path.", ss.checkHttpAccess(missing, "http://127.0.0.1/reports"));
+        }
+
+        [Fact]
+        public void ChangeITPPassword_RunsEncodeAndStoresTheEncryptedPasswordOrGivesTheITPError()
+        {
+            string itp = Path.Combine(Path.GetTempPath(), Database.NewName());
+            Directory.CreateDirectory(itp);
+            using (Process javac = Process.Start(new ProcessStartInfo("javac", "-d " + itp + " " + Path.Combine(Database.Root, "stubs", "NPDB", "Encode.java")) { UseShellExecute = false })) javac.WaitForExit();
+            ss.ExecCommand2("update sysmsl set npdbfolder = '" + itp + "'");
+            ss.ExecCommand2("update sysmsl3 set npdbsqlfolder = '" + Path.GetTempPath() + "'");
+            ss.ExecCommand2("insert into npdb_itp_errors (code, descript) values (1, 'Encode was not found')");
+
+            Assert.Equal("0", ss.changeITPPassword(Database.Server, db, "new \"pass\""));
+
+            Assert.Equal("new \"pass\"", File.ReadAllText(Path.Combine(itp, "password.txt")));
+            DataRow row = ss.SimpleSelect("select ITPPass, ITPPassChanged from sysmsl2").Rows[0];
+            Assert.Equal("new \"pass\"", new AlneVia.AES().decryptHex(row["ITPPass"].ToString()));
+            Assert.Equal(true, row["ITPPassChanged"]);
+            Assert.Equal("ITP Error: 1 Encode was not found", ss.updateITP(Database.Server, db));
         }
 
         [Fact]

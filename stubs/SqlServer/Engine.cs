@@ -66,7 +66,8 @@ namespace SqlServer
                 + " CREATE TEMP VIEW syscolumns AS SELECT m.rowid AS id, p.name COLLATE TSQL AS name, lower(p.type) AS xtype FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type = 'table';"
                 + " CREATE TEMP VIEW systypes AS SELECT DISTINCT lower(CASE WHEN instr(p.type, '(') > 0 THEN substr(p.type, 1, instr(p.type, '(') - 1) ELSE p.type END) AS name, lower(p.type) AS xtype FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type = 'table';"
                 + " CREATE TEMP VIEW sysindexes AS SELECT t.rowid AS id, i.name COLLATE TSQL AS name FROM sqlite_master i JOIN sqlite_master t ON t.name = i.tbl_name WHERE i.type = 'index';"
-                + " CREATE TEMP VIEW information_schema_columns AS SELECT m.name COLLATE TSQL AS TABLE_NAME, p.name COLLATE TSQL AS COLUMN_NAME, lower(p.type) AS DATA_TYPE FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type = 'table'", null);
+                + " CREATE TEMP VIEW information_schema_columns AS SELECT m.name COLLATE TSQL AS TABLE_NAME, p.name COLLATE TSQL AS COLUMN_NAME, lower(p.type) AS DATA_TYPE FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type = 'table';"
+                + " CREATE TEMP VIEW sys_databases AS " + string.Join(" UNION ALL ", Directory.GetFiles(server.DataFolder, "*.db").OrderBy(f => f).Select((f, i) => "SELECT '" + Path.GetFileNameWithoutExtension(f).Replace("'", "''") + "' COLLATE TSQL AS name, " + (i + 1) + " AS database_id")), null);
             attached.Clear();
         }
 

@@ -23,7 +23,7 @@ namespace SqlServer
                 {
                     part = Regex.Replace(part, @"\bWITH\s*\(\s*(NOLOCK|ROWLOCK|UPDLOCK|READPAST|HOLDLOCK|READUNCOMMITTED)(\s*,\s*\w+)*\s*\)", " ", RegexOptions.IgnoreCase);
                     part = Regex.Replace(part, @"\(\s*NOLOCK\s*\)", " ", RegexOptions.IgnoreCase);
-                    part = Regex.Replace(part, @"\(\s*max\s*\)", "", RegexOptions.IgnoreCase);
+                    part = Regex.Replace(part, @"(?<!\b(AS|CONVERT\s*\()\s*n?varchar\s*)\(\s*max\s*\)", "", RegexOptions.IgnoreCase);
                     part = Regex.Replace(part, @"\b(NON)?CLUSTERED\b", "", RegexOptions.IgnoreCase);
                     part = Regex.Replace(part, @"\bON\s*\[PRIMARY\]", "", RegexOptions.IgnoreCase);
                     part = Regex.Replace(part, @"(?<![\w.@#$])(\d+)(?=[A-DF-WYZa-df-wyz_])", "$1 ");
@@ -168,9 +168,9 @@ namespace SqlServer
                     }
                     Replace(node.StartOffset, node.BaseIdentifier.StartOffset - node.StartOffset, prefix);
                 }
-                else if (node.SchemaIdentifier != null && node.SchemaIdentifier.Value.ToUpperInvariant() == "INFORMATION_SCHEMA")
+                else if (node.SchemaIdentifier != null && (node.SchemaIdentifier.Value.ToUpperInvariant() == "INFORMATION_SCHEMA" || node.SchemaIdentifier.Value.ToUpperInvariant() == "SYS"))
                 {
-                    Replace(node, "information_schema_" + name);
+                    Replace(node, node.SchemaIdentifier.Value.ToLowerInvariant() + "_" + name);
                     return;
                 }
                 else if (node.SchemaIdentifier != null)
@@ -194,6 +194,14 @@ namespace SqlServer
                     int start = Text.LastIndexOf("FOR", node.ForClause.StartOffset, StringComparison.OrdinalIgnoreCase);
                     Replace(start, End(node.ForClause) - start, " ");
                 }
+            }
+
+            // text compared with a number is converted to the number, as SQL Server does
+            public override void Visit(BooleanComparisonExpression node)
+            {
+                foreach (ScalarExpression e in new[] { node.FirstExpression, node.SecondExpression })
+                    if ((e is IntegerLiteral || e is NumericLiteral) && !(node.FirstExpression is ColumnReferenceExpression || node.SecondExpression is ColumnReferenceExpression))
+                        Replace(e, "CAST(" + Of(e) + " AS NUMERIC)");
             }
 
             // ScriptDom's EXISTS predicate may start at its subquery

@@ -3876,9 +3876,9 @@ namespace TelvaVan
 
             string retVal = "";
 
-            if (!path.EndsWith(@"\")) { path += @"\"; }
+            if (!path.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString())) { path += System.IO.Path.DirectorySeparatorChar; }
 
-            string testFile = @"\Echo" + new Random(DateTime.Now.Millisecond).Next(1000000000).ToString() + ".htm";
+            string testFile = "Echo" + new Random(DateTime.Now.Millisecond).Next(1000000000).ToString() + ".htm";
             System.IO.StreamWriter sw; // the test file name is not hardcoded for additional security
 
             try
@@ -3918,7 +3918,7 @@ namespace TelvaVan
             // first test Read access
             mode = mode.ToLower();
             string retVal = "";
-            if (!path.EndsWith(@"\")) { path += @"\"; }
+            if (!path.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString())) { path += System.IO.Path.DirectorySeparatorChar; }
             if (mode == "r")
             {
                 try
@@ -3933,7 +3933,7 @@ namespace TelvaVan
             {
                 try
                 {
-                    string testFile = path + @"\Echo" + new Random(DateTime.Now.Millisecond).Next(1000000000).ToString() + ".tmp";
+                    string testFile = path + "Echo" + new Random(DateTime.Now.Millisecond).Next(1000000000).ToString() + ".tmp";
                     System.IO.StreamWriter sw = System.IO.File.CreateText(testFile);
                     sw.Close();
                     System.IO.File.Delete(testFile);
@@ -4754,7 +4754,7 @@ namespace TelvaVan
             {
                 // setup the smtp
                 System.Net.Mail.SmtpClient smtp = new System.Net.Mail.SmtpClient(SMTPserver);
-                smtp.UseDefaultCredentials = true;
+                smtp.UseDefaultCredentials = Type.GetType("Mono.Runtime") == null;
 
                 // parse multiple recipient addresses separated by semicolon
                 toAddress = toAddress.Replace(",", ";");
@@ -4858,7 +4858,7 @@ namespace TelvaVan
             try
             {
                 System.Net.Mail.SmtpClient smtp = new System.Net.Mail.SmtpClient(SMTPserver);
-                smtp.UseDefaultCredentials = true;
+                smtp.UseDefaultCredentials = Type.GetType("Mono.Runtime") == null;
                 // parse multiple emails separated by semicolon
                 toAddress = toAddress.Replace(",", ";");
                 char[] semicolon = { ';' };
