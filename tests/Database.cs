@@ -58,6 +58,15 @@ namespace Tests
             return links;
         }
 
+        // The file-handling stand-in (the port of App.config's WSFileHandling) serving a folder of one 2 x 1 picture, named as given.
+        public static Service PictureService(string picture)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "images-" + NewName());
+            Directory.CreateDirectory(folder);
+            using (System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(2, 1)) bitmap.Save(Path.Combine(folder, picture), System.Drawing.Imaging.ImageFormat.Png);
+            return new Service("FileHandling.exe", "--port 14326 --folder " + folder, 14326);
+        }
+
         public static string NewName() { return "t" + Guid.NewGuid().ToString("N").Substring(0, 12); }
 
         public static SqlSelect Open(string database)

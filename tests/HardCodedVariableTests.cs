@@ -42,12 +42,9 @@ namespace Tests
             Sql("insert into school (cd, txt) values ('HARV', 'Harvard')");
             int degree = ss.Insert_Record("insert into educate (dr_id, cd, sch_type, pict1) values ('D1', 'HARV', 'MED', 'diploma.png')");
             Sql("insert into audit (dbf_name, dr_id, l_fromtablelink, change) values ('EDUCATE', 'D1', " + degree + ", 'degree' + char(13) + char(10) + 'MD' + char(13) + char(10) + 'MD, PhD')");
-            string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "images-" + Database.NewName());
-            System.IO.Directory.CreateDirectory(folder);
-            using (System.Drawing.Bitmap picture = new System.Drawing.Bitmap(2, 1)) picture.Save(System.IO.Path.Combine(folder, "diploma.png"), System.Drawing.Imaging.ImageFormat.Png);
 
             string letter;
-            using (new Service("FileHandling.exe", "--port 14326 --folder " + folder, 14326)) letter = Letter("#AUDITOLD#|#AUDITNEW#|#AUDITTYTXT#|#AUDITINST#|#AUDITPIC#");
+            using (Database.PictureService("diploma.png")) letter = Letter("#AUDITOLD#|#AUDITNEW#|#AUDITTYTXT#|#AUDITINST#|#AUDITPIC#");
 
             Assert.StartsWith("MD\\par |MD, PhD \\par |Medical school|Harvard|", letter);
             Assert.Matches(@"Harvard\|\{\\pict\\pngblip\\picw2\\pich1\\bin 89504E470D0A1A0A[0-9A-F]+\} \\par", letter);

@@ -1,7 +1,4 @@
 using System.Data;
-using System.Drawing;
-using System.Drawing.Imaging;
-using System.IO;
 using RennoZa;
 using TelvaVan;
 using Xunit;
@@ -119,12 +116,9 @@ namespace Tests
         [Fact]
         public void GenLet_EmbedsThePictureOfAFieldThroughTheFileHandlingService()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "images-" + Database.NewName());
-            Directory.CreateDirectory(folder);
-            using (Bitmap picture = new Bitmap(2, 1)) picture.Save(Path.Combine(folder, "D1.png"), ImageFormat.Png);
             Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_PHOTO', 'DRNAME', '''{\\field{\\*\\fldinst INCLUDEPICTURE \"'' + rtrim(drname.dr_id) + ''.png\"}}''', '', 'C')");
             int letter = Letter("#DR_LNAME# #DR_PHOTO:M#\\par ");
-            using (Service files = new Service("FileHandling.exe", "--port 14326 --folder " + folder, 14326))
+            using (Database.PictureService("D1.png"))
             {
                 string result = new RSList { virtualPath = "/" }.genLet(Database.Server, db, letter.ToString(), "AB", filter, "", false, false, "", 0, 0);
 
