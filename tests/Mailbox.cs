@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net.Configuration;
+using System.Text.RegularExpressions;
 
 namespace Tests
 {
@@ -17,12 +18,18 @@ namespace Tests
             server = new Service("/usr/bin/python3", "-m aiosmtpd -n -l 127.0.0.1:" + port + " -c aiosmtpd.handlers.Mailbox " + Folder, port);
         }
 
-        // The messages received, each as its text.
+        // The messages received, each as its text, in the order of delivery: the count after Q in
+        // <seconds>.M<microseconds>P<pid>Q<count>.<host>, as the microseconds are not padded.
         public string[] Messages()
         {
             string[] files = Directory.GetFiles(Path.Combine(Folder, "new"));
-            Array.Sort(files);
+            Array.Sort(files, (a, b) => Count(a).CompareTo(Count(b)));
             return Array.ConvertAll(files, File.ReadAllText);
+        }
+
+        private static int Count(string file)
+        {
+            return int.Parse(Regex.Match(Path.GetFileName(file), @"P\d+Q(\d+)\.").Groups[1].Value);
         }
 
         public void Dispose() { server.Dispose(); }
