@@ -99,6 +99,14 @@ namespace Tests
             Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('" + name + "', '" + table + "', '" + command.Replace("'", "''") + "', '" + command.Replace("'", "''") + "', 'C')");
         }
 
+        // A filter (rs_real) of physicians on their last name (DR_LNAME), by the operator and value given.
+        protected int NameFilter(string name, string op, string value)
+        {
+            int filter = ss.Insert_Record("insert into rs_real (descript, masterdbf) values ('" + name + "', 'DRNAME')");
+            Sql("insert into rs_filt (l_rs_real, l_rs_field, full_name, ord, operator, dbf_name, operator2, filt_value) values (" + filter + ", 1, 'DR_LNAME', 1, '', 'DRNAME', '" + op + "', '" + value + "')");
+            return filter;
+        }
+
         // The table of a filter's records, made as the engine's callers make it.
         protected void RunFilter(int filter) { new RennoZa.RSFilt().Execute(Database.Server, db + ":FAC_CD=L_SYSLOGIN=", filter, RennoZa.RSFilt.UserRight.Log); }
     }

@@ -17,8 +17,7 @@ namespace Tests
             user = ss.Insert_Record("insert into syslogin (initials, levelaccss) values ('AB', '')");
             Sql("insert into facaccess (l_syslogin, fac_cd) values (" + user + ", 'NORTH')");
             Variable("DR_LNAME", "DRNAME", "drname.dr_lname");
-            filter = ss.Insert_Record("insert into rs_real (descript, masterdbf) values ('Lee', 'DRNAME')");
-            Sql("insert into rs_filt (l_rs_real, l_rs_field, full_name, ord, operator, dbf_name, operator2, filt_value) values (" + filter + ", 1, 'DR_LNAME', 1, '', 'DRNAME', '=', 'lee')");
+            filter = NameFilter("Lee", "=", "lee");
             RunFilter(filter);
         }
 
@@ -49,7 +48,7 @@ namespace Tests
             Assert.StartsWith("MD\\par |MD, PhD \\par |Medical school|Harvard|", letter);
             Assert.Matches(@"Harvard\|\{\\pict\\pngblip\\picw2\\pich1\\bin 89504E470D0A1A0A[0-9A-F]+\} \\par", letter);
         }
-    
+
         [Fact]
         public void AdmitHist_ListsTheAdmissionsOfThePhysicianAtTheUsersFacilitiesWithTotals()
         {
@@ -65,7 +64,7 @@ namespace Tests
             Assert.Contains("\\par 01/31/2026 \\tab 3 \\tab 1 \\tab 2 \\tab 0 \\tab 1 \\tab 12 \\tab 4.5 \\par 02/28/2026 \\tab 2 ", letter);
             Assert.EndsWith("\\par TOTAL \\tab 5 \\tab 1 \\tab 3 \\tab 1 \\tab 1 \\tab 17 \\tab 7 \\par", letter);
         }
-    
+
         [Fact]
         public void Meetings_GiveTheAttendanceOfThePhysician()
         {
@@ -85,7 +84,7 @@ namespace Tests
             Assert.StartsWith("North Hospital:Medical staff \\tab 1/2 ", letter[1]);
             Assert.Equal("North Hospital\\par Staff\\tab  TOTAL = 4\\par 25.00%\\tab Absent\\tab 1\\par 75.00%\\tab Present\\tab 3\\par", letter[2]);
         }
-    
+
         [Fact]
         public void CheckListDue_GivesTheDueDateOfAStepOfTheChecklist()
         {
@@ -98,7 +97,7 @@ namespace Tests
 
             Assert.Equal("01/11/2026|01/31/2026|missing checklist code", letter);
         }
-    
+
         [Fact]
         public void Books_GiveTheStatementAndTheAccountOfThePatient()
         {
@@ -120,7 +119,7 @@ namespace Tests
             Assert.Contains("|*<b>*|Patient Balance     |*</b>*|     100.00\\par", letter[1]);
             Assert.Empty(ss.SimpleSelect("select link from books where billed is null").Rows);
         }
-    
+
         [Fact]
         public void ProviderGroup_GivesTheProviderOfAReferralWithItsOfficeAndAppointment()
         {
@@ -138,7 +137,7 @@ namespace Tests
             Assert.Equal("Ann Lee, MD, Cardiology, P-77\\par 555-0100\\par 1 Main St\\par Boston, MA 02138\\par Appointment on 03/02/2026 at 9:30 AM"
                 + "~~Ann Lee, MD, Cardiology\\par Appointment on 03/02/2026 at 9:30 AM", letter);
         }
-    
+
         [Fact]
         public void Privileges_GiveTheItemsOfThePhysiciansRequest()
         {

@@ -22,8 +22,7 @@ namespace Tests
             Sql("insert into drname (dr_id, dr_lname, drtitle, email) values ('D2', 'Abel', 'Surgeon', '')");
             Sql("insert into drname (dr_id, dr_lname, drtitle, email) values ('D3', 'Ray', 'Surgeon', '')");
             Sql("insert into dr_spec (dr_id, spec) values ('D1', 'Cardiology')");
-            filter = ss.Insert_Record("insert into rs_real (descript, masterdbf) values ('Not Ray', 'DRNAME')");
-            Sql("insert into rs_filt (l_rs_real, l_rs_field, full_name, ord, operator, dbf_name, operator2, filt_value) values (" + filter + ", 1, 'DR_LNAME', 1, '', 'DRNAME', '#', 'ray')");
+            filter = NameFilter("Not Ray", "#", "ray");
             RunFilter(filter);
         }
 

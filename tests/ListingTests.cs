@@ -7,7 +7,6 @@ namespace Tests
 {
     public class ListingTests : DatabaseTests
     {
-
         public ListingTests()
         {
             Variable("DR_LNAME", "DRNAME", "drname.dr_lname");
@@ -28,8 +27,7 @@ namespace Tests
         [Fact]
         public void GenList_PrintsTheFilteredRecordsGroupedSortedAndSubtotalledAndRecordsTheSending()
         {
-            int filter = ss.Insert_Record("insert into rs_real (descript, masterdbf) values ('Not Ray', 'DRNAME')");
-            Sql("insert into rs_filt (l_rs_real, l_rs_field, full_name, ord, operator, dbf_name, operator2, filt_value) values (" + filter + ", 1, 'DR_LNAME', 1, '', 'DRNAME', '#', 'ray')");
+            int filter = NameFilter("Not Ray", "#", "ray");
             int template = ss.Insert_Record("insert into template_list (title, code) values ('Staff', '{\\rtf1\\ansi{\\fonttbl{\\f0 Arial;}}\\sectd Physicians\\par \\trowd \\cellx3000\\cellx6000\\cellx9000\\pard\\intbl #DR_LNAME#\\cell #DR_SPEC#\\cell #NAME_LEN:++#\\cell \\row }\\pard End\\par }')");
             int list = ss.Insert_Record("insert into rs_list (full_name, l_template, C37, C40, recordme, p_subtots) values ('Staff list', " + template + ", 'DR_TITLE', 'DR_LNAME', 'T', 1)");
             RunFilter(filter);

@@ -61,7 +61,7 @@ namespace Tests
             Assert.IsType<System.DateTime>(profile["last_calc"]);
             Assert.IsType<System.DateTime>(profile["serviceCalculate"]);
         }
-    
+
         [Fact]
         public void FiltCalculate_CalculatesTheProfileOfEachPhysicianOfTheFilter()
         {

@@ -9,7 +9,6 @@ namespace Tests
 {
     public class RecordFilterTests : DatabaseTests
     {
-
         public RecordFilterTests()
         {
             Variable("DR_LNAME", "DRNAME", "drname.dr_lname");
@@ -25,19 +24,16 @@ namespace Tests
 
         private int Filter(string specOperator)
         {
-            int filter = ss.Insert_Record("insert into rs_real (descript, masterdbf) values ('Lees', 'DRNAME')");
-            Sql("insert into rs_filt (l_rs_real, l_rs_field, full_name, ord, operator, dbf_name, operator2, filt_value) values (" + filter + ", 1, 'DR_LNAME', 1, '', 'DRNAME', '=', 'lee')");
+            int filter = NameFilter("Lees", "=", "lee");
             Sql("insert into rs_filt (l_rs_real, l_rs_field, full_name, ord, operator, dbf_name, operator2, filt_value) values (" + filter + ", 2, 'DR_SPEC', 2, '" + specOperator + "', 'DR_SPEC', '=', 'Cardiology')");
             return filter;
         }
-
 
         [Fact]
         public void Execute_MakesTheFilteredTableAndRecordsTheRun()
         {
             Variable("DR_ID", "DRNAME", "drname.dr_id");
-            int filter = ss.Insert_Record("insert into rs_real (descript, masterdbf) values ('Lees D1 to D2', 'DRNAME')");
-            Sql("insert into rs_filt (l_rs_real, l_rs_field, full_name, ord, operator, dbf_name, operator2, filt_value) values (" + filter + ", 1, 'DR_LNAME', 1, '', 'DRNAME', '=', 'lee')");
+            int filter = NameFilter("Lees D1 to D2", "=", "lee");
             Sql("insert into rs_filt (l_rs_real, l_rs_field, full_name, ord, operator, dbf_name, operator2, filt_value, filt_value2) values (" + filter + ", 3, 'DR_ID', 2, 'A', 'DRNAME', 'BW', 'd1', 'd2')");
             string[] result = new RSFilt().Execute(Database.Server, db + ":FAC_CD=L_SYSLOGIN=", filter, RSFilt.UserRight.Log).Split(':');
 
@@ -63,8 +59,7 @@ namespace Tests
         {
             int user = ss.Insert_Record("insert into syslogin (initials) values ('AB')");
             Sql("insert into facaccess (l_syslogin, fac_cd, active123) values (" + user + ", 'SOUTH', '1')");
-            int filter = ss.Insert_Record("insert into rs_real (descript, masterdbf) values ('Lees', 'DRNAME')");
-            Sql("insert into rs_filt (l_rs_real, l_rs_field, full_name, ord, operator, dbf_name, operator2, filt_value) values (" + filter + ", 1, 'DR_LNAME', 1, '', 'DRNAME', '=', 'lee')");
+            int filter = NameFilter("Lees", "=", "lee");
 
             string[] result = new RSFilt().Execute(Database.Server, db + ":FAC_CD=SOUTHL_SYSLOGIN=" + user, filter, 4).Split(':');
 

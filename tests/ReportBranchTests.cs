@@ -41,7 +41,7 @@ namespace Tests
             Sql("delete from letset_slots");
             Assert.Equal("There are no letters to generate", Execute(filter, 4, "RS_LETSET", 0, "", "", "^type~RM^table_name~letset_slots^filterTable~letset_one"));
         }
-    
+
         [Fact]
         public void OnlineForm_MergesTheVariablesOfOneRecord()
         {
@@ -55,7 +55,7 @@ namespace Tests
             Assert.Equal("<p>Lee, DO</p>", form);
             Assert.StartsWith("Error: Unable to find the Filter Record you Specified, Link: 999", Execute(999, 4, "RS_GEN", 0, "", "<p>#%~DR_LNAME~%#</p>", "^type~OFORMS"));
         }
-    
+
         [Fact]
         public void Calendar_PutsTheMeetingsOfTheMonthIntoTheirDays()
         {

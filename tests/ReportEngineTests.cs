@@ -8,7 +8,6 @@ namespace Tests
 {
     public class ReportEngineTests : DatabaseTests
     {
-
         public ReportEngineTests()
         {
             ss.ExecCommand2(Database.Server, db, "insert into rs_field (full_name, dbf_name, command, rec_type) values ('DR_LNAME', 'DRNAME', 'drname.dr_lname', 'C')");

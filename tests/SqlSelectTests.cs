@@ -9,8 +9,6 @@ namespace Tests
 {
     public class SqlSelectTests : DatabaseTests
     {
-
-
         [Fact]
         public void InsertRecord_ReturnsTheNewKeyAndSimpleSelectReadsTheRow()
         {

@@ -12,8 +12,6 @@ namespace Tests
 {
     public class TelvaVanJobsTests : DatabaseTests
     {
-
-
         [Fact]
         public void MergePatients_MovesTheRecordsOfTheDuplicateAndDeletesIt()
         {
@@ -78,7 +76,6 @@ namespace Tests
             Assert.Equal(newer + "," + other + ",", Database.Links(ss, "select link from patient order by link"));
             Assert.True(File.Exists(folder + "Population_Merge_Log.txt"));
         }
-
 
         [Fact]
         public void LogEvent_WritesTheServiceLog()

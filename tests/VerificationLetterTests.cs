@@ -25,8 +25,7 @@ namespace Tests
             Sql("insert into educate (dr_id, cd, sch_type, fac_cd) values ('D1', 'HARV', 'MED', 'NORTH')");
             Sql("insert into educate (dr_id, cd, sch_type, fac_cd) values ('D1', 'YALE', 'MED', 'NORTH')");
             Sql("insert into educate (dr_id, cd, sch_type, fac_cd) values ('D2', 'YALE', 'MED', 'NORTH')");
-            filter = ss.Insert_Record("insert into rs_real (descript, masterdbf) values ('Lee', 'DRNAME')");
-            Sql("insert into rs_filt (l_rs_real, l_rs_field, full_name, ord, operator, dbf_name, operator2, filt_value) values (" + filter + ", 1, 'DR_LNAME', 1, '', 'DRNAME', '=', 'lee')");
+            filter = NameFilter("Lee", "=", "lee");
             RunFilter(filter);
         }
 

@@ -689,7 +689,7 @@ namespace RennoZa
         }
 
 
-            ///<summary>
+        ///<summary>
         ///resolveTableNames - qualifies the tables a query names with the schema the report runs in
         ///  (PublicVars.SchemaName); without a schema the query is returned as it is.
         ///</summary>
@@ -1035,12 +1035,12 @@ namespace RennoZa
                 return lcCommand;
             }
             return "select top 1 " + lcCommand + " from " + loPubVar.cMaster + " " + loPubVar.cMaster + "_e"
-                + getOneJoin(loPubVar, loPubVar.cMaster + "_e", lcTable, (cEmailRoute ?? "").Trim(), "").Replace(" on " + loPubVar.cMaster + "_e.", " on " + loPubVar.cMaster + "_e.")
+                + getOneJoin(loPubVar, loPubVar.cMaster + "_e", lcTable, (cEmailRoute ?? "").Trim(), "")
                 + " where " + loPubVar.cMaster + "_e.link = " + loPubVar.cMaster + ".link";
         }
 
         ///<summary>
-        ///relatedTables - whether a filter on one table applies to data of another (same table, or linked through rs_sprel).
+        ///relatedTables - whether a filter on one table applies to data of another (the same table, or one of its numbered copies).
         ///</summary>
         public static bool relatedTables(string cFilterTable, string cTable)
         {
@@ -1392,5 +1392,5 @@ namespace RennoZa
             Emailit(cTo, cSubject, cMessage, cFileName, lcReport, loPubVar, oList, cFormat);
         }
 
-}
+    }
 }

@@ -46,8 +46,6 @@ namespace SqlServer
             t.IsBackground = true;
             t.Start();
         }
-
-        public void Stop() { listener.Stop(); }
     }
 
     // One client connection.

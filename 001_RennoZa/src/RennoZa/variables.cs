@@ -107,7 +107,7 @@ namespace RennoZa
             return lcValue;
         }
 
-            public string ReportType = "";
+        public string ReportType = "";
         // table markup of the online-form (HTML) variables
         public int nColumnCnt = 0;
         public int nLastCol = 0;
@@ -249,5 +249,5 @@ namespace RennoZa
             return lcRTF.Append(RTFTable.RTFFooter(lnCols) + "}").ToString();
         }
 
-}
+    }
 }
