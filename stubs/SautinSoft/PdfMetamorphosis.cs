@@ -21,16 +21,16 @@ namespace SautinSoft
             foreach (string line in lines)
                 content.Append("(" + line.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)") + ") '\n");
             content.Append("ET");
+            Encoding enc = Encoding.GetEncoding(1252);
             string[] objects =
             {
                 "<< /Type /Catalog /Pages 2 0 R >>",
                 "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
                 "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 842] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >>",
                 "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
-                "<< /Length " + Encoding.GetEncoding(1252).GetByteCount(content.ToString()) + " >>\nstream\n" + content + "\nendstream"
+                "<< /Length " + enc.GetByteCount(content.ToString()) + " >>\nstream\n" + content + "\nendstream"
             };
             MemoryStream ms = new MemoryStream();
-            Encoding enc = Encoding.GetEncoding(1252);
             Action<string> write = s => { byte[] b = enc.GetBytes(s); ms.Write(b, 0, b.Length); };
             write("%PDF-1.4\n");
             List<long> offsets = new List<long>();
