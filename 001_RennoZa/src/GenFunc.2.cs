@@ -164,7 +164,7 @@ namespace RennoZa
                     {
                         cwhere = lcOptions.Substring(nAnd + 4);
                         nAnd = cwhere.IndexOf(":");
-                        cwhere = cwhere.Substring(0, nAnd);
+                        if (nAnd > -1) cwhere = cwhere.Substring(0, nAnd);
                         cwhere = cwhere.Replace(",", " and item_col_order= ");
                         cwhere += " and ";
                     }
@@ -184,7 +184,7 @@ namespace RennoZa
                 {
                     cwhere = lcOptions.Substring(nAnd + 4);
                     nAnd = cwhere.IndexOf(":");
-                    cwhere = cwhere.Substring(0, nAnd);
+                    if (nAnd > -1) cwhere = cwhere.Substring(0, nAnd);
                     cwhere += " and ";
                     int nCdPoint = lcOptions.IndexOf("cd ='");
                     if (nCdPoint > -1)
@@ -1107,7 +1107,7 @@ namespace RennoZa
                             query_text.Append(loPubVar.chr9.ToString());
                             query_text.Append(oTempRs.Fields["myNote"].Value.ToString().Trim());
                             query_text.Append(loPubVar.chr9.ToString());
-                            if (double.Parse(oTempRs.Fields["myNum"].Value.ToString()) > 0)
+                            if (oTempRs.Fields["myNum"].Value.ToString().Length > 0 && double.Parse(oTempRs.Fields["myNum"].Value.ToString()) > 0)
                             {
                                 query_text.Append(TrimZeroDecimals(oTempRs.Fields["myNum"].Value.ToString()));
                             }
@@ -1141,7 +1141,7 @@ namespace RennoZa
                             query_text.Append(loPubVar.chr9.ToString());
                             query_text.Append(oTempRs.Fields["myCd"].Value.ToString().Trim());
                             query_text.Append(loPubVar.chr9.ToString());
-                            if (double.Parse(oTempRs.Fields["myNum"].Value.ToString()) > 0)
+                            if (oTempRs.Fields["myNum"].Value.ToString().Length > 0 && double.Parse(oTempRs.Fields["myNum"].Value.ToString()) > 0)
                             {
                                 query_text.Append(oTempRs.Fields["myNum"].Value.ToString());
                             }
@@ -1169,7 +1169,7 @@ namespace RennoZa
                             query_text.Append(loPubVar.chr9.ToString());
                             query_text.Append(oTempRs.Fields["myNote"].Value.ToString().Trim());
                             query_text.Append(loPubVar.chr9.ToString());
-                            if (double.Parse(oTempRs.Fields["myNum"].Value.ToString()) > 0)
+                            if (oTempRs.Fields["myNum"].Value.ToString().Length > 0 && double.Parse(oTempRs.Fields["myNum"].Value.ToString()) > 0)
                             {
                                 query_text.Append(TrimZeroDecimals(oTempRs.Fields["myNum"].Value.ToString()));
                             }
@@ -1215,7 +1215,7 @@ namespace RennoZa
                             query_text.Append(oTempRs.Fields["myNote"].Value.ToString().Trim());
                             query_text.Append(((char)222));
                             query_text.Append(((char)221));
-                            if (double.Parse(oTempRs.Fields["myNum"].Value.ToString()) > 0)
+                            if (oTempRs.Fields["myNum"].Value.ToString().Length > 0 && double.Parse(oTempRs.Fields["myNum"].Value.ToString()) > 0)
                             {
                                 query_text.Append(oTempRs.Fields["myNum"].Value.ToString().Trim());
                             }
@@ -1278,7 +1278,7 @@ namespace RennoZa
                             {
                                 DateTime today = DateTime.Today;
                                 DateTime dueDate = DateTime.FromOADate(double.Parse(oTempRs.Fields["lastresponse"].Value.ToString()));
-                                DateTime respDate = DateTime.FromOADate(double.Parse(oTempRs.Fields["date_response2"].Value.ToString()));
+                                DateTime respDate = System.Convert.ToDateTime(oTempRs.Fields["date_response2"].Value);
                                 string cDateResp = oTempRs.Fields["date_response"].Value.ToString().Trim();
                                 if (dueDate.Year != 1900)
                                 {
@@ -1327,7 +1327,7 @@ namespace RennoZa
                             {
                                 DateTime today = DateTime.Today;
                                 DateTime dueDate = DateTime.FromOADate(double.Parse(oTempRs.Fields["lastresponse"].Value.ToString()));
-                                DateTime respDate = DateTime.FromOADate(double.Parse(oTempRs.Fields["date_response2"].Value.ToString()));
+                                DateTime respDate = System.Convert.ToDateTime(oTempRs.Fields["date_response2"].Value);
                                 string cDateResp = oTempRs.Fields["date_response"].Value.ToString().Trim();
                                 if (dueDate.Year != 1900)
                                 {
@@ -1387,7 +1387,7 @@ namespace RennoZa
                             {
                                 DateTime today = DateTime.Today;
                                 DateTime dueDate = DateTime.FromOADate(double.Parse(oTempRs.Fields["lastresponse"].Value.ToString()));
-                                DateTime respDate = DateTime.FromOADate(double.Parse(oTempRs.Fields["date_response2"].Value.ToString()));
+                                DateTime respDate = System.Convert.ToDateTime(oTempRs.Fields["date_response2"].Value);
                                 string cDateResp = oTempRs.Fields["date_response"].Value.ToString();
                                 if (dueDate.Year != 1900)
                                 {
@@ -1499,7 +1499,7 @@ namespace RennoZa
                             {
                                 cColoring = ChkOptions(cNumber, lcOptions, loPubVar, ReportType);
                             }
-                            if ((cNumber.Length - (cNumber.IndexOf(".") + 1)) > nSetting)
+                            if (cNumber.IndexOf(".") > -1 && (cNumber.Length - (cNumber.IndexOf(".") + 1)) > nSetting)
                             {
                                 cColoring = ChkOptions(cNumber.Substring(0, (cNumber.IndexOf(".") + nSetting + 1)), lcOptions, loPubVar, ReportType);
                             }
