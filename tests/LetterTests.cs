@@ -171,5 +171,21 @@ namespace Tests
                 Assert.Contains("filename=Letter" + ss.SimpleSelect("select link from drname where dr_id = 'D1'").Rows[0][0] + ".rtf", message);
             }
         }
+
+        [Fact]
+        public void GenLet_EmailsTheLetterToTheAddressOfARelatedTable()
+        {
+            Variable("SPEC_EMAIL", "DR_SPEC", "dr_spec.spec");
+            Sql("update dr_spec set spec = 'heart@example.org'");
+            int letter = Letter("Dear Dr. #DR_LNAME#\\par ", ", sendemail, emailvar, EmailSubj", ", 1, 'SPEC_EMAIL', 'Welcome'");
+
+            using (Mailbox mail = new Mailbox())
+            {
+                string result = new RSList().genLet(Database.Server, db, letter.ToString(), "AB", filter, "", false, false, "", 0, 0);
+
+                Assert.EndsWith(":0:True:LETTER Reports were created successfully. ", result);
+                Assert.Contains("To: heart@example.org", Assert.Single(mail.Messages()));
+            }
+        }
     }
 }

@@ -36,7 +36,7 @@ namespace RennoZa
                 string lcTempName = "Y" + System.Environment.MachineName;
                 lcTempName = lcTempName.Replace('-', '_'); //replace all fix
                 DateTime ldNow;
-                ldNow = new DateTime();
+                ldNow = DateTime.Now;
                 double g = SupportClass.Random.NextDouble();// Random double between 0.0 and 1.0
                 string h = Convert.ToString(g);
                 string temp = ldNow.ToString().Replace('/', ' ') + "X" + h.Substring(4, 4);
@@ -99,7 +99,7 @@ namespace RennoZa
 
                 if (bool.Parse(loRsTmp1.Fields["fac_cd_exists"].Value.ToString()) && !loRsTmp1.Fields["sub_dbf"].Value.ToString().Trim().ToUpper().Equals("DR_CHK"))
                 {
-                    lcReturn.Append(" and " + loRsTmp1.Fields["sub_dbf"].Value.ToString().Trim() + ".fac_cd in (" + loPubVar.FacilityRights + ") ");
+                    lcReturn.Append(" and " + loRsTmp1.Fields["sub_dbf"].Value.ToString().Trim() + ".fac_cd in (" + (loPubVar.FacilityRights.Equals("") ? "''" : loPubVar.FacilityRights) + ") ");
                 }
                 else if (bool.Parse(loRsTmp1.Fields["fac_cd_exists"].Value.ToString()) && loRsTmp1.Fields["sub_dbf"].Value.ToString().Trim().ToUpper().Equals("DR_CHK"))
                 {
@@ -114,7 +114,7 @@ namespace RennoZa
                     }
                     else
                     {
-                        lcReturn.Append(" and " + loRsTmp1.Fields["sub_dbf"].Value.ToString().Trim() + ".fac_cd in (" + loPubVar.FacilityRights + ") ");
+                        lcReturn.Append(" and " + loRsTmp1.Fields["sub_dbf"].Value.ToString().Trim() + ".fac_cd in (" + (loPubVar.FacilityRights.Equals("") ? "''" : loPubVar.FacilityRights) + ") ");
                     }
 
                 }
@@ -1002,7 +1002,8 @@ namespace RennoZa
             }
             finally
             {
-                loRS.Close();
+                if (loRS.State != (int)ObjectStateEnum.adStateClosed)
+                    loRS.Close();
             }
         }
 
@@ -1035,7 +1036,7 @@ namespace RennoZa
                 return lcCommand;
             }
             return "select top 1 " + lcCommand + " from " + loPubVar.cMaster + " " + loPubVar.cMaster + "_e"
-                + getOneJoin(loPubVar, loPubVar.cMaster + "_e", lcTable, (cEmailRoute ?? "").Trim(), "")
+                + getOneJoin(loPubVar, loPubVar.cMaster, lcTable, (cEmailRoute ?? "").Trim(), "").Replace(" on " + loPubVar.cMaster + ".", " on " + loPubVar.cMaster + "_e.")
                 + " where " + loPubVar.cMaster + "_e.link = " + loPubVar.cMaster + ".link";
         }
 

@@ -22,6 +22,7 @@ namespace ADODB
     public enum PersistFormatEnum { adPersistADTG = 0, adPersistXML = 1 }
     public enum ParameterDirectionEnum { adParamUnknown = 0, adParamInput = 1, adParamOutput = 2, adParamInputOutput = 3, adParamReturnValue = 4 }
     public enum FieldAttributeEnum { adFldUnspecified = -1, adFldIsNullable = 32 }
+    public enum ObjectStateEnum { adStateClosed = 0, adStateOpen = 1 }
     public enum DataTypeEnum
     {
         adEmpty = 0, adTinyInt = 16, adSmallInt = 2, adInteger = 3, adBigInt = 20, adUnsignedTinyInt = 17,
@@ -243,6 +244,8 @@ namespace ADODB
         public bool EOF { get { return pos >= rows.Count; } }
         public bool BOF { get { return pos < 0 || rows.Count == 0; } }
         public int RecordCount { get { return rows.Count; } }
+        // Open while it holds a result's columns; a command that gives none leaves it closed.
+        public int State { get { return (int)(names.Count == 0 ? ObjectStateEnum.adStateClosed : ObjectStateEnum.adStateOpen); } }
         public object Bookmark { get { return pos; } set { Go(Convert.ToInt32(value)); } }
 
         public void Open(object Source, object ActiveConnection, CursorTypeEnum CursorType = CursorTypeEnum.adOpenUnspecified, LockTypeEnum LockType = LockTypeEnum.adLockUnspecified, int Options = -1)
