@@ -160,10 +160,12 @@ namespace RennoZa
 			}
 			catch (Exception)
 			{
+				publicVars.close();
 				return "Error: Could not get the letters to print; failed executing\n" + sql;
 			}
 			if (publicVars.oRS.EOF && publicVars.oRS.BOF)
 			{
+				publicVars.close();
 				return "There are no letters to generate";
 			}
 			try
@@ -185,6 +187,7 @@ namespace RennoZa
 			}
 			catch (Exception ex2)
 			{
+				publicVars.close();
 				return ex2.Message;
 			}
 			string cInitials = GenFunc.QueryOtherData(OtherData, "initials");
@@ -193,6 +196,8 @@ namespace RennoZa
 			int nFirstLetter = 0;
 			l_vstatus = 0;
 			string cSafeFilterTable = (cFilterTable ?? "").Replace("]", "]]");
+			try
+			{
 			while (!publicVars.oRS.EOF)
 			{
 				int nLetter = Convert.ToInt32(((object)publicVars.oRS.Fields["letter_link"].Value).ToString().Trim());
@@ -264,6 +269,12 @@ namespace RennoZa
 					publicVars.oRS2.Close();
 				}
 				publicVars.oRS.MoveNext();
+			}
+			}
+			catch (Exception)
+			{
+				publicVars.close();
+				throw;
 			}
 			if (lPrintLabel && cLabelTemplate != "0")
 			{
