@@ -23,11 +23,11 @@ namespace RennoZa
             else if (cWhich.Equals("PRIVALL") || cWhich.Equals("PRIVANOLEV")) { return true; }
             else if ((cWhich.Equals("PRIV_1_Y") || cWhich.Equals("PRIV1YTXT")) && PriyTxt1.IndexOf(req_lne) > -1) { return true; }
             else if ((cWhich.Equals("PRIV_2_Y") || cWhich.Equals("PRIV2YTXT")) && PriyTxt1.IndexOf(gra_lne) > -1) { return true; }
-            else if ((cWhich.Equals("PRIV_3_Y")) && PriyTxt1.IndexOf(mon_lne.Substring(0, 1)) > -1 && mon_lne.Trim().Length == 1) { return true; }
+            else if ((cWhich.Equals("PRIV_3_Y")) && mon_lne.Trim().Length == 1 && PriyTxt1.IndexOf(mon_lne.Substring(0, 1)) > -1) { return true; }
             else if ((cWhich.Equals("PRIV_2_Y_3") || cWhich.Equals("PRIV_2_Y3T")) && PriyTxt1.IndexOf(gra_lne) > -1) { return true; }
             else if (cWhich.Equals("PRIV_1_N") && PriNTxt1.IndexOf(req_lne) > -1) { return true; }
             else if (cWhich.Equals("PRIV_2_N") && PriNTxt1.IndexOf(gra_lne) > -1) { return true; }
-            else if ((cWhich.Equals("PRIV_3_N")) && PriNTxt1.IndexOf(mon_lne.Substring(0, 1)) > -1 && mon_lne.Trim().Length == 1) { return true; }
+            else if ((cWhich.Equals("PRIV_3_N")) && mon_lne.Trim().Length == 1 && PriNTxt1.IndexOf(mon_lne.Substring(0, 1)) > -1) { return true; }
             else { return false; }
         }
         string Meetings(PublicVars loPubVar, string l_drname, string FacilityRights, string Options)
