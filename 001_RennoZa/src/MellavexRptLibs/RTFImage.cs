@@ -81,7 +81,7 @@ namespace RennoZa
 
                         while (fieldCode.Length > 0 && startBrace != 0)
                         {
-                            if (((fieldCode.IndexOf("{", fldInstEnd) > fieldCode.IndexOf("}", fldInstEnd)) || (fieldCode.IndexOf("{", fldInstEnd) == -1 && fieldCode.IndexOf("}", fldInstEnd) > -1)))
+                            if (fieldCode.IndexOf("}", fldInstEnd) > -1 && ((fieldCode.IndexOf("{", fldInstEnd) > fieldCode.IndexOf("}", fldInstEnd)) || (fieldCode.IndexOf("{", fldInstEnd) == -1 && fieldCode.IndexOf("}", fldInstEnd) > -1)))
                             {
                                 startBrace--;
                                 fldInstEnd = fieldCode.IndexOf("}", fldInstEnd) + 1;
@@ -90,6 +90,11 @@ namespace RennoZa
                             {
                                 startBrace++;
                                 fldInstEnd = fieldCode.IndexOf("{", fldInstEnd) + 1;
+                            }
+                            else
+                            {
+                                fldInstEnd = fieldCode.Length;
+                                startBrace = 0;
                             }
                             readFldInst = true;
                         }
