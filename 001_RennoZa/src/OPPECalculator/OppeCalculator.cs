@@ -488,7 +488,7 @@ namespace RennoZa
                             if (oFilterRealDs2.Rows.Count == 0)
                                 continue;
 
-                            string masterDbf2 = oFilterRealDs2.Rows[0]["masterdbf"].ToString();
+                            string masterDbf2 = oFilterRealDs2.Rows[0]["masterdbf"].ToString().ToUpper();
                             string exprval2 = "";
 
                             exprval2 = getSql(l_rs_real_filter_2);
@@ -699,7 +699,7 @@ namespace RennoZa
                 {
                     string[] Sp = f_name.Replace("#", "").Split(':');
                     //Sp[0] = CK_NM_XX, Sp[1] = Checklist Cd, Sp[2] = 1,2 
-                    if (Sp.Length != 3 || Sp[0].ToUpper().Trim() == "CK_NM_XX")
+                    if (Sp.Length != 3 || Sp[0].ToUpper().Trim() != "CK_NM_XX")
                         return "";
 
                     Sp[1] = Sp[1].Replace("'", "");
@@ -712,8 +712,8 @@ namespace RennoZa
 
                     string subSel = "select number_response from dr_Chk_items  "
                                      + "join dr_chk on dr_chk.link = dr_chk_items.l_dr_Chk  "
-                                     + "join chklist on chklist.link = dr_chk.link and chklist.cd = '" + Sp[1] + "' "
-                                     + "join chklist_items on chklist_items.l_chklist = chklist.link "
+                                     + "join chklist on chklist.link = dr_chk.l_chklist and chklist.cd = '" + Sp[1] + "' "
+                                     + "join chklist_items on chklist_items.l_chklist = chklist.link and chklist_items.link = dr_chk_items.l_chklist_items "
                                      + "and chklist_items.item_order = " + vRow + " and chklist_items.item_col_order = " + vCol;
 
                     newSql = "SELECT SUM((" + subSel + ")) as total  ";
