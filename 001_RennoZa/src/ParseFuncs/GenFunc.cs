@@ -267,7 +267,8 @@ namespace RennoZa
             SB.EnsureCapacity(8000);
             var sql = loPubVar.varList[_lnVar][8].ToString();
             var nOrderBy = sql.IndexOf("Order by");
-            sql = sql.Substring(0, nOrderBy);
+            if (nOrderBy > -1)
+                sql = sql.Substring(0, nOrderBy);
             if (!loPubVar.cType.Trim().ToUpper().Equals("OFORMS".ToUpper()))
             {
                 sql = sql + " where drname.link=" + loPubVar.oRS.Fields["LINK"].Value.ToString().Trim();
@@ -561,9 +562,9 @@ namespace RennoZa
             for (; lcStr.IndexOf("/*") > -1;)
             {
                 var c1 = lcStr.Substring(0, lcStr.IndexOf("/*"));
-                if (lcStr.IndexOf("*/") > -1)
+                if (lcStr.IndexOf("*/", c1.Length + 2) > -1)
                 {
-                    lcStr = c1 + lcStr.Substring(lcStr.IndexOf("*/") + 2);
+                    lcStr = c1 + lcStr.Substring(lcStr.IndexOf("*/", c1.Length + 2) + 2);
                 }
                 else
                 {
