@@ -183,6 +183,7 @@ namespace RennoZa
             }
             catch (System.Exception x2)
             {
+                loPubVar.close();
                 return "Error: " + x2.Message + " Debug: " + this.debug2 + " select: " + cSelect;
             }
             loCmd = null;
@@ -194,6 +195,7 @@ namespace RennoZa
             bool lFirstRepeat = false;
             if (loPubVar.oRS.EOF && loPubVar.oRS.BOF)
             {
+                loPubVar.close();
                 return "Error: Unable to get report data. Check for valid filter or variables. " + this.debug2;
             }
             lFirstRepeat = true;
@@ -311,6 +313,7 @@ namespace RennoZa
             cBigStringCal = cBigStringCal + cSubHeader + cVariables;
             cBigStringCal = cHeader + cBigStringCal;
             cBigStringCal = cBigStringCal + cFooter;
+            loPubVar.close();
             return cBigStringCal;
         }
 
