@@ -213,7 +213,7 @@ namespace RennoZa
                     optStr = optStr.Substring(0, optStr.IndexOf("(")).Trim(); //'strip down to name of searched program
                     passed = passed.Substring(passed.IndexOf("(")+1);                     //'store value off for array passing
 
-                    while (passed.Length > 0 && passed.IndexOf(",") > -1)
+                    while (passed.Length > 0 && passed.IndexOf(")") > -1)
                     {
                         if (stored_array[stored_array.Length - 1][0].Length > 0)  //'only true for the first parameter
                         {
