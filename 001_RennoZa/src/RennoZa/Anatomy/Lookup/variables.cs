@@ -383,12 +383,12 @@ namespace RennoZa
 					if(FacilityRights.Length==0)
 					{
 					  lcTxt_temp = "select pvitem.link, pvitem.countv, isnull(pvitem.item_text,'') item_text, pvitem.tier, pvitem.prim, pvitem.cd, pvitem.haveans, isnull(pvgrant.mon_lne,' ') mon_lne, isnull(pvgrant.gra_lne,' ') gra_lne, isnull(pvgrant.req_lne,' ') req_lne, isnull(pvgrant.needed,-1) needed, isnull(pvgrant.completed,-1) completed, isnull(convert(char(10),pvgrant.datemet,101),'') datemet, isnull(pvgrant.lifetime,-1) lifetime, isnull(isnull(reason.txt,pvgrant.mon_lne), '') reason_txt, isnull(pvgrant.note,'') note from (pvfile join pvitem on pvitem.l_pvfile = pvfile.link) left join pvgrant on pvitem.link = pvgrant.l_pvitem left join reason on pvgrant.mon_lne = reason.cd where pvfile.link = " + 
-						  lrsRecord1.Fields["l_pvfile"].Value.ToString().Trim() + " and (pvgrant.l_pvlege = " + l_pvlege + " or pvgrant.l_pvlege is null) " + " order by countv";
+						  lrsRecord1.Fields["l_pvfile"].Value.ToString().Trim() + " and (pvgrant.l_pvlege = " + l_pvlege + " or pvgrant.l_pvlege is null) " + lcFilters + " order by countv";
 					}
 					else
 					{
 					  lcTxt_temp = "select pvitem.link, pvitem.countv, isnull(pvitem.item_text,'') item_text, pvitem.prim, pvitem.tier, pvitem.cd, pvitem.haveans, isnull(pvgrant.mon_lne,' ') mon_lne, isnull(pvgrant.gra_lne,' ') gra_lne, isnull(pvgrant.req_lne,' ') req_lne, isnull(pvgrant.needed,-1) needed, isnull(pvgrant.completed,-1) completed, isnull(convert(char(10),pvgrant.datemet,101),'') datemet, isnull(pvgrant.lifetime,-1) lifetime, isnull(isnull(reason.txt,pvgrant.mon_lne), '') reason_txt, isnull(pvgrant.note,'') note from (pvfile join pvitem on pvitem.l_pvfile = pvfile.link) left join pvgrant on pvitem.link = pvgrant.l_pvitem left join reason on pvgrant.mon_lne = reason.cd where pvfile.link = " + 
-						  lrsRecord1.Fields["l_pvfile"].Value.ToString().Trim() + " and (pvgrant.l_pvlege = " + l_pvlege + " or pvgrant.l_pvlege is null)  and pvfile.fac_cd in ("+FacilityRights+") " + " order by countv";
+						  lrsRecord1.Fields["l_pvfile"].Value.ToString().Trim() + " and (pvgrant.l_pvlege = " + l_pvlege + " or pvgrant.l_pvlege is null)  and pvfile.fac_cd in ("+FacilityRights+") " + lcFilters + " order by countv";
 					}
 
 					lrsRecord2.Open(GenFunc.resolveTableNames(lcTxt_temp,ref loPubVar), loPubVar.oConn, CursorTypeEnum.adOpenForwardOnly, LockTypeEnum.adLockReadOnly,0);
@@ -409,12 +409,12 @@ namespace RennoZa
 					  if(FacilityRights.Length==0)
 					  {
 						lcTxt_temp = "select pvitem.link, pvitem.countv, isnull(pvitem.item_text,'') item_text, pvitem.prim, pvitem.tier, pvitem.cd, pvitem.haveans, isnull(pvgrant.mon_lne,' ') mon_lne, isnull(pvgrant.gra_lne,' ') gra_lne, isnull(pvgrant.req_lne,' ') req_lne, isnull(pvgrant.needed,-1) needed, isnull(pvgrant.completed,-1) completed, isnull(convert(char(10),pvgrant.datemet,101),'') datemet, isnull(pvgrant.lifetime,-1) lifetime, isnull(isnull(reason.txt,pvgrant.mon_lne), '') reason_txt, isnull(pvgrant.note,'') note from (pvfile join pvitem on pvitem.l_pvfile = pvfile.link) left join pvgrant on pvitem.link = pvgrant.l_pvitem left join reason on pvgrant.mon_lne = reason.cd where pvfile.link = " + 
-							lrsRecord1.Fields["l_pvfile"].Value.ToString().Trim() + " and (pvgrant.l_pvlege = " + l_pvlege + " or pvgrant.l_pvlege is null)  order by countv desc";
+							lrsRecord1.Fields["l_pvfile"].Value.ToString().Trim() + " and (pvgrant.l_pvlege = " + l_pvlege + " or pvgrant.l_pvlege is null) " + lcFilters + " order by countv desc";
 					  }
 					  else
 					  {
 						lcTxt_temp = "select pvitem.link, pvitem.countv, isnull(pvitem.item_text,'') item_text, pvitem.prim, pvitem.tier, pvitem.cd, pvitem.haveans, isnull(pvgrant.mon_lne,' ') mon_lne, isnull(pvgrant.gra_lne,' ') gra_lne, isnull(pvgrant.req_lne,' ') req_lne, isnull(pvgrant.needed,-1) needed, isnull(pvgrant.completed,-1) completed, isnull(convert(char(10),pvgrant.datemet,101),'') datemet, isnull(pvgrant.lifetime,-1) lifetime, isnull(isnull(reason.txt,pvgrant.mon_lne), '') reason_txt, isnull(pvgrant.note,'') note from (pvfile join pvitem on pvitem.l_pvfile = pvfile.link) left join pvgrant on pvitem.link = pvgrant.l_pvitem left join reason on pvgrant.mon_lne = reason.cd where pvfile.link = " + 
-							lrsRecord1.Fields["l_pvfile"].Value.ToString().Trim() + " and (pvgrant.l_pvlege = " + l_pvlege + " or pvgrant.l_pvlege is null)  and pvfile.fac_cd in ("+FacilityRights+")  order by countv desc";
+							lrsRecord1.Fields["l_pvfile"].Value.ToString().Trim() + " and (pvgrant.l_pvlege = " + l_pvlege + " or pvgrant.l_pvlege is null)  and pvfile.fac_cd in ("+FacilityRights+") " + lcFilters + " order by countv desc";
 					  }
 								
 						loPubVar.oCmd.CommandType = CommandTypeEnum.adCmdText;
