@@ -128,14 +128,14 @@ namespace RennoZa
                     map tempMapTypeValues = new map { dbfName = oVariable.helpTable, colName = oVariable.helpCode, echoappsVal = oVariable.currentTypeCode, echoappsValTxt = oVariable.currentTypeText, txtColName = oVariable.helpText, schType = oVariable.schType };
                     if (!allMaps.Contains(tempMapTypeValues, new mapComparer()))
                     {
-                        tempMapTypeValues = getDBMapping(tempMapTypeValues);
+                        tempMapTypeValues = getDBMapping(tempMapTypeValues) ?? tempMapTypeValues;
                         allMaps.Add(tempMapTypeValues);
                     }
                     else
                     {
                         tempMapTypeValues = allMaps.Find(x => x.dbfName == oVariable.helpTable && x.colName == oVariable.helpCode && x.echoappsVal == oVariable.currentTypeCode);
                     }
-                    string updatedVariable = updateModifierValues(oVariable.variable, tempMapTypeValues, "T");
+                    string updatedVariable = string.IsNullOrEmpty(tempMapTypeValues.mappedVal) ? oVariable.variable : updateModifierValues(oVariable.variable, tempMapTypeValues, "T");
                     originalRTF = originalRTF.Replace(oVariable.variable, updatedVariable);
                     oVariable.variable = updatedVariable;
                 }
@@ -145,14 +145,14 @@ namespace RennoZa
                     map tempMapcodeConvValues = new map { codeConvVal = oVariable.codeConvLink, codeConvValTxt = oVariable.codeConvName };
                     if (!allMaps.Contains(tempMapcodeConvValues, new mapComparer()))
                     {
-                        tempMapcodeConvValues = getDBMapping(tempMapcodeConvValues);
+                        tempMapcodeConvValues = getDBMapping(tempMapcodeConvValues) ?? tempMapcodeConvValues;
                         allMaps.Add(tempMapcodeConvValues);
                     }
                     else
                     {
                         tempMapcodeConvValues = allMaps.Find(x => x.codeConvVal == oVariable.codeConvLink);
                     }
-                    string updatedVariable = updateModifierValues(oVariable.variable, tempMapcodeConvValues, "C");
+                    string updatedVariable = string.IsNullOrEmpty(tempMapcodeConvValues.mappedCodeConvVal) ? oVariable.variable : updateModifierValues(oVariable.variable, tempMapcodeConvValues, "C");
                     originalRTF = originalRTF.Replace(oVariable.variable, updatedVariable);
                     oVariable.variable = updatedVariable;
                 }
@@ -162,14 +162,14 @@ namespace RennoZa
                     map tempMapcustomSqlValue = new map { dbfName = oVariable.helpTable, echoappsVal = oVariable.customSql };
                     if (!allMaps.Contains(tempMapcustomSqlValue, new mapComparer()))
                     {
-                        tempMapcustomSqlValue = getDBMapping(tempMapcustomSqlValue);
+                        tempMapcustomSqlValue = getDBMapping(tempMapcustomSqlValue) ?? tempMapcustomSqlValue;
                         allMaps.Add(tempMapcustomSqlValue);
                     }
                     else
                     {
                         tempMapcustomSqlValue = allMaps.Find(x =>  x.dbfName == oVariable.helpTable &&  x.echoappsVal == oVariable.customSql);
                     }
-                    string updatedVariable = updateModifierValues(oVariable.variable, tempMapcustomSqlValue, "A");
+                    string updatedVariable = string.IsNullOrEmpty(tempMapcustomSqlValue.mappedVal) ? oVariable.variable : updateModifierValues(oVariable.variable, tempMapcustomSqlValue, "A");
                     originalRTF = originalRTF.Replace(oVariable.variable, updatedVariable);
                     oVariable.variable = updatedVariable;
                 }
