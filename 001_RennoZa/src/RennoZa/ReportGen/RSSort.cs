@@ -804,7 +804,7 @@ namespace RennoZa
 					{
 						if (loPubVar.cMaster.ToUpper().Equals("DRNAME"))
 						{
-							lcSort = lcSort + " left join address1 address1" + lcDrhAlias + " on address1" + lcDrhAlias + ".dr_id=DRNAME.dr_id and (select count(*) from dr_chk where l_address1=address1" + lcDrhAlias + ".link and l_chklist=chklist1.link)>0";
+							lcSort = lcSort + " left join address1 address1" + lcDrhAlias + " on address1" + lcDrhAlias + ".dr_id=DRNAME.dr_id and (select count(*) from dr_chk where l_address1=address1" + lcDrhAlias + ".link and l_chklist=chklist" + lcDrhAlias + ".link)>0";
 							lcSort = lcSort + " left join dr_chk dr_chk" + lcDrhAlias + " on dr_chk" + lcDrhAlias + ".l_chklist=chklist" + lcDrhAlias + ".link and dr_chk" + lcDrhAlias + ".";
 							lcSort = lcSort + "l_address1=address1" + lcDrhAlias + ".link ";
 						}
