@@ -447,7 +447,7 @@ namespace RennoZa
 
 
                     lnSingleSum = lnSingleSum + (lcTmpDue1);
-                    lnAmount_due = lnAmount_due + (Convert.ToInt64(double.Parse(((object)(xRS.Fields["pat_amtdue"].Value)).ToString())))*100;
+                    lnAmount_due = lnAmount_due + Convert.ToInt64(double.Parse(((object)(xRS.Fields["pat_amtdue"].Value)).ToString()) * 100);
 
                     try
                     {
