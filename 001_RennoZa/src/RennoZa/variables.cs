@@ -56,7 +56,7 @@ namespace RennoZa
                 }
                 else if (lcDBF_name.ToUpper().Equals("PVITEM".ToUpper()))
                 {
-                    lcCursorCmd = "from pvitem join pvgrant on pvitem.link = pvgrant.l_pvitem join pvfile on pvlege.l_pvfile = pvfile.link " + fac_filter + "where pvlege.link = " + lcPvlege + lcPrivCond;
+                    lcCursorCmd = "from pvitem join pvgrant on pvitem.link = pvgrant.l_pvitem join pvlege on pvgrant.l_pvlege = pvlege.link join pvfile on pvlege.l_pvfile = pvfile.link " + fac_filter + "where pvlege.link = " + lcPvlege + lcPrivCond;
                 }
                 else if (lcDBF_name.ToUpper().Equals("ADDRESS".ToUpper()))
                 {
