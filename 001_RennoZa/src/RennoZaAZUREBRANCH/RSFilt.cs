@@ -121,7 +121,8 @@ namespace RennoZa
             {
                 facCode = "";
             }
-            cDatabase = cDatabase.Substring(0, cDatabase.Trim().IndexOf(":"));
+            if (cDatabase.IndexOf(":") > -1)
+                cDatabase = cDatabase.Substring(0, cDatabase.Trim().IndexOf(":"));
             //end get fac_cd and l_syslogin#
             string facCodeSql = facCode.Replace("'", "''");
             string sysloginSql = "'" + syslogin.Replace("'", "''") + "'";
@@ -487,7 +488,7 @@ namespace RennoZa
                 {
                     if (loPubVar.cMaster.ToUpper().Equals("DRNAME".ToUpper()) || loPubVar.cMaster.ToUpper().Equals("VORGANIZATIONS".ToUpper()))
                     {
-                        filtSQL.Append(" join stfstatu on drname.dr_id = stfstatu.dr_id");
+                        filtSQL.Append(" join stfstatu on " + loPubVar.cMaster + ".dr_id = stfstatu.dr_id");
                         if (facCode.Length > 0)
                         {
                             filtSQL.Append(" and stfstatu.fac_cd = '" + facCodeSql + "' ");
@@ -545,7 +546,7 @@ namespace RennoZa
             }
             if (!loPubVar.sch_type.Trim().Equals(""))
             {
-                filtSQL.Append(" and DR_CHK.l_chklist in (select link from chklist where sch_type='" + loPubVar.sch_type + "')");
+                filtSQL.Append((filtSQL.ToString().ToLower().IndexOf("where") > -1 ? " and" : " where") + " DR_CHK.l_chklist in (select link from chklist where sch_type='" + loPubVar.sch_type + "')");
             }
             int generatedCount = 0;
             //sample size implementation
@@ -597,7 +598,8 @@ namespace RennoZa
                 }
                 catch (COMException anyExcep)
                 {
-                    COMException err = anyExcep;
+                    loPubVar.close();
+                    return "Error running filter " + anyExcep.Message;
                 }
                 try
                 {
@@ -646,7 +648,8 @@ namespace RennoZa
                 }
                 catch (COMException anyExcep)
                 {
-                    COMException err = anyExcep;
+                    loPubVar.close();
+                    return "Error running filter " + anyExcep.Message;
                 }
             }
             /// SAMPLE SIZE IMPLEMENTATION
@@ -1227,7 +1230,7 @@ namespace RennoZa
                     }
                     else
                     {
-                        cFilt = cFilt.Replace("#fac_cd#", "'" + loPubVar.fac_cd + "'");
+                        cFilt = cFilt.Replace("#fac_cd#", "'" + RSList.SingleQuoteTwice(loPubVar.fac_cd) + "'");
                     }
                 }
                 //look for replaceable paramters
@@ -1271,7 +1274,7 @@ namespace RennoZa
                     while (lcList.HasMoreTokens())
                     {
                         token = lcList.NextToken();
-                        retVar.Append("'" + token + "' in " + listVar + " or ");
+                        retVar.Append("'" + RSList.SingleQuoteTwice(token) + "' in " + listVar + " or ");
                     }
                     retVar.Length -= 4;
                     retVar.Append(")");
@@ -2122,7 +2125,7 @@ namespace RennoZa
                 cSUBTYPE_Resp = "'" + cSUBTYPE_Resp + "'";
                 cSUBTYPE_Resp = cSUBTYPE_Resp.Replace(",", "','");
                 cSUBTYPE_Resp = cSUBTYPE_Resp.Replace(",''", ""); // the list can end with a comma, which leaves an empty value to remove
-                if (cSUBTYPE_Acronym == "#")
+                if (cSUBTYPE_Oper == "#")
                 {
                     lcWhere += cSUBTYPE_Acronym + " ( sub_type not in (" + cSUBTYPE_Resp + ") )";
                 }
