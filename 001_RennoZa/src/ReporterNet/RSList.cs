@@ -267,7 +267,7 @@ namespace RennoZa
                     if (letterFooter.IndexOf("#%~") >= 0)
                     {
                         letterFooter = RunOnlineForm(cServer, cDatabase, int.Parse(GenFunc.QueryOtherData(OtherData, "letterLink")), 15, "RS_GEN", 0, "",
-                        letterHeader, "", "", "^l_syslogin~" + GenFunc.QueryOtherData(OtherData, "l_syslogin") + "^type~OFORMS^DrivingTable~" + GenFunc.QueryOtherData(OtherData, "letterDrivingTable"), 0);
+                        letterFooter, "", "", "^l_syslogin~" + GenFunc.QueryOtherData(OtherData, "l_syslogin") + "^type~OFORMS^DrivingTable~" + GenFunc.QueryOtherData(OtherData, "letterDrivingTable"), 0);
                     }
                     if (GenFunc.QueryOtherData(OtherData, "SqlIn").Trim().Equals("'-1'"))
                     {
@@ -823,7 +823,7 @@ namespace RennoZa
                                     else
                                     {
                                         String temp = RSFilt.GetApplyFilter(vars.FilterVars[ie][3], vars.FilterVars[ie][2], false);
-                                        if (outputAdds.IndexOf(temp) > -1)
+                                        if (outputAdds.IndexOf(temp) == -1)
                                         {
                                             outputAdds += temp;
                                         }
@@ -1670,7 +1670,7 @@ namespace RennoZa
 
                         rowAppended = false;
                         outBuffer.Append(letterTableHeader);
-                        outBuffer.Append(rowMerge);
+                        if (!skipMerge) outBuffer.Append(rowMerge);
                         rowAppended = true;
 
                         vars.oRS.MoveNext();
