@@ -129,6 +129,7 @@ namespace RennoZa {
                 }
                 else if (oRet.ToUpper().IndexOf("PDF") > -1) {
                     lOK = true;
+                    pv.close();
                     return oRet;
                 }
             }
@@ -545,7 +546,7 @@ namespace RennoZa {
                         }
                         insertDB(SQL, pv);
                         if (recordme.ToUpper().Equals("R")) {
-                            SQL = "update patient2 set recall_nm1 = recall_nm1+1 where link = (select link from " + fileName + ")";
+                            SQL = "update patient2 set recall_nm1 = recall_nm1+1 where link IN (select link from " + fileName + ")";
                             pv.oSQL.SimpleSelect(SQL);
                         }
                     }
