@@ -435,7 +435,7 @@ namespace RennoZa
                     }
                     else
                         ext = ".pdf";
-                    shape_part1 += ", 'Letter' + rtrim(ltrim(cast(" + PV.cMaster + ".link as varchar(15)))) + '.rtf' as LetterNameEmail";
+                    shape_part1 += ", 'Letter' + rtrim(ltrim(cast(" + PV.cMaster + ".link as varchar(15)))) + '" + ext + "' as LetterNameEmail";
 
                     if (PV.cMaster.ToUpper().Equals("DRNAME".ToUpper()))
                     {
@@ -443,7 +443,7 @@ namespace RennoZa
                     }
                     else//patient
                     {
-                        shape_part1 += ", 'Letter' + rtrim(ltrim(DRName.pat_id)) + '" + ext + "' as LetterNameEmail";
+                        shape_part1 += ", 'Letter' + rtrim(ltrim(" + PV.cMaster + ".pat_id)) + '" + ext + "' as LetterNameEmail";
                     }
                 }
                 else
