@@ -308,7 +308,7 @@ namespace RennoZa
                     }
                     else if (oVars.cMaster.ToUpper().Equals("PATIENT".ToUpper()))
                     {
-                        oVars.oCmd.CommandText = "select patient.link as l_patient, null as l_complaint, 'To: ' + '" + SingleQuoteTwice(cAreaDesc.Substring(0, cAreaDesc.IndexOf(" "))) + "' as file_text, '" +
+                        oVars.oCmd.CommandText = "select patient.link as l_patient, null as l_complaint, 'To: ' + '" + SingleQuoteTwice(cAreaDesc.IndexOf(" ") > -1 ? cAreaDesc.Substring(0, cAreaDesc.IndexOf(" ")) : cAreaDesc) + "' as file_text, '" +
                             SingleQuoteTwice(cLetName) + "' as letter, getdate() as send_date, '" +
                             SingleQuoteTwice(cTotal) + "' as computer, 'VLETR' as area, " +
                             "identity(int, " + Convert.ToString(intCursor) + ", 1) as letrefno into " + tblRecordMeTmpName +
@@ -394,7 +394,7 @@ namespace RennoZa
                 }
                 debug += ",300";
                 if (returnRTFCode == false) hiddenRTFString += cOutBytes.ToString();
-                else returnRTFString.Append(cOutBytes.ToString().Substring(6));
+                else if (cOutBytes.Length >= 6) returnRTFString.Append(cOutBytes.ToString().Substring(6));
                 IsShow = bool.Parse(oVars.oRS.Fields["print_fac"].Value.ToString());
                 debug += ",330";
                 if (cFacilityCode.Trim().Length == 0 && IsShow == true)
@@ -413,7 +413,7 @@ namespace RennoZa
                 else
                 {
                     debug += ",350";
-                    cAreaCode = cAreaCode.Substring(1, 2);
+                    cAreaCode = cAreaCode.Substring(1, 3);
                 }
 
 
@@ -784,6 +784,10 @@ namespace RennoZa
                     }
                 }
             }
+            if (!oVars.EmailLetter && (oVars.reviewerList.CompareTo("") != 0 || oVars.reviewerSYSList.CompareTo("") != 0))
+            {
+                cFieldString += ", 'Letter' + rtrim(ltrim(cast(" + oVars.cMaster + ".link as varchar(15)))) + '" + ((oVars.PDFTemplate || oVars.PDF_Format) ? ".pdf" : ".rtf") + "' as LetterNameEmail";
+            }
             int nVarCount = 0;
             int nVarLoop = 0;
             if (oVars.varList[0][0] == null)
@@ -1037,7 +1041,7 @@ namespace RennoZa
                                     if (PhoneNo(cToBeEmailed) == true)
                                     {
                                         debug += ",cv";
-                                        if (cToBeEmailed.Substring(1, 2).ToUpper().Equals(cAreaCode.ToUpper()))
+                                        if (cToBeEmailed.Substring(1, 3).ToUpper().Equals(cAreaCode.ToUpper()))
                                         {
                                             debug += ",cw";
                                             cToBeEmailed = cToBeEmailed.Substring(5);
@@ -1124,14 +1128,14 @@ namespace RennoZa
                             }
                             else
                             {
-                                cInsertHidden = cOutBytes.ToString() + returnRTFString.ToString() + "}}}";
+                                cInsertHidden = cOutBytes.ToString() + rsLetter + "}}}";
                             }
                         }
                         if (!bEmailedIt && !bFaxedIt)
                         {
                             if (firstOne == false)
                             {
-                                returnRTFString.Insert(0, "\\sect\\sectd\\linex0\\endnhere ");
+                                returnRTFString.Insert(returnRTFString.Length - rsLetter.Length, "\\sect\\sectd\\linex0\\endnhere ");
                             }
                             else
                             {
@@ -1365,6 +1369,12 @@ namespace RennoZa
 
             if (returnRTFCode == false && !oVars.PDFTemplate)
             {
+                if (returnRTFString.ToString().StartsWith("Error: Unable to Generate the Letters:"))
+                {
+                    oVars.close();
+                    oVars = null;
+                    return returnRTFString.ToString();
+                }
                 returnRTFSize += hiddenRTFString.Length + returnRTFString.ToString().Length;
                 try
                 {
