@@ -204,7 +204,7 @@ namespace RennoZa
             //Update filter
             queryFacAcess = " and exists (select * from facaccess where (l_syslogin = " + loPubVar.l_syslogin
                 + " or facaccess.l_syslogin in (select l_groups from group_users where l_syslogin = " + loPubVar.l_syslogin
-                + ")) and (fac_cd = drmeet.fac_cd or fac_cd like '%%')) ";
+                + ")) and (fac_cd = drmeet.fac_cd or drmeet.fac_cd = '')) ";
 
             if (loPubVar.fac_cd.Trim().Length > 0)
             {
@@ -349,7 +349,7 @@ namespace RennoZa
             //Update filter
             queryFacAcess = " and exists (select * from facaccess where (l_syslogin = " + loPubVar.l_syslogin
                 + " or facaccess.l_syslogin in (select l_groups from group_users where l_syslogin = " + loPubVar.l_syslogin
-                + ")) and (fac_cd = drmeet.fac_cd or fac_cd like '%%')) ";
+                + ")) and (fac_cd = drmeet.fac_cd or drmeet.fac_cd = '')) ";
 
             if (loPubVar.fac_cd.Trim().Length > 0)
             {
