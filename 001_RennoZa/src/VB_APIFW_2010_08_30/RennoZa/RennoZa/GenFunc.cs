@@ -212,7 +212,7 @@ namespace RennoZa
                                 loPubVar.FilterVars[j][0].ToString().ToUpper().Equals("PEER_REVIEW"))
                             {
                                 //Combine app filtr statement with clicking other filters
-                                lcAppFilter = lcAppFilter + " (" + loPubVar.FilterVars[j][2] + ") ";
+                                lcAppFilter = lcAppFilter + (lcAppFilter.Length > 0 ? " and " : "") + " (" + loPubVar.FilterVars[j][2] + ") ";
                                 #region "Bad filter list"
                                 lcAppFilter = lcAppFilter.Replace("DR_ITEMS_CHKLIST", "");
                                 lcAppFilter = lcAppFilter.Replace("WORKFLOW", "");
@@ -288,7 +288,7 @@ namespace RennoZa
                 if (lcOptions.ToUpper().IndexOf("LTM") > -1)
                 {
                     lcNumPull = lcOptions.Substring(lcOptions.ToUpper().IndexOf("LTM") + 3);
-                    lcNumPull = lcNumPull.Substring(0, lcNumPull.IndexOf(":"));
+                    if (lcNumPull.IndexOf(":") > -1) lcNumPull = lcNumPull.Substring(0, lcNumPull.IndexOf(":"));
                     if (lcNumPull.Equals("0"))
                     {
                         lcNumPull = "1";
@@ -348,7 +348,7 @@ namespace RennoZa
                                 loSb.Append(loRS.Fields["myDate"].Value.ToString() + loPubVar.chr9.ToString());
                             }
 
-                            if (bool.Parse(loRS.Fields["myBool"].Value.ToString()))
+                            if (loRS.Fields["myBool"].Value.ToString().Trim().Length > 0 && bool.Parse(loRS.Fields["myBool"].Value.ToString()))
                             {
                                 loSb.Append("Yes" + loPubVar.chr9.ToString());
                             }
@@ -363,7 +363,7 @@ namespace RennoZa
                                 loSb.Append(loRS.Fields["myComment"].Value.ToString() + loPubVar.chr9.ToString());
                             }
 
-                            if (Math.Round(double.Parse(loRS.Fields["myNum"].Value.ToString())) > 0)
+                            if (loRS.Fields["myNum"].Value.ToString().Trim().Length > 0 && Math.Round(double.Parse(loRS.Fields["myNum"].Value.ToString())) > 0)
                             {
                                 loSb.Append(Math.Round(double.Parse(loRS.Fields["myNum"].Value.ToString())));
                             }
@@ -385,7 +385,7 @@ namespace RennoZa
                         if (!ReportType.ToUpper().Equals("EXPORTS".ToUpper()))
                         {
                             //QC44030 -- items selected out of order or more were pulled that xpos size in layout
-                            loSb.Append(loRS.Fields["col1"].Value.ToString().Trim());
+                            if (!loRS.EOF) loSb.Append(loRS.Fields["col1"].Value.ToString().Trim());
                             loSb.Append(loPubVar.chr13.ToString()); //carry to next line
                         }
                     }
