@@ -30,6 +30,10 @@ namespace VisionSyncLib
 
         public static bool operator ==(TableColumnPair lhs, TableColumnPair rhs)
         {
+            if (object.ReferenceEquals(lhs, rhs))
+                return true;
+            if (object.ReferenceEquals(lhs, null) || object.ReferenceEquals(rhs, null))
+                return false;
             return lhs.tcp == rhs.tcp;
         }
 
@@ -50,7 +54,7 @@ namespace VisionSyncLib
 
         public static bool operator !=(TableColumnPair lhs, TableColumnPair rhs)
         {
-            return lhs.tcp != rhs.tcp;
+            return !(lhs == rhs);
         }
 
         public override string ToString()
