@@ -278,7 +278,7 @@ namespace RennoZa
                         docBodyTemp = tempString.Substring(curlyBrackets + 1);
                         while (docBodyTemp.Length > 0 && openBrackets != 0)
                         {
-                            if (docBodyTemp.IndexOf("{", lengthOfFieldInst) > docBodyTemp.IndexOf("}", lengthOfFieldInst))
+                            if (docBodyTemp.IndexOf("{", lengthOfFieldInst) == -1 || docBodyTemp.IndexOf("{", lengthOfFieldInst) > docBodyTemp.IndexOf("}", lengthOfFieldInst))
                             {
                                 openBrackets--;
                                 lengthOfFieldInst = docBodyTemp.IndexOf("}", lengthOfFieldInst) + 1;
@@ -296,7 +296,7 @@ namespace RennoZa
                             if (dataFieldOffset > -1 && dataFieldOffset < lengthOfFieldInst)
                             {
                                 rbracketoFDatafield = docBodyTemp.IndexOf("}", dataFieldOffset);
-                                result = result + docBodyTemp.Substring(0, docBodyTemp.IndexOf(datafield)) + docBodyTemp.Substring(rbracketoFDatafield + 1, lengthOfFieldInst - (rbracketoFDatafield - 2));
+                                result = result + docBodyTemp.Substring(0, docBodyTemp.IndexOf(datafield)) + docBodyTemp.Substring(rbracketoFDatafield + 1, lengthOfFieldInst - (rbracketoFDatafield + 1));
                                 tempString = docBodyTemp.Substring(lengthOfFieldInst);
                             }
                             else
@@ -623,6 +623,7 @@ namespace RennoZa
 
                         if (s.IndexOf("INCLUDEPICTURE") > -1)
                         {
+                            stringTmp = "";
                             string[] strExtensions;
                             strExtensions = new string[6];
                             strExtensions[0] = ".JPEG";
