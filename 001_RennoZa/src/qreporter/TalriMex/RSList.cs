@@ -17,11 +17,12 @@ namespace RennoZa
             string message = "";
             string str5 = "";
             string str6 = "";
+            PublicVars vars = null;
             try
             {
                 DateTime time = new DateTime();
                 time = DateTime.Now;
-                PublicVars vars = new PublicVars();
+                vars = new PublicVars();
                 vars.virtualPath = virtualPath;
                 vars.setConnect(server, database);
                 vars.oRS.CacheSize = 100;
@@ -254,6 +255,13 @@ namespace RennoZa
             
                 flag = false;
                 message = "Error Source: " + exception.Source + "\r\n Error Description: " + exception.Message + "\r\n Error Stack Trace: " + exception.StackTrace + "\r\n";
+            }
+            finally
+            {
+                if (vars != null)
+                {
+                    vars.close();
+                }
             }
             if (!flag)
             {
