@@ -368,6 +368,7 @@ namespace directory
 			{
 				if (brochureList.LastIndexOf(",") == brochureList.Length - 1)
 					brochureList = brochureList.Substring (0, brochureList.Length - 1);
+				brochureList = System.Text.RegularExpressions.Regex.Replace (brochureList, "[^0-9,]", "");
 				
 				DataTable brochures = oSqlSelect.SimpleSelect ("select descript from rs_brchr where rs_brchr.link in (" + brochureList + ") order by rs_brchr.descript");
 				if(brochures.Rows.Count > 0)

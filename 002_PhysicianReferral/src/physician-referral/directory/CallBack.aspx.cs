@@ -438,6 +438,7 @@ namespace directory
                 {
                     brochuresString = brochuresString.Substring(0, brochuresString.Length - 1);
                 }
+                brochuresString = System.Text.RegularExpressions.Regex.Replace(brochuresString, "[^0-9,]", "");
                 System.Data.DataTable brochureList = oSqlSelect.SimpleSelect("select descript from rs_brchr where rs_brchr.link in (" + 
                                                                                     brochuresString + 
                                                                              ") order by rs_brchr.descript");
