@@ -51,6 +51,9 @@ namespace directory
                         case "DESC":
                             pageAlphaOrder = "DESC";
                             break;
+                        default:
+                            pageAlphaOrder = "";
+                            break;
                     }
                 }
 
@@ -419,7 +422,7 @@ namespace directory
                 insuranceSearch = common.GetFormAttribute(Request, "insuranceSearch");
                 if (insuranceSearch != "")
                 {
-                    where += " and sf_doci.l_sf_ins = " + common.Cleanse(insuranceSearch) + " ";
+                    where += " and sf_doci.l_sf_ins = '" + common.Cleanse(insuranceSearch) + "' ";
                     searchLog = searchLog + "'" + common.Cleanse(insuranceSearch) + "',";
                 }
                 else
@@ -560,7 +563,7 @@ namespace directory
                 fromRangeSearch = common.GetFormAttribute(Request, "fromRange");
                 if (fromRangeSearch != "")
                 {
-                    where += " and drname.birthdate < DATEADD(year, -" + common.Cleanse(fromRangeSearch) + ", GETDATE()) ";
+                    where += " and drname.birthdate < DATEADD(year, -" + Int32.Parse(common.Cleanse(fromRangeSearch)).ToString() + ", GETDATE()) ";
                     searchLog = searchLog + "'" + common.Cleanse(fromRangeSearch) + "',";
                 }
                 else
@@ -580,7 +583,7 @@ namespace directory
                 toRangeSearch = common.GetFormAttribute(Request, "toRange");
                 if (toRangeSearch != "")
                 {
-                    where += " and drname.birthdate > DATEADD(year, -" + common.Cleanse(toRangeSearch) + ", GETDATE()) ";
+                    where += " and drname.birthdate > DATEADD(year, -" + Int32.Parse(common.Cleanse(toRangeSearch)).ToString() + ", GETDATE()) ";
                     searchLog = searchLog + "'" + common.Cleanse(toRangeSearch) + "',";
                 }
                 else
@@ -611,7 +614,7 @@ namespace directory
 
                             DataRow LatiLongRecord = LatiLongi.Rows[0];
 
-                            where += " and address1.zip in (select zip from zipcodes where ((60 * Sqrt(power((" + LatiLongRecord["lati"].ToString().Trim() + " - lati), 2)  + power((" + LatiLongRecord["long"].ToString().Trim() + " - long),2))) <= " + radius + "))";
+                            where += " and address1.zip in (select zip from zipcodes where ((60 * Sqrt(power((" + LatiLongRecord["lati"].ToString().Trim() + " - lati), 2)  + power((" + LatiLongRecord["long"].ToString().Trim() + " - long),2))) <= '" + radius + "'))";
                         }
                     }
                     searchLog = searchLog + "'" + common.Cleanse(zipTextSearch) + "',";
@@ -637,7 +640,7 @@ namespace directory
                 weekendSearch = common.GetFormAttribute(Request, "weekendSearch");
                 if (weekendSearch != "")
                 {
-                    where += " and address1.weekend = " + common.Cleanse(weekendSearch.Replace("on", "1")) + " ";
+                    where += " and address1.weekend = '" + common.Cleanse(weekendSearch.Replace("on", "1")) + "' ";
                     searchLog = searchLog + "'" + common.Cleanse(weekendSearch.Replace("on", "1")) + "',";
                 }
                 else
@@ -657,7 +660,7 @@ namespace directory
                 eveningSearch = common.GetFormAttribute(Request, "eveningSearch");
                 if (eveningSearch != "")
                 {
-                    where += " and address1.evenings =" + common.Cleanse(eveningSearch.Replace("on", "1")) + " ";
+                    where += " and address1.evenings ='" + common.Cleanse(eveningSearch.Replace("on", "1")) + "' ";
                     searchLog = searchLog + "'" + common.Cleanse(eveningSearch.Replace("on", "1")) + "',";
                 }
                 else
