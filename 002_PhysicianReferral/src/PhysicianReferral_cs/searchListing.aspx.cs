@@ -335,7 +335,7 @@ namespace directory
                 else if (facudf)
                     httplinked += "'',";
             }
-            else
+            else if (facudf)
                 httplinked += "'',";
 
             if (common.GetFormAttribute(Request, "locSearch") != null)
