@@ -587,7 +587,7 @@ namespace directory
             // will check later to see if filter use on
             string OrLoc = "";
 
-            if (OrLoc.Trim().Length >= 23)
+            if (addrTypeFilters.Rows[0]["access_opt"].ToString().Trim().Length >= 23)
             {
                 OrLoc = addrTypeFilters.Rows[0]["access_opt"].ToString().Trim().Substring(22, 1);
             }
@@ -2312,7 +2312,7 @@ namespace directory
             System.Web.UI.HtmlControls.HtmlTableRow facudfHeader = new System.Web.UI.HtmlControls.HtmlTableRow();
             System.Web.UI.HtmlControls.HtmlTableCell facudfLabel = new System.Web.UI.HtmlControls.HtmlTableCell();
             System.Web.UI.WebControls.Literal facudfString = new System.Web.UI.WebControls.Literal();
-            facudfString.Text = @"<p class='SearchLabel'>" + rsFacility.Rows[0]["facpudf1"].ToString().Trim() + "</p>";
+            facudfString.Text = @"<p class='SearchLabel'>" + LabelText + "</p>";
             facudfLabel.Controls.Add(facudfString);
             facudfHeader.Controls.Add(facudfLabel);
 
@@ -2390,7 +2390,7 @@ namespace directory
                 // Get the bool for OrGlobal
                 string OrLoc = "";
 
-                if (OrLoc.Trim().Length >= 23)
+                if (addrTypeFilters.Rows[0]["access_opt"].ToString().Trim().Length >= 23)
                 {
                     OrLoc = addrTypeFilters.Rows[0]["access_opt"].ToString().Trim().Substring(22, 1);
                 }
