@@ -223,6 +223,14 @@ namespace SqlServer
                 || st is SetTransactionIsolationLevelStatement || st is SetIdentityInsertStatement || st is SetCommandStatement)
             {
             }
+            else if (st is UpdateStatement && ((UpdateStatement)st).UpdateSpecification.OutputClause != null)
+            {
+                // UPDATE ... OUTPUT inserted.x: SQLite's RETURNING gives the new values as the result
+                string returning = Regex.Replace(Text(((UpdateStatement)st).UpdateSpecification.OutputClause, sc).Substring(6), @"\binserted\.", "", RegexOptions.IgnoreCase);
+                Result r = Query(Sql(st, sc) + " RETURNING " + returning, sc, true);
+                r.Count = r.Rows.Count;
+                sc.Outcome.Results.Add(r);
+            }
             else if (st is TruncateTableStatement)
             {
                 Query("DELETE FROM " + Rewriter.Rewrite(((TruncateTableStatement)st).TableName, sc.Text, this, null), sc, false);

@@ -113,6 +113,9 @@ namespace SqlServer
                 Replace(node.StartOffset, node.Parameter.StartOffset - node.StartOffset, "tsql_convert('" + Of(node.DataType) + "', ");
             }
 
+            // OUTPUT of an UPDATE becomes RETURNING at its end (Engine)
+            public override void Visit(OutputClause node) { Replace(node, " "); }
+
             public override void Visit(CastCall node)
             {
                 Replace(node.StartOffset, node.Parameter.StartOffset - node.StartOffset, "tsql_convert('" + Of(node.DataType) + "', ");

@@ -466,8 +466,7 @@ namespace directory
 
         protected int GetNextCBID(ref SqlSelect oSqlSelect)
         {
-            oSqlSelect.SimpleSelect("update sysmsl2 set next_cbid = next_cbid + 1");
-            System.Data.DataTable cbidTable = oSqlSelect.SimpleSelect("select next_cbid from sysmsl2");
+            System.Data.DataTable cbidTable = oSqlSelect.SimpleSelect("update sysmsl2 set next_cbid = next_cbid + 1 output inserted.next_cbid");
             DataRow cbRow = cbidTable.Rows[0];
             return Int32.Parse(cbRow["next_cbid"].ToString().Trim());
         }
