@@ -39,7 +39,7 @@ namespace directory
             string htmlCode = ConfigurationSettings.AppSettings["html_code_mobile"].ToString().Trim();   
             System.Data.DataTable disclaimerTable = oSqlSelect.SimpleSelect("SELECT CallbackCompDisclaimer FROM html_ed WHERE cd = '" + htmlCode + "'");
 
-            if (disclaimerTable.Rows.Count > 0)
+            if (disclaimerTable.Rows.Count > 0 && !disclaimerTable.Rows[0].IsNull("CallbackCompDisclaimer"))
             {
                 string disclaimerText = disclaimerTable.Rows[0].Field<string>("CallbackCompDisclaimer");
                 disclaimerText = disclaimerText.Replace("\r\n", "<br/>");
