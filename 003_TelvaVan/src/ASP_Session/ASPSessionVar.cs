@@ -154,8 +154,12 @@ namespace TelvaVan
         {
             string returnStr = string.Empty;
 
-            loginID = oContext.Request.Cookies["MellavexLoginID"].Value.ToString().Trim().Replace("'", "''");
-            string GARLADORMaster = oContext.Request.Cookies["MellavexMaster"].Value.ToString().Trim();
+            HttpCookie loginCookie = oContext.Request.Cookies["MellavexLoginID"];
+            if (loginCookie == null)
+                return returnStr;
+            HttpCookie masterCookie = oContext.Request.Cookies["MellavexMaster"];
+            loginID = loginCookie.Value.ToString().Trim().Replace("'", "''");
+            string GARLADORMaster = masterCookie == null ? "" : masterCookie.Value.ToString().Trim();
 
             string sql = " SELECT " + field + " FROM active_user WITH (NOLOCK) WHERE loginId = '" + loginID + "'";
             if (GARLADORMaster == "1")
@@ -175,8 +179,12 @@ namespace TelvaVan
 
         private void UpdateSession(string field, ref string dataStr)
         {
-            loginID = oContext.Request.Cookies["MellavexLoginID"].Value.ToString().Trim().Replace("'", "''");
-            string GARLADORMaster = oContext.Request.Cookies["MellavexMaster"].Value.ToString().Trim();
+            HttpCookie loginCookie = oContext.Request.Cookies["MellavexLoginID"];
+            if (loginCookie == null)
+                return;
+            HttpCookie masterCookie = oContext.Request.Cookies["MellavexMaster"];
+            loginID = loginCookie.Value.ToString().Trim().Replace("'", "''");
+            string GARLADORMaster = masterCookie == null ? "" : masterCookie.Value.ToString().Trim();
 
             string sql = " UPDATE dbo.active_user WITH (ROWLOCK) SET " + field + " = '" + dataStr.Replace("'", "''") + "' WHERE loginid = '" + loginID + "' ";
             if (GARLADORMaster == "1")
