@@ -59,7 +59,12 @@ namespace DatabaseLog
             catch (Exception ex) {
                 EventLog Log = new EventLog();
                 Log.Source = "Mellavex";
-                Log.WriteEntry(ex.Message + "Could not insert record into GARLADORServiceLog for:\n" + logObj.messageString, EventLogEntryType.Error, 2222);
+                try {
+                    Log.WriteEntry(ex.Message + "Could not insert record into GARLADORServiceLog for:\n" + logObj.messageString, EventLogEntryType.Error, 2222);
+                }
+                catch (Exception logEx) {
+                    Trace.WriteLine(logEx.Message + " " + ex.Message + "Could not insert record into GARLADORServiceLog for:\n" + logObj.messageString);
+                }
                 Log.Close();
                 Log = null;
             }
