@@ -131,7 +131,16 @@ namespace TelvaVan
                                 ") ON [PRIMARY]";
 
             //Added temp index for better performance
-            qeData.SimpleSelect(strTempIndex);
+            try
+            {
+                qeData.SimpleSelect(strTempIndex);
+            }
+            catch (Exception eIdx)
+            {
+                _hasError = true;
+                _errorMessage = "Failed to create temporary index:" + eIdx.Message.ToString().Trim();
+                return;
+            }
 
             //Loop to go thru the entire patient table
             Boolean bIsEndOfPat = false;
@@ -162,6 +171,7 @@ namespace TelvaVan
                     return;
                 }
                 iTotalcount = dtPopSub.Rows.Count;
+                int iMergedBefore = _doneMerges;
                 if (iTotalcount < 500)
                     bIsEndOfPat = true; //To stop the cycle
 
@@ -213,6 +223,8 @@ namespace TelvaVan
                         errorlog = errorlog + "Failed merging patient" + strSubpop + "," + strDominantpop + ":" + e.Message.ToString().Trim() + "\n";
                     }
                 }
+                if (_doneMerges == iMergedBefore)
+                    bIsEndOfPat = true; //No progress in this pass
             }
 
             try
@@ -271,8 +283,8 @@ namespace TelvaVan
                               "(" +
                               "(A1.pat_id2=A2.pat_id2)" +
                               "and (len(A1.pat_id2)>0) " +
-                              "and (A1.adm_dtet = null)" +
-                              "and (A2.adm_dtet = null)" +
+                              "and (A1.adm_dtet is null)" +
+                              "and (A2.adm_dtet is null)" +
                               ") OR " +
                               "(" +
                               "(A1.pat_id2=A2.pat_id2)" +
@@ -296,8 +308,8 @@ namespace TelvaVan
                               "(" +
                               "(A1.pat_id2=A2.pat_id2)" +
                               "and (len(A1.pat_id2)>0) " +
-                              "and (A1.adm_dtet = null) " +
-                              "and (A2.adm_dtet = null)" +
+                              "and (A1.adm_dtet is null) " +
+                              "and (A2.adm_dtet is null)" +
                               ") OR " +
                               "(" +
                               "(A1.pat_id2=A2.pat_id2)" +
