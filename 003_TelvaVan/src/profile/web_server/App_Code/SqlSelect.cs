@@ -473,7 +473,7 @@ namespace TelvaVan
             {
                 connection.Open();
 
-                using (SqlCommand command = new SqlCommand(lcSQL, connection))
+                using (SqlCommand command = new SqlCommand(sqlStatement, connection))
                 {
                     command.CommandTimeout = this.iCommandTimeout;
                     // add parameter to sql statement
@@ -997,7 +997,8 @@ namespace TelvaVan
                 if (liCursorType == 1) vType = CursorTypeEnum.adOpenForwardOnly;
 
                 LockTypeEnum vLocking = LockTypeEnum.adLockBatchOptimistic;
-                if (liLocking == 1) vLocking = LockTypeEnum.adLockReadOnly;
+                // Selected SSNs are decrypted in the recordset afterwards, so it must stay updatable
+                if (liLocking == 1 && lcSelectString.ToLower().IndexOf("ss_no") <= 0) vLocking = LockTypeEnum.adLockReadOnly;
 
                 if (lcSelectString.ToLower().IndexOf("ss_no") > 0)
                 {
@@ -1983,11 +1984,11 @@ namespace TelvaVan
             }
             else if (tcType.Equals("ADDBTIME"))
             {
-                loType = System.Data.SqlDbType.Timestamp;
+                loType = System.Data.SqlDbType.DateTime;
             }
             else if (tcType.Equals("ADDBTIMESTAMP"))
             {
-                loType = System.Data.SqlDbType.Timestamp;
+                loType = System.Data.SqlDbType.DateTime;
             }
             else if (tcType.Equals("ADEMPTY"))
             {
@@ -4623,7 +4624,7 @@ namespace TelvaVan
                         {
                             var value = string.Empty;
 
-                            if (ifencrdecr == "1")
+                            if (ifencrdecr == "1" && p_dt.Rows[i]["ss_no"].ToString().Trim().Length < 32)
                             {
                                 value = String.Format(@"update patient set ss_no = '{0}'" +
                                     @" where link = {1}", aes.encryptToHex(p_dt.Rows[i]["ss_no"].ToString().Trim()),
@@ -4653,7 +4654,7 @@ namespace TelvaVan
                         {
                             var value = string.Empty;
 
-                            if (ifencrdecr == "1")
+                            if (ifencrdecr == "1" && d_dt.Rows[i]["ss_no"].ToString().Trim().Length < 32)
                             {
                                 value = String.Format(@"update drname set ss_no = '{0}'" +
                                     @" where link = {1}", aes.encryptToHex(d_dt.Rows[i]["ss_no"].ToString().Trim()),
@@ -4681,7 +4682,7 @@ namespace TelvaVan
                         for (int i = 0; i < s_dt.Rows.Count; i++)
                         {
                             var value = string.Empty;
-                            if (ifencrdecr == "1")
+                            if (ifencrdecr == "1" && s_dt.Rows[i]["ss_no"].ToString().Trim().Length < 32)
                             {
                                 value = String.Format(@"update stfstatu set ss_no = '{0}'" +
                                     @" where link = {1}", aes.encryptToHex(s_dt.Rows[i]["ss_no"].ToString().Trim()),
@@ -4709,7 +4710,7 @@ namespace TelvaVan
                         for (int i = 0; i < c_dt.Rows.Count; i++)
                         {
                             var value = string.Empty;
-                            if (ifencrdecr == "1")
+                            if (ifencrdecr == "1" && c_dt.Rows[i]["ss_no"].ToString().Trim().Length < 32)
                             {
                                 value = String.Format(@"update cme_speaker set ss_no = '{0}'" +
                                     @" where link = {1}", aes.encryptToHex(c_dt.Rows[i]["ss_no"].ToString().Trim()),
