@@ -11,22 +11,21 @@ namespace RennoZa
         public virtual string genExport(string server, string database, string l_exports, string initials, string l_syslogin, string fac_cd, int l_rs_real)
         {
             string sql;
-            string str2 = "";
+            string cExportText = "";
             StreamWriter writer;
-            bool flag = true;
+            bool lOK = true;
             string message = "";
-            string str5 = "";
-            string str6 = "";
+            string cExportFile = "";
+            string cExportUrl = "";
             PublicVars vars = null;
             try
             {
-                DateTime time = new DateTime();
-                time = DateTime.Now;
+                DateTime dStarted = DateTime.Now;
                 vars = new PublicVars();
                 vars.virtualPath = virtualPath;
                 vars.setConnect(server, database);
                 vars.oRS.CacheSize = 100;
-                string str7 = "^fac_cd~" + fac_cd + "^initials~" + initials + "^l_syslogin~" + l_syslogin;
+                string cOtherData = "^fac_cd~" + fac_cd + "^initials~" + initials + "^l_syslogin~" + l_syslogin;
                 l_exports = Convert.ToInt32(l_exports).ToString();
 
                 sql = "SELECT * FROM exports WHERE link = " + l_exports;
@@ -34,7 +33,7 @@ namespace RennoZa
                 if (vars.oRS.EOF)
                 {
                     message = "EXPORTS record does not exist.";
-                    flag = false;
+                    lOK = false;
                 }
                 else
                 {
@@ -43,217 +42,214 @@ namespace RennoZa
                     if (vars.oRS2.EOF)
                     {
                         message = "EXP_FIEL records do not exist.";
-                        flag = false;
+                        lOK = false;
                     }
                     else
                     {
-                        string[] textArray1;
-                        string str4 = "";
-                        str2 = "";
-                        string str8 = "";
-                        string s = "";
+                        string cVarTag = "";
+                        cExportText = "";
+                        string cLayout = "";
+                        string cFilter = "";
                         
                         vars.delimiter = vars.oRS.Fields["delimiter"].Value.ToString().Trim();
                         while (!vars.oRS2.EOF)
                         {
                             if (vars.oRS2.Fields["rsfield"].Value.ToString().Trim().ToLower().ToUpper().Equals("UDFTXT1"))
                             {
-                                str4 = vars.oRS2.Fields["full_name"].Value.ToString().Trim();
+                                cVarTag = vars.oRS2.Fields["full_name"].Value.ToString().Trim();
                             }
                             else
                             {
-                                str4 = "#" + vars.oRS2.Fields["rsfield"].Value.ToString().Trim();
+                                cVarTag = "#" + vars.oRS2.Fields["rsfield"].Value.ToString().Trim();
                                 if (int.Parse(vars.oRS2.Fields["RMOD"].Value.ToString()) != 0)
                                 {
-                                    str4 = str4 + ":R" + vars.oRS2.Fields["RMOD"].Value.ToString().Trim();
+                                    cVarTag = cVarTag + ":R" + vars.oRS2.Fields["RMOD"].Value.ToString().Trim();
                                 }
                                 if (vars.oRS2.Fields["AMOD"].Value.ToString().Trim().Length > 0)
                                 {
-                                    str4 = str4 + ":A" + vars.oRS2.Fields["AMOD"].Value.ToString().Trim();
+                                    cVarTag = cVarTag + ":A" + vars.oRS2.Fields["AMOD"].Value.ToString().Trim();
                                 }
                                 if (!vars.oRS2.Fields["vFilter"].Value.ToString().Trim().Equals(""))
                                 {
-                                    s = vars.oRS2.Fields["vFilter"].Value.ToString().Trim();
-                                    s = s.Substring(s.IndexOf("=") + 1);
-                                    if (s.Trim() != "")
+                                    cFilter = vars.oRS2.Fields["vFilter"].Value.ToString().Trim();
+                                    cFilter = cFilter.Substring(cFilter.IndexOf("=") + 1);
+                                    if (cFilter.Trim() != "")
                                     {
-                                        str4 = str4 + ":FIL" + vars.oRS2.Fields["vFilter"].Value.ToString().Trim();
+                                        cVarTag = cVarTag + ":FIL" + vars.oRS2.Fields["vFilter"].Value.ToString().Trim();
                                     }
                                 }
 
-                                str4 = str4 + ":LTM" + vars.oRS2.Fields["occurs"].Value.ToString().Trim();
+                                cVarTag = cVarTag + ":LTM" + vars.oRS2.Fields["occurs"].Value.ToString().Trim();
                                 if (bool.Parse(vars.oRS.Fields["mellavexConnect"].Value.ToString()))
                                 {
-                                    string str11 = vars.oRS2.Fields["rs_dbf"].Value.ToString().Trim();
-                                    string str12 = vars.oRS2.Fields["imp_name"].Value.ToString().Trim();
-                                    string str13 = str11 + "/" + str12;
-                                    sql = "SELECT link FROM maps WHERE full_name = '" + str13.Replace("'", "''") + "' ";
+                                    string cRsDbf = vars.oRS2.Fields["rs_dbf"].Value.ToString().Trim();
+                                    string cImpName = vars.oRS2.Fields["imp_name"].Value.ToString().Trim();
+                                    string cMapName = cRsDbf + "/" + cImpName;
+                                    sql = "SELECT link FROM maps WHERE full_name = '" + cMapName.Replace("'", "''") + "' ";
                                     Recordset rs2 = new Recordset();
                                     rs2.Open(sql, vars.oConn, CursorTypeEnum.adOpenStatic, LockTypeEnum.adLockReadOnly, 0);
                                     if (!rs2.EOF)
                                     {
-                                        str4 = str4 + ":CMP-" + rs2.Fields["LINK"].Value.ToString().Trim();
+                                        cVarTag = cVarTag + ":CMP-" + rs2.Fields["LINK"].Value.ToString().Trim();
                                     }
                                     rs2.Close();
                                     rs2 = null; //object set to null
                                 }
                                 else if (vars.oRS2.Fields["l_maps"].Value.ToString() != null)
                                 {
-                                    str4 = str4 + ":CMP" + vars.oRS2.Fields["l_maps"].Value.ToString().Trim();
+                                    cVarTag = cVarTag + ":CMP" + vars.oRS2.Fields["l_maps"].Value.ToString().Trim();
                                 }
                                 if (!vars.oRS2.Fields["convrt"].Value.ToString().Trim().Equals(""))
                                 {
-                                    str4 = str4 + ":LCH" + vars.oRS2.Fields["convrt"].Value.ToString().Trim();
+                                    cVarTag = cVarTag + ":LCH" + vars.oRS2.Fields["convrt"].Value.ToString().Trim();
                                 }
                                 if (vars.oRS2.Fields["f_mat"].Value.ToString().Trim() != "")
                                 {
-                                    str4 = str4 + ":FMT" + vars.oRS2.Fields["f_mat"].Value.ToString().Trim();
+                                    cVarTag = cVarTag + ":FMT" + vars.oRS2.Fields["f_mat"].Value.ToString().Trim();
                                 }
                                 if (vars.oRS.Fields["type"].Value.ToString().Trim().ToUpper().Equals("1"))
                                 {
-                                    str4 = str4 + ":LSZ" + vars.oRS2.Fields["len"].Value.ToString().Trim();
+                                    cVarTag = cVarTag + ":LSZ" + vars.oRS2.Fields["len"].Value.ToString().Trim();
                                 }
                                 if (bool.Parse(vars.oRS2.Fields["XOn"].Value.ToString()))
                                 {
                                     if (bool.Parse(vars.oRS2.Fields["HOn"].Value.ToString()))
                                     {
-                                        str4 = str4 + ":H";
+                                        cVarTag = cVarTag + ":H";
                                     }
                                     else
                                     {
-                                        str4 = str4 + ":X";
+                                        cVarTag = cVarTag + ":X";
                                     }
                                     if (bool.Parse(vars.oRS2.Fields["overrideON"].Value.ToString()))
                                     {
-                                        str4 = str4 + "O";
+                                        cVarTag = cVarTag + "O";
                                     }
                                     else if (vars.oRS2.Fields["osch_type"].Value.ToString().Trim() != "")
                                     {
-                                        str4 = str4 + "T'" + vars.oRS2.Fields["osch_type"].Value.ToString().Trim() + "'";
+                                        cVarTag = cVarTag + "T'" + vars.oRS2.Fields["osch_type"].Value.ToString().Trim() + "'";
                                     }
                                 }
-                                str4 = str4 + "#";
+                                cVarTag = cVarTag + "#";
                             }
                             if (vars.oRS.Fields["type"].Value.ToString().Trim().ToUpper().Equals("1"))
                             {
-                                str2 = str2 + str4;
+                                cExportText = cExportText + cVarTag;
                             }
                             else
                             {
-                                str2 = str2 + vars.delimiter + str4;
+                                cExportText = cExportText + vars.delimiter + cVarTag;
                             }
                             vars.oRS2.MoveNext();
                         }
                         if (vars.oRS.Fields["type"].Value.ToString().Trim().ToUpper().Equals("2"))
                         {
-                            str2 = str2.Substring(vars.delimiter.Length);
+                            cExportText = cExportText.Substring(vars.delimiter.Length);
                             if (vars.delimiter == "\",\"")
                             {
-                                str2 = '"' + str2 + '"';
+                                cExportText = '"' + cExportText + '"';
                             }
                         }
                         
                         sql = "SELECT exportPath, exportHTTPPATH FROM sysmsl2";
-                        Recordset set2 = new Recordset();
-                        set2.Open(sql, vars.oConn, CursorTypeEnum.adOpenStatic, LockTypeEnum.adLockReadOnly, 0);
-                        str8 = str2 + "~~~";
-                        string str14 = set2.Fields["exportPath"].Value.ToString().Trim();
-                        string str9 = set2.Fields["exportHTTPpath"].Value.ToString().Trim();
-                        string str15 = vars.oRS.Fields["out_name"].Value.ToString().Trim();
-                        if (str14.Length > 0)
+                        Recordset rsPaths = new Recordset();
+                        rsPaths.Open(sql, vars.oConn, CursorTypeEnum.adOpenStatic, LockTypeEnum.adLockReadOnly, 0);
+                        cLayout = cExportText + "~~~";
+                        string cExportPath = rsPaths.Fields["exportPath"].Value.ToString().Trim();
+                        string cExportHttpPath = rsPaths.Fields["exportHTTPpath"].Value.ToString().Trim();
+                        string cOutName = vars.oRS.Fields["out_name"].Value.ToString().Trim();
+                        if (cExportPath.Length > 0)
                         {
-                            string str16 = str14.Substring(str14.Length - 1);
-                            if ((str16 != @"\") && (str16 != "/"))
+                            string cLastChar = cExportPath.Substring(cExportPath.Length - 1);
+                            if ((cLastChar != @"\") && (cLastChar != "/"))
                             {
-                                str14 = str14 + Path.DirectorySeparatorChar;
+                                cExportPath = cExportPath + Path.DirectorySeparatorChar;
                             }
                         }
-                        if (str9.Length > 0)
+                        if (cExportHttpPath.Length > 0)
                         {
-                            string str16 = str9.Substring(str9.Length - 1);
-                            if ((str16 != @"\") && (str16 != "/"))
+                            string cLastChar = cExportHttpPath.Substring(cExportHttpPath.Length - 1);
+                            if ((cLastChar != @"\") && (cLastChar != "/"))
                             {
-                                str9 = str9 + "/";
+                                cExportHttpPath = cExportHttpPath + "/";
                             }
                         }
-                        if (str15.IndexOf(@"\") == 0 || str15.IndexOf("/") == 0)
+                        if (cOutName.IndexOf(@"\") == 0 || cOutName.IndexOf("/") == 0)
                         {
-                            str15 = str15.Substring(1);
+                            cOutName = cOutName.Substring(1);
                         }
-                        str5 = str14 + str15;
-                        str6 = str9 + str15;
-                        str2 = Execute(server, database, l_rs_real, 8, "QEXPORTS", Convert.ToInt32(l_exports), "", str8, "", "", str7, 0);
-                        DateTime time2 = new DateTime();
-                        time2 = DateTime.Now;
-                        string str17 = "0 records exported";
-                        if (str2.Trim().Length > 0)
+                        cExportFile = cExportPath + cOutName;
+                        cExportUrl = cExportHttpPath + cOutName;
+                        cExportText = Execute(server, database, l_rs_real, 8, "QEXPORTS", Convert.ToInt32(l_exports), "", cLayout, "", "", cOtherData, 0);
+                        DateTime dEnded = DateTime.Now;
+                        string cCountText = "0 records exported";
+                        if (cExportText.Trim().Length > 0)
                         {
-                            if ((str2.Substring(0, 6) != "Error:") && (str2.Substring(0, 6) != "Debug:"))
+                            if ((cExportText.Substring(0, 6) != "Error:") && (cExportText.Substring(0, 6) != "Debug:"))
                             {
-                                int num3 = 0;
-                                int index = str2.IndexOf("~~~");
+                                int nRecords = 0;
+                                int index = cExportText.IndexOf("~~~");
                                 while (index > -1)
                                 {
-                                    num3++;
+                                    nRecords++;
                                     index += 3;
-                                    index = str2.IndexOf("~~~", index);
+                                    index = cExportText.IndexOf("~~~", index);
                                 }
-                                str17 = Convert.ToString(num3) + " records exported.";
+                                cCountText = Convert.ToString(nRecords) + " records exported.";
                             }
                             else
                             {
-                                str17 = "See export text file for details.";
-                                flag = false;
+                                cCountText = "See export text file for details.";
+                                lOK = false;
                             }
                         }
                         
-                        message = message + str17 + "\r\n";
-                        str2 = str2.Replace("~~~", "\r\n");
+                        message = message + cCountText + "\r\n";
+                        cExportText = cExportText.Replace("~~~", "\r\n");
                         
                         sql = "SELECT full_name, last_run, runamount FROM rs_real WHERE link = " + l_rs_real;
-                        Recordset set3 = new Recordset();
-                        set3.Open(sql, vars.oConn, CursorTypeEnum.adOpenStatic, LockTypeEnum.adLockReadOnly, 0);
-                        TimeSpan span = time2.Subtract(time);
-                        textArray1 = new string[] { Convert.ToString(span.Hours), " Hour(s) ", Convert.ToString(span.Minutes), " Minutes ", Convert.ToString(span.Seconds), " Seconds " };
-                        string str18 = string.Concat(textArray1);
-                        string str3 = "Filter name    : " + set3.Fields["full_name"].Value.ToString().Trim() + "\r\nFilter Last run: " + set3.Fields["last_run"].Value.ToString().Trim() + "\r\nTotal Records  : " + set3.Fields["runamount"].Value.ToString().Trim() + "\r\nExported Time  : " + str18 + "\r\nStarted        : " + time + "\r\nEnded          : " + time2;
+                        Recordset rsFilter = new Recordset();
+                        rsFilter.Open(sql, vars.oConn, CursorTypeEnum.adOpenStatic, LockTypeEnum.adLockReadOnly, 0);
+                        TimeSpan span = dEnded.Subtract(dStarted);
+                        string cElapsed = string.Concat(new string[] { Convert.ToString(span.Hours), " Hour(s) ", Convert.ToString(span.Minutes), " Minutes ", Convert.ToString(span.Seconds), " Seconds " });
+                        string cSummary = "Filter name    : " + rsFilter.Fields["full_name"].Value.ToString().Trim() + "\r\nFilter Last run: " + rsFilter.Fields["last_run"].Value.ToString().Trim() + "\r\nTotal Records  : " + rsFilter.Fields["runamount"].Value.ToString().Trim() + "\r\nExported Time  : " + cElapsed + "\r\nStarted        : " + dStarted + "\r\nEnded          : " + dEnded;
                         
-                        sql = "UPDATE exports SET expSummary = '" + str3.Replace("'", "''") + "' WHERE link = " + l_exports;
+                        sql = "UPDATE exports SET expSummary = '" + cSummary.Replace("'", "''") + "' WHERE link = " + l_exports;
                         vars.oCmd.CommandText = sql;
-                        object obj2 = new object();
-                        vars.oCmd.Execute(out obj2, ref obj2, 0);
+                        object oAffected = new object();
+                        vars.oCmd.Execute(out oAffected, ref oAffected, 0);
                         if (bool.Parse(vars.oRS.Fields["addnew"].Value.ToString()))
                         {
-                            writer = new StreamWriter(str5, false);
+                            writer = new StreamWriter(cExportFile, false);
                         }
                         else
                         {
-                            writer = new StreamWriter(str5, true);
+                            writer = new StreamWriter(cExportFile, true);
                         }
-                        string str19 = vars.oRS.Fields["begining"].Value.ToString().Trim();
-                        string str20 = vars.oRS.Fields["ending"].Value.ToString().Trim();
-                        if (str19.Length > 0)
+                        string cBeginning = vars.oRS.Fields["begining"].Value.ToString().Trim();
+                        string cEnding = vars.oRS.Fields["ending"].Value.ToString().Trim();
+                        if (cBeginning.Length > 0)
                         {
-                            str2 = str19.Trim() + "\r\n" + str2;
+                            cExportText = cBeginning.Trim() + "\r\n" + cExportText;
                         }
-                        if (str20.Length > 0)
+                        if (cEnding.Length > 0)
                         {
-                            str2 = str2 + str20.Trim() + "\r\n";
+                            cExportText = cExportText + cEnding.Trim() + "\r\n";
                         }
-                        writer.Write(str2);
+                        writer.Write(cExportText);
                         writer.Close();
                         message = message + "Export File was created successfully.";
-                        set2.Close();
-                        set2 = null; //Set set2 Object to null
-                        set3.Close();
-                        set3 = null;//Set set3 Object to null
+                        rsPaths.Close();
+                        rsPaths = null; //Set rsPaths Object to null
+                        rsFilter.Close();
+                        rsFilter = null;//Set rsFilter Object to null
                     }
                 }
             }
             catch (Exception exception)
             {
             
-                flag = false;
+                lOK = false;
                 message = "Error Source: " + exception.Source + "\r\n Error Description: " + exception.Message + "\r\n Error Stack Trace: " + exception.StackTrace + "\r\n";
             }
             finally
@@ -263,12 +259,11 @@ namespace RennoZa
                     vars.close();
                 }
             }
-            if (!flag)
+            if (!lOK)
             {
                 message = "An Export ERROR has occurred. \r\n" + message;
             }
-            string[] textArray2 = new string[] { Convert.ToString(flag), "|", message, "|", str5, "|", str6 };
-            return string.Concat(textArray2);
+            return string.Concat(new string[] { Convert.ToString(lOK), "|", message, "|", cExportFile, "|", cExportUrl });
         }
 
         public virtual string Execute(string cServer, string cDatabase, int nFilter, int filtType, string ReportType, int nReport, string cHeader, string cBuffer, string cFooter, string VerSetTable, string OtherData, int l_vstatus)
@@ -327,45 +322,45 @@ namespace RennoZa
 
         public int CreateAudit(ref DateTime startTime, string server, string database, int nFilter, string ReportType, int nReport, string OtherData)
         {
-            int num = 0;
-            string str = startTime.ToString("s");
-            string str2 = GenFunc.QueryOtherData(OtherData, "l_syslogin");
+            int nAuditLink = 0;
+            string cTime = startTime.ToString("s");
+            string cLogin = GenFunc.QueryOtherData(OtherData, "l_syslogin");
             int loginLink;
-            if (str2 == "" || !int.TryParse(str2, out loginLink))
+            if (cLogin == "" || !int.TryParse(cLogin, out loginLink))
             {
-                str2 = "-1";
+                cLogin = "-1";
             }
             string reportTypeValue = (ReportType ?? "").Replace("'", "''");
-            string sqlToBeExecuted = string.Concat(new object[] { "INSERT INTO reporter_audit (start_time, filter_link, report_type, report_link, l_syslogin) VALUES ('", str, "',", nFilter, ",'", reportTypeValue, "',", nReport, ",", str2, ")" });
+            string sqlToBeExecuted = string.Concat(new object[] { "INSERT INTO reporter_audit (start_time, filter_link, report_type, report_link, l_syslogin) VALUES ('", cTime, "',", nFilter, ",'", reportTypeValue, "',", nReport, ",", cLogin, ")" });
             TelvaVan.SqlSelect select = new TelvaVan.SqlSelect();
             try
             {
                 select.InitializeSqlAuth(server, database);
-                num = select.Insert_Record(sqlToBeExecuted);
+                nAuditLink = select.Insert_Record(sqlToBeExecuted);
             }
             finally
             {
                 select = null;
             }
-            return num;
+            return nAuditLink;
         }
 
         public void UpdateAudit(int auditLink, ref DateTime startTime, ref DateTime endTime, string reportResults, string server, string database, string tName, int tSize, int oSize)
         {
             if (auditLink > 0)
             {
-                string str = endTime.ToString("s");
-                string str2 = (endTime - startTime).Seconds.ToString();
-                string str3 = "";
+                string cTime = endTime.ToString("s");
+                string cDuration = (endTime - startTime).Seconds.ToString();
+                string cError = "";
                 if (reportResults.ToUpper().IndexOf("ERROR") > -1)
                 {
-                    str3 = reportResults;
-                    str3 = str3.Replace("'", "''");
+                    cError = reportResults;
+                    cError = cError.Replace("'", "''");
                 }
                 tName = tName.Replace("'", "''");
                 ADODB.Connection connection = new ADODB.Connection();
                 ADODB.Command command = new ADODB.Command();
-                string str4 = string.Concat(new object[] { "UPDATE reporter_audit SET end_time='", str, "', duration_secs=", str2, ", error='", str3, "', template_name='", tName, "', template_size=", tSize, ", output_size=", oSize, " WHERE link = ", auditLink });
+                string cSql = string.Concat(new object[] { "UPDATE reporter_audit SET end_time='", cTime, "', duration_secs=", cDuration, ", error='", cError, "', template_name='", tName, "', template_size=", tSize, ", output_size=", oSize, " WHERE link = ", auditLink });
                 try
                 {
                     string strConnection = GenFunc.GetConnectString(server, database);
@@ -373,10 +368,10 @@ namespace RennoZa
                     command.ActiveConnection = connection;
                     command.CommandTimeout = 0;
                     command.CommandType = ADODB.CommandTypeEnum.adCmdText;
-                    command.CommandText = str4;
-                    object obj1 = new object();
+                    command.CommandText = cSql;
+                    object oAffected = new object();
                     command.Parameters.Refresh();
-                    command.Execute(out obj1, ref obj1, 0);
+                    command.Execute(out oAffected, ref oAffected, 0);
                 }
                 finally
                 {
