@@ -177,12 +177,12 @@ namespace RennoZa
 				publicVars.oCmd.Execute(out Affected, ref Affected, 0);
 				if (publicVars.oCmd.Parameters.Count == 2)
 				{
-					publicVars.oCmd.Parameters.Delete((object)1);
-					publicVars.oCmd.Parameters.Delete((object)0);
+					publicVars.oCmd.Parameters.Delete(1);
+					publicVars.oCmd.Parameters.Delete(0);
 				}
 				if (publicVars.oCmd.Parameters.Count == 1)
 				{
-					publicVars.oCmd.Parameters.Delete((object)0);
+					publicVars.oCmd.Parameters.Delete(0);
 				}
 			}
 			catch (Exception ex2)
@@ -200,7 +200,7 @@ namespace RennoZa
 			{
 			while (!publicVars.oRS.EOF)
 			{
-				int nLetter = Convert.ToInt32(((object)publicVars.oRS.Fields["letter_link"].Value).ToString().Trim());
+				int nLetter = Convert.ToInt32(publicVars.oRS.Fields["letter_link"].Value.ToString().Trim());
 				if (nFirstLetter == 0)
 				{
 					try
@@ -215,7 +215,7 @@ namespace RennoZa
 				cStr = "truncate table [" + cSafeFilterTable + "]";
 				publicVars.oCmd.CommandText = cStr;
 				publicVars.oCmd.Execute(out Affected, ref Affected, 0);
-				cStr = "insert into [" + cSafeFilterTable + "] (link) values(" + ((object)publicVars.oRS.Fields["filt_link"].Value).ToString().Trim() + ")";
+				cStr = "insert into [" + cSafeFilterTable + "] (link) values(" + publicVars.oRS.Fields["filt_link"].Value.ToString().Trim() + ")";
 				publicVars.oCmd.CommandText = cStr;
 				publicVars.oCmd.Execute(out Affected, ref Affected, 0);
 				if (!publicVars.oRS.EOF)
@@ -233,23 +233,23 @@ namespace RennoZa
 					string cmdText = "";
 					if (cType.Trim().ToUpper().Equals("CP".ToUpper()))
 					{
-						cmdText = "update rf_sess set call_sent = 1 where link = " + ((object)publicVars.oRS.Fields["filt_link"].Value).ToString().Trim();
+						cmdText = "update rf_sess set call_sent = 1 where link = " + publicVars.oRS.Fields["filt_link"].Value.ToString().Trim();
 					}
 					else if (cType.Trim().ToUpper().Equals("RM".ToUpper()))
 					{
-						cmdText = "update rf_sslot set lettersent = 1 where link = " + ((object)publicVars.oRS.Fields["filt_link"].Value).ToString().Trim();
+						cmdText = "update rf_sslot set lettersent = 1 where link = " + publicVars.oRS.Fields["filt_link"].Value.ToString().Trim();
 					}
 					else if (cType.Trim().ToUpper().Equals("CRF".ToUpper()))
 					{
-						cmdText = "update rf_ref set lettersent = 1 where link = " + ((object)publicVars.oRS.Fields["filt_link"].Value).ToString().Trim();
+						cmdText = "update rf_ref set lettersent = 1 where link = " + publicVars.oRS.Fields["filt_link"].Value.ToString().Trim();
 					}
 					else if (cType.Trim().ToUpper().Equals("EM".ToUpper()))
 					{
-						cmdText = "update rf_sslot set emailSent = 1 where link = " + ((object)publicVars.oRS.Fields["filt_link"].Value).ToString().Trim();
+						cmdText = "update rf_sslot set emailSent = 1 where link = " + publicVars.oRS.Fields["filt_link"].Value.ToString().Trim();
 					}
 					else if (cType.Trim().ToUpper().Equals("RC".ToUpper()))
 					{
-						cmdText = "update rf_sslot set confSent = 1 where link = " + ((object)publicVars.oRS.Fields["filt_link"].Value).ToString().Trim();
+						cmdText = "update rf_sslot set confSent = 1 where link = " + publicVars.oRS.Fields["filt_link"].Value.ToString().Trim();
 					}
 					publicVars.oCmd.CommandText = cmdText;
 					publicVars.oCmd.Execute(out Affected, ref Affected, 0);
@@ -263,8 +263,8 @@ namespace RennoZa
 					publicVars.oRS2.Open(cStr, publicVars.oConn, CursorTypeEnum.adOpenForwardOnly, LockTypeEnum.adLockReadOnly, 0);
 					if (!publicVars.oRS2.EOF)
 					{
-						lPrintLabel = bool.Parse(((object)publicVars.oRS2.Fields["p_label"].Value).ToString());
-						cLabelTemplate = ((object)publicVars.oRS2.Fields["l_template_lbl"].Value).ToString().Trim();
+						lPrintLabel = bool.Parse(publicVars.oRS2.Fields["p_label"].Value.ToString());
+						cLabelTemplate = publicVars.oRS2.Fields["l_template_lbl"].Value.ToString().Trim();
 					}
 					publicVars.oRS2.Close();
 				}

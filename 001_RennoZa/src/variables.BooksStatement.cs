@@ -166,48 +166,48 @@ namespace RennoZa
 
                 if (!xrRS.EOF)
                 {
-                    lcAccountNo = ((object)(xrRS.Fields["bb_acc"].Value)).ToString().Trim();
-                    lcCycle = ((object)(xrRS.Fields["bb_min"].Value)).ToString().Trim();
-                    lcInsDue = ((object)(xrRS.Fields["bb_ins"].Value)).ToString().Trim();
-                    ldMinAmt = Convert.ToInt64(double.Parse(((object)(xrRS.Fields["bb_amt"].Value)).ToString().Trim()) * 100);
+                    lcAccountNo = xrRS.Fields["bb_acc"].Value.ToString().Trim();
+                    lcCycle = xrRS.Fields["bb_min"].Value.ToString().Trim();
+                    lcInsDue = xrRS.Fields["bb_ins"].Value.ToString().Trim();
+                    ldMinAmt = Convert.ToInt64(double.Parse(xrRS.Fields["bb_amt"].Value.ToString().Trim()) * 100);
 
-                    lpCycle = (int)int.Parse(((object)(xrRS.Fields["bb_days"].Value)).ToString());
-                    lbHcfa = bool.Parse(((object)(xrRS.Fields["bb_hcfa"].Value)).ToString());
-                    lbPrintStub = bool.Parse(((object)(xrRS.Fields["bb_stub"].Value)).ToString());
-                    lbUseVendor = bool.Parse(((object)(xrRS.Fields["bb_mfrname"].Value)).ToString());
-                    lbDiag = bool.Parse(((object)(xrRS.Fields["bb_diag"].Value)).ToString());
-                    lbInsAmt = bool.Parse(((object)(xrRS.Fields["bb_insamt"].Value)).ToString());
+                    lpCycle = (int)int.Parse(xrRS.Fields["bb_days"].Value.ToString());
+                    lbHcfa = bool.Parse(xrRS.Fields["bb_hcfa"].Value.ToString());
+                    lbPrintStub = bool.Parse(xrRS.Fields["bb_stub"].Value.ToString());
+                    lbUseVendor = bool.Parse(xrRS.Fields["bb_mfrname"].Value.ToString());
+                    lbDiag = bool.Parse(xrRS.Fields["bb_diag"].Value.ToString());
+                    lbInsAmt = bool.Parse(xrRS.Fields["bb_insamt"].Value.ToString());
 
-                    lnMinAmt = Convert.ToInt64(double.Parse(((object)(xrRS.Fields["min_amt"].Value)).ToString()) * 100);
-                    lnMinPer = Convert.ToInt64(double.Parse(((object)(xrRS.Fields["min_per"].Value)).ToString()) * 100);
-                    lnFc_amt = Convert.ToInt64(double.Parse(((object)(xrRS.Fields["fc_amt"].Value)).ToString()) * 100);
-                    lnGrace = Convert.ToInt32(double.Parse(((object)(xrRS.Fields["fc_grace"].Value)).ToString()));
-                    lnFc_per = Convert.ToInt64(double.Parse(((object)(xrRS.Fields["fc_per"].Value)).ToString()) * 100);
-                    lnLimit = Convert.ToInt64(double.Parse(((object)(xrRS.Fields["limit"].Value)).ToString()) * 100);
+                    lnMinAmt = Convert.ToInt64(double.Parse(xrRS.Fields["min_amt"].Value.ToString()) * 100);
+                    lnMinPer = Convert.ToInt64(double.Parse(xrRS.Fields["min_per"].Value.ToString()) * 100);
+                    lnFc_amt = Convert.ToInt64(double.Parse(xrRS.Fields["fc_amt"].Value.ToString()) * 100);
+                    lnGrace = Convert.ToInt32(double.Parse(xrRS.Fields["fc_grace"].Value.ToString()));
+                    lnFc_per = Convert.ToInt64(double.Parse(xrRS.Fields["fc_per"].Value.ToString()) * 100);
+                    lnLimit = Convert.ToInt64(double.Parse(xrRS.Fields["limit"].Value.ToString()) * 100);
 
-                    lbSepLateFee = bool.Parse(((object)(xrRS.Fields["credit_type"].Value)).ToString());
-                    lnCredit_Min_Amt = Convert.ToInt64(double.Parse(((object)(xrRS.Fields["pat_min_amt"].Value)).ToString()) * 100);
-                    lnCredit_Min_Per = Convert.ToInt64(double.Parse(((object)(xrRS.Fields["pat_min_per"].Value)).ToString()) * 100);
-                    lnCredit_Fc_amt = Convert.ToInt64(double.Parse(((object)(xrRS.Fields["pat_fc_amt"].Value)).ToString()) * 100);
-                    lpLmcount = Convert.ToInt32(((object)(xrRS.Fields["pat_grace"].Value)).ToString());
-                    lnCredit_Fc_per = Convert.ToInt64(double.Parse(((object)(xrRS.Fields["pat_fc_per"].Value)).ToString()) * 100);
+                    lbSepLateFee = bool.Parse(xrRS.Fields["credit_type"].Value.ToString());
+                    lnCredit_Min_Amt = Convert.ToInt64(double.Parse(xrRS.Fields["pat_min_amt"].Value.ToString()) * 100);
+                    lnCredit_Min_Per = Convert.ToInt64(double.Parse(xrRS.Fields["pat_min_per"].Value.ToString()) * 100);
+                    lnCredit_Fc_amt = Convert.ToInt64(double.Parse(xrRS.Fields["pat_fc_amt"].Value.ToString()) * 100);
+                    lpLmcount = Convert.ToInt32(xrRS.Fields["pat_grace"].Value.ToString());
+                    lnCredit_Fc_per = Convert.ToInt64(double.Parse(xrRS.Fields["pat_fc_per"].Value.ToString()) * 100);
 
-                    lcNextAppt = ((object)(xrRS.Fields["nextappt"].Value)).ToString().Trim();
-                    lcPatDue = ((object)(xrRS.Fields["pat_due"].Value)).ToString().Trim();
-                    lcsStmt_due = ((object)(xrRS.Fields["pat_statement"].Value)).ToString().Trim();
-                    lnBillCycle = int.Parse(((object)(xrRS.Fields["cycle"].Value)).ToString());
+                    lcNextAppt = xrRS.Fields["nextappt"].Value.ToString().Trim();
+                    lcPatDue = xrRS.Fields["pat_due"].Value.ToString().Trim();
+                    lcsStmt_due = xrRS.Fields["pat_statement"].Value.ToString().Trim();
+                    lnBillCycle = int.Parse(xrRS.Fields["cycle"].Value.ToString());
 
                     for ( int xcnt = 1; xcnt <= 4; xcnt++)
                     {
-                        lcNoteFlds[xcnt-1] = ((object)(xrRS.Fields["bb_dunn"+xcnt].Value)).ToString().Trim();
+                        lcNoteFlds[xcnt-1] = xrRS.Fields["bb_dunn"+xcnt].Value.ToString().Trim();
 
                     }
 
-                    if (((object)(xrRS.Fields["guarantor"].Value)).ToString().Trim()=="" || 
-                            int.Parse(((object)(xrRS.Fields["guarantor"].Value)).ToString())==0){
+                    if (xrRS.Fields["guarantor"].Value.ToString().Trim()=="" || 
+                            int.Parse(xrRS.Fields["guarantor"].Value.ToString())==0){
                         lcLimit = Convert.ToInt32(l_patient);
                     } else {
-                        lcLimit = int.Parse(((object)(xrRS.Fields["guarantor"].Value)).ToString());
+                        lcLimit = int.Parse(xrRS.Fields["guarantor"].Value.ToString());
                     }
 
                     ldNextDue = ldNextDue.AddDays(lnBillCycle);
@@ -244,7 +244,7 @@ namespace RennoZa
                     {
                         if (xrRS3.Fields["maxbilled"] != null)
                         {
-                            lcStatementDate = ((object)(xrRS3.Fields["maxbilled"].Value)).ToString();
+                            lcStatementDate = xrRS3.Fields["maxbilled"].Value.ToString();
                         }
                         else
                         {
@@ -338,17 +338,17 @@ namespace RennoZa
 
                     if (!qRS.EOF)
                     {
-                        lnSummaryCharge = Convert.ToInt64(double.Parse(((object)(qRS.Fields["t_over"].Value)).ToString()) * 100);
-                        if (int.Parse(((object)(qRS.Fields["apply_late_count"].Value)).ToString()) > 0)
+                        lnSummaryCharge = Convert.ToInt64(double.Parse(qRS.Fields["t_over"].Value.ToString()) * 100);
+                        if (int.Parse(qRS.Fields["apply_late_count"].Value.ToString()) > 0)
                         {
                             lbApplyLateFee = false;
                         }
-                        if (int.Parse(((object)(qRS.Fields["late_already_count"].Value)).ToString()) > 0)
+                        if (int.Parse(qRS.Fields["late_already_count"].Value.ToString()) > 0)
                         {
                             lbDontApplyLateFee = true;
                         }
-                        lpInit = ((object)(qRS.Fields["pat_init"].Value)).ToString().Trim();
-                        lnsNext = (int)int.Parse(((object)(qRS.Fields["next"].Value)).ToString());
+                        lpInit = qRS.Fields["pat_init"].Value.ToString().Trim();
+                        lnsNext = (int)int.Parse(qRS.Fields["next"].Value.ToString());
 
                     }
 
@@ -439,15 +439,15 @@ namespace RennoZa
 
                 while (!xRS.EOF)
                 {
-                    lcBilledDate = ((object)(xRS.Fields["billed"].Value)).ToString().Trim();
-                    lnDueAmt = Convert.ToInt64(double.Parse(((object)(xRS.Fields["due"].Value)).ToString()) * 100);
-                    lnDDueAmt = Convert.ToInt64(double.Parse(((object)(xRS.Fields["ddue"].Value)).ToString()) * 100);
-                    lnIDueAmt = Convert.ToInt64(double.Parse(((object)(xRS.Fields["idue"].Value)).ToString()) * 100);                    
-                    lcTmpDue1 = Convert.ToInt64(double.Parse(((object)(xRS.Fields["amount"].Value)).ToString()) * 100);
+                    lcBilledDate = xRS.Fields["billed"].Value.ToString().Trim();
+                    lnDueAmt = Convert.ToInt64(double.Parse(xRS.Fields["due"].Value.ToString()) * 100);
+                    lnDDueAmt = Convert.ToInt64(double.Parse(xRS.Fields["ddue"].Value.ToString()) * 100);
+                    lnIDueAmt = Convert.ToInt64(double.Parse(xRS.Fields["idue"].Value.ToString()) * 100);                    
+                    lcTmpDue1 = Convert.ToInt64(double.Parse(xRS.Fields["amount"].Value.ToString()) * 100);
 
 
                     lnSingleSum = lnSingleSum + (lcTmpDue1);
-                    lnAmount_due = lnAmount_due + Convert.ToInt64(double.Parse(((object)(xRS.Fields["pat_amtdue"].Value)).ToString()) * 100);
+                    lnAmount_due = lnAmount_due + Convert.ToInt64(double.Parse(xRS.Fields["pat_amtdue"].Value.ToString()) * 100);
 
                     try
                     {
@@ -489,8 +489,8 @@ namespace RennoZa
 
                 if (!mRS.EOF)
                 {
-                    lnForwardAmt = Convert.ToInt64(double.Parse(((object)(mRS.Fields["forward"].Value)).ToString()) * 100);
-                    lcIDue = Convert.ToInt64(double.Parse(((object)(mRS.Fields["idues"].Value)).ToString()) * 100);
+                    lnForwardAmt = Convert.ToInt64(double.Parse(mRS.Fields["forward"].Value.ToString()) * 100);
+                    lcIDue = Convert.ToInt64(double.Parse(mRS.Fields["idues"].Value.ToString()) * 100);
                     if (lnForwardAmt > 0)
                     {
                         lnCurrent = lnCurrent + lnForwardAmt - lcIDue;
@@ -506,7 +506,7 @@ namespace RennoZa
 
                     while (!xrRS2.EOF  )
                     {
-                        lnIDueSum = Convert.ToInt64(double.Parse(((object)(xrRS2.Fields["idue_sum"].Value)).ToString()) * 100);
+                        lnIDueSum = Convert.ToInt64(double.Parse(xrRS2.Fields["idue_sum"].Value.ToString()) * 100);
                         lnIDue = lnIDue - lnIDueSum;
                         xrRS2.MoveNext();
                     }
@@ -520,7 +520,7 @@ namespace RennoZa
 
                 if (!sRS.EOF)
                 {
-                    lnPaymt = Convert.ToInt64(double.Parse(((object)(sRS.Fields["baladj"].Value)).ToString()))*100;
+                    lnPaymt = Convert.ToInt64(double.Parse(sRS.Fields["baladj"].Value.ToString()))*100;
 
                 }
                 sRS.Close();
@@ -618,39 +618,39 @@ namespace RennoZa
                     {
                         car[cnr] = "";
                     }
-                    lcLinkTmp = ((object)(oRS.Fields["link"].Value)).ToString();
+                    lcLinkTmp = oRS.Fields["link"].Value.ToString();
 
-                    lcBookBillDate = ((object)(oRS.Fields["billed"].Value)).ToString().Trim();
-                    lcBooksInits = ((object)(oRS.Fields["inits"].Value)).ToString().Trim();
-                    lnAmount = Convert.ToInt64(double.Parse(((object)(oRS.Fields["amount"].Value)).ToString()) * 100);
-                    lcBooksDescription = ((object)(oRS.Fields["descript"].Value)).ToString().Trim();
-                    lcProcCode = ((object)(oRS.Fields["proc_code"].Value)).ToString().Trim();
-                    lcBooksType = ((object)(oRS.Fields["type"].Value)).ToString().Trim();
-                    lcBooksServDate = ((object)(oRS.Fields["serv_date"].Value)).ToString().Trim();
-                    lcVolTsn = ((object)(oRS.Fields["tsn"].Value)).ToString().Trim();
-                    lctbProc_type = ((object)(oRS.Fields["tb_proc_type"].Value)).ToString().Trim();
-                    lcMfr = ((object)(oRS.Fields["mfr"].Value)).ToString().Trim();
+                    lcBookBillDate = oRS.Fields["billed"].Value.ToString().Trim();
+                    lcBooksInits = oRS.Fields["inits"].Value.ToString().Trim();
+                    lnAmount = Convert.ToInt64(double.Parse(oRS.Fields["amount"].Value.ToString()) * 100);
+                    lcBooksDescription = oRS.Fields["descript"].Value.ToString().Trim();
+                    lcProcCode = oRS.Fields["proc_code"].Value.ToString().Trim();
+                    lcBooksType = oRS.Fields["type"].Value.ToString().Trim();
+                    lcBooksServDate = oRS.Fields["serv_date"].Value.ToString().Trim();
+                    lcVolTsn = oRS.Fields["tsn"].Value.ToString().Trim();
+                    lctbProc_type = oRS.Fields["tb_proc_type"].Value.ToString().Trim();
+                    lcMfr = oRS.Fields["mfr"].Value.ToString().Trim();
 
-                    lnDDueAmt = Convert.ToInt64(double.Parse(((object)(oRS.Fields["ddue"].Value)).ToString()) * 100);
-                    lnidue = Convert.ToInt64(double.Parse(((object)(oRS.Fields["idue"].Value)).ToString()) * 100);
-                    lnDueAmt = Convert.ToInt64(double.Parse(((object)(oRS.Fields["due"].Value)).ToString()) * 100);
-                    lnPaymt = Convert.ToInt64(double.Parse(((object)(oRS.Fields["payment"].Value)).ToString()) * 100);
-                    lcDiagLst = ((object)(oRS.Fields["diag_lst"].Value)).ToString().Trim();
-                    lcDiag1Code = ((object)(oRS.Fields["diag1_code"].Value)).ToString().Trim();
-                    lcDiag2Code = ((object)(oRS.Fields["diag2_code"].Value)).ToString().Trim();
-                    lcDiag3Code = ((object)(oRS.Fields["diag3_code"].Value)).ToString().Trim();
-                    lcDiag4Code = ((object)(oRS.Fields["diag4_code"].Value)).ToString().Trim();
+                    lnDDueAmt = Convert.ToInt64(double.Parse(oRS.Fields["ddue"].Value.ToString()) * 100);
+                    lnidue = Convert.ToInt64(double.Parse(oRS.Fields["idue"].Value.ToString()) * 100);
+                    lnDueAmt = Convert.ToInt64(double.Parse(oRS.Fields["due"].Value.ToString()) * 100);
+                    lnPaymt = Convert.ToInt64(double.Parse(oRS.Fields["payment"].Value.ToString()) * 100);
+                    lcDiagLst = oRS.Fields["diag_lst"].Value.ToString().Trim();
+                    lcDiag1Code = oRS.Fields["diag1_code"].Value.ToString().Trim();
+                    lcDiag2Code = oRS.Fields["diag2_code"].Value.ToString().Trim();
+                    lcDiag3Code = oRS.Fields["diag3_code"].Value.ToString().Trim();
+                    lcDiag4Code = oRS.Fields["diag4_code"].Value.ToString().Trim();
 
                     if (lcBooksServDate.Length > 0)
                     {
                         try
                         {
-                        lcTmpBooksServDate = DateTime.Parse(((object)(oRS.Fields["serv_date"].Value)).ToString());
+                        lcTmpBooksServDate = DateTime.Parse(oRS.Fields["serv_date"].Value.ToString());
                         }
                         catch (System.Exception envEx)
                         {
                             throw new System.Exception("\t(8) l_patient: " + l_patient + ",\tBooks: " + 
-                                lcLinkTmp +",\tRS SERV_DATE: " + ((object)(oRS.Fields["serv_date"].Value)).ToString() + 
+                                lcLinkTmp +",\tRS SERV_DATE: " + oRS.Fields["serv_date"].Value.ToString() + 
                                 "\r\n" + envEx.Message + "\r\n" + envEx.StackTrace);
                         }
                     }
@@ -659,13 +659,13 @@ namespace RennoZa
                     {
                         try
                         {
-                        lcTmpBookBillDate = DateTime.Parse( ((object)(oRS.Fields["billed"].Value)).ToString());
+                        lcTmpBookBillDate = DateTime.Parse( oRS.Fields["billed"].Value.ToString());
                         }
                         catch ( System.Exception envEx)
                         {
 
                              throw new System.Exception( "\t(9) l_patient: " + l_patient + 
-                                ",\tBooks: " + lcLinkTmp + ",\tRS BILLED: " + ((object)(oRS.Fields["billed"].Value)).ToString() + 
+                                ",\tBooks: " + lcLinkTmp + ",\tRS BILLED: " + oRS.Fields["billed"].Value.ToString() + 
                                 "\r\n" + envEx.Message + "\r\n" + envEx.StackTrace);
 
                          }
