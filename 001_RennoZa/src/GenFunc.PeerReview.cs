@@ -384,7 +384,7 @@ namespace RennoZa
                         lbKeepPulling = false;
                         if (!ReportType.ToUpper().Equals("EXPORTS".ToUpper()))
                         {
-                            //QC44030 -- items selected out of order or more were pulled that xpos size in layout
+                            //items selected out of order or more were pulled that xpos size in layout
                             if (!loRS.EOF) loSb.Append(loRS.Fields["col1"].Value.ToString().Trim());
                             loSb.Append(loPubVar.chr13.ToString()); //carry to next line
                         }
