@@ -1122,14 +1122,7 @@ namespace RennoZa
 
                         if (cRecordMe.Equals("T") || cRecordMe.Equals("V"))
                         {
-                            if (bEmailedIt || bFaxedIt)
-                            {
-                                cInsertHidden = cOutBytes.ToString() + rsLetter + "}}}";
-                            }
-                            else
-                            {
-                                cInsertHidden = cOutBytes.ToString() + rsLetter + "}}}";
-                            }
+                            cInsertHidden = cOutBytes.ToString() + rsLetter + "}}}";
                         }
                         if (!bEmailedIt && !bFaxedIt)
                         {
