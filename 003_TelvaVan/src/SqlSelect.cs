@@ -381,8 +381,6 @@ namespace TelvaVan
             // replace getdate()
             sqlStatement = ProcessGetDate(sqlStatement);
 
-            string lcSQL = sqlStatement;
-
             if (sqlStatement.ToUpper().IndexOf("SS_NO") > 0)
             {
                 if (ifEncrypt(sServer, sDatabase))
