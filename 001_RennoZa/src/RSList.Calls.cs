@@ -50,7 +50,7 @@ namespace RennoZa {
                         string notePrefix = "";
                         String lblSubareas = "monitor, blooduse,caserev,claims,druguse,incident,infesurv,pattick,utlzmgt,constay,proc_pat,admission,discharge,consult,utiladm,pat_tran";
                         if (lblSubareas.IndexOf(subarea.Trim().ToLower()) > -1) notePrefix = "sysmsl3.";
-                        type = "QRS_NOTET:" + notePrefix + subarea;
+                        type = "QRS_NOTET:" + notePrefix + "[" + subarea.Trim().Replace("]", "]]") + "]";
                     }
                     else {
                         type = "QRS_NOTE";
@@ -95,7 +95,7 @@ namespace RennoZa {
                         if (!pv.oRS2.EOF) {
                             String tmpStr = pv.oRS2.Fields["rtfval"].Value.ToString();
                             tmpStr = tmpStr.Replace("'", "''");
-                            SQL = "UPDATE " + subarea + " SET " + noteField + "='" + tmpStr + "' WHERE link = " + Convert.ToString(subarealink);
+                            SQL = "UPDATE [" + subarea.Trim().Replace("]", "]]") + "] SET " + noteField + "='" + tmpStr + "' WHERE link = " + Convert.ToString(subarealink);
                             pv.oCmd.CommandText = SQL;
                             object RecordsAffected = new object();
                             pv.oCmd.Execute(out RecordsAffected, ref RecordsAffected, 0);
