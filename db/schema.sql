@@ -1066,6 +1066,7 @@ CREATE TABLE chklist (
     link int IDENTITY(1,1) PRIMARY KEY,
     cd varchar(10) NULL,
     sch_type varchar(10) NULL,
+    txt varchar(60) NULL,
     f_start1 int NOT NULL DEFAULT 0, due1 int NOT NULL DEFAULT 0,
     f_start2 int NOT NULL DEFAULT 0, due2 int NOT NULL DEFAULT 0,
     f_start3 int NOT NULL DEFAULT 0, due3 int NOT NULL DEFAULT 0

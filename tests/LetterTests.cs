@@ -113,6 +113,25 @@ namespace Tests
         }
 
         [Fact]
+        public void GenLet_PrintsTheChecklistResponsesOfEachRecordUpToItsLineLimit()
+        {
+            Variable("PR_GRP2_XX", "DR_CHK_ITEMS", "dr_chk_items.txt");
+            string[] joins = { "DR_CHK', 'dr_id', 'dr_id", "DR_CHK_ITEMS', 'link', 'l_dr_chk", "CHKLIST_ITEMS', 'l_chklist_items', 'link", "CHKLIST', 'l_chklist', 'link" };
+            for (int i = 0; i < joins.Length; i++)
+                Sql("insert into rs_sprel (dbf_name, to_dbf, sub_dbf, link_from, link_to, ord) values ('DRNAME', 'DR_CHK_ITEMS', '" + joins[i] + "', " + (i + 1) + ")");
+            int checklist = ss.Insert_Record("insert into chklist (cd, sch_type, txt) values ('REAPP', 'PR', 'Reappointment')");
+            int item = ss.Insert_Record("insert into chklist_items (l_chklist, item_order) values (" + checklist + ", 1)");
+            int profile = ss.Insert_Record("insert into dr_chk (l_chklist, dr_id, fac_cd) values (" + checklist + ", 'D1', 'NORTH')");
+            Sql("insert into dr_chk_items (l_dr_chk, l_chklist_items, txt) values (" + profile + ", " + item + ", 'Board certified')");
+            int letter = Letter("#DR_LNAME#: #PR_GRP2_XX:''REAPP'':LTM1:#\\par ");
+
+            string result = new RSList().genLet(Database.Server, db, letter.ToString(), "AB", filter, "^fac_cd~NORTH", false, false, "", 0, 0);
+
+            Assert.EndsWith(":0:True:LETTER Reports were created successfully. ", result);
+            Assert.Matches(@"Lee: Board certified\\par", ss.SimpleSelect("select code from TemporaryRTF where link = " + result.Split(':')[0]).Rows[0][0].ToString());
+        }
+
+        [Fact]
         public void GenLet_EmbedsThePictureOfAFieldThroughTheFileHandlingService()
         {
             Sql("insert into rs_field (full_name, dbf_name, command, f_name, rec_type) values ('DR_PHOTO', 'DRNAME', '''{\\field{\\*\\fldinst INCLUDEPICTURE \"'' + rtrim(drname.dr_id) + ''.png\"}}''', '', 'C')");

@@ -1627,7 +1627,7 @@ namespace RennoZa
                             bReccn = false;
                             if (!ReportType.ToUpper().Equals("EXPORTS".ToUpper()))
                             {
-                                query_text.Append(oTempRs.Fields["col1"].Value.ToString().Trim());
+                                if (!oTempRs.EOF) query_text.Append(oTempRs.Fields["col1"].Value.ToString().Trim());
                                 query_text.Append(loPubVar.chr13.ToString());
                             }
                         }
