@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Web;
 using System.Web.Hosting;
+using System.Web.SessionState;
 using System.Web.UI.WebControls;
 using Xunit;
 
@@ -25,17 +26,20 @@ namespace Tests
         // A request of the site's folder.
         private class Request : SimpleWorkerRequest
         {
-            public Request() : base("/", Site, "EmailProfile.aspx", "", new StringWriter()) { }
+            public Request() : base("/", Site, "EmailProfile.aspx", "link=7", new StringWriter()) { }
             public override string MapPath(string path) { return Site + path; }
             public override string GetKnownRequestHeader(int index) { return index == HeaderUserAgent ? "Tests" : base.GetKnownRequestHeader(index); }
         }
 
         private static readonly string Site = Path.Combine(Database.Root, "002_PhysicianReferral", "site");
 
+        // A post of the visitor who was shown the profile of physician 7.
         private static string Post(string html, string address)
         {
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
             HttpContext.Current = Database.KeepingConfiguration(() => new HttpContext(new Request()));
+            SessionStateUtility.AddHttpSessionStateToContext(HttpContext.Current, new HttpSessionStateContainer("", new SessionStateItemCollection(), null, 20, false, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
+            HttpContext.Current.Session["EmailHTML7"] = "<h1>Dr. Abel</h1>";
             Page page = new Page();
             typeof(System.Web.UI.Page).GetField("_request", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(page, HttpContext.Current.Request);
             string message = page.Post(html, address);
@@ -49,12 +53,13 @@ namespace Tests
             using (Mailbox mail = new Mailbox())
             {
                 Assert.Equal("<p class='Error'>The email address entered was not a valid address.</p>", Post("&lt;h1&gt;Dr. Abel&lt;/h1&gt;", "ann@example"));
-                Assert.Equal("<script>window.close();</script>", Post("&lt;h1&gt;Dr. Abel&lt;/h1&gt;", "ann@example.org"));
+                Assert.Equal("<script>window.close();</script>", Post("&lt;h1&gt;Dr. Ray&lt;/h1&gt;", "ann@example.org"));
 
                 string message = Assert.Single(mail.Messages());
                 Assert.Contains("To: ann@example.org", message);
                 Assert.Contains("Subject: Physician profile", message);
                 Assert.Contains("<body><h1>Dr. Abel</h1>", message);
+                Assert.DoesNotContain("Dr. Ray", message);
                 Assert.Contains(".currentPage { font-weight: bold; }", message);
             }
         }

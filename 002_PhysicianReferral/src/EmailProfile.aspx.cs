@@ -63,18 +63,16 @@ namespace PhysicianReferral
         }
 
         /// <summary>
-        /// Take the html from js and format it.
+        /// Take the html of the profile shown and format it.
         /// </summary>
         /// <returns></returns>
         protected string FormatBody()
         {
-            string body = EmailHTML.Value;
-           
-            //decode the html entities back to html
-            body = System.Web.HttpUtility.HtmlDecode(body);
+            //the profile of the link as the profile page showed it to this visitor, never html that the form posts
+            string body = Convert.ToString(Session["EmailHTML" + Request.QueryString["link"]]);
 
             //add the app info to the end of the email for client side error detecting.
-            body = body + "<p style='Emailed from client using: " + Request.ServerVariables["HTTP_USER_AGENT"].ToString() + "'>&nbsp;</p>";
+            body = body + "<p style='Emailed from client using: " + System.Web.HttpUtility.HtmlAttributeEncode(Request.ServerVariables["HTTP_USER_AGENT"].ToString()) + "'>&nbsp;</p>";
             return body;
         }
 

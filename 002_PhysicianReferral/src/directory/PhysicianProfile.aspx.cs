@@ -94,6 +94,7 @@ namespace directory
 
             common.GetReport("l_drInfo", "'-1'", "DRNAME", new_where, "DRNAME", ref returnTbl, "", "", out path, PrintFlag, EmailFlag);
             common.GetButtonText(ref returnTbl);
+            Session["EmailHTML" + new_where] = returnTbl;
 
             DCSIMGSRC = common.GetDCSIMGSRC();
 

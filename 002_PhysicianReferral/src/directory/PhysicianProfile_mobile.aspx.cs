@@ -45,6 +45,7 @@ namespace directory
                     string link = oCommon.CreateSqlIn(ref physicians);
                     oCommon.GetReport("l_drInfo", "'-1'", "DRNAME", link.Replace("'", ""), "DRNAME", ref returnTbl, "", "", out whereProvider, useprint, useemail);
                     oCommon.GetButtonText(ref returnTbl);
+                    Session["EmailHTML" + link.Replace("'", "")] = returnTbl;
                     this.DataBind();
                 }
                 else
