@@ -119,7 +119,7 @@ namespace Tests
             string[] joins = { "DR_CHK', 'dr_id', 'dr_id", "DR_CHK_ITEMS', 'link', 'l_dr_chk", "CHKLIST_ITEMS', 'l_chklist_items', 'link", "CHKLIST', 'l_chklist', 'link" };
             for (int i = 0; i < joins.Length; i++)
                 Sql("insert into rs_sprel (dbf_name, to_dbf, sub_dbf, link_from, link_to, ord) values ('DRNAME', 'DR_CHK_ITEMS', '" + joins[i] + "', " + (i + 1) + ")");
-            int checklist = ss.Insert_Record("insert into chklist (cd, sch_type, txt) values ('REAPP', 'PR', 'Reappointment')");
+            int checklist = ss.Insert_Record("insert into chklist (cd, sch_type) values ('REAPP', 'PR')");
             int item = ss.Insert_Record("insert into chklist_items (l_chklist, item_order) values (" + checklist + ", 1)");
             int profile = ss.Insert_Record("insert into dr_chk (l_chklist, dr_id, fac_cd) values (" + checklist + ", 'D1', 'NORTH')");
             Sql("insert into dr_chk_items (l_dr_chk, l_chklist_items, txt) values (" + profile + ", " + item + ", 'Board certified')");

@@ -5,7 +5,6 @@
 <body>
 <form id="form1" runat="server">
 <asp:Literal ID="ErrorMessage" runat="server" />
-<asp:HiddenField ID="EmailHTML" runat="server" />
 <asp:TextBox ID="EmailAddress" runat="server" />
 <asp:Button ID="SendEmail" runat="server" Text="Search" OnClick="SendEmail_Click" />
 </form>
